@@ -27,7 +27,7 @@ namespace PathwayToMiririx.Accessibility
             PlayerPrefs.Save();
             Apply();
             string msg = Off ? "Graphics off." : "Graphics on.";
-            Speech.FireSubtitleOnly(msg, true);
+            Speech.FireSubtitleOnly(msg, true, "", 0f);
             Speech.SayUrgentForced(msg);
         }
 

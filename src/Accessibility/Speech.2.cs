@@ -188,7 +188,7 @@ namespace PathwayToMiririx.Accessibility
         }
 
         /// <summary>Urgent sequence of parts: one subtitle for the whole joined line, the recorded clip of each part, and the whole line through the screen reader only when a part has no recording and UseTolkFallback is on.</summary>
-        public static void SayUrgentParts(string[] spokenParts)
+        public static void SayUrgentParts(params string[] spokenParts)
         {
             string subtitle = string.Join(" ", spokenParts);
             Debug.Log("[SPEECH] SayUrgentParts: \"" + subtitle.Substring(0, Math.Min(80, subtitle.Length)) + "\"");

@@ -2,6 +2,20 @@ using System.Collections.Generic;
 
 namespace PathwayToMiririx.Accessibility
 {
+    /// <summary>How a line is spoken: Urgent cuts off what is being said.</summary>
+    public enum SpeechPriority { Polite, Urgent }
+
+    /// <summary>The screen-reader output back end that Speech talks through.</summary>
+    public interface ISpeechBackend
+    {
+        void Initialize();
+        void Say(string text, SpeechPriority priority);
+        void StopAll();
+        void SetRate(int rate);
+        bool HasScreenReader { get; }
+        bool SupportsRate { get; }
+    }
+
     /// <summary>
     /// Does nothing, and reports no screen reader and no rate control.
     /// </summary>

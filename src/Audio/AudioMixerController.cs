@@ -123,7 +123,7 @@ namespace PathwayToMiririx.Audio
                 bool on = !PathwayToMiririx.Accessibility.Speech.VoiceEnabled;
                 PathwayToMiririx.Accessibility.Speech.SetVoiceEnabled(on);
                 string w = on ? "Voice enabled." : "Voice disabled.";
-                PathwayToMiririx.Accessibility.Speech.FireSubtitleOnly(w, true);
+                PathwayToMiririx.Accessibility.Speech.FireSubtitleOnly(w, true, "", 0f);
                 PathwayToMiririx.Accessibility.Speech.SayUrgentForced(w);
                 return;
             }

@@ -132,7 +132,7 @@ namespace PathwayToMiririx.Audio
             go.AddComponent<AudioPerf>();
             // DontDestroyOnLoad above keeps the component alive through this load.
             if (_auto) SceneManager.LoadScene("NormalForest");   // a room with 3D voices in it
-            Debug.Log("[AUDIOPERF] on");
+            UnityEngine.Debug.Log("[AUDIOPERF] on");
         }
 
         void Start()

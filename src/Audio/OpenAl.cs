@@ -64,6 +64,7 @@ namespace PathwayToMiririx.Audio
         /// </summary>
         public const int MaxSources = 1024;
         public const int AL_NONE = 0;
+        public const int AL_NO_ERROR = 0, AL_TRUE = 1;
         public const int AL_SOURCE_RELATIVE = 0x0202;
         public const int AL_POSITION = 0x1004;
         public const int AL_GAIN = 0x100A;

@@ -42,7 +42,7 @@ namespace PathwayToMiririx.Audio
             PlayerPrefs.Save();
             string announce = stereo ? "Stereo sound." : "3D sound.";
             // Both shown as a subtitle and spoken.
-            Speech.FireSubtitleOnly(announce);
+            Speech.FireSubtitleOnly(announce, true, "", 0f);
             Speech.SayUrgentForced(announce);
             Debug.Log("[SOUND] " + (stereo ? "stereo" : "3D"));
         }

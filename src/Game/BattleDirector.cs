@@ -157,7 +157,7 @@ namespace PathwayToMiririx.Game
             CroniesGang gang = host.AddComponent<CroniesGang>();
             // About 11.5 days, so the gang does not leave on its own during a battle.
             gang.LingerSeconds = 1000000f;
-            // Three minions, each Human or Greyish at random; a beaten one may be
+            // Three minions, each a dwarf or an elf at random; a beaten one may be
             // persuaded (BribableMinion).
             Vector3[] offsets =
             {
@@ -170,10 +170,10 @@ namespace PathwayToMiririx.Game
                 f.transform.position = place.Pos + offsets[i];
                 BribableMinion m = f.AddComponent<BribableMinion>();
                 m.Kind = UnityEngine.Random.value < 0.5f
-                    ? BribableMinion.Race.Human
-                    : BribableMinion.Race.Greyish;
+                    ? BribableMinion.Race.Dwarf
+                    : BribableMinion.Race.Elf;
                 m.Gang = gang;
-                gang.Register(m, lead: i == 0);
+                gang.Register(m, leader: i == 0);
             }
             // The handler captures the name, so it still knows its place after the dictionary
             // entry is gone.
@@ -252,8 +252,8 @@ namespace PathwayToMiririx.Game
                     // Looting happens only on ticks without a clash, and only while the gang raids
                     // and is not yet Hostile.
                     BattleWar.Damage(_zone, kv.Key, DamageCause.Enemy,
-                        hard: UnityEngine.Random.value < 0.4f,
-                        ignite: UnityEngine.Random.value < 0.25f);
+                        serious: UnityEngine.Random.value < 0.4f,
+                        fire: UnityEngine.Random.value < 0.25f);
                 }
             }
         }
@@ -320,7 +320,7 @@ namespace PathwayToMiririx.Game
                 bool storm = MiririxArmy.Order == CompanyOrder.Storm && !MiririxArmy.NoFire
                              && UnityEngine.Random.value < 0.4f;
                 BattleWar.Damage(_zone, near.Name, DamageCause.Soldier,
-                    hard: MiririxArmy.Order == CompanyOrder.Storm, ignite: storm);
+                    serious: MiririxArmy.Order == CompanyOrder.Storm, fire: storm);
             }
             // 5% every 3 s tick while the company has anyone.
             if (UnityEngine.Random.value < 0.05f && MiririxArmy.Casualty(0) != null)
@@ -354,7 +354,7 @@ namespace PathwayToMiririx.Game
                     }
                     if (st.Health <= 0)
                     {
-                        BattleWar.Damage(_zone, p.Name, DamageCause.Enemy, hard: true, ignite: false);
+                        BattleWar.Damage(_zone, p.Name, DamageCause.Enemy, serious: true, fire: false);
                     }
                 }
                 // Cleanup runs in the same pass, so a fire put out or a place destroyed this tick
@@ -446,7 +446,7 @@ namespace PathwayToMiririx.Game
                 for (int i = 0; i < guard.Count; i++)
                 {
                     Vector3 at = posted ? MiririxBattle.Places[UnityEngine.Random.Range(0, MiririxBattle.Places.Count)].Pos : where;
-                    Spawn(guard[i], posted ? SoldierAgent.Mode.Posted : SoldierAgent.Mode.Garrison, at, i);
+                    Spawn(guard[i], posted ? SoldierAgent.Mode.Elite : SoldierAgent.Mode.Post, at, i);
                 }
             }
         }
@@ -525,8 +525,8 @@ namespace PathwayToMiririx.Game
                         BattlePlace target = agent.TellTarget;
                         if (target != null && !BattleWar.State(_zone, target.Name).Destroyed)
                         {
-                            BattleWar.Damage(_zone, target.Name, s.Elite ? DamageCause.SpyElite : DamageCause.Spy,
-                                hard: true, ignite: true);
+                            BattleWar.Damage(_zone, target.Name, s.Elite ? DamageCause.EliteSpy : DamageCause.Spy,
+                                serious: true, fire: true);
                         }
                         MiririxArmy.Lose(s, "a spy who struck and fled");
                         agent.Flee(); // walks off
@@ -637,7 +637,7 @@ namespace PathwayToMiririx.Game
 
         /// <summary>News from far off: a messenger comes at horse-trot pace before
         /// anyone speaks (immediate when there is no battle scene to run him).</summary>
-        public static void Messenger(string[] news)
+        public static void Messenger(params string[] news)
         {
             // With no director running, the news is spoken at once without the trot.
             if (Instance != null) Instance.StartCoroutine(MessengerRoutine(news));

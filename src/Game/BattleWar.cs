@@ -13,10 +13,8 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using PathwayToMiririx.Accessibility;
-using PathwayToMiririx.Common;
 using PathwayToMiririx.Scenes;
 using PathwayToMiririx.UI;
-using RoomStateData = PathwayToMiririx.Common.RoomStateData;
 
 // THE BATTLE OF MIRIRIX -- bookkeeping.
 //

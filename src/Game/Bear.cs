@@ -9,8 +9,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using PathwayToMiririx.Accessibility;
-using PathwayToMiririx.Common;
-using PathwayToMiririx.Control;
 using PathwayToMiririx.Scenes;
 using PathwayToMiririx.UI;
 using UnityEngine;

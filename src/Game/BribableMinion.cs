@@ -1,6 +1,5 @@
 using System.Collections;
 using PathwayToMiririx.Audio;
-using PathwayToMiririx.Scenes.ScenesHelpers;
 using UnityEngine;
 
 namespace PathwayToMiririx.Game
@@ -275,9 +274,9 @@ namespace PathwayToMiririx.Game
             switch (_sub)
             {
                 case Substate.Approaching:
-                    // Once the gang leaves Undeclared, members still Approaching do nothing here
+                    // Once the gang leaves Approaching, members still Approaching do nothing here
                     // until one of the Begin methods switches their substate.
-                    if (Gang != null && Gang.CurrentState == CroniesGang.State.Undeclared)
+                    if (Gang != null && Gang.CurrentState == CroniesGang.State.Approaching)
                     {
                         if (IsLeader)
                         {

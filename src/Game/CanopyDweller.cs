@@ -50,7 +50,7 @@ namespace PathwayToMiririx.Game
         private static bool  _swarmDiveFired;      // the [SWARM] test dive fires once
         private static bool InVengeance => Time.time < _vengeanceUntil;
         private static float VengeanceSpeedUp =>
-            GamePace.Current != GamePace.Setting.PerformerAlone ? 2f : 1.5f;
+            GamePace.Current != GamePace.Level.Gentle ? 2f : 1.5f;
 
         private static readonly bool SwarmTest =
             Array.IndexOf(Environment.GetCommandLineArgs(), "-swarmsonly") >= 0;
@@ -104,8 +104,8 @@ namespace PathwayToMiririx.Game
 
         public static void BackWithAVengeance()
         {
-            // Outside PerformerAlone the span reuses FOLLOW_STINT_MIN, 60 s.
-            float span = GamePace.Current == GamePace.Setting.PerformerAlone ? 40f : FOLLOW_STINT_MIN;
+            // Outside Gentle the span reuses FOLLOW_STINT_MIN, 60 s.
+            float span = GamePace.Current == GamePace.Level.Gentle ? 40f : FOLLOW_STINT_MIN;
             _vengeanceUntil = Time.time + span;
             // This overwrites any grace set by BeginNuisanceGrace, so the first nuisance may come
             // 6 to 10 s after the call.

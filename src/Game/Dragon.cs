@@ -394,7 +394,7 @@ namespace PathwayToMiririx.Game
             if (_state != State.Dead && off.magnitude <= (body ? 3f : 2.2f))
             {
                 DanceGore();
-                PlayerStats.OnPlayerHit(this, timesWasted: true, deadAtOf: false);
+                PlayerStats.OnPlayerHit(this, forceHeavy: true, fended: false);
                 if (PlayerStats.IsDying) DanceCry();
             }
             _smiting = false;
@@ -574,8 +574,8 @@ namespace PathwayToMiririx.Game
             // 1.8 m wide.
             if (along > 0f && along <= 10f && across <= BREATH_HALF_WIDTH)
             {
-                Speech.FireSubtitleOnly("Dragon fire.", interrupt: true, pre: "", fadeAfter: 1.5f);
-                PlayerStats.OnPlayerHit(this, timesWasted: false, deadAtOf: false);
+                Speech.FireSubtitleOnly("Dragon fire.", true, "", 1.5f);
+                PlayerStats.OnPlayerHit(this, forceHeavy: false, fended: false);
             }
         }
 
@@ -623,7 +623,7 @@ namespace PathwayToMiririx.Game
             Debug.Log($"[DRAGON] asleep for {(_wakeAt - Time.time) / 60f:0.0} min");
             // _everLulled is set even when award is false, so an unrewarded lull uses up the
             // first-lull flag.
-            if (award) PlayerStats.OnDragonLulled(this, firstLull: !_everLulled);
+            if (award) PlayerStats.OnDragonLulled(this, firstTime: !_everLulled);
             _everLulled = true;
         }
 
@@ -678,8 +678,8 @@ namespace PathwayToMiririx.Game
             // the lash.
             if (DistToPlayer() <= SLEEP_REACH)
             {
-                Speech.FireSubtitleOnly("The sleeping dragon lashes out.", interrupt: true, pre: "", fadeAfter: 1.5f);
-                PlayerStats.OnPlayerHit(this, timesWasted: false, deadAtOf: false);
+                Speech.FireSubtitleOnly("The sleeping dragon lashes out.", true, "", 1.5f);
+                PlayerStats.OnPlayerHit(this, forceHeavy: false, fended: false);
             }
         }
 
@@ -706,8 +706,8 @@ namespace PathwayToMiririx.Game
             // Hit band is 4.5 m long and 2.4 m wide.
             if (along > 0f && along <= SNORT_RANGE && across <= SNORT_HALF_WIDTH)
             {
-                Speech.FireSubtitleOnly("Smoky fire from the sleeping dragon.", interrupt: true, pre: "", fadeAfter: 1.5f);
-                PlayerStats.OnPlayerHit(this, timesWasted: false, deadAtOf: false);
+                Speech.FireSubtitleOnly("Smoky fire from the sleeping dragon.", true, "", 1.5f);
+                PlayerStats.OnPlayerHit(this, forceHeavy: false, fended: false);
             }
         }
 

@@ -89,7 +89,7 @@ namespace PathwayToMiririx.Game
             {
                 _offered = true;
                 Debug.Log("[EVILCLOCK] half an hour left: the way out is offered");
-                Speech.SayMenuParts(OFFER_PARTS, string.Join(" ", OFFER_PARTS), immediate: true);
+                Speech.SayMenuParts(OFFER_PARTS, string.Join(" ", OFFER_PARTS), urgent: true);
             }
             if (!_alarmed && Time.time >= _endsAt - ALARM_LEAD)
             {
@@ -109,7 +109,7 @@ namespace PathwayToMiririx.Game
         void SoundAlarm()
         {
             Debug.Log("[EVILCLOCK] the eerie alarm: two minutes left");
-            Speech.FireSubtitleOnly(ALARM_CAPTION, sceneChange: true);
+            Speech.FireSubtitleOnly(ALARM_CAPTION, true, "", 0f);
             // Falls back to a synthesized clip when the file cannot be loaded.
             var clip = Resources.Load<AudioClip>(ALARM_CLIP) ?? SynthAlarm();
             var go = new GameObject("EvilForestAlarm");

@@ -450,7 +450,7 @@ namespace PathwayToMiririx.Game
             go.transform.position = new Vector3(pos.x, 0f, pos.z);
 
             var m = go.AddComponent<BribableMinion>();
-            m.Kind = Random.value < 0.5f ? BribableMinion.Race.Male : BribableMinion.Race.Female;
+            m.Kind = Random.value < 0.5f ? BribableMinion.Race.Dwarf : BribableMinion.Race.Elf;
 
             return m;
         }

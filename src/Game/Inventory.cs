@@ -181,7 +181,7 @@ public static class Inventory
 
         foreach (var kind in SpiritTools.Kinds)
         {
-            int n = SpiritTools.Count(kind.Id);
+            int n = SpiritTools.Count(kind.id);
             if (n <= 0)
             {
                 continue;
@@ -189,8 +189,8 @@ public static class Inventory
 
             listedKinds++;
             parts.AddRange(NumberSpeech.Words(n));
-            parts.Add(Counted(n, (kind.One, kind.Many)));
-            carried.Add($"{n} {(n == 1 ? kind.One : kind.Many)}");
+            parts.Add(Counted(n, (kind.one, kind.many)));
+            carried.Add($"{n} {(n == 1 ? kind.one : kind.many)}");
         }
 
         if (listedKinds == 0)
@@ -320,18 +320,18 @@ public static class Inventory
     {
         foreach (var kind in SpiritTools.Kinds)
         {
-            if (kind.Id != id)
+            if (kind.id != id)
             {
                 continue;
             }
 
             int n = SpiritTools.Count(id);
             var parts = new System.Collections.Generic.List<string>
-                { $"You found {kind.Gained}.", "You now have" };
+                { $"You found {kind.found}.", "You now have" };
             parts.AddRange(NumberSpeech.Words(n));
-            parts.Add(Counted(n, (kind.One, kind.Many)));
+            parts.Add(Counted(n, (kind.one, kind.many)));
             Speech.SayMenuParts(parts.ToArray(),
-                $"You found {kind.Gained}. You now have {n} {(n == 1 ? kind.One : kind.Many)}. Kept for the spirits.");
+                $"You found {kind.found}. You now have {n} {(n == 1 ? kind.one : kind.many)}. Kept for the spirits.");
             return;
         }
     }
@@ -381,9 +381,9 @@ public static class Inventory
 
         foreach (var k in SpiritTools.Kinds)
         {
-            yield return k.One + ".";
-            yield return k.Many + ".";
-            yield return $"You found {k.Gained}.";
+            yield return k.one + ".";
+            yield return k.many + ".";
+            yield return $"You found {k.found}.";
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using PathwayToMiririx.Audio;
 using UnityEngine;
-using PathwayToMiririx.Dialog;
 
 namespace PathwayToMiririx.Game
 {

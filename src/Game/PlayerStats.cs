@@ -373,7 +373,7 @@ public static class PlayerStats
         if (spoken != null)
             Speech.SaySubtitled(spoken, $"The {enemy.DisplayName} gets you. Energy {_placeholderEnergy}.");
         else
-            Speech.FireSubtitleOnly($"The {enemy.DisplayName} gets you. Energy {_placeholderEnergy}.");
+            Speech.FireSubtitleOnly($"The {enemy.DisplayName} gets you. Energy {_placeholderEnergy}.", false, "", 0f);
         if (_placeholderEnergy == 0) Die("Your wounds overwhelm you.", DeathCry("Nuisance"), enemy.transform.position);
     }
 
@@ -538,7 +538,7 @@ public static class PlayerStats
                     // takes only one point per tick.
                     _nextGrievousTick = Time.time + GRIEVOUS_SECONDS_PER_ENERGY;
                     _placeholderEnergy = Mathf.Max(0, _placeholderEnergy - 1);
-                    Speech.FireSubtitleOnly($"Your wound bleeds. Energy {_placeholderEnergy}.");
+                    Speech.FireSubtitleOnly($"Your wound bleeds. Energy {_placeholderEnergy}.", false, "", 0f);
                     if (_placeholderEnergy == 0)
                     {
                         _grievous = false;
@@ -573,7 +573,7 @@ public static class PlayerStats
             {
                 _poisonDebt--;
                 _placeholderEnergy = Mathf.Max(0, _placeholderEnergy - 1);
-                Speech.FireSubtitleOnly($"Poison. Energy {_placeholderEnergy}.");
+                Speech.FireSubtitleOnly($"Poison. Energy {_placeholderEnergy}.", false, "", 0f);
                 if (_placeholderEnergy == 0)
                 {
                     _doses.Clear();

@@ -638,7 +638,7 @@ namespace PathwayToMiririx.Game
             Vector3 away = transform.position - _playerT.position; away.y = 0f;
             // If the animal stands on the player, it backs off opposite the player's facing.
             if (away.sqrMagnitude < 0.0001f) away = -_playerT.forward;
-            _repositionDir = TerrainTactics.PreferDir(_playerT.position, away.normalized, REPOSITION_DIST);
+            _repositionDir = TerrainTactics.PreferDir(_playerT.position, away.normalized, REPOSITION_DIST, false);
             _repositionUntil = Time.time + DRAW_BACK_SECONDS;
         }
 
@@ -705,7 +705,7 @@ namespace PathwayToMiririx.Game
                 Vector3 away = transform.position - _playerT.position; away.y = 0f;
                 if (away.sqrMagnitude < 0.0001f) away = -_playerT.forward;
                 float side = Random.Range(50f, 90f) * (Random.value < 0.5f ? -1f : 1f);
-                _repositionDir = TerrainTactics.PreferDir(_playerT.position, Quaternion.Euler(0f, side, 0f) * away.normalized, REPOSITION_DIST);
+                _repositionDir = TerrainTactics.PreferDir(_playerT.position, Quaternion.Euler(0f, side, 0f) * away.normalized, REPOSITION_DIST, false);
                 _repositionUntil = Time.time + WOUND_FLINCH + REPOSITION_SECONDS;
             }
             return died;

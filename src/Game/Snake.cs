@@ -176,7 +176,7 @@ namespace PathwayToMiririx.Game
     {
         public static bool Hunts(SpiritFoe.Kind k)
         {
-            return k == SpiritFoe.Kind.MissingChild || k == SpiritFoe.Kind.Langsuir
+            return k == SpiritFoe.Kind.Pontianak || k == SpiritFoe.Kind.Langsuir
                 || k == SpiritFoe.Kind.Toyol || k == SpiritFoe.Kind.HantuRaya;
         }
 

@@ -121,7 +121,7 @@ public sealed class ToyolPrankster : ForestEnemyBase
         // The aim is fixed at wind-up start, and Land measures the player's horizontal distance
         // from it: moving 1.3 or more during the tell dodges the stone.
         _aim = _playerT.position;
-        AnnounceTelegraph(_trick == Trick.Throw ? TelegraphKind.Throw : TelegraphKind.Kick, tell);
+        AnnounceTelegraph(_trick == Trick.Throw ? TelegraphKind.Cast : TelegraphKind.Strike, tell);
         _voice?.PlayOneShot(_trick == Trick.Throw ? _whoosh : _chitter, 1f);
         Debug.Log($"[TOYOL] {name} winds up a {_trick.ToString().ToLowerInvariant()} ({tell:0.00} s)");
     }

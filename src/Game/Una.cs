@@ -73,7 +73,7 @@ namespace PathwayToMiririx.Game
             if (m != null)
             {
                 m.SetScale(3.4f);                 // a dragon fills the arena
-                m.BoneLight("Head", new Color(1f, 0.35f, 0.08f), 4f, 12f);
+                m.BoneLight("Head", new Color(1f, 0.35f, 0.08f), 4f, 12f, Vector3.zero);
                 m.Play("Flying_loop", 0f, 1f);
             }
 

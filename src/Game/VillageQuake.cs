@@ -267,7 +267,7 @@ namespace PathwayToMiririx.Game
             // Ice must exist before any outer crack can break it. There is one slab per outer
             // crack.
             if (_kind == ForestWeather.Kind.Winter) LayIce(outer.Length);
-            if (_kind != ForestWeather.Kind.Clear)
+            if (_kind != ForestWeather.Kind.Normal)
                 Play(_kind == ForestWeather.Kind.Rain ? RAIN_LAYER : WINTER_LAYER, _centre + Vector3.up * 2f, 0.85f, 260f, 25f, false);
             Debug.Log($"[QUAKE] the land breaks round {name} for {seconds:0} s ({events.Count} events: {outer.Length}+{inner.Length} cracks, {Mathf.Min(falls.Length, _trees.Count)} trees, {Mathf.Min(shatters.Length, _rocks.Count)} rocks, {Mathf.Min(slumps.Length, _knolls.Count)} knolls), weather {_kind}");
 
@@ -354,7 +354,7 @@ namespace PathwayToMiririx.Game
         /// <summary>
         /// Cracks glow in both rain and winter; only clear weather leaves them dark.
         /// </summary>
-        private bool Lava => _kind != ForestWeather.Kind.Clear;
+        private bool Lava => _kind != ForestWeather.Kind.Normal;
 
         public IEnumerator Cutaway(float quake, float rise, Transform village, Func<bool> over)
         {

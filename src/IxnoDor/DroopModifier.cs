@@ -19,7 +19,7 @@ namespace IxnoDor
 
         // -droopsign on the command line turns the bend the other way.
         private static readonly float Sign =
-            Array.IndexOf(Environment.GetCommandLineArgs(), "-droopsign") >= 0 ? -1f : 1f;
+            Array.IndexOf(System.Environment.GetCommandLineArgs(), "-droopsign") >= 0 ? -1f : 1f;
 
         /// <summary>
         /// Expected 0..1. At or below 0.001 nothing bends.

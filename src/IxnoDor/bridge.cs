@@ -109,7 +109,7 @@ public static class Bridge {
 
     internal static Godot.Vector3 ToGodot(UnityEngine.Vector3 v) => new(v.x, v.y, -v.z);
 
-    internal static Godot.Color ToGodot(UnityEngine.Color c) => new(c.r, c.g, c.b, c.a);
+    internal static Godot.Color ToGodot(this UnityEngine.Color c) => new(c.r, c.g, c.b, c.a);
 
     // ---------------- tracking ----------------
     internal static void Track(Renderer r) {
@@ -460,7 +460,7 @@ public static class Bridge {
         // A renderer with no material gets DefaultLit and shares its material like any other.
         if (m == null) m = UnityEngine.Material.DefaultLit;   // a renderer with none gets the shader default
         if (m.Kind == UnityEngine.Material.DrawKind.Distant) return DistantMaterial();
-        if (m.Kind != UnityEngine.Material.DrawKind.Opaque) return ParticleMaterial(m);
+        if (m.Kind != UnityEngine.Material.DrawKind.Lit) return ParticleMaterial(m);
         var c = m.color;
         bool alpha = (m.Mode >= 2f || m.IsKeywordEnabled("_ALPHABLEND_ON") || m.IsKeywordEnabled("_ALPHAPREMULTIPLY_ON")) && c.a < 0.999f;
         var em = m.Emission;

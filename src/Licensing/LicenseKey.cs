@@ -121,9 +121,10 @@ namespace PathwayToMiririx.Licensing
             {
                 if (string.IsNullOrWhiteSpace(key)) return Bad("empty");
                 var s = key.Trim().ToUpperInvariant();
-                // The prefix is dropped before decoding because Decode would read its O as a zero
-                // and add bits. Uppercasing first lets a lower-case key pass.
-                if (s.StartsWith("MIRIRIX")) s = s[5..];
+                // The seven-letter prefix is dropped before decoding because Decode would read its
+                // I's as ones and its other letters as symbols, and add bits. Uppercasing first lets
+                // a lower-case key pass.
+                if (s.StartsWith("MIRIRIX")) s = s[7..];
 
                 var raw = Decode(s);
                 // 116 symbols hold 580 bits, and Decode drops the 4 spare bits, leaving exactly 72

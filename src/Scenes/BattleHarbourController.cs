@@ -35,7 +35,7 @@ namespace PathwayToMiririx.Scenes
             var k = _k;
             // ground
             GroundLook.Keep(k.Block("Land", new Vector3(0, -0.25f, 75f), new Vector3(300f, 0.5f, 150f),
-                new Color(0.27f, 0.25f, 0.23f), collide: true), GroundLook.Kind.Earth, 2.2f, 4.5f);
+                new Color(0.27f, 0.25f, 0.23f), solid: true), GroundLook.Kind.Earth, 2.2f, 4.5f);
             GroundLook.Keep(k.Block("Quay", new Vector3(0, 0.01f, 6), new Vector3(260, 0.02f, 12),
                 new Color(0.34f, 0.33f, 0.33f)), GroundLook.Kind.Cobble, 2.0f, 0f);
             k.Block("Sea", new Vector3(0, -0.4f, -150), new Vector3(700, 0.2f, 300), ZoneKit.Water);
@@ -58,7 +58,7 @@ namespace PathwayToMiririx.Scenes
                 // z -55. Walls line both sides and the seaward end, and the landward end stays
                 // open.
                 k.Block("Pier", new Vector3(cx, 0.05f, -PIER_LEN / 2f), new Vector3(PIER_HALF * 2, 0.3f, PIER_LEN),
-                    ZoneKit.Wood, collide: true);
+                    ZoneKit.Wood, solid: true);
                 k.Wall(new Vector3(cx - PIER_HALF, 0), new Vector3(cx - PIER_HALF, 0, -PIER_LEN));
                 k.Wall(new Vector3(cx + PIER_HALF, 0), new Vector3(cx + PIER_HALF, 0, -PIER_LEN));
                 k.Wall(new Vector3(cx - PIER_HALF, 0, -PIER_LEN), new Vector3(cx + PIER_HALF, 0, -PIER_LEN));
@@ -95,7 +95,7 @@ namespace PathwayToMiririx.Scenes
             k.Wall(new Vector3(119, 0), new Vector3(140, 0));
 
             // breakwater to the lighthouse over the open water, with a lit tower
-            k.Block("Breakwater", new Vector3(BREAK_X, 0.05f, -46), new Vector3(8f, 0.3f, 92f), ZoneKit.DarkStone, collide: true);
+            k.Block("Breakwater", new Vector3(BREAK_X, 0.05f, -46), new Vector3(8f, 0.3f, 92f), ZoneKit.DarkStone, solid: true);
             // These walls sit at BREAK_X ± 4, which matches the 8-wide breakwater.
             k.Wall(new Vector3(111, 0), new Vector3(111, 0, -94));
             k.Wall(new Vector3(119, 0), new Vector3(119, 0, -94));
@@ -133,7 +133,7 @@ namespace PathwayToMiririx.Scenes
                 // The stalls form 3 columns 9 apart and 2 rows 10 apart. For i = 4 this gives x
                 // -83, z 32.
                 var p = new Vector3(-92 + i % 3 * 9f, 0, 22 + i / 3 * 10f);
-                k.Block("Stall", p + Vector3.up * 0.5f, new Vector3(4, 1, 2), ZoneKit.Wood, collide: true);
+                k.Block("Stall", p + Vector3.up * 0.5f, new Vector3(4, 1, 2), ZoneKit.Wood, solid: true);
                 k.Block("Awning", p + Vector3.up * 2.6f, new Vector3(5, 0.15f, 3), new Color(0.35f, 0.22f, 0.18f));
             }
             k.Place("The fish market.", "fish market", PlaceTier.HomesTrade, new Vector3(-83, 0, 16), 7f, 10);

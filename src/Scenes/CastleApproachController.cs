@@ -274,7 +274,7 @@ namespace PathwayToMiririx.Scenes
                 // stays null and Update does nothing.
                 _walkFrom = _player.position;
             }
-            Footsteps.DefaultSurfaceOverride = _way == Way.Road ? SurfaceType.Dirt : SurfaceType.Grass;
+            Footsteps.DefaultSurfaceOverride = _way == Way.Road ? SurfaceType.Dirt : SurfaceType.DeadBrush;
             // The start of the sunset ramp, so the first frame shows the afternoon sky before
             // anything is walked.
             Atmosphere(0f);
@@ -531,7 +531,7 @@ namespace PathwayToMiririx.Scenes
                     // He is on the diagonal leg until the corner, so the flashback and the road's
                     // weariness line wait.
                     _turnedNorth = false;
-                    Footsteps.DefaultSurfaceOverride = _way == Way.Road ? SurfaceType.Dirt : SurfaceType.Grass;
+                    Footsteps.DefaultSurfaceOverride = _way == Way.Road ? SurfaceType.Dirt : SurfaceType.DeadBrush;
                     // Faces along the leg: -45 degrees for the road, 45 for the mountain path.
                     StartCoroutine(Face(_way == Way.Road ? -45f : 45f));
                     Speech.SayUrgent(_way == Way.Road ? "The country road." : "The mountain path.");
@@ -1394,7 +1394,7 @@ namespace PathwayToMiririx.Scenes
             {
                 float roll = Random.value;
                 // 40% mud, 30% dead leaves, 30% rock.
-                SurfaceType st = roll < 0.4f ? SurfaceType.Mud : roll < 0.7f ? SurfaceType.DeadLeaves : SurfaceType.Rock;
+                SurfaceType st = roll < 0.4f ? SurfaceType.Mud : roll < 0.7f ? SurfaceType.DeadLeaves : SurfaceType.Rocks;
                 Color col = st == SurfaceType.Mud ? new Color(0.18f, 0.13f, 0.08f)
                     : st == SurfaceType.DeadLeaves ? new Color(0.32f, 0.22f, 0.10f) : new Color(0.4f, 0.38f, 0.35f);
                 float w = Random.Range(1.2f, 2.2f);
@@ -1846,7 +1846,7 @@ namespace PathwayToMiririx.Scenes
                 {
                     // A step every 0.8 s: on stone once within 0.5 m of the wall line, on grass
                     // before that.
-                    Footsteps.PlayStep(_player.position.z > gate.z - 0.5f ? SurfaceType.Stone : SurfaceType.Grass);
+                    Footsteps.PlayStep(_player.position.z > gate.z - 0.5f ? SurfaceType.Cobble : SurfaceType.DeadBrush);
                     nextStep = t + 0.8f;   // a slow walk
                 }
                 yield return null;

@@ -947,9 +947,9 @@ namespace PathwayToMiririx.Scenes
                 }
                 else
                 {
-                    Hopper.Kind kind = spec.Label == SwordLabel ? Hopper.Kind.Sword
-                                     : spec.Label == NetLabel ? Hopper.Kind.Net
-                                     : Hopper.Kind.Medicine;
+                    Hopper.Kind kind = spec.Label == SwordLabel ? Hopper.Kind.BellCricket
+                                     : spec.Label == NetLabel ? Hopper.Kind.TreeFrog
+                                     : Hopper.Kind.PondFrog;
                     item.AddComponent<Hopper>().Configure(kind, RoomHalf(room), 3f, centre, _upperConductor, spec.Label);
                     if (locater != null)
                         _upperConductor.Register(spec.Label, locater, centre, RoomHalf(room), _upper.position + OpeningOf(room));

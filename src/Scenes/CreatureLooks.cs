@@ -10,7 +10,7 @@ namespace PathwayToMiririx.Scenes
         /// size, or spawning fails.
         /// </summary>
         public static GameObject Dress(Transform creature, string model, float length,
-            Vector3 localPos, string[] hide)
+            Vector3 localPos, params string[] hide)
         {
             if (ForestLooks.Skip("creatures")) return null;
             Vector3 size = Models.Size(model);

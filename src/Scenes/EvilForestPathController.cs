@@ -1,6 +1,5 @@
 using PathwayToMiririx.Audio;
 using PathwayToMiririx.Game;
-using PathwayToMiririx.Narrative;
 using UnityEngine;
 
 namespace PathwayToMiririx.Scenes;
@@ -78,24 +77,24 @@ public sealed class EvilForestPathController : MonoBehaviour
         // Trees huddled close at either side (barriers: you walk the path, you do not push through)
         Transform trees = new GameObject("PathTrees").transform;
         trees.SetParent(transform);
-        // Rows every 2.6 units run from z -3 to just under 94. The inner trees sit at |x| 2.9 to
-        // 3.4 and are solid, and the outer ones at 5.5 to 7.0 are not.
+        // Rows every 2.6 units run from z -3 to just under 94. The inner trees, at |x| 2.9 to
+        // 3.4, are edge trees (PerimeterTree); the outer ones at 5.5 to 7.0 are not.
         for (float z = -HALF_WIDTH - 1f; z < LENGTH + 4f; z += 2.6f)
         {
             foreach (float side in new[] { -1f, 1f })
             {
                 EvilForestController.DeadTree(trees,
                     new Vector3(side * (HALF_WIDTH + 0.9f + Random.Range(0f, 0.5f)), 0, z + Random.Range(-0.5f, 0.5f)),
-                    solidOffPath: true);
+                    perimeter: true);
                 EvilForestController.DeadTree(trees,
                     new Vector3(side * (HALF_WIDTH + 3.5f + Random.Range(0f, 1.5f)), 0, z + Random.Range(-1f, 1f)),
-                    solidOffPath: false);
+                    perimeter: false);
             }
         }
 
         // Close the road behind you: a thicket across
         for (float x = -2f; x <= 2f; x += 1.4f)
-            EvilForestController.DeadTree(trees, new Vector3(x, 0, -HALF_WIDTH - 1.5f), solidOffPath: true);
+            EvilForestController.DeadTree(trees, new Vector3(x, 0, -HALF_WIDTH - 1.5f), perimeter: true);
         // Tall walls either side and behind, so the road reads as a road
         Wall(new Vector3(-HALF_WIDTH - 0.5f, 2f, LENGTH / 2f), new Vector3(0.4f, 4f, LENGTH + 10f));
         // The side walls at |x| 2.5 sit inside the inner tree line, so the road is 5 units wide
@@ -219,10 +218,10 @@ public sealed class EvilForestPathController : MonoBehaviour
                 m.transform.SetParent(go.transform);
                 m.transform.position = at + offsets[i];
                 BribableMinion c = m.AddComponent<BribableMinion>();
-                c.Kind = Random.value < 0.5f ? BribableMinion.Race.Slit : BribableMinion.Race.Common;
+                c.Kind = Random.value < 0.5f ? BribableMinion.Race.Dwarf : BribableMinion.Race.Elf;
                 c.Gang = gang;
                 // Only index 0, the minion at the gang's own position, registers as ringleader.
-                gang.Register(c, ringleader: i == 0);
+                gang.Register(c, leader: i == 0);
             }
         }
         Debug.Log("[PATH] two gangs lurk on the path");

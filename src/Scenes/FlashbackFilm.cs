@@ -740,7 +740,7 @@ namespace PathwayToMiririx.Scenes
             if (_unaModel != null)
             {
                 _unaModel.SetScale(3.4f);
-                _unaModel.BoneLight("Head", new Color(1f, 0.35f, 0.08f), 5f, 18f);
+                _unaModel.BoneLight("Head", new Color(1f, 0.35f, 0.08f), 5f, 18f, Vector3.zero);
                 _unaModel.Play("Flying_loop");
             }
 

@@ -4,7 +4,6 @@ using UnityEngine;
 using PathwayToMiririx.Accessibility;
 using PathwayToMiririx.Audio;
 using PathwayToMiririx.Game;
-using PathwayToMiririx.Input;
 using UnityEngine.SceneManagement;
 
 namespace PathwayToMiririx.Scenes

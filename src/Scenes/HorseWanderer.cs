@@ -113,7 +113,7 @@ namespace PathwayToMiririx.Scenes
 
             BuildTrotSource();
 
-            _temperVoice = ChamberCatch.MakeSource(transform);
+            _temperVoice = ChamberCatch.MakeSource(transform, 1f);
             _neigh    = Resources.Load<AudioClip>(
                             "Audio/Cues/Horse_Neigh_Aggressive")
                      ?? Resources.Load<AudioClip>(
@@ -525,7 +525,7 @@ namespace PathwayToMiririx.Scenes
             _hitLanded = true;
             if (_thud != null) { _temperVoice.pitch = 1f; _temperVoice.PlayOneShot(_thud); }
             Debug.Log($"[HORSE] {line}");
-            PlayerStats.OnHazard(line, "A flesh wound from the old horse.", FLESH_WOUND);
+            PlayerStats.OnHazard(line, "A flesh wound from the old horse.", FLESH_WOUND, 0);
             FleshWound.Add(FLESH_WOUND);
             // A kick passes a zero push. Only the charge shoves the player, by 1 m along the
             // charge direction.

@@ -63,8 +63,8 @@ public static class ItemLooks
         var scale = metres / Mathf.Max(0.01f, size.y);
         // A random yaw keeps items that share a file from all facing the same way.
         var made = Models.Spawn(name, item, new Vector3(0, baseLocalY, 0),
-            yaw: Random.Range(0f, 360f), scale: scale, glow: glows ? MagicGlow : null,
-            wins: glows ? new[] { "" } : null);
+            yawDeg: Random.Range(0f, 360f), uniformScale: scale, tint: glows ? MagicGlow : null,
+            glowMaterials: glows ? new[] { "" } : null);
         // If the spawn fails, nothing is added and the card stays.
         if (made == null) return false;
         made.AddComponent<SlowTurn>();
@@ -222,7 +222,7 @@ public static class ItemLooks
                 break;
             case "Bottle":
                 // A potion bottle.
-                Models.Spawn("Potion", parent, new Vector3(0, 0.02f, 0), yaw: 0, scale: 0.22f, glow: new Color(0.55f, 0.75f, 0.60f));
+                Models.Spawn("Potion", parent, new Vector3(0, 0.02f, 0), yawDeg: 0, uniformScale: 0.22f, tint: new Color(0.55f, 0.75f, 0.60f));
                 break;
             case "Thorns":
                 // A row of six thorny green strips, fanned out.

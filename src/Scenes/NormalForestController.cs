@@ -674,7 +674,7 @@ namespace PathwayToMiririx.Scenes
                 global::UnityEngine.Models.Spawn("Animals/Bat", treesGo.transform,
                     new Vector3(2.5f, 1.6f, 5f), 180f, 1.2f);
                 global::UnityEngine.Models.Spawn("Nature/SM_Wafu_MossRock_M_01",
-                    treesGo.transform, new Vector3(3.5f, 0f, 6f));
+                    treesGo.transform, new Vector3(3.5f, 0f, 6f), 0f);
             }
 
             return positions;
@@ -842,9 +842,9 @@ namespace PathwayToMiririx.Scenes
                     tile.GetComponent<MeshRenderer>().material.color = col;
 
                     GroundLook.Keep(tile,
-                        surface == SurfaceType.Rocks ? GroundLook.Kind.ForestRock
-                        : surface == SurfaceType.Mud ? GroundLook.Kind.ForestMud
-                        : GroundLook.Kind.ForestLeaves);
+                        surface == SurfaceType.Rocks ? GroundLook.Kind.Rocky
+                        : surface == SurfaceType.Mud ? GroundLook.Kind.Mud
+                        : GroundLook.Kind.Leaves);
                 }
 
             StartCoroutine(LogGroundShares());

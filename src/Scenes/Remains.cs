@@ -1,5 +1,4 @@
 using UnityEngine;
-using PathwayToMiririx.Entities;
 using PathwayToMiririx.Game;
 using System.Linq;
 

@@ -43,8 +43,8 @@ public sealed class SpiritClassroomController : MonoBehaviour
         var back = ReturnTo; ReturnTo = null;
         // With no save, or a save with no scene, the player goes to the start menu instead.
         if (back == null || string.IsNullOrEmpty(back.scene)) { SceneManager.LoadScene("StartMenu"); return; }
-        // The save, map included, is restored before its scene loads.
-        LoadPrompt.Restore(back, restoreMap: true);
+        // The save, with where he stood, is restored before its scene loads.
+        LoadPrompt.Restore(back, keepPose: true);
         Debug.Log($"[CLASSROOM] back to {back.scene}");
         SceneManager.LoadScene(back.scene);
     }
@@ -956,7 +956,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
                 _penunggu.Host = new GameObject("Teacher_Penunggu");
                 _penunggu.Host.transform.position = _penunggu.Seat;
                 _penunggu.Host.transform.rotation = Quaternion.LookRotation(Vector3.back);
-                _penunggu.M = MalaySpirits.TreeSpirit(_penunggu.Host);
+                _penunggu.M = MalaySpirits.TreeSpirit(_penunggu.Host, false);
                 _penunggu.M?.Play("Idle_Loop", 0.2f, 0.8f);
                 SmokePuff.At(_penunggu.Seat + Vector3.up, new Color(0.25f, 0.33f, 0.22f)); // a green puff
             }

@@ -158,14 +158,14 @@ namespace PathwayToMiririx.UI
                     // Checked before parsing, since "with" has no number after its first letter.
                     if (id == "with")
                     {
-                        MiririxArmy.Allocate(_group, -1);
+                        MiririxArmy.Allocate(_group, -1, null);
                         Done(MiririxArmy.GroupName(_group), "With you.");
                         break;
                     }
                     if (!int.TryParse(id.Substring(1), out _zone)) break;
                     if (_group >= 10)
                     {
-                        MiririxArmy.Allocate(_group, _zone);
+                        MiririxArmy.Allocate(_group, _zone, null);
                         Done(MiririxArmy.GroupName(_group), "Guarding",
                             BattleWar.ZoneLine((BattleZone)_zone));
                     }

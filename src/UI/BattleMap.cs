@@ -81,16 +81,16 @@ namespace PathwayToMiririx.UI
             {
                 // size.y runs along world z and is negated, because higher z sits higher on
                 // screen. So a is the top-left corner and b is the bottom-right.
-                var a = ToScreen(f.centre - new Vector3(f.size.x, 0f, -f.size.y) * 0.5f);
-                var b = ToScreen(f.centre + new Vector3(f.size.x, 0f, -f.size.y) * 0.5f);
-                GUI.color = f.col;
+                var a = ToScreen(f.Centre - new Vector3(f.Size.x, 0f, -f.Size.y) * 0.5f);
+                var b = ToScreen(f.Centre + new Vector3(f.Size.x, 0f, -f.Size.y) * 0.5f);
+                GUI.color = f.Colour;
                 // Keeps very thin features at least 1.5 pixels wide or tall, so they stay visible.
                 GUI.DrawTexture(new Rect(a.x, a.y, Mathf.Max(1.5f, b.x - a.x), Mathf.Max(1.5f, b.y - a.y)), _px);
             }
             GUI.color = new Color(0.8f, 0.75f, 0.65f, 0.7f);
             foreach (var l in MiririxBattle.MapLines)
             {
-                var a = ToScreen(l.a); var b = ToScreen(l.b);
+                var a = ToScreen(l.A); var b = ToScreen(l.B);
                 // Lines are drawn as 2x2 dots about 3 pixels apart, so a 30-pixel line gives 10
                 // steps and 11 dots. At least one step keeps a zero-length line from dividing by
                 // zero.

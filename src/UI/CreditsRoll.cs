@@ -134,7 +134,7 @@ namespace PathwayToMiririx.UI
                 DramaticVoice.Presenter(line);
                 _nextLineAt = Time.unscaledTime + LINE_GAP;
             }
-            else if (UtilityVoice.TryPlay(line))
+            else if (UtilityVoice.TryPlay(line, false))
             {
                 _nextLineAt = Time.unscaledTime + LINE_GAP;
             }

@@ -41,8 +41,8 @@ namespace PathwayToMiririx.UI
             EnsureMenu();
             _menu.Configure(
                 title: "Play Saved Game",
-                status: "Pick a slot. Empty or corrupt slots cannot be loaded.",
-                items: BuildItems(), repeatDelay: 40, repeatRate: 24, onMove: null, itemsFirst: true
+                subtitle: "Pick a slot. Empty or corrupt slots cannot be loaded.",
+                items: BuildItems(), titleSize: 40, itemSize: 24, hint: null, useDimBg: true
             );
             _open = true;
             _menu.Open(0);

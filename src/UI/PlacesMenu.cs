@@ -73,8 +73,8 @@ namespace PathwayToMiririx.UI
                 }
             }
 
-            _menu.Configure(title: "Places.", status: MiririxBattle.MapTitle,
-                items: items, repeatDelay: 40, repeatRate: 24, onMove: null, itemsFirst: true);
+            _menu.Configure(title: "Places.", subtitle: MiririxBattle.MapTitle,
+                items: items, titleSize: 40, itemSize: 24, hint: null, useDimBg: true);
             _open = true;
             _menu.Open(0);
         }

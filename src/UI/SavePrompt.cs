@@ -67,14 +67,14 @@ namespace PathwayToMiririx.UI
                 // Slots are numbered from 1, stored as save_slot_1.json to save_slot_3.json.
                 int slot = i + 1;
                 var it = AccessibleMenu.Item.Make($"save_{slot}", $"Save to Slot {slot}",
-                    nums[i], mouse: true, hover: DescribeSlot(slot));
+                    nums[i], enabled: true, status: DescribeSlot(slot));
                 it.Parts = SlotParts($"Save to Slot {slot}.", slot);
                 items.Add(it);
             }
             items.Add(AccessibleMenu.Item.Make("quit", "Quit to Start Menu",
-                KeyCode.Q, mouse: true, hover: "session ends"));
+                KeyCode.Q, enabled: true, status: "session ends"));
             items.Add(AccessibleMenu.Item.Make("return", "Return to Game",
-                KeyCode.R, mouse: true, hover: "stays paused"));
+                KeyCode.R, enabled: true, status: "stays paused"));
             return items;
         }
 

@@ -38,8 +38,8 @@ namespace PathwayToMiririx.UI
             _menu.Configure("Supplies",
                 hasAnything ? "Choose what to take." : "You carry nothing to eat, drink or heal with.",
                 BuildItems(),
-                itemLeft: 44,
-                itemTop: 26,
+                titleSize: 44,
+                itemSize: 26,
                 null,
                 true);
 

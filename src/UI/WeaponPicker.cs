@@ -54,7 +54,7 @@ namespace PathwayToMiririx.UI
 
             // Configure must come before CurrentEquippedRowIndex, which looks up rows in
             // _menu.Items.
-            _menu.Configure("Weapons", prompt, items, itemLeft: 44, itemTop: 26, null, true);
+            _menu.Configure("Weapons", prompt, items, titleSize: 44, itemSize: 26, null, true);
 
             _savedTimeScale = Time.timeScale;
             Time.timeScale = PICKER_TIMESCALE;

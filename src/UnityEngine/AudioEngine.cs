@@ -283,7 +283,7 @@ namespace UnityEngine
 
         private static void FlushDenormals()
         {
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-nodenormfix") >= 0) return;
+            if (Array.IndexOf(System.Environment.GetCommandLineArgs(), "-nodenormfix") >= 0) return;
             try
             {
                 // The mask limits the change to the denormal-control bits of this thread's
@@ -383,7 +383,7 @@ namespace UnityEngine
         private static float[] _mix = new float[Block * 2];
         private static float[] _direct = new float[Block * 2];
         private static float[] _final = new float[Block * 2];
-        private static readonly bool KeyAll = Array.IndexOf(Environment.GetCommandLineArgs(), "-keyall") >= 0;
+        private static readonly bool KeyAll = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-keyall") >= 0;
         private static float[] _speech = new float[Block * 2];
         private static float[] _key = new float[Block * 2];
         private static readonly float[] _src = new float[Block * 2];
@@ -462,9 +462,9 @@ namespace UnityEngine
 
         internal static void SetCapacityHint(int frames) => _out_capacity_hint = frames;
 
-        private static readonly bool Solo3D = Array.IndexOf(Environment.GetCommandLineArgs(), "-solo3d") >= 0;
-        private static readonly bool Solo2D = Array.IndexOf(Environment.GetCommandLineArgs(), "-solo2d") >= 0;
-        internal static readonly bool HqResample = Array.IndexOf(Environment.GetCommandLineArgs(), "-nohq3d") < 0;
+        private static readonly bool Solo3D = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-solo3d") >= 0;
+        private static readonly bool Solo2D = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-solo2d") >= 0;
+        internal static readonly bool HqResample = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-nohq3d") < 0;
 
         internal static string TakePerf()
         {

@@ -171,7 +171,7 @@ public static class Resources
         // Load is called while the lock is already held, which works because a C# lock is
         // reentrant. If both textures are missing, mainTexture ends up null.
         m.mainTexture = Load<UnityEngine.Texture2D>(texture) ?? Load<UnityEngine.Texture2D>("Visual/SpiritWispSoft");
-        m.Kind = additive ? Material.DrawKind.Additive : Material.DrawKind.Alpha;
+        m.Kind = additive ? Material.DrawKind.ParticleAdditive : Material.DrawKind.ParticleAlpha;
         return m;
     }
     private static readonly Dictionary<string, Func<Material>> BuiltinMaterials = new(StringComparer.OrdinalIgnoreCase)

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+
+namespace Miririx.Tests
+{
+    /// <summary>
+    /// One start of the game as the README starts it: the program, its flags, and a key script on
+    /// standard input. Each run has a home folder of its own, so its data folder is its own too.
+    /// </summary>
+    sealed class GameRun : IDisposable
+    {
+        public readonly string Home;
+        private readonly StringBuilder _out = new StringBuilder();
+        private Process _p;
+
+        public GameRun(string home = null)
+        {
+            Home = home ?? Directory.CreateTempSubdirectory("miririx-").FullName;
+            Directory.CreateDirectory(Data);
+        }
+
+        /// <summary>The game's data folder (persistentDataPath) under this run's home.</summary>
+        public string Data => Path.Combine(Home, "AppData", "LocalLow", "DefaultCompany", "PathwayToMiririx");
+
+        public string Output { get { lock (_out) return _out.ToString(); } }
+
+        /// <summary>The lines the screen reader was given, as the Tolk stand-in prints them.</summary>
+        public string[] Spoken => Output.Split('\n').Where(l => l.StartsWith("[TOLK] ")).Select(l => l[7..].Replace("(interrupt) ", "").TrimEnd()).ToArray();
+
+        public int ExitCode => _p.ExitCode;
+
+        /// <summary>Starts the game; the script's lines are fed in as they are, and its end closes the window.</summary>
+        public GameRun Start(string script, params string[] flags)
+        {
+            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Miririx"))
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                WorkingDirectory = Home,
+            };
+            foreach (var f in flags) psi.ArgumentList.Add(f);
+            psi.Environment["HOME"] = Home;
+            _p = new Process { StartInfo = psi };
+            _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.Append(e.Data).Append('\n'); };
+            _p.ErrorDataReceived += (_, e) => { };
+            _p.Start();
+            _p.BeginOutputReadLine();
+            _p.BeginErrorReadLine();
+            _p.StandardInput.Write(script.Replace(";", "\n") + "\n");
+            _p.StandardInput.Close();
+            return this;
+        }
+
+        /// <summary>Starts the game and waits for it to end by itself (at the end of the script, the close request).</summary>
+        public GameRun Play(string script, params string[] flags)
+        {
+            Start(script, flags);
+            if (!_p.WaitForExit(TimeSpan.FromSeconds(180))) { _p.Kill(true); throw new TimeoutException("the game did not end:\n" + Tail); }
+            _p.WaitForExit();
+            return this;
+        }
+
+        /// <summary>True once the game has printed the text; false after the wait.</summary>
+        public bool WaitFor(string text, double seconds = 60)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                if (Output.Contains(text)) return true;
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        /// <summary>Ends the program at once, as a crash or SIGKILL would.</summary>
+        public void Kill() { _p.Kill(true); _p.WaitForExit(); }
+
+        public string File(string name) => Path.Combine(Data, name);
+
+        public string Tail => string.Join("\n", Output.Split('\n').TakeLast(40));
+
+        public void Dispose()
+        {
+            if (_p != null && !_p.HasExited) Kill();
+            try { Directory.Delete(Home, true); } catch (IOException) { }
+        }
+    }
+}
