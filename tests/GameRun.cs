@@ -23,6 +23,14 @@ namespace Miririx.Tests
             Directory.CreateDirectory(Data);
         }
 
+        /// <summary>A returning player: the first-launch answers (voice on, gentle pace) already given.</summary>
+        public GameRun Settled()
+        {
+            System.IO.File.WriteAllText(File("voice_settings.json"), "{\"voiceEnabled\":true}");
+            System.IO.File.WriteAllText(File("pace_settings.json"), "{\"pace\":\"gentle\"}");
+            return this;
+        }
+
         /// <summary>The game's data folder (persistentDataPath) under this run's home.</summary>
         public string Data => Path.Combine(Home, "AppData", "LocalLow", "DefaultCompany", "PathwayToMiririx");
 

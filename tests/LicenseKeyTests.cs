@@ -81,3 +81,28 @@ namespace Miririx.Tests
         }
     }
 }
+
+namespace Miririx.Tests
+{
+    /// <summary>The licence job: keys in the key file that the shipped public key refuses leave the game the demo.</summary>
+    public class LicenceJobTests
+    {
+        [Fact]
+        public void RefusedKeysAreLoggedWithTheirReasonAndTheGameStaysTheDemo()
+        {
+            using var run = new GameRun().Settled();
+            // A key of the test's own pair, written as Format writes it, and a line that is no key.
+            using var other = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+            var payload = PathwayToMiririx.Licensing.LicenseKey.Payload(PathwayToMiririx.Licensing.LicenseKey.Edition.Full, 1, System.DateTime.UtcNow);
+            var sig = other.SignData(PathwayToMiririx.Licensing.LicenseKey.SignedData(payload),
+                System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+            System.IO.File.WriteAllLines(run.File("Licence Key.txt"),
+                new[] { PathwayToMiririx.Licensing.LicenseKey.Format(payload, sig), "", "MIRIRIX-1234-5678" });
+            run.Play("wait 3;Down;wait 1;Down;wait 3");
+            Assert.Contains("not accepted: signature does not match", run.Output);
+            Assert.Contains("not accepted: wrong length or letters", run.Output);
+            Assert.Contains("[EDITION] demo", run.Output);
+            Assert.DoesNotContain("[EDITION] full version", run.Output);
+        }
+    }
+}
