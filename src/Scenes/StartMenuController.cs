@@ -376,6 +376,8 @@ namespace PathwayToMiririx.Scenes
             if (music == null)
             {
                 Debug.LogWarning("[BACKSTORY] For_Narration missing");
+                // A frame passes first, so _story is set by then and EndBackStory clears it.
+                yield return null;
                 EndBackStory();
                 yield break;
             }

@@ -296,10 +296,10 @@ namespace PathwayToMiririx.UI
 
         private void CancelMenu()
         {
-            // Close runs after the handler, so a handler that reopens this same menu gets closed
-            // again.
-            Cancelled?.Invoke();
+            // Close runs before the handler, so a handler that reopens this same menu leaves it
+            // open.
             Close();
+            Cancelled?.Invoke();
         }
 
         private void SpeakIntro()
