@@ -113,6 +113,8 @@ public static class Program
         string[] parts = string.Concat(w).Split('+');
         var keys = Array.ConvertAll(parts, ParseKey);
         for (int i = 0; i < keys.Length - 1; i++) Press(keys[i], true);
+        // As a hand does it, the modifiers are down a few frames before the key.
+        if (keys.Length > 1) Sleep(0.05);
         Press(keys[^1], true);
         Sleep(TapSeconds);
         Press(keys[^1], false);
