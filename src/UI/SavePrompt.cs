@@ -18,8 +18,11 @@ namespace PathwayToMiririx.UI
     {
         private const int SLOT_COUNT = 3;
         private static AccessibleMenu _menu;
-        public static bool IsOpen => _open;
+        /// <summary>Also true for the rest of the frame the menu closed in, so the Escape that
+        /// closed it cannot open it again in the player's Update.</summary>
+        public static bool IsOpen => _open || UnityEngine.Time.frameCount == _closedFrame;
         private static bool _open, _pausedByUs;
+        private static int _closedFrame = -1;
 
         public static void Open()
         {
@@ -173,6 +176,7 @@ namespace PathwayToMiririx.UI
         {
             if (_menu != null) _menu.Close();
             _open = false;
+            _closedFrame = UnityEngine.Time.frameCount;
             // A saved scale of 0 or below is restored as 1, so play never stays frozen after we
             // paused it.
             if (_pausedByUs) { UnityEngine.Time.timeScale = _savedTimeScale <= 0f ? 1f : _savedTimeScale; _pausedByUs = false; }

@@ -14,8 +14,11 @@ namespace PathwayToMiririx.UI
         private static AccessibleMenu _menu;
         private static WeaponPickerTimer _timer;
         private static bool _open;
+        private static int _closedFrame = -1;
 
-        public static bool IsOpen => _open;
+        /// <summary>Also true for the rest of the frame the menu closed in, so its Escape does not
+        /// open the save menu too.</summary>
+        public static bool IsOpen => _open || Time.frameCount == _closedFrame;
 
         private static float _savedTimeScale = 1f;
 
@@ -151,6 +154,7 @@ namespace PathwayToMiririx.UI
             // stopped.
             Time.timeScale = _savedTimeScale <= 0f ? 1f : _savedTimeScale;
             _open = false;
+            _closedFrame = Time.frameCount;
         }
     }
 }
