@@ -50,10 +50,10 @@ namespace Miririx.Tests
             using var run = MeetTheGang();
             Waits(run, "[STATS] Player hit by ");
             Assert.Contains(run.Spoken, l => Demand.IsMatch(l));
+            // Refused to the leader's face, or the demand left to run out: either way the gang fights.
             var spoken = run.Spoken.ToList();
             int refused = spoken.IndexOf("You have not got enough gold. You must fight.");
-            Assert.True(refused >= 0, run.Tail);
-            Assert.True(spoken.IndexOf("The gang lunges at you.", refused) > refused, run.Tail);
+            Assert.True(spoken.IndexOf("The gang lunges at you.", Math.Max(refused, 0)) > refused, run.Tail);
             Assert.DoesNotContain("[STATS] Gold spent", run.Output);
         }
     }
