@@ -328,6 +328,11 @@ namespace Miririx.Tests
         {
             using var run = new GameRun().Settled().Play(Start.ToMenu + "Ctrl;wait 0.6;Down;wait 0.6");
             Assert.Equal(new[] { "Show splash and listen to intro music" }, Start.AfterIntro(run));
+            // Between the intro and the row the screen reader is cut off twice: when Ctrl comes up,
+            // and as the row's urgent line begins.
+            string o = run.Output;
+            int intro = o.IndexOf("[TOLK] Pathway To Miririx."), row = o.IndexOf("[TOLK] Show splash and listen to intro music");
+            Assert.Equal(2, o[intro..row].Split("[TOLK SILENCE]").Length - 1);
         }
 
         [Fact]

@@ -7,7 +7,7 @@
 //   [TOLK] (interrupt) text     Output(text, true)
 // Line breaks inside the text become spaces, so one call is one line. The prefix starts the
 // line; the game's own log lines about Tolk start with a time stamp, so `^\[TOLK\] ` finds
-// only speech. Silence prints nothing. Without Load and SAPI, Output speaks nothing and gives
+// only speech. Silence, which cuts off what is being said, prints `[TOLK SILENCE]`. Without Load and SAPI, Output speaks nothing and gives
 // false, as the library does with no speech to use.
 using System;
 
@@ -57,7 +57,13 @@ namespace DavyKager
 
         public static bool Silence()
         {
-            lock (_lock) return _loaded && _sapi;
+            lock (_lock)
+            {
+                if (!_loaded || !_sapi) return false;
+                Console.Out.WriteLine("[TOLK SILENCE]");
+                Console.Out.Flush();
+                return true;
+            }
         }
     }
 }
