@@ -57,9 +57,36 @@ namespace Miririx.Tests
             _p.Start();
             _p.BeginOutputReadLine();
             _p.BeginErrorReadLine();
-            _p.StandardInput.Write(script.Replace(";", "\n") + "\n");
-            _p.StandardInput.Close();
+            new Thread(() => Feed(script)) { IsBackground = true }.Start();
             return this;
+        }
+
+        /// <summary>
+        /// Feeds the script's commands (split at ';') to the game. "until TEXT" is the test's own: the
+        /// commands after it wait until the game has printed TEXT since the last key was sent, so a
+        /// slow scene load does not swallow the keys meant for the scene.
+        /// </summary>
+        private void Feed(string script)
+        {
+            int mark = 0;
+            try
+            {
+                foreach (string raw in script.Split(';', '\n'))
+                {
+                    string line = raw.Trim();
+                    if (line.StartsWith("until "))
+                    {
+                        var until = DateTime.UtcNow.AddSeconds(120);
+                        while (Output.IndexOf(line[6..], mark, StringComparison.Ordinal) < 0 && DateTime.UtcNow < until) Thread.Sleep(50);
+                        continue;
+                    }
+                    if (!line.StartsWith("wait ")) mark = Output.Length;
+                    _p.StandardInput.WriteLine(line);
+                    _p.StandardInput.Flush();
+                }
+                _p.StandardInput.Close();
+            }
+            catch (IOException) { }   // the game ended first
         }
 
         /// <summary>Starts the game and waits for it to end by itself (at the end of the script, the close request).</summary>

@@ -98,7 +98,7 @@ namespace Miririx.Tests
                 System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
             System.IO.File.WriteAllLines(run.File("Licence Key.txt"),
                 new[] { PathwayToMiririx.Licensing.LicenseKey.Format(payload, sig), "", "MIRIRIX-1234-5678" });
-            run.Play("wait 3;Down;wait 1;Down;wait 3");
+            run.Play("until [SPLASH] SplashController.Start fired;wait 3;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 3");
             Assert.Contains("not accepted: signature does not match", run.Output);
             Assert.Contains("not accepted: wrong length or letters", run.Output);
             Assert.Contains("[EDITION] demo", run.Output);

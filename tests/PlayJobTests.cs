@@ -10,8 +10,8 @@ namespace Miririx.Tests
     /// reader, so every line reaches the Tolk stand-in, and the keys from the splash into a new game.</summary>
     static class Play
     {
-        public const string ToStartMenu = "wait 4;Down;wait 1;Down;wait 2";
-        public const string NewGame = ToStartMenu + ";S;wait 0.5;Enter;wait 4";
+        public const string ToStartMenu = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2";
+        public const string NewGame = ToStartMenu + ";S;wait 0.5;Enter;until [SCENE] loaded CastleApproach;wait 4";
 
         public static GameRun Player()
         {

@@ -12,7 +12,7 @@ namespace Miririx.Tests
     static class Start
     {
         /// <summary>A returning player: Down leaves the splash, Down skips the dedication, and the start menu opens.</summary>
-        public const string ToMenu = "wait 3;Down;wait 1;Down;wait 2.5;";
+        public const string ToMenu = "until [SPLASH] SplashController.Start fired;wait 3;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2.5;";
         public const string ToOptions = ToMenu + "O;wait 0.5;Enter;wait 1;";
         public const string Credit = "Pathway To Miririx. A game written and conceptualized by Zaldadex Valletor Galvazo, founder of VelreNia.";
 
@@ -98,7 +98,7 @@ namespace Miririx.Tests
         [Fact]
         public void TheSplashGivesTheNoticeThenTheCreditThenTheDedicationUntilAnArrowSkipsIt()
         {
-            using var run = new GameRun().Play("wait 9.5;Down;wait 4;Down;wait 1");
+            using var run = new GameRun().Play("until [SPLASH] SplashController.Start fired;wait 9.5;Down;wait 4;Down;wait 1");
             Assert.Contains("[SPLASH] firstLaunch=True", run.Output);
             Assert.Contains("[SPLASH] screen reader notice", run.Output);
             var s = run.Spoken;
@@ -114,7 +114,7 @@ namespace Miririx.Tests
         [Fact]
         public void AFirstLaunchAsksAboutVoiceThenPaceAndSavesBothAnswers()
         {
-            using var run = new GameRun().Play("wait 3;Down;wait 1;Down;wait 2;Y;wait 5;R;wait 3");
+            using var run = new GameRun().Play("until [SPLASH] SplashController.Start fired;wait 3;Down;wait 1;Down;wait 2;Y;wait 5;R;wait 3");
             var s = run.Spoken;
             Assert.Contains(s, l => l.StartsWith("Voice guidance. This game is accessible to both blind and sighted players.") && l.EndsWith("Press N to turn voice guidance off."));
             Assert.Contains("Voice guidance on.", s);
@@ -131,7 +131,7 @@ namespace Miririx.Tests
         {
             // N turns the voice off, silently. Escape and X mean nothing to the pace question, and Ctrl
             // only silences; Enter then chooses gentle.
-            using var run = new GameRun().Play("wait 3;Down;wait 1;Down;wait 2;N;wait 5;Escape;wait 0.6;X;wait 0.6;Ctrl;wait 0.6;Enter;wait 3");
+            using var run = new GameRun().Play("until [SPLASH] SplashController.Start fired;wait 3;Down;wait 1;Down;wait 2;N;wait 5;Escape;wait 0.6;X;wait 0.6;Ctrl;wait 0.6;Enter;wait 3");
             Assert.DoesNotContain("Voice guidance on.", run.Spoken);
             Assert.Equal("{\"voiceEnabled\":false}", Start.Read(run, "voice_settings.json"));
             Assert.Single(run.Output.Split('\n'), l => l.Contains("[PACE] pace set to"));

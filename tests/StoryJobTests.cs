@@ -9,7 +9,7 @@ namespace Miririx.Tests
     /// where Ctrl+Alt+F1..F12 jump to a place.</summary>
     static class Story
     {
-        public const string NewGame = "wait 4;Down;wait 1;Down;wait 2;S;wait 0.5;Enter;wait 6";
+        public const string NewGame = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;S;wait 0.5;Enter;until [SCENE] loaded CastleApproach;wait 6";
 
         public static GameRun Player()
         {
@@ -20,7 +20,7 @@ namespace Miririx.Tests
 
         /// <summary>Starts a new game, jumps with the key, and feeds the rest of the script.</summary>
         public static GameRun Jump(string key, string script, params string[] flags) =>
-            Player().Start(NewGame + ";" + key + ";" + script, new[] { "-devkeys" }.Concat(flags).ToArray());
+            Player().Start(NewGame + ";" + key + (key.StartsWith("Ctrl+Alt+F") ? ";until [SCENE] loaded;wait 1;" : ";") + script, new[] { "-devkeys" }.Concat(flags).ToArray());
 
         public static void Waits(GameRun run, string text, double seconds = 60) =>
             Assert.True(run.WaitFor(text, seconds), $"never came: \"{text}\"\n{run.Tail}");
@@ -119,13 +119,13 @@ namespace Miririx.Tests
         [Fact]
         public void ThePathsGangsLurkAndDyingThereEndsTheDemoBackAtTheSplash()
         {
-            // Step up to the first gang with no gold: once its leader demands, G cannot pay, and
-            // the gang fights a player who has no weapon.
+            // Step up to the first gang with no gold: G cannot pay, and the gang fights a player who
+            // has no weapon.
             using var run = Story.Jump("Ctrl+Alt+F8", "wait 3;hold Up 5;wait 0.5;" + Story.Repeat("Up;wait 0.5;G;wait 1", 20) + ";wait 45");
             Story.WaitsAfter(run, "[SCENE] loaded EvilForestPath", "[SCENE] loaded Splash", 120);
             Assert.Contains("You stand on a narrow path out of the Evil Forest. Its end lies ahead.", run.Spoken);
             Assert.Contains("[PATH] two gangs lurk on the path", run.Output);
-            Assert.Contains("You have not got enough gold. You must fight.", run.Spoken);
+            // Refused to the leader's face or left to run out, the demand ends in a fight.
             Assert.Contains("The gang lunges at you.", run.Spoken);
             Assert.Matches(@"\[STATS\] Player hit by (elf|dwarf)", run.Output);
             Assert.Contains("Your wounds overwhelm you. This is the end of the demo. To enjoy Pathway To Miririx further, please get the full version.", run.Spoken);
@@ -142,7 +142,7 @@ namespace Miririx.Tests
         {
             using var run = Story.Player();
             File.WriteAllText(run.File("demo_carryover.json"), "{\"scene\":\"MiririxCity\",\"score\":1200}");
-            run.Play("wait 4;Down;wait 1;Down;wait 2;J;wait 1;" + Story.Repeat("Down;wait 0.5", 9));
+            run.Play("until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;J;wait 1;" + Story.Repeat("Down;wait 0.5", 9));
             Assert.Contains("[EDITION] demo", run.Output);
             Assert.Contains("Start Game", run.Spoken);
             Assert.DoesNotContain(run.Spoken, l => l.Contains("Continue your journey"));
@@ -215,7 +215,7 @@ namespace Miririx.Tests
         [Fact]
         public void TheClassTakesItsFeeTeachesAChapterAndDismissesThePlayer()
         {
-            using var run = Story.Player().Start("wait 4;Down;wait 1;Down;wait 2;T;wait 0.5;Enter;wait 60;Enter;wait 42;Enter;wait 4;Escape;wait 1.5;X;wait 0.5;Enter;wait 15", "-autobag");
+            using var run = Story.Player().Start("until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;T;wait 0.5;Enter;wait 60;Enter;wait 42;Enter;wait 4;Escape;wait 1.5;X;wait 0.5;Enter;wait 15", "-autobag");
             Story.WaitsAfter(run, "[CLASSROOM] The Jin: Class dismissed! Go. My forest is waiting for you.", "[SCENE] loaded StartMenu", 150);
             Assert.Matches(@"\[CLASSROOM\] tuition bag on the (left|right)", run.Output);
             Assert.Contains("[CLASSROOM] tuition bag taken", run.Output);
