@@ -23,11 +23,13 @@ namespace Miririx.Tests
             Directory.CreateDirectory(Data);
         }
 
-        /// <summary>A returning player: the first-launch answers (voice on, gentle pace) already given.</summary>
-        public GameRun Settled()
+        /// <summary>A returning player: the first-launch answers (voice on, gentle pace) already given;
+        /// with screenReader, speech set to the screen reader, so every line reaches it.</summary>
+        public GameRun Settled(bool screenReader = false)
         {
             System.IO.File.WriteAllText(File("voice_settings.json"), "{\"voiceEnabled\":true}");
             System.IO.File.WriteAllText(File("pace_settings.json"), "{\"pace\":\"gentle\"}");
+            if (screenReader) System.IO.File.WriteAllText(File("speech_mode.txt"), "screenreader");
             return this;
         }
 

@@ -16,8 +16,7 @@ namespace Miririx.Tests
         /// player turns round in 45 degree steps pressing G at each, and edges about between turns.</summary>
         static GameRun MeetTheGang(params string[] flags)
         {
-            var run = new GameRun().Settled();
-            File.WriteAllText(run.File("speech_mode.txt"), "screenreader");
+            var run = new GameRun().Settled(screenReader: true);
             string round = string.Concat(Enumerable.Repeat(";Alt+Right;wait 0.3;G;wait 0.3", 8));
             string script = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;S;wait 0.5;Enter;until [SCENE] loaded CastleApproach;wait 6;Ctrl+Alt+F8;until [SCENE] loaded EvilForestPath;wait 4;hold Up 9" + round
                 + ";hold Left 0.6;hold Up 1.2" + round + ";hold Right 1.2;hold Up 1.2" + round

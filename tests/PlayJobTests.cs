@@ -13,12 +13,7 @@ namespace Miririx.Tests
         public const string ToStartMenu = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2";
         public const string NewGame = ToStartMenu + ";S;wait 0.5;Enter;until [SCENE] loaded CastleApproach;wait 4";
 
-        public static GameRun Player()
-        {
-            var run = new GameRun().Settled();
-            File.WriteAllText(run.File("speech_mode.txt"), "screenreader");
-            return run;
-        }
+        public static GameRun Player() => new GameRun().Settled(screenReader: true);
 
         public static void Said(GameRun run, string line) =>
             Assert.True(run.Spoken.Contains(line), $"not spoken: \"{line}\"\n{run.Tail}");

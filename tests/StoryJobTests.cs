@@ -11,12 +11,7 @@ namespace Miririx.Tests
     {
         public const string NewGame = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;S;wait 0.5;Enter;until [SCENE] loaded CastleApproach;wait 6";
 
-        public static GameRun Player()
-        {
-            var run = new GameRun().Settled();
-            File.WriteAllText(run.File("speech_mode.txt"), "screenreader");
-            return run;
-        }
+        public static GameRun Player() => new GameRun().Settled(screenReader: true);
 
         /// <summary>Starts a new game, jumps with the key, and feeds the rest of the script.</summary>
         public static GameRun Jump(string key, string script, params string[] flags) =>
