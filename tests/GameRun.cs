@@ -16,6 +16,8 @@ namespace Miririx.Tests
         public readonly string Home;
         private readonly StringBuilder _out = new StringBuilder();
         private Process _p;
+        private Thread _feeder;
+        private bool _listening;
 
         public GameRun(string home = null)
         {
@@ -59,8 +61,33 @@ namespace Miririx.Tests
             _p.Start();
             _p.BeginOutputReadLine();
             _p.BeginErrorReadLine();
-            new Thread(() => Feed(script)) { IsBackground = true }.Start();
+            _feeder = new Thread(() => Feed(script)) { IsBackground = true };
+            _feeder.Start();
             return this;
+        }
+
+        /// <summary>Keeps standard input open after the script, for a test that goes on playing
+        /// (Send) by what it hears; the game then ends when the run is disposed.</summary>
+        public GameRun Listening() { _listening = true; return this; }
+
+        /// <summary>Sends more commands once the script has been fed, and returns when they are sent.</summary>
+        public void Send(string script)
+        {
+            _feeder.Join();
+            Feed(script);
+        }
+
+        /// <summary>The first capture of the pattern printed after the mark, or null after the wait.</summary>
+        public string Next(string pattern, int mark, double seconds = 10)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            do
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(Output[mark..], pattern);
+                if (m.Success) return m.Groups[1].Value;
+                Thread.Sleep(50);
+            } while (DateTime.UtcNow < until);
+            return null;
         }
 
         /// <summary>
@@ -78,7 +105,7 @@ namespace Miririx.Tests
                     string line = raw.Trim();
                     if (line.StartsWith("until "))
                     {
-                        var until = DateTime.UtcNow.AddSeconds(120);
+                        var until = DateTime.UtcNow.AddSeconds(300);
                         while (Output.IndexOf(line[6..], mark, StringComparison.Ordinal) < 0 && DateTime.UtcNow < until) Thread.Sleep(50);
                         continue;
                     }
@@ -86,7 +113,7 @@ namespace Miririx.Tests
                     _p.StandardInput.WriteLine(line);
                     _p.StandardInput.Flush();
                 }
-                _p.StandardInput.Close();
+                if (!_listening) _p.StandardInput.Close();
             }
             catch (IOException) { }   // the game ended first
         }

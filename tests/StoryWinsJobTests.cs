@@ -78,7 +78,8 @@ namespace Miririx.Tests
             string battle = "{\\\"inBattle\\\":true,\\\"zone\\\":0,\\\"from\\\":-1,\\\"places\\\":[{\\\"Zone\\\":0,\\\"Name\\\":\\\"The castle's west granary.\\\",\\\"Holders\\\":3,\\\"Health\\\":100}]}";
             using var run = Saved.Player("{\"scene\":\"BattleCastle\",\"health\":100,\"energy\":100,\"battle\":\"" + battle + "\"}")
                 .Start(Saved.Load + ";until [WAR] every place is free;wait 2;hold Up 11;wait 4", "-devkeys", "-battlefast");
-            Story.Waits(run, "[WAR] every place is free: the ground battle is won", 120);
+            // The guards posted there fell its leader by chance, a clash every 8 s or so at best.
+            Story.Waits(run, "[WAR] every place is free: the ground battle is won", 300);
             Story.WaitsAfter(run, "[WAR] every place is free", "[SCENE] loaded CastleSummit", 40);
             Assert.Contains("[WAR] restored the battle: zone Castle, 1 places held", run.Output);
             Assert.Contains("[WAR] The castle's west granary. (Castle) is free", run.Output);

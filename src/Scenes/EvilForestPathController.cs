@@ -31,6 +31,7 @@ public sealed class EvilForestPathController : MonoBehaviour
     {
         public CroniesGang Gang;
         public bool Beaten;
+        public bool Paid;
     }
 
     void Start()
@@ -166,10 +167,9 @@ public sealed class EvilForestPathController : MonoBehaviour
             DemoEnding.DeathEndsDemo = false; // the demo is over: dying now is just dying
             // A gang counts as dealt with if it was beaten or paid. TrueForAll is true on an empty
             // list, so with no gangs the result counts as dealt with.
-            bool client = _gangs.TrueForAll(
-                g => g.Beaten || (g.Gang != null && g.Gang.Paid));
+            bool client = _gangs.TrueForAll(g => g.Beaten || g.Paid);
             Debug.Log("[PATH] gangs: " + string.Join(", ", _gangs.ConvertAll(
-                g => g.Beaten ? "beaten" : (g.Gang != null && g.Gang.Paid) ? "paid" : "not dealt with")));
+                g => g.Beaten ? "beaten" : g.Paid ? "paid" : "not dealt with")));
             DemoEnding.ReachedPathEnd(client);
             return;
         }
@@ -203,8 +203,9 @@ public sealed class EvilForestPathController : MonoBehaviour
             gang.LingerSeconds = 1e6f; // the road wears the wait down only slowly
             var record = new PathGang { Gang = gang };
             // Beaten only ever turns true. A later non-beaten resolution never clears it, and each
-            // handler captures its own record.
-            gang.Resolved += beaten => { if (beaten) record.Beaten = true; };
+            // handler captures its own record. Paid is kept here too: a paid gang walks off and is
+            // destroyed long before the player reaches the end.
+            gang.Resolved += beaten => { if (beaten) record.Beaten = true; else record.Paid = gang.Paid; };
             _gangs.Add(record);
             Vector3[] offsets =
             {
