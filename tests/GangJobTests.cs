@@ -11,17 +11,14 @@ namespace Miririx.Tests
     public class GangJobTests
     {
         /// <summary>A returning player in screen reader mode starts a new game, jumps to the path with
-        /// the developer keys and walks up it into the first gang. The leader waits somewhere within
-        /// 2.5 m of the middle of the road and only takes gold from a player who faces him, so the
-        /// player turns round in 45 degree steps pressing G at each, and edges about between turns.</summary>
-        static GameRun MeetTheGang(params string[] flags)
+        /// the developer keys, walks up it until the first gang's leader makes his demand, and answers
+        /// it with G, turning to face him when told to, until the text comes.</summary>
+        static GameRun MeetTheGang(string until, params string[] flags)
         {
-            var run = new GameRun().Settled(screenReader: true);
-            string round = string.Concat(Enumerable.Repeat(";Alt+Right;wait 0.3;G;wait 0.3", 8));
-            string script = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;S;wait 0.5;Enter;until [SCENE] loaded CastleApproach;wait 6;Ctrl+Alt+F8;until [SCENE] loaded EvilForestPath;wait 4;hold Up 9" + round
-                + ";hold Left 0.6;hold Up 1.2" + round + ";hold Right 1.2;hold Up 1.2" + round
-                + ";hold Left 1.2;hold Up 1.2" + round + ";hold Right 1.2;hold Up 1.2" + round + ";wait 2";
-            return run.Start(script, new[] { "-devkeys" }.Concat(flags).ToArray());
+            var run = OnThePath.Start(Story.Player(), flags);
+            OnThePath.WalkUntil(run, "pieces of gold, and we let you pass", 0.4);
+            OnThePath.Answer(run, until);
+            return run;
         }
 
         static void Waits(GameRun run, string text, double seconds = 100) =>
@@ -33,7 +30,7 @@ namespace Miririx.Tests
         public void TheGangTakesTheGoldItAskedAndLetsThePlayerGo()
         {
             // The test kit gives 500 gold.
-            using var run = MeetTheGang("-testkit");
+            using var run = MeetTheGang("lets you go, for now", "-testkit");
             Waits(run, "The gang pockets it and lets you go, for now.");
             Assert.Contains("[PATH] two gangs lurk on the path", run.Output);
             var demand = run.Spoken.Select(l => Demand.Match(l)).Single(m => m.Success);
@@ -46,7 +43,7 @@ namespace Miririx.Tests
         [Fact]
         public void WithoutGoldThePlayerMustFightAndTheGangStrikes()
         {
-            using var run = MeetTheGang();
+            using var run = MeetTheGang("The gang lunges at you.");
             Waits(run, "[STATS] Player hit by ");
             Assert.Contains(run.Spoken, l => Demand.IsMatch(l));
             // Refused to the leader's face, or the demand left to run out: either way the gang fights.

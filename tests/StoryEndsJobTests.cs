@@ -22,13 +22,14 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 39's end in the demo, played by listening: the test walks north in short steps,
-    /// turns back to due north now and then, and answers each gang as it hears it.</summary>
-    public class PathEndJobTests
+    /// <summary>The path out of the Evil Forest played by listening: a new game, Ctrl+Alt+F8, then keys
+    /// sent by what comes back. The player walks north in short steps, turns back to due north now and
+    /// then, and answers a gang's demand as it hears it.</summary>
+    static class OnThePath
     {
-        const string End = "[PATH] the end of the path";
+        public const string End = "[PATH] the end of the path";
 
-        static GameRun OnThePath(GameRun run, params string[] flags) =>
+        public static GameRun Start(GameRun run, params string[] flags) =>
             run.Listening().Start(Story.NewGame + ";Ctrl+Alt+F8;until [SCENE] loaded EvilForestPath;wait 3", new[] { "-devkeys" }.Concat(flags).ToArray());
 
         /// <summary>Turns back to due north: a turn there and back tells the heading (the game logs
@@ -46,7 +47,7 @@ namespace Miririx.Tests
         }
 
         /// <summary>Walks north in short steps until the game says the text (or the path ends).</summary>
-        static void WalkUntil(GameRun run, string text, double holdSeconds, int steps = 80)
+        public static void WalkUntil(GameRun run, string text, double holdSeconds, int steps = 80)
         {
             for (int i = 0; i < steps && !run.Output.Contains(text) && !run.Output.Contains(End); i++)
             {
@@ -56,35 +57,46 @@ namespace Miririx.Tests
             }
         }
 
-        [Fact]
-        public void APaidGangStillCountsAtThePathsEndAndWithTheOtherBeatenTheJourneyIsSaved()
+        /// <summary>Answers the demand with G until the text comes; the leader takes an answer only
+        /// from a player facing him, so "You must face them" turns the player 45 degrees.</summary>
+        public static void Answer(GameRun run, string text)
         {
-            // The test kit's gold pays the first gang, whose crew then walks off and is gone long
-            // before the end; the second never takes gold, and its leader falls to the kit's sword.
-            using var run = OnThePath(Story.Player(), "-testkit");
-            WalkUntil(run, "pieces of gold, and we let you pass", 0.4);
-            for (int i = 0; i < 10 && !run.Output.Contains("lets you go, for now"); i++)
+            for (int i = 0; i < 10 && !run.Output.Contains(text); i++)
             {
                 int mark = run.Output.Length;
                 run.Send("G");
                 Thread.Sleep(700);
                 if (run.Output[mark..].Contains("You must face them")) { run.Send("Alt+Right"); Thread.Sleep(400); }
             }
+        }
+    }
+
+    /// <summary>Job 39's end in the demo, played by listening.</summary>
+    public class PathEndJobTests
+    {
+        [Fact]
+        public void APaidGangStillCountsAtThePathsEndAndWithTheOtherBeatenTheJourneyIsSaved()
+        {
+            // The test kit's gold pays the first gang, whose crew then walks off and is gone long
+            // before the end; the second never takes gold, and its leader falls to the kit's sword.
+            using var run = OnThePath.Start(Story.Player(), "-testkit");
+            OnThePath.WalkUntil(run, "pieces of gold, and we let you pass", 0.4);
+            OnThePath.Answer(run, "lets you go, for now");
             Assert.Contains("lets you go, for now", run.Output);
-            WalkUntil(run, "The gang lunges at you.", 0.4);
+            OnThePath.WalkUntil(run, "The gang lunges at you.", 0.4);
             // Turning about and striking until the leader falls.
             for (int i = 0; i < 100 && !run.Output.Contains("The leader falls."); i++)
             {
                 run.Send("Alt+Right;wait 0.1;X");
                 Thread.Sleep(450);
             }
-            WalkUntil(run, End, 2);
+            OnThePath.WalkUntil(run, OnThePath.End, 2);
             Story.Waits(run, "[PATH] gangs: ", 30);
             Assert.Contains("[PATH] gangs: paid, beaten", run.Output);
             Assert.Matches(@"\[DEMO\] the path is won: journey saved for the full version \(score \d+\)", run.Output);
             Assert.Contains(run.Spoken, l => l.StartsWith("You have fought your way along the path. Miririx City lies ahead"));
             Assert.Contains("\"scene\": \"MiririxCity\"", File.ReadAllText(run.File("demo_carryover.json")));
-            Story.WaitsAfter(run, End, "[SCENE] loaded Splash", 40);
+            Story.WaitsAfter(run, OnThePath.End, "[SCENE] loaded Splash", 40);
         }
     }
 }

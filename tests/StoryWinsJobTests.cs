@@ -56,8 +56,8 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 41's end: the tower door stays barred while the enemy holds a place; once the last
-    /// place is free, the ground battle is won and the door takes the player up the tower.</summary>
+    /// <summary>Job 41's end: the tower door stays barred while the enemy holds a place; once no place
+    /// is held, the ground battle is won and the door takes the player up the tower.</summary>
     public class BattleWinJobTests
     {
         [Fact]
@@ -72,17 +72,18 @@ namespace Miririx.Tests
         }
 
         [Fact]
-        public void WhenTheLastHeldPlaceIsFreedMiririxIsWonAndTheTowerDoorOpens()
+        public void WhenTheLastHeldPlaceIsFreedOrLostMiririxIsWonAndTheTowerDoorOpens()
         {
             // A battle saved with one place still held: the castle's west granary.
             string battle = "{\\\"inBattle\\\":true,\\\"zone\\\":0,\\\"from\\\":-1,\\\"places\\\":[{\\\"Zone\\\":0,\\\"Name\\\":\\\"The castle's west granary.\\\",\\\"Holders\\\":3,\\\"Health\\\":100}]}";
             using var run = Saved.Player("{\"scene\":\"BattleCastle\",\"health\":100,\"energy\":100,\"battle\":\"" + battle + "\"}")
                 .Start(Saved.Load + ";until [WAR] every place is free;wait 2;hold Up 11;wait 4", "-devkeys", "-battlefast");
-            // The guards posted there fell its leader by chance, a clash every 8 s or so at best.
+            // The guards posted there fell its leader by chance, a clash every 8 s or so at best;
+            // or the raiders and the spies' fires bring the granary down first.
             Story.Waits(run, "[WAR] every place is free: the ground battle is won", 300);
             Story.WaitsAfter(run, "[WAR] every place is free", "[SCENE] loaded CastleSummit", 40);
             Assert.Contains("[WAR] restored the battle: zone Castle, 1 places held", run.Output);
-            Assert.Contains("[WAR] The castle's west granary. (Castle) is free", run.Output);
+            Assert.Matches(@"\[WAR\] The castle's west granary\. \(Castle\) is (free|destroyed)", run.Output);
             Assert.Contains("Miririx is free of the enemy. The Boss has fled to the top of the tower. The tower door at the castle will take you to him.", run.Spoken);
             Assert.Contains("You climb the tower.", run.Spoken);
         }
