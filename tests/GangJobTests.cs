@@ -15,14 +15,11 @@ namespace Miririx.Tests
         /// it with G, turning to face him when told to, until the text comes.</summary>
         static GameRun MeetTheGang(string until, params string[] flags)
         {
-            var run = OnThePath.Start(Story.Player(), flags);
+            var run = OnThePath.Start(Play.Player(), flags);
             OnThePath.WalkUntil(run, "pieces of gold, and we let you pass", 0.4);
             OnThePath.Answer(run, until);
             return run;
         }
-
-        static void Waits(GameRun run, string text, double seconds = 100) =>
-            Assert.True(run.WaitFor(text, seconds), $"never came: \"{text}\"\n{run.Tail}");
 
         static readonly Regex Demand = new Regex(@"^(Dwarf|Elf): (Thirty|Forty|Fifty|Sixty) pieces of gold, and we let you pass\. Refuse, and you'll fight all three of us\.$");
 
@@ -31,7 +28,7 @@ namespace Miririx.Tests
         {
             // The test kit gives 500 gold.
             using var run = MeetTheGang("lets you go, for now", "-testkit");
-            Waits(run, "The gang pockets it and lets you go, for now.");
+            Story.Waits(run, "The gang pockets it and lets you go, for now.", 100);
             Assert.Contains("[PATH] two gangs lurk on the path", run.Output);
             var demand = run.Spoken.Select(l => Demand.Match(l)).Single(m => m.Success);
             int asked = Array.IndexOf(new[] { "Thirty", "Forty", "Fifty", "Sixty" }, demand.Groups[2].Value) * 10 + 30;
@@ -44,7 +41,7 @@ namespace Miririx.Tests
         public void WithoutGoldThePlayerMustFightAndTheGangStrikes()
         {
             using var run = MeetTheGang("The gang lunges at you.");
-            Waits(run, "[STATS] Player hit by ");
+            Story.Waits(run, "[STATS] Player hit by ", 100);
             Assert.Contains(run.Spoken, l => Demand.IsMatch(l));
             // Refused to the leader's face, or the demand left to run out: either way the gang fights.
             var spoken = run.Spoken.ToList();

@@ -79,7 +79,7 @@ namespace Miririx.Tests
         {
             // The test kit's gold pays the first gang, whose crew then walks off and is gone long
             // before the end; the second never takes gold, and its leader falls to the kit's sword.
-            using var run = OnThePath.Start(Story.Player(), "-testkit");
+            using var run = OnThePath.Start(Play.Player(), "-testkit");
             OnThePath.WalkUntil(run, "pieces of gold, and we let you pass", 0.4);
             OnThePath.Answer(run, "lets you go, for now");
             Assert.Contains("lets you go, for now", run.Output);

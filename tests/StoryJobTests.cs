@@ -4,18 +4,15 @@ using Xunit;
 
 namespace Miririx.Tests
 {
-    /// <summary>What the story tests share: a returning player, speech through the screen reader so
-    /// every line reaches the Tolk stand-in, the developer keys, and the keys into a new game, from
-    /// where Ctrl+Alt+F1..F12 jump to a place.</summary>
+    /// <summary>What the story tests share: the play tests' returning player (Play.Player), the
+    /// developer keys, and the keys into a new game, from where Ctrl+Alt+F1..F12 jump to a place.</summary>
     static class Story
     {
-        public const string NewGame = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;S;wait 0.5;Enter;until [SCENE] loaded CastleApproach;wait 6";
-
-        public static GameRun Player() => new GameRun().Settled(screenReader: true);
+        public const string NewGame = Play.NewGame + ";wait 2";
 
         /// <summary>Starts a new game, jumps with the key, and feeds the rest of the script.</summary>
         public static GameRun Jump(string key, string script, params string[] flags) =>
-            Player().Start(NewGame + ";" + key + (key.StartsWith("Ctrl+Alt+F") ? ";until [SCENE] loaded;wait 1;" : ";") + script, new[] { "-devkeys" }.Concat(flags).ToArray());
+            Play.Player().Start(NewGame + ";" + key + (key.StartsWith("Ctrl+Alt+F") ? ";until [SCENE] loaded;wait 1;" : ";") + script, new[] { "-devkeys" }.Concat(flags).ToArray());
 
         public static void Waits(GameRun run, string text, double seconds = 60) =>
             Assert.True(run.WaitFor(text, seconds), $"never came: \"{text}\"\n{run.Tail}");
@@ -135,9 +132,9 @@ namespace Miririx.Tests
         [Fact]
         public void TheDemoKeepsTheCarryOverButOffersNoWayToContinue()
         {
-            using var run = Story.Player();
+            using var run = Play.Player();
             File.WriteAllText(run.File("demo_carryover.json"), "{\"scene\":\"MiririxCity\",\"score\":1200}");
-            run.Play("until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;J;wait 1;" + Story.Repeat("Down;wait 0.5", 9));
+            run.Play(Play.ToStartMenu + ";J;wait 1;" + Story.Repeat("Down;wait 0.5", 9));
             Assert.Contains("[EDITION] demo", run.Output);
             Assert.Contains("Start Game", run.Spoken);
             Assert.DoesNotContain(run.Spoken, l => l.Contains("Continue your journey"));
@@ -210,7 +207,7 @@ namespace Miririx.Tests
         [Fact]
         public void TheClassTakesItsFeeTeachesAChapterAndDismissesThePlayer()
         {
-            using var run = Story.Player().Start("until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;T;wait 0.5;Enter;wait 60;Enter;wait 42;Enter;wait 4;Escape;wait 1.5;X;wait 0.5;Enter;wait 15", "-autobag");
+            using var run = Play.Player().Start(Play.ToStartMenu + ";T;wait 0.5;Enter;wait 60;Enter;wait 42;Enter;wait 4;Escape;wait 1.5;X;wait 0.5;Enter;wait 15", "-autobag");
             Story.WaitsAfter(run, "[CLASSROOM] The Jin: Class dismissed! Go. My forest is waiting for you.", "[SCENE] loaded StartMenu", 150);
             Assert.Matches(@"\[CLASSROOM\] tuition bag on the (left|right)", run.Output);
             Assert.Contains("[CLASSROOM] tuition bag taken", run.Output);

@@ -6,11 +6,11 @@ namespace Miririx.Tests
     /// <summary>Saved games to start the story's ends from, loaded through the start menu's "Play Saved Game".</summary>
     static class Saved
     {
-        public const string Load = "until [SPLASH] SplashController.Start fired;wait 4;Down;wait 1;Down;until [SCENE] loaded StartMenu;wait 2;P;wait 0.5;Enter;wait 1.5;Enter;until [SCENE] loaded;wait 6";
+        public const string Load = Play.ToStartMenu + ";P;wait 0.5;Enter;wait 1.5;Enter;until [SCENE] loaded;wait 6";
 
         public static GameRun Player(string slotJson)
         {
-            var run = Story.Player();
+            var run = Play.Player();
             File.WriteAllText(run.File("save_slot_1.json"), slotJson);
             return run;
         }
