@@ -19,6 +19,9 @@ namespace Miririx.Tests
         private Thread _feeder;
         private bool _listening;
 
+        /// <summary>Environment variables for the game's process (ALSOFT_DRIVERS=null: OpenAL opens on a silent device).</summary>
+        public readonly System.Collections.Generic.Dictionary<string, string> Environment = new();
+
         public GameRun(string home = null)
         {
             Home = home ?? Directory.CreateTempSubdirectory("miririx-").FullName;
@@ -55,6 +58,7 @@ namespace Miririx.Tests
             };
             foreach (var f in flags) psi.ArgumentList.Add(f);
             psi.Environment["HOME"] = Home;
+            foreach (var e in Environment) psi.Environment[e.Key] = e.Value;
             _p = new Process { StartInfo = psi };
             _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.Append(e.Data).Append('\n'); };
             _p.ErrorDataReceived += (_, e) => { };

@@ -58,6 +58,16 @@ namespace Miririx.Tests
             Assert.Contains("[HUD] pointer on", castle);
             Assert.Contains("Pointer on. The buttons take clicks.", castle);
         }
+
+        [Fact]
+        public void EnterOnTheRoadNorthSkipsToTheGateWithNoFlashback()
+        {
+            using var run = Play.Player();
+            File.WriteAllText(run.File("castle_walk_done.flag"), "2026-01-01 10:00:00Z");
+            run.Play(Play.NewGame + ";Up;wait 1;Enter;until [SCENE] loaded Castle;wait 1", "-approachway", "road", "-approachz", "265");
+            Start.InOrder(run.Output, "[APPROACH] skipped to the gate", "[SCENE] loaded Castle");
+            Assert.DoesNotContain("[APPROACH] the flashback starts", run.Output);
+        }
     }
 
     /// <summary>Jobs 23 and 24: moving, turning and asking where one is, against the scene's

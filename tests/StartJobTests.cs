@@ -155,6 +155,29 @@ namespace Miririx.Tests
             Assert.DoesNotContain("Headphones found", second.Output);
             Start.InOrder(second.Output, "[TOLK] Voice is disabled. Press Alt and V to enable it.", "[SCENE] loaded StartMenu");
         }
+
+        [Fact]
+        public void APlainStereoDeviceAsksHeadphonesOrSpeakersOnceAndOtherKeysLeaveItWaiting()
+        {
+            const string ToQuestion = "until [SPLASH] SplashController.Start fired;wait 3;Down;wait 1;Down;until Your sound device is stereo.;";
+            using var first = new GameRun().Settled();
+            first.Environment["ALSOFT_DRIVERS"] = "null";
+            first.Play(ToQuestion + "G;wait 1;N;until [SCENE] loaded StartMenu;wait 1");
+            Assert.Contains("[OUTPUT] device \"No Output\": Windows reports speakers (OpenAL mode 0x0)", first.Output);
+            Start.InOrder(string.Join("\n", first.Spoken), "Your sound device is stereo. Are you listening on headphones?", "Speakers. Sound is in stereo.");
+            Assert.Contains("\"device\":\"No Output\",\"answer\":\"speakers\"", Start.Read(first, "audio_output.json"));
+
+            using var second = new GameRun(first.Home);
+            second.Environment["ALSOFT_DRIVERS"] = "null";
+            second.Play(Start.ToMenu);
+            Assert.DoesNotContain("Your sound device is stereo", second.Output);
+            Start.InOrder(second.Output, "[OUTPUT] playing as stereo speakers", "[SCENE] loaded StartMenu");
+
+            using var other = new GameRun().Settled();
+            other.Environment["ALSOFT_DRIVERS"] = "null";
+            other.Play(ToQuestion + "Enter;until [SCENE] loaded StartMenu;wait 1");
+            Assert.Contains("Headphones. Sound is in 3D.", other.Spoken);
+        }
     }
 
     /// <summary>Jobs 6 to 10: the start menu.</summary>

@@ -373,7 +373,7 @@ namespace PathwayToMiririx.Scenes
             }
             // Starts only once he is walking north on a chosen way and the film is Ready. Until
             // then the check repeats each frame.
-            if (!_filmStarted && _film != null && _turnedNorth && _way != Way.Fork)
+            if (!_filmStarted && !_arrived && _film != null && _turnedNorth && _way != Way.Fork)
             {
                 Vector3 moved = pos - _walkFrom;
                 moved.y = 0f;

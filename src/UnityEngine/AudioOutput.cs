@@ -237,7 +237,7 @@ namespace UnityEngine
                     : reported == vQuad ? AudioSpeakerMode.Quad
                     : (reported == v51h || reported == v51normal) ? AudioSpeakerMode.Mode5point1
                     : reported == v71 ? AudioSpeakerMode.Mode7point1 : AudioSpeakerMode.Stereo;
-                bool headphone = reported == vHeadph;
+                bool headphone = reported != 0 && reported == vHeadph;
                 Detected = headphone ? "headphones"
                          : detected == AudioSpeakerMode.Quad ? "quad"
                          : detected == AudioSpeakerMode.Mode5point1 ? "5.1"
