@@ -187,6 +187,7 @@ namespace Miririx.Tests
                 + ";1;wait 0.7;W;wait 0.7;Escape;wait 0.7;W;wait 0.7;B;wait 0.5;Enter;wait 0.7"
                 + ";C;wait 0.7;Enter;wait 0.7;C;wait 0.7;Escape;wait 0.7;Shift+2;wait 0.7;Shift+5;wait 0.7"
                 + ";1;wait 0.7;X;wait 0.7;7;wait 0.7;Space;wait 0.7;1;wait 0.7;Ctrl+T;wait 2"
+                + ";B;wait 0.7;8;wait 0.7;Shift;wait 1;W;wait 0.7;Escape;wait 0.7;C;wait 0.7;P;wait 0.5;Enter;wait 0.7"
                 + ";C;wait 0.7;N;wait 0.5;Enter;wait 1", "-testkit");
             Assert.Contains("[DEV] test kit given", run.Output);
             Assert.Contains("[QUICK] Sword in hand", run.Output);
@@ -204,6 +205,12 @@ namespace Miririx.Tests
             Assert.Contains("[QUICK] Bow in hand", run.Output);
             Assert.Contains("[SHOT] free draw (0)", run.Output);
             Play.Said(run, "It flies wide.");
+            // A quick key puts the big bottle away: a Shift tap draws the bow, and the picker opens on it.
+            Assert.Contains("[SHOT] free draw (-30)", run.Output);
+            Assert.Contains(run.Spoken, l => l.StartsWith("Weapons. Better Bow"));
+            // P in the supplies menu is the plant, not the pause.
+            Assert.Contains("[SUPPLIES] took plant; 4 left", run.Output);
+            Assert.DoesNotContain("Game paused", run.Output);
             Assert.Contains("[WAND] taken in hand", run.Output);
             Play.Said(run, "You take the wand in your hand.");
             // The Escape that closed the picker and the supplies did not open the save menu.

@@ -59,12 +59,14 @@ namespace Miririx.Tests
         [Fact]
         public void TheHuntEndsOnItsClockAndTheForestGivesWayToTheCave()
         {
-            using var run = Story.Jump("Ctrl+Alt+F5", "wait 2;Shift+F4;wait 70", "-huntminutes", "0.3");
+            using var run = Story.Jump("Ctrl+Alt+F5", "wait 2;1;wait 0.7;Shift+F4;wait 70", "-huntminutes", "0.3", "-testkit");
             Story.Waits(run, "[SCENE] loaded Cave", 110);
             Assert.Contains("[CHAPTER] The Forest", run.Output);
             Assert.Contains("[HUNTCLOCK] forest time 0.3 min", run.Output);
             Assert.Contains(run.Spoken, l => l.StartsWith("The forest closes around you. It is quiet. Something is dying here"));
             Assert.Contains("Exploration mode. The creatures are gone.", run.Spoken);
+            // Shift+F4 with the sword in hand swings nothing.
+            Assert.DoesNotContain("[SWING]", run.Output);
             Assert.Contains("[HUNTCLOCK] two-minute warning", run.Output);
             Assert.Contains("[QUEST] complete: surviving the hunt (+2000)", run.Output);
             Assert.Contains("[HUNTCLOCK] Satinacus: 'God allows everything for a purpose'", run.Output);

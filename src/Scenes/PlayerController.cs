@@ -329,6 +329,7 @@ public sealed class PlayerController : MonoBehaviour
                 // Shift+F4 toggles explore mode; F4 alone runs the spatial audio test.
                 if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
                 {
+                    _lshiftSwingArmed = _rshiftSwingArmed = false;
                     ExploreMode.Toggle();
                     return;
                 }
@@ -362,8 +363,8 @@ public sealed class PlayerController : MonoBehaviour
             if (gathered != null) { Supplies.QuickTake(gathered); return; }
         }
 
-        // P and S are read before the menu check below, but only while SavePrompt is closed.
-        if (Input.GetKeyDown(KeyCode.P) && !SavePrompt.IsOpen) // P cycles the pause levels; while paused, S opens the save prompt
+        // P and S are read before the menu check below, but only while SavePrompt and SuppliesMenu (where P is the plant) are closed.
+        if (Input.GetKeyDown(KeyCode.P) && !SavePrompt.IsOpen && !SuppliesMenu.IsOpen) // P cycles the pause levels; while paused, S opens the save prompt
         {
             GamePause.Cycle();
             return;

@@ -125,6 +125,7 @@ namespace PathwayToMiririx.Scenes
             if (idx < 0) { Accessibility.Speech.SayUrgent("You have no " + name.ToLowerInvariant() + "."); return; }
             Weapons.ActiveIdx = idx;
             Game.Supplies.PutWandAway();
+            Game.Supplies.PutToolAway();
             var inst = Weapons.Inventory[idx];
             Debug.Log($"[QUICK] {label} in hand");
             // The second text adds the remaining uses unless the weapon is infinite.
