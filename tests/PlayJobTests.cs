@@ -108,8 +108,9 @@ namespace Miririx.Tests
         [Fact]
         public void MapStatusKeysAndPauseLevels()
         {
-            using var run = Play.Player().Play(Play.NewGame + ";M;wait 1;Tab;wait 0.7;L;wait 0.7;F;wait 0.7;G;wait 0.7;U;wait 0.7;P;wait 1;P;wait 1;P;wait 1;P;wait 0.7;S;wait 1");
-            Assert.Contains("[MAP] no map for CastleApproach", run.Output);
+            using var run = Play.Player().Play(Play.NewGame + ";M;wait 1;Ctrl+Alt+F9;until [SCENE] loaded MiririxCity;wait 2;M;wait 1"
+                + ";Tab;wait 0.7;L;wait 0.7;F;wait 0.7;G;wait 0.7;U;wait 0.7;P;wait 1;P;wait 1;P;wait 1;P;wait 0.7;S;wait 1", "-devkeys");
+            Start.InOrder(run.Output, "[MAP] Map_Road (36.0 s)", "[MAP] Map_Road stopped (the place changed)", "[MAP] no map for MiririxCity");
             Play.Said(run, "There is no map of this place.");
             Play.Said(run, "Score 0.");
             Play.Said(run, "Energy 100 percent.");

@@ -201,12 +201,12 @@ namespace Miririx.Tests
         }
 
         [Fact]
-        public void TheBackStoryWithoutItsMusicReturnsToAMenuThatWorks()
+        public void TheBackStoryPlaysItsNarrationToTheEndOrUntilEscapeAndReturnsToAMenuThatWorks()
         {
-            using var run = new GameRun().Settled().Play(Start.ToMenu + "L;wait 0.5;Enter;wait 1.5;O;wait 0.5;Enter;wait 1");
-            Start.InOrder(run.Output, "[BACKSTORY] For_Narration missing", "[TOLK] Pathway To Miririx. Listen first");
-            // The next Enter belongs to the menu again: it opens Options, and no story is ended by it.
-            Assert.DoesNotContain("[BACKSTORY] ended by a key", run.Output);
+            using var run = new GameRun().Settled().Play(Start.ToMenu + "L;wait 0.5;Enter;wait 4;Escape;wait 1;L;wait 0.5;Enter;until [BACKSTORY] finished;wait 1;O;wait 0.5;Enter;wait 1");
+            Start.InOrder(run.Output, "[BACKSTORY] music 112.00 s, narration 80.00 s", "[BACKSTORY] ended by a key",
+                "[BACKSTORY] music 112.00 s", "[BACKSTORY] narration ended at 11", "[BACKSTORY] finished");
+            // The Enter after the story belongs to the menu again: it opens Options.
             Assert.StartsWith("Options. Pace: gentle", run.Spoken.Last());
         }
 
