@@ -60,12 +60,12 @@ namespace Miririx.Tests
         }
 
         [Fact]
-        public void EnterOnTheRoadNorthSkipsToTheGateWithNoFlashback()
+        public void EnterOnTheRoadNorthSkipsToTheGateWithNoFlashbackButNotFromAMenu()
         {
             using var run = Play.Player();
             File.WriteAllText(run.File("castle_walk_done.flag"), "2026-01-01 10:00:00Z");
-            run.Play(Play.NewGame + ";Up;wait 1;Enter;until [SCENE] loaded Castle;wait 1", "-approachway", "road", "-approachz", "265");
-            Start.InOrder(run.Output, "[APPROACH] skipped to the gate", "[SCENE] loaded Castle");
+            run.Play(Play.NewGame + ";C;wait 1;Enter;wait 1;Up;wait 1;Enter;until [SCENE] loaded Castle;wait 1", "-approachway", "road", "-approachz", "265", "-testkit");
+            Start.InOrder(run.Output, "[SUPPLIES] took fruit", "[APPROACH] skipped to the gate", "[SCENE] loaded Castle");
             Assert.DoesNotContain("[APPROACH] the flashback starts", run.Output);
         }
     }

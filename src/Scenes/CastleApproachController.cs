@@ -313,8 +313,8 @@ namespace PathwayToMiririx.Scenes
                 return;
             }
             bool filmDone = _film == null || _film.Done;
-            // The skip is offered only after an earlier walk, and only until he arrives.
-            if (!_arrived && _couldSkip)
+            // The skip is offered only after an earlier walk, and only until he arrives; a menu's Enter is the menu's.
+            if (!_arrived && _couldSkip && !UI.WeaponPicker.IsOpen && !UI.SuppliesMenu.IsOpen && !UI.SavePrompt.IsOpen)
             {
                 if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
                 {

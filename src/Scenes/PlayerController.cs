@@ -261,6 +261,12 @@ public sealed class PlayerController : MonoBehaviour
     private void Update()
     {
         HandleCtrlSilence();
+        // Any key other than an arrow or Space disarms a Shift tap, here before any key below returns.
+        if (Input.anyKeyDown && !MoveKeyDown())
+        {
+            if (!Input.GetKeyDown(KeyCode.LeftShift)) _lshiftSwingArmed = false;
+            if (!Input.GetKeyDown(KeyCode.RightShift)) _rshiftSwingArmed = false;
+        }
 
         if (Time.time >= _nextBladeCheck)
         {
@@ -329,7 +335,6 @@ public sealed class PlayerController : MonoBehaviour
                 // Shift+F4 toggles explore mode; F4 alone runs the spatial audio test.
                 if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
                 {
-                    _lshiftSwingArmed = _rshiftSwingArmed = false;
                     ExploreMode.Toggle();
                     return;
                 }
@@ -685,15 +690,12 @@ public sealed class PlayerController : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.PageUp)) { StabAttack(Vector3.up); return; }
         if (Input.GetKeyDown(KeyCode.PageDown)) { StabAttack(Vector3.down); return; }
         // A Shift tap swings. It is armed on press only when no other key from _otherKeys is held.
-        // Any later key other than an arrow or Space disarms it, so Shift+arrow and Shift+Space
-        // still swing on release. On the press frame itself the else branch is not reached, so the
-        // press cannot disarm itself.
+        // Any later key other than an arrow or Space disarms it (at the top of Update), so
+        // Shift+arrow and Shift+Space still swing on release. The press cannot disarm itself.
         if (Input.GetKeyDown(KeyCode.LeftShift))
             _lshiftSwingArmed = !AnyOtherKeyHeld(KeyCode.LeftShift);
-        else if (_lshiftSwingArmed && Input.anyKeyDown && !MoveKeyDown()) _lshiftSwingArmed = false;
         if (Input.GetKeyDown(KeyCode.RightShift))
             _rshiftSwingArmed = !AnyOtherKeyHeld(KeyCode.RightShift);
-        else if (_rshiftSwingArmed && Input.anyKeyDown && !MoveKeyDown()) _rshiftSwingArmed = false;
         // The swing fires on Shift release, not on press, because only then is it known that no
         // disarming key came in between.
         if (Input.GetKeyUp(KeyCode.LeftShift)) { bool sw = _lshiftSwingArmed; _lshiftSwingArmed = false; if (sw) { SideAction(-1); return; } }
