@@ -147,6 +147,7 @@ namespace PathwayToMiririx.Audio
         public void SwitchTo(AudioClip newClip)
         {
             if (newClip != null && _primary.clip == newClip && _primary.isPlaying) return;
+            if (_state == FadeState.Switching && _secondary.clip == newClip) return;
             // The level is frozen before the settle is cleared. Otherwise Lvl would jump back to
             // full and the fade-out would start loud.
             _outLevel = Lvl;
