@@ -186,6 +186,7 @@ namespace PathwayToMiririx.Audio
                 // Layouts other than 4, 6 or 8 channels, mono included, render as stereo;
                 // RenderInto folds that stereo down.
                 int hrtf = AudioSettings.outputIsHeadphones && Channels == 2 ? 1 : 0;
+                if (format == ALC_STEREO_SOFT) Channels = 2;
                 // Key/value pairs, ended by a single 0.
                 var attrs = new[] { ALC_FORMAT_CHANNELS_SOFT, format,
                                     ALC_FORMAT_TYPE_SOFT, ALC_FLOAT_SOFT,
