@@ -323,6 +323,17 @@ namespace PathwayToMiririx.Audio
                     for (int i = 0; i < 2; i++)
                     {
                         OpenAl.alSourceStop(canned[i]);
+                        // Once stopped, every queued buffer counts as processed, so unqueue them
+                        // into the free list and delete them with the others below.
+                        Queue<uint> freeList = i == 0 ? _freeMain : _freeEcho;
+                        OpenAl.alGetSourcei(canned[i], OpenAl.AL_BUFFERS_PROCESSED, out int done);
+                        while (done > 0)
+                        {
+                            int n = Math.Min(done, _unq.Length);
+                            OpenAl.alSourceUnqueueBuffers(canned[i], n, _unq);
+                            for (int k = 0; k < n; k++) freeList.Enqueue(_unq[k]);
+                            done -= n;
+                        }
                         OpenAl.alSourcei(canned[i], OpenAl.AL_BUFFER, OpenAl.AL_NONE);
                     }
                     uint[] src = { _main, _echo };
