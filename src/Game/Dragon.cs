@@ -589,7 +589,7 @@ namespace PathwayToMiririx.Game
             // Cancels any breath, lash, snort or dance coroutine mid-tell; the flags those
             // coroutines would have cleared are reset by hand below.
             StopAllCoroutines();
-            _breathing = false;
+            _lurching = _smiting = _breathing = false;
             _sleepAttack = false;
             _state = State.Idle;
             Asleep = true;
