@@ -1841,6 +1841,8 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         // This halts the chase and every other coroutine here. Villages still off their stakes get
         // a fresh Settle below.
         StopAllCoroutines();
+        // A quake, chase or aftermath under way gets a fresh aftermath, so the forest recovers.
+        if (ForestEnemyBase.VillageClear) StartCoroutine(Aftermath(++_clearGen));
         Play(CLIMB_CLIP, _tree.position + UnityEngine.Vector3.up * 1.5f, 1f, AFTERMATH);
         SetFloating(null);
         MusicOff();
