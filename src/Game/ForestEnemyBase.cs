@@ -288,6 +288,7 @@ namespace PathwayToMiririx.Game
             _voice = BuildVoiceSource();
             _state = InitialState();
             _patrolTarget = transform.position;
+            _weavePhase = Random.Range(0f, 100f);
         }
 
         protected virtual State InitialState() => State.Patrol;
@@ -589,7 +590,7 @@ namespace PathwayToMiririx.Game
         /// <summary>
         /// Each enemy gets its own phase so a group does not weave in step.
         /// </summary>
-        readonly float _weavePhase = Random.Range(0f, 100f);
+        float _weavePhase;
 
         /// <summary>
         /// Like <see cref="MoveToward"/>, but weaving side to side on the way in.
