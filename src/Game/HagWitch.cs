@@ -26,6 +26,7 @@ public sealed class HagWitch : ForestEnemyBase
 	float _firstCastAt;
 	float _nextWarmupCackle;
 	bool _casting;
+	Coroutine _castRoutine;
 	float _castCommitTime;
 	AudioClip _cackleClip;
 	AudioClip _castClip;
@@ -330,7 +331,7 @@ public sealed class HagWitch : ForestEnemyBase
 			}
 			if (_voice != null) _voice.PlayOneShot(_gatherClip);
 		}
-		StartCoroutine(CastCommit(wind));
+		_castRoutine = StartCoroutine(CastCommit(wind));
 	}
 
 	const float GATHER_TELEGRAPH = 0.65f;
@@ -390,7 +391,7 @@ public sealed class HagWitch : ForestEnemyBase
 		_casting = false;
 		if (_state == State.Dead) yield break;
 		if (_playerT == null) yield break;
-		// A stagger in ApplyDamage sets Patrol, which stops a pending cast here.
+		// Only Aggro may commit; a stagger in ApplyDamage stops the pending cast outright.
 		if (_state != State.Aggro) yield break;
 		// If the player moved past CastRange during the wind-up, the spell fizzles.
 		if (DistToPlayer() > CastRange) { Speech.Say("The spell fizzles."); yield break; }
@@ -409,6 +410,8 @@ public sealed class HagWitch : ForestEnemyBase
 		if (_casting)
 		{
 			_casting = false; // staggered — the spell breaks
+			if (_castRoutine != null) StopCoroutine(_castRoutine);
+			_castRoutine = null;
 			_state = State.Patrol;
 			Speech.Say("The witch is staggered. Her spell breaks.");
 		}
