@@ -175,6 +175,7 @@ namespace PathwayToMiririx.Game
                     || Vector3.Angle(flat, new Vector3(player.forward.x, 0f, player.forward.z)) <= LAMP_CONE);
             // Reach is worked out first but used only once the lamp is open; each refusal is
             // spoken.
+            if (_state == State.Dead) return true;
             if (!LampOpen) { Speech.Say("He holds the lamp out of reach."); return true; }
             if (!inReach) { Speech.Say("The wand misses the lamp."); return true; }
             // Marked dead and coroutines stopped, so a cast under way cannot land after the smash.
