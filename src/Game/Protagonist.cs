@@ -701,8 +701,8 @@ public static class Protagonist
     public static bool BuyHorse(HorseGrade grade)
     {
         // This is a single slot. LoseHorse and an overdose leave HorseGradeCurrent set, so a buy
-        // is refused after the horse dies as well.
-        if (HorseGradeCurrent != HorseGrade.None)
+        // is refused only while the owned horse is still alive.
+        if (HorseGradeCurrent != HorseGrade.None && HorseAlive)
         {
             return false;
         }
@@ -759,7 +759,7 @@ public static class Protagonist
     public static HealResult HealHorse()
     {
         // All three refusals happen before an ampoule is spent, so they cost nothing.
-        if (HorseGradeCurrent == HorseGrade.None)
+        if (HorseGradeCurrent == HorseGrade.None || !HorseAlive)
         {
             return HealResult.NoHorse;
         }
