@@ -452,9 +452,9 @@ public static class Bridge {
         return st.Commit();
     }
 
-    // Plain opaque materials are shared, matched on colour, emission, transparency and
-    // texture.
-    static readonly Dictionary<(UnityEngine.Color, UnityEngine.Color, bool, UnityEngine.Texture), Godot.StandardMaterial3D> _litShared = new();
+    // Plain opaque materials are shared, matched on colour, emission, transparency,
+    // texture, tiling, triplanar projection and normal map.
+    static readonly Dictionary<(UnityEngine.Color, UnityEngine.Color, bool, UnityEngine.Texture, UnityEngine.Vector2, bool, UnityEngine.Texture), Godot.StandardMaterial3D> _litShared = new();
 
     static Godot.StandardMaterial3D MaterialFor(UnityEngine.Material m) {
         // A renderer with no material gets DefaultLit and shares its material like any other.
@@ -466,7 +466,7 @@ public static class Bridge {
         var em = m.Emission;
         // Transparent or emissive materials each get their own copy.
         if (alpha || em.r + em.g + em.b > 0.0001f) return BuildLit(m);   // unshared
-        var key = (c, em, alpha, m.mainTexture);
+        var key = (c, em, alpha, m.mainTexture, m.mainTextureScale, m.IsKeywordEnabled("_TRIPLANAR"), m.GetTexture("_BumpMap"));
         // One shared material serves every renderer with the same key, until Clear or
         // ForgetSharedMaterials empties the table.
         return _litShared.TryGetValue(key, out var mat) ? mat : _litShared[key] = BuildLit(m);
@@ -1072,7 +1072,7 @@ public static class Bridge {
     internal static void Clear() {
         foreach (var it in _meshes) it.Node.QueueFree();
         foreach (var it in _lights) it.Node.QueueFree();
-        foreach (var it in _cams) it.Node.QueueFree();
+        foreach (var it in _cams) { it.Node.QueueFree(); it.Layer?.QueueFree(); }
         foreach (var it in _ps) it.Node.QueueFree();
         _meshes.Clear(); _lights.Clear(); _cams.Clear(); _ps.Clear();
         _litShared.Clear();
