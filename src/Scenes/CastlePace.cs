@@ -387,7 +387,12 @@ namespace PathwayToMiririx.Scenes
             if (_taken) return;
             // Only moves while the conductor has this hound's label active.
             var conductor = _conductor != null ? _conductor : FindFirstObjectByType<LocaterConductor>();
-            if (conductor != null && !conductor.IsActive(_label)) return;
+            if (conductor != null && !conductor.IsActive(_label))
+            {
+                UpdateLoop(_pantSrc, false);
+                UpdateLoop(_padSrc, false);
+                return;
+            }
             if (_player == null) _player = ChamberCatch.Player();
 
             // The greeting, once, when the player first comes within its lap.
