@@ -146,6 +146,7 @@ namespace PathwayToMiririx.Scenes
                 {
                     // Hidden for a moment, then back at a fresh angle.
                     _hidden = true;
+                    _cry.transform.SetParent(transform, true);
                     _spirit.SetActive(false);
                     yield return new WaitForSeconds(Random.Range(0.8f, 1.6f));
                     // The new angle is at least 40° from the old one, so her return is heard as a
@@ -159,6 +160,8 @@ namespace PathwayToMiririx.Scenes
                     _radius = Random.Range(6f, 9f);
                     _hidden = false;
                     _spirit.SetActive(true);
+                    _cry.transform.SetParent(_spirit.transform, false);
+                    _cry.transform.localPosition = new Vector3(0f, 1.6f, 0f);
                     Place();
                     yield return new WaitForSeconds(Random.Range(1.5f, 3f));
                 }
