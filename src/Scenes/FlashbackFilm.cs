@@ -290,7 +290,11 @@ namespace PathwayToMiririx.Scenes
         private IEnumerator Breath()
         {
             if (Time.realtimeSinceStartup - _sliceAt < 0.02f) yield break;
-            if (_seeded) Random.state = _worldRng;
+            if (_seeded)
+            {
+                _filmRng = Random.state;
+                Random.state = _worldRng;
+            }
             yield return null;
             if (_seeded)
             {
