@@ -190,11 +190,11 @@ namespace PathwayToMiririx.Scenes
             var flatOld = new Vector2(radius, isSky ? OLD_SKY_ABOVE_EARS : OLD_TREETOP_ABOVE_EARS).magnitude;
             var flat   = new Vector2(radius, crownHeight).magnitude;
             // flatOld is at least 16.7 (radius 10 at the lower old height). So cap is always 15 /
-            // flatOld, and minDistance works out to flat × cap².
+            // flatOld, and minDistance works out to flat × cap.
             var cap    = Mathf.Min(1f, 15f / flatOld);
-            var shift  = flat * cap * cap / 15f;
+            var shift  = flat * cap / 15f;
             // Example: radius 20 m at 57 degrees gives crownHeight 30.8, flat 36.7, flatOld 24.1
-            // and cap 0.62. The range becomes about 14.3 to 66.6 m.
+            // and cap 0.62. The range becomes about 22.9 to 106.8 m.
             src.minDistance = 15f * shift;
             src.maxDistance = 70f * shift;
             if (src.rolloffMode == AudioRolloffMode.Custom)
