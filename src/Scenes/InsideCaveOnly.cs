@@ -30,7 +30,7 @@ namespace PathwayToMiririx.Scenes
             if (_bound == null || p == null) return;
             float target = p.position.z >= 0f ? _full : 0f;
 
-            if (_level < 0) _level = target;
+            if (_level < 0) { _level = target; _bound.SetBaseline(_level); return; }
             // Moves _full/2 per second, so a fade all the way in or out takes two seconds.
             float next = Mathf.MoveTowards(_level, target, _full * Time.deltaTime / 2f);
             // Once settled, SetBaseline is no longer called every frame.
