@@ -139,7 +139,8 @@ namespace PathwayToMiririx.Scenes
 
         private void ActivateNext()
         {
-            _activeIndex++;
+            do _activeIndex++;
+            while (_activeIndex < _entries.Count && _entries[_activeIndex].Taken);
             // Fires when the index moves past the last entry. Later MarkTaken calls cannot match
             // an index that high, so in turn mode it fires only once.
             if (_activeIndex >= _entries.Count) { AllExhausted?.Invoke(); return; }
