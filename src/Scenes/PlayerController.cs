@@ -1249,9 +1249,9 @@ public sealed class PlayerController : MonoBehaviour
     {
         PlayerAvatar.Shoot();
         BribableMinion.DeclareFightFromGesture();
-        // With no foe within 8 m, the shot is free: only the twang plays. No ammunition is
-        // checked, and no hit or miss is judged.
-        if (!AnyEnemyWithin(COMBAT_CONTEXT_RADIUS))
+        // With no foe within the shot's range (and none within 8 m), the shot is free: only the
+        // twang plays. No ammunition is checked, and no hit or miss is judged.
+        if (!AnyEnemyWithin(Mathf.Max(range, COMBAT_CONTEXT_RADIUS)))
         {
             // No foe near him: a free shot, twang and nothing else.
             if (Time.time - _lastShotTime < SHOT_COOLDOWN) return;
