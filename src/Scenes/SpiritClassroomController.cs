@@ -983,9 +983,13 @@ public sealed class SpiritClassroomController : MonoBehaviour
         // clip ended.
         if (_voice != null) Object.Destroy(_voice);
         _voice = null;
-        if (_speaking?.M != null) _speaking.M.Play("Idle_Loop", 0.3f, 0.8f);
+        if (_speaking?.M != null) _speaking.M.Play(IdleOf(_speaking), 0.3f, 0.8f);
         _speaking = null;
     }
+
+    /// <summary>The resting pose for a teacher: the Jin sits if he can, everyone else stands.</summary>
+    private string IdleOf(Teacher t) =>
+        t == _jin && t.M != null && t.M.Has("Sitting_Idle_Loop") ? "Sitting_Idle_Loop" : "Idle_Loop";
 
     /// <summary>Plays a teacher's recorded voice from where they stand and feeds the
     /// subtitles sentence by sentence in step with it. Voices outside the chapters get a
@@ -1049,7 +1053,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
             yield return new WaitForSeconds(Mathf.Max(0.6f, spoken * part.Length / text.Length));
         }
         yield return new WaitForSeconds(1.2f);
-        if (t.M != null) t.M.Play("Idle_Loop", JIN_SIT_LIFT, 0.8f);
+        if (t.M != null) t.M.Play(IdleOf(t), JIN_SIT_LIFT, 0.8f);
         _speaking = null;
     }
 
@@ -1063,7 +1067,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
         Debug.Log($"[CLASSROOM] {t.Name}: {spoken}");
         // The wait is 1.2 s plus 0.065 s per spoken character, so 100 characters hold for 7.7 s.
         yield return new WaitForSeconds(1.2f + spoken.Length * 0.065f);
-        if (t.M != null) t.M.Play("Idle_Loop", JIN_SIT_LIFT, 0.8f);
+        if (t.M != null) t.M.Play(IdleOf(t), JIN_SIT_LIFT, 0.8f);
         _speaking = null;
     }
 
