@@ -175,6 +175,18 @@ namespace Miririx.Tests
             Assert.Equal(2, war2.RootElement.GetProperty("zone").GetInt32());
             Assert.Equal(war1.RootElement.GetProperty("order").GetInt32(), war2.RootElement.GetProperty("order").GetInt32());
         }
+
+        [Fact]
+        public void ASaveThatCannotBeWrittenIsNotCalledSaved()
+        {
+            using var run = Play.Player();
+            // A folder where the slot's file would go: the write fails.
+            Directory.CreateDirectory(run.File("save_slot_1.json"));
+            run.Play(Play.NewGame + ";Escape;wait 1;Enter;wait 2");
+            Assert.Contains("[SavePrompt] Save to slot 1 failed", run.Output);
+            Play.Said(run, "Could not save. Your progress may be at risk.");
+            Assert.DoesNotContain("Saved.", run.Spoken);
+        }
     }
 
     /// <summary>Jobs 30, 31 and 32: the weapon picker and quick keys, the supplies, swinging,

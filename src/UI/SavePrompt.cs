@@ -145,8 +145,7 @@ namespace PathwayToMiririx.UI
             // Ids are "save_N" from BuildItems, and Substring(5) is the N.
             if (id.StartsWith("save_") && int.TryParse(id.Substring(5), out int slot))
             {
-                WriteSlot(slot);
-                Speech.SayUrgentSubtitled("Saved.", $"Saved to Slot {slot}.");
+                if (WriteSlot(slot)) Speech.SayUrgentSubtitled("Saved.", $"Saved to Slot {slot}.");
                 CloseMenu();
             }
             else if (id == "quit")
@@ -188,7 +187,7 @@ namespace PathwayToMiririx.UI
 
         private static float _savedTimeScale = 1f;
 
-        private static void WriteSlot(int slot)
+        private static bool WriteSlot(int slot)
         {
             var data = Capture();
             try
@@ -196,11 +195,13 @@ namespace PathwayToMiririx.UI
                 // A failed write is caught and announced, so it never throws out of the menu.
                 File.WriteAllText(SlotPath(slot), JsonUtility.ToJson(data, prettyPrint: true));
                 Debug.Log($"[SavePrompt] Wrote slot {slot}: score {data.score}, scene {data.scene}, pos ({data.posX:F1},{data.posZ:F1}).");
+                return true;
             }
             catch (Exception e)
             {
                 Debug.LogWarning($"[SavePrompt] Save to slot {slot} failed — {e.Message}");
                 Speech.SayUrgent("Could not save. Your progress may be at risk.");
+                return false;
             }
         }
 
