@@ -95,7 +95,7 @@ namespace UnityEngine
         private bool _hasN, _hasT, _hasC, _hasUV, _hasUV2;
 
         // Zero-fills: a mesh without a normal gets Vector3.Zero, without a tangent (0,0,0,1),
-        // without a color opaque black, without UVs zero.
+        // without a color opaque white, without UVs zero.
 
         /// <summary>
         /// One surface of one part. Returns false without touching any output list when the
@@ -125,17 +125,17 @@ namespace UnityEngine
             // after 100 vertices get 100 zero normals first.
             if (s.N != null && !_hasN) { _hasN = true; for (int i = 0; i < bv; i++) _n.Add(default); }
             if (s.T != null && !_hasT) { _hasT = true; for (int i = 0; i < bv; i++) { _t.Add(0f); _t.Add(0f); _t.Add(0f); _t.Add(1f); } }
-            if (s.C != null && !_hasC) { _hasC = true; for (int i = 0; i < bv; i++) _c.Add(new Godot.Color(0f, 0f, 0f, 1f)); }
+            if (s.C != null && !_hasC) { _hasC = true; for (int i = 0; i < bv; i++) _c.Add(new Godot.Color(1f, 1f, 1f, 1f)); }
             if (s.UV != null && !_hasUV) { _hasUV = true; for (int i = 0; i < bv; i++) _uv.Add(default); }
             if (s.UV2 != null && !_hasUV2) { _hasUV2 = true; for (int i = 0; i < bv; i++) _uv2.Add(default); }
 
             var basis = xf.Basis;
-            // Positions take the full transform, including translation. Normals and tangents take
-            // only the basis.
+            // Positions take the full transform, including translation. Normals take the inverse
+            // transpose of the basis, and tangents take only the basis.
             for (int i = 0; i < sv; i++) _v.Add(xf * s.V[i]);
             if (_hasN)
             {
-                if (s.N != null) for (int i = 0; i < sv; i++) _n.Add(basis * s.N[i]);
+                if (s.N != null) { var nb = basis.Inverse().Transposed(); for (int i = 0; i < sv; i++) _n.Add(nb * s.N[i]); }
                 else for (int i = 0; i < sv; i++) _n.Add(default);
             }
             if (_hasT)
@@ -158,7 +158,7 @@ namespace UnityEngine
             {
                 // Colors and UVs do not depend on the transform and are copied unchanged.
                 if (s.C != null) _c.AddRange(s.C);
-                else for (int i = 0; i < sv; i++) _c.Add(new Godot.Color(0f, 0f, 0f, 1f));
+                else for (int i = 0; i < sv; i++) _c.Add(new Godot.Color(1f, 1f, 1f, 1f));
             }
             if (_hasUV)
             {
