@@ -28,6 +28,7 @@ namespace UnityEngine
         public static Func<bool> PointerUiActive = () => false;
         private static readonly Dictionary<Godot.MouseButton, KeyCode[]> _mouseHeld = new Dictionary<Godot.MouseButton, KeyCode[]>();
         private static readonly List<KeyCode> _tapRelease = new List<KeyCode>();
+        private static readonly List<KeyCode> _tapDue = new List<KeyCode>();
         // what each held pad control pressed, so the release gives the same keys back
         // even if a map change happened in between
         private static readonly Dictionary<(int device, Godot.JoyButton btn), KeyCode[]> _padHeld = new Dictionary<(int, Godot.JoyButton), KeyCode[]>();
@@ -287,19 +288,23 @@ namespace UnityEngine
             _mouseDeltaPending = default;
             _wheel = _wheelPending;
             _wheelPending = 0;
-            // The releases go after everything already queued, so each press is counted before its
-            // release.
-            foreach (var k in _tapRelease)
+            // Taps pressed in the previous frame are released now, before everything queued since,
+            // so a new tap of the same key is a new press; this frame's taps wait one frame so each
+            // press is held before its release.
+            for (int i = 0; i < _tapDue.Count; i++)
             {
-                _pending.Add((k, false));
+                _pending.Insert(i, (_tapDue[i], false));
             }
 
+            _tapDue.Clear();
+            _tapDue.AddRange(_tapRelease);
             _tapRelease.Clear();
         }
 
         private static void DevicesReleaseAll()
         {
             _mouseHeld.Clear();
+            _tapDue.Clear();
             _padHeld.Clear();
             _axisHeld.Clear();
             _triggerOn.Clear();
