@@ -55,6 +55,7 @@ namespace UnityEngine
             if (_allSet.Add(c))
             {
                 _all.Add(c);
+                _gridCount = -1;
             }
         }
         internal static void Unregister(Collider c)
