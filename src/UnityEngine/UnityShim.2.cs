@@ -166,7 +166,16 @@ namespace UnityEngine
         /// <summary>Shim projection; the bridge maps the world point to screen space.</summary>
         public Vector3 WorldToScreenPoint(Vector3 p) => IxnoDor.Bridge.WorldToScreen(this, p);
 
-        public Ray ScreenPointToRay(Vector3 p) => new(transform.position, transform.forward);
+        public Ray ScreenPointToRay(Vector3 p)
+        {
+            float nx = Screen.width > 0 ? 2f * p.x / Screen.width - 1f : 0f;
+            float ny = Screen.height > 0 ? 2f * p.y / Screen.height - 1f : 0f;
+            var t = transform;
+            if (orthographic)
+                return new(t.position + t.right * (nx * orthographicSize * aspect) + t.up * (ny * orthographicSize), t.forward);
+            float h = (float)Math.Tan(fieldOfView * Math.PI / 360.0);
+            return new(t.position, (t.forward + t.right * (nx * h * aspect) + t.up * (ny * h)).normalized);
+        }
 
         internal override void EngineAwake() => IxnoDor.Bridge.Track(this);
     }
