@@ -592,7 +592,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Many different models into one mesh, one surface per material and
+        /// Many different models into one mesh, one surface per model, material and
         /// tint, so a group of parts costs a draw call per material rather
         /// than one per part.
         /// </summary>
@@ -626,10 +626,10 @@ namespace UnityEngine
                 for (int s = 0; s < mesh.GetSurfaceCount(); s++)
                 {
                     var mat = mesh.SurfaceGetMaterial(s);
-                    // One surface per material per tint - named, or numbered
+                    // One surface per model, material and tint - named, or numbered
                     // when the file leaves the material nameless.
                     var key = ((mat != null && !string.IsNullOrEmpty(mat.ResourceName))
-                                ? mat.ResourceName : name + "#" + s) +
+                                ? name + "/" + mat.ResourceName : name + "#" + s) +
                         (tint == null ? "" : $"@{tint.Value.r:0.00},{tint.Value.g:0.00},{tint.Value.b:0.00}");
                     if (!slots.TryGetValue(key, out var slot))
                         slots[key] = slot = new MergeSlot
