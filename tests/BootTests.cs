@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Miririx.Tests
 {
-    /// <summary>Job 1: the game boots to the splash, quits cleanly at the close request, and guards against a crash.</summary>
+    /// <summary>The game boots to the splash, quits cleanly at the close request, and guards against a crash.</summary>
     public class BootTests
     {
         [Fact]

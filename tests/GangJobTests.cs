@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Miririx.Tests
 {
-    /// <summary>Job 33: a gang on the path out of the Evil Forest challenges the player, who pays it
+    /// <summary>A gang on the path out of the Evil Forest challenges the player, who pays it
     /// with G, or, having no gold, must fight it.</summary>
     public class GangJobTests
     {

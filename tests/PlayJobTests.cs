@@ -19,7 +19,7 @@ namespace Miririx.Tests
             Assert.True(run.Spoken.Contains(line), $"not spoken: \"{line}\"\n{run.Tail}");
     }
 
-    /// <summary>Job 22: the road to the castle, the first walk and a later one; job 34: the
+    /// <summary>The road to the castle, the first walk and a later one; the
     /// castle's quest notice.</summary>
     public class RoadJobTests
     {
@@ -54,7 +54,7 @@ namespace Miririx.Tests
             string castle = run.Output[run.Output.IndexOf("[QUEST] notice skipped")..];
             Assert.Equal(1, castle.Split('\n').Count(l => l.StartsWith("[TOLK] ") && l.Contains("Save and Quit. Save to Slot")));
             Assert.Contains("Returning to your game.", castle);
-            // The status bar's pointer (job 26), in play in the castle.
+            // The status bar's pointer, in play in the castle.
             Assert.Contains("[HUD] pointer on", castle);
             Assert.Contains("Pointer on. The buttons take clicks.", castle);
         }
@@ -70,7 +70,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 23 and 24: moving, turning and asking where one is, against the scene's
+    /// <summary>Moving, turning and asking where one is, against the scene's
     /// own colliders: the hedge blocks, the ray finds it, a bag's trigger is walked into.</summary>
     public class MovingJobTests
     {
@@ -102,7 +102,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 25, 26, 27 and 33 without a gang: the map, the status keys and the pause levels.</summary>
+    /// <summary>The map, the status keys and the pause levels, and G with no gang about.</summary>
     public class StatusJobTests
     {
         [Fact]
@@ -125,7 +125,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 28 and 29: save, quit to the menu, load; the slot file read back.</summary>
+    /// <summary>Save, quit to the menu, load; the slot file read back.</summary>
     public class SaveLoadJobTests
     {
         [Fact]
@@ -189,7 +189,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 30, 31 and 32: the weapon picker and quick keys, the supplies, swinging,
+    /// <summary>The weapon picker and quick keys, the supplies, swinging,
     /// shooting and throwing; and what each says when there is nothing to use.</summary>
     public class KitJobTests
     {

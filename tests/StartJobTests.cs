@@ -92,7 +92,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 2 to 5: the splash and the first-launch questions.</summary>
+    /// <summary>The splash and the first-launch questions.</summary>
     public class SplashJobTests
     {
         [Fact]
@@ -180,7 +180,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 6 to 10: the start menu.</summary>
+    /// <summary>The start menu.</summary>
     public class MenuJobTests
     {
         [Fact]
@@ -243,7 +243,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 11 to 16: the Options page.</summary>
+    /// <summary>The Options page.</summary>
     public class OptionsJobTests
     {
         [Fact]
@@ -314,7 +314,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Jobs 17 to 21, the F4 test of job 13, and -record: keys that work everywhere.</summary>
+    /// <summary>Keys that work everywhere, the ear model's F4 test, and -record.</summary>
     public class HotkeyJobTests
     {
         [Fact]

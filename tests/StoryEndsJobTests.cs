@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Miririx.Tests
 {
-    /// <summary>Job 37 as far as a script reaches it: the fork's way out is the one -forkway names.
+    /// <summary>The cave as far as a script reaches it: the fork's way out is the one -forkway names.
     /// The fork itself lies 300 m into a cave laid out at random (mouth, pits, thorns), past two lair
     /// guardians and two dragons that must be lulled with the found score; no developer key moves
     /// the player inside the cave, and a saved pose there is undone by the cave's own start.</summary>
@@ -71,7 +71,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 39's end in the demo, played by listening.</summary>
+    /// <summary>The end of the path out of the Evil Forest in the demo, played by listening.</summary>
     public class PathEndJobTests
     {
         [Fact]

@@ -34,7 +34,7 @@ namespace Miririx.Tests
         public static string Repeat(string keys, int times) => string.Join(";", Enumerable.Repeat(keys, times));
     }
 
-    /// <summary>Job 35: the castle, its treasures calling in their dungeons, the staircase.</summary>
+    /// <summary>The castle, its treasures calling in their dungeons, the staircase.</summary>
     public class CastleJobTests
     {
         [Fact]
@@ -53,7 +53,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 36: the forest hunt on a short clock, then Satinacus takes the player to the cave.</summary>
+    /// <summary>The forest hunt on a short clock, then Satinacus takes the player to the cave.</summary>
     public class ForestJobTests
     {
         [Fact]
@@ -73,7 +73,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 37: the cave under its cliff; its eight guards fall and the way in opens.</summary>
+    /// <summary>The cave under its cliff; its eight guards fall and the way in opens.</summary>
     public class CaveJobTests
     {
         [Fact]
@@ -88,7 +88,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 38 in the demo: the Evil Forest holds the player, the ghost ends the demo, and
+    /// <summary>In the demo, the Evil Forest holds the player, the ghost ends the demo, and
     /// the game goes back to the splash.</summary>
     public class EvilForestJobTests
     {
@@ -106,8 +106,8 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 39 in the demo: the path out of the Evil Forest with its two gangs; dying there
-    /// ends the demo with the upsell (job 43: death goes back to the splash).</summary>
+    /// <summary>In the demo, the path out of the Evil Forest with its two gangs; dying there
+    /// ends the demo with the upsell, and death goes back to the splash.</summary>
     public class PathJobTests
     {
         [Fact]
@@ -127,7 +127,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 40 as far as the demo lets it: a carry-over from the demo is kept, and the start
+    /// <summary>Continuing as far as the demo lets it: a carry-over from the demo is kept, and the start
     /// menu offers no "continue your journey" row, for the licence check says demo.</summary>
     public class ContinueJobTests
     {
@@ -145,7 +145,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 41: Miririx City, its parts, the bird and the gold, the clock that pulls the player
+    /// <summary>Miririx City, its parts, the bird and the gold, the clock that pulls the player
     /// to the battle; in the battle the places, the orders, the map and the march to the city.</summary>
     public class CityJobTests
     {
@@ -184,7 +184,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 42: the tower summit: the Boss, then Una, victory, the credits, and the start menu.</summary>
+    /// <summary>The tower summit: the Boss, then Una, victory, the credits, and the start menu.</summary>
     public class SummitJobTests
     {
         [Fact]
@@ -203,7 +203,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 44: the Spirits' Class from the start menu, a chapter stopped, and back to the menu.</summary>
+    /// <summary>The Spirits' Class from the start menu, a chapter stopped, and back to the menu.</summary>
     public class ClassroomJobTests
     {
         [Fact]

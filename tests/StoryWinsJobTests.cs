@@ -28,7 +28,7 @@ namespace Miririx.Tests
         public static readonly string IntoTheTower = "Shift+F1;wait 1;Up;wait 0.5;Up;wait 0.5;" + Story.Repeat("Down;wait 0.6;Up;wait 0.6", 25);
     }
 
-    /// <summary>Job 35's end: the elders' sword in the upper hall, refused while a treasure is left,
+    /// <summary>The castle's end: the elders' sword in the upper hall, refused while a treasure is left,
     /// then taken, and its magic carries the player to the forest.</summary>
     public class CastleHuntJobTests
     {
@@ -56,7 +56,7 @@ namespace Miririx.Tests
         }
     }
 
-    /// <summary>Job 41's end: the tower door stays barred while the enemy holds a place; once no place
+    /// <summary>The city's end: the tower door stays barred while the enemy holds a place; once no place
     /// is held, the ground battle is won and the door takes the player up the tower.</summary>
     public class BattleWinJobTests
     {
