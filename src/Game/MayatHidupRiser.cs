@@ -42,11 +42,11 @@ namespace PathwayToMiririx.Game
             float dist = Random.Range(30f, 40f);
             var at = player.transform.position
                    + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * dist;
-            float dark = 45f;
+            float maxFromCentre = 45f;
             var off = new Vector2(at.x, at.z);
             // The clamp pulls toward the world origin along the same bearing. Player at (40, 0,
             // 0), spot 35 m further out at (75, 0, 0): clamped to (45, 0, 0), 5 m from the player.
-            if (off.magnitude > dark) { off = off.normalized * dark; at = new Vector3(off.x, 0f, off.y); }
+            if (off.magnitude > maxFromCentre) { off = off.normalized * maxFromCentre; at = new Vector3(off.x, 0f, off.y); }
             at.y = 0f;
             var go = new GameObject("Enemy_MayatHidup");
             // A child of the riser, so it goes if the riser is destroyed.

@@ -373,9 +373,9 @@ public sealed class FlyingRock : MonoBehaviour
         a.spatialize = true;
         a.spatializePostEffects = false;
         PathwayToMiririx.Audio.SpatialSource.Ensure(a);
-        var k = scene.AddComponent<PathwayToMiririx.Audio.BoundAudioSource>();
-        k.Bus = "SFX";
-        k.SetBaseline(0.9f);
+        var bound = scene.AddComponent<PathwayToMiririx.Audio.BoundAudioSource>();
+        bound.Bus = "SFX";
+        bound.SetBaseline(0.9f);
         a.Play();
         Destroy(scene, 1f);
         Destroy(gameObject);
