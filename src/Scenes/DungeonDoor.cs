@@ -183,9 +183,9 @@ namespace PathwayToMiririx.Scenes
             src.spatialize = true;
             src.spatializePostEffects = false;
             // The far-end hint is low-passed: a distant finder is heard muffled.
-            var ex = host.AddComponent<AudioLowPassFilter>();
-            ex.cutoffFrequency = FAR_LOWPASS;
-            ex.lowpassResonanceQ = 1f;
+            var lowPass = host.AddComponent<AudioLowPassFilter>();
+            lowPass.cutoffFrequency = FAR_LOWPASS;
+            lowPass.lowpassResonanceQ = 1f;
             SourceGain.Add(src, FAR_GAIN_DB);
             SpatialSource.Ensure(src);
             var bound = host.AddComponent<BoundAudioSource>();

@@ -458,10 +458,10 @@ namespace PathwayToMiririx.Scenes
                     look.material = m;
                     look.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     // Thin and of varied length; the width is used for both horizontal axes.
-                    var tip2 = ice.AddComponent<IcicleGrow>();
-                    tip2.Full = new Vector3(R(0.03f, 0.07f), R(0.25f, 0.85f), 0f);
+                    var grow = ice.AddComponent<IcicleGrow>();
+                    grow.Full = new Vector3(R(0.03f, 0.07f), R(0.25f, 0.85f), 0f);
                     // The width is copied to z so each icicle is round in section.
-                    tip2.Full.z = tip2.Full.x;
+                    grow.Full.z = grow.Full.x;
                     spikes++;
                 }
             }

@@ -455,8 +455,8 @@ namespace PathwayToMiririx.Scenes
             spawner.Initialize(treePositions, SCENE_HALF_EXTENT);
 
             // Catch up with anything the gatherer placed before the spawner hooked in.
-            foreach ((Vector3 pos, string name, bool invest) in gather.SpawnedItems)
-                spawner.OnItemSpawned(pos, name, invest);
+            foreach ((Vector3 pos, string label, bool isMagical) in gather.SpawnedItems)
+                spawner.OnItemSpawned(pos, label, isMagical);
         }
 
         private void BuildEdgeCliffs()
