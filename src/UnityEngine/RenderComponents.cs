@@ -336,7 +336,7 @@ namespace UnityEngine
 
         public struct MainModule
         {
-            private readonly Data d; private bool bqv;
+            private readonly Data d; private bool _prewarm;
             internal MainModule(Data d) { this.d = d; }
             public float duration { get => d.duration; set { d.duration = value; d.version++; } }
             public bool loop { get => d.loop; set { d.loop = value; d.version++; } }
@@ -363,7 +363,7 @@ namespace UnityEngine
             public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set { d.scalingMode = value; d.version++; } }
             /// <summary>Unity prewarm: start as if the system had already been running.
             /// Stored on this module handle only.</summary>
-            public bool prewarm { readonly get => bqv; set => bqv = value; }
+            public bool prewarm { readonly get => _prewarm; set => _prewarm = value; }
         }
         public struct EmissionModule
         {
@@ -379,7 +379,7 @@ namespace UnityEngine
 
         public struct ShapeModule
         {
-            private readonly Data d; private Vector3 bqw, bqx;
+            private readonly Data d; private Vector3 _position, _rotation;
             internal ShapeModule(Data d) { this.d = d; }
             public bool enabled { get => d.shapeEnabled; set { d.shapeEnabled = value; d.version++; } }
             public ParticleSystemShapeType shapeType { get => d.shapeType; set { d.shapeType = value; d.version++; } }
@@ -391,8 +391,8 @@ namespace UnityEngine
             /// Position and rotation live on this handle, so a fresh read of shape returns zero
             /// vectors.
             /// </summary>
-            public Vector3 position { readonly get => bqw; set => bqw = value; }
-            public Vector3 rotation { readonly get => bqx; set => bqx = value; }
+            public Vector3 position { readonly get => _position; set => _position = value; }
+            public Vector3 rotation { readonly get => _rotation; set => _rotation = value; }
             }
         public struct ColorOverLifetimeModule
         {
@@ -435,7 +435,7 @@ namespace UnityEngine
         }
         public struct NoiseModule
         {
-            private readonly Data d; private MinMaxCurve bqy; private int bqz;
+            private readonly Data d; private MinMaxCurve _scrollSpeed; private int _octaveCount;
             internal NoiseModule(Data d) { this.d = d; }
             public bool enabled { get => d.noiseEnabled; set { d.noiseEnabled = value; d.version++; } }
             /// <summary>
@@ -447,9 +447,9 @@ namespace UnityEngine
             /// Scroll speed and octave count live on this handle only and reset when shape data is
             /// fetched again through noise.
             /// </summary>
-            public MinMaxCurve scrollSpeed { readonly get => bqy; set => bqy = value; }
+            public MinMaxCurve scrollSpeed { readonly get => _scrollSpeed; set => _scrollSpeed = value; }
             public float strengthMultiplier { get => d.noiseStrength; set { d.noiseStrength = value; d.version++; } }
-            public int octaveCount { readonly get => bqz; set => bqz = value; }
+            public int octaveCount { readonly get => _octaveCount; set => _octaveCount = value; }
             public float frequency { get => d.noiseFrequency; set { d.noiseFrequency = value; d.version++; } }
         }
     }
