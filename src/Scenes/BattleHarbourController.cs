@@ -274,9 +274,9 @@ namespace PathwayToMiririx.Scenes
             PlaceSound.Loop(ctr, "LighthouseFire", ZoneKit.Clip("Audio/Ambiance/Battle/Fire_Crackle"),
                 new Vector3(BREAK_X, 25, -88), 0.6f, 10f, 260f, "SFX");
             // One clip is loaded once and shared by all three warehouse loops.
-            var lwClip = ZoneKit.Clip("Audio/Ambiance/Battle/Granary_Creak");
+            var creakClip = ZoneKit.Clip("Audio/Ambiance/Battle/Granary_Creak");
             foreach (var w in new[] { new Vector3(-38, 1.5f, 21), new Vector3(38, 1.5f, 21), new Vector3(-23, 1.5f, 80) })
-                PlaceSound.Loop(ctr, "WarehouseCreak", lwClip, w, 0.35f, 3f, 70f, "SFX");
+                PlaceSound.Loop(ctr, "WarehouseCreak", creakClip, w, 0.35f, 3f, 70f, "SFX");
         }
     }
 

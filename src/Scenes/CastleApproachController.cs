@@ -1271,9 +1271,9 @@ namespace PathwayToMiririx.Scenes
                 for (int k = 0; k < layers; k++)
                     for (int d = 0; d < 4; d++)
                     {
-                        float py = d * 90f;
-                        Vector3 into = Quaternion.Euler(0f, py, 0f) * new Vector3(0f, 0f, -wu * 0.5f);
-                        ranks.Add(new Models.Placement(new Vector3(cx, k * hu, WALL_Z + wu * 0.5f) + into, py, Vector3.one));
+                        float yaw = d * 90f;
+                        Vector3 into = Quaternion.Euler(0f, yaw, 0f) * new Vector3(0f, 0f, -wu * 0.5f);
+                        ranks.Add(new Models.Placement(new Vector3(cx, k * hu, WALL_Z + wu * 0.5f) + into, yaw, Vector3.one));
                     }
             }
             Models.BatchChunked("ModularStoneWall", castle, ranks, CLIMB_FROM, StoneTint);
@@ -1388,7 +1388,7 @@ namespace PathwayToMiririx.Scenes
         {
             Transform patches = new GameObject("RoadPatches").transform;
             patches.SetParent(root, false);
-            int s = 0, m = 0, r = 0;
+            int leaves = 0, m = 0, r = 0;
             // One patch every 6 to 14 m, from 8 to 14 m in, up to 8 m short of the gate.
             for (float z = 8f + Random.Range(0f, 6f); z < ROAD - 8f; z += Random.Range(6f, 14f))
             {
@@ -1398,10 +1398,10 @@ namespace PathwayToMiririx.Scenes
                 Color col = st == SurfaceType.Mud ? new Color(0.18f, 0.13f, 0.08f)
                     : st == SurfaceType.DeadLeaves ? new Color(0.32f, 0.22f, 0.10f) : new Color(0.4f, 0.38f, 0.35f);
                 float w = Random.Range(1.2f, 2.2f);
-                if (st == SurfaceType.DeadLeaves) s++; else if (st == SurfaceType.Mud) m++; else r++;
+                if (st == SurfaceType.DeadLeaves) leaves++; else if (st == SurfaceType.Mud) m++; else r++;
                 GroundSurface.CreatePatch(patches, "Road" + st, new Vector3(Random.Range(-1f, 1f), 0f, z), w, col, st);
             }
-            Debug.Log($"[APPROACH] road patches: {s} leaves, {m} mud, {r} rocks");
+            Debug.Log($"[APPROACH] road patches: {leaves} leaves, {m} mud, {r} rocks");
         }
 
         /// <summary>Five bags of gold beside each way, each calling with a coin sound until taken.</summary>

@@ -233,8 +233,8 @@ namespace PathwayToMiririx.Scenes
             // so "40.5" reads the same whatever the system locale.
             if (ai >= 0 && ai + 1 < args.Length &&
                 float.TryParse(args[ai + 1], System.Globalization.NumberStyles.Float,
-                               System.Globalization.CultureInfo.InvariantCulture, out float dart))
-                StartCoroutine(TestArrive(dart));
+                               System.Globalization.CultureInfo.InvariantCulture, out float seconds))
+                StartCoroutine(TestArrive(seconds));
 
             Debug.Log($"[CASTLE] pace {GamePace.Name(GamePace.Current)}: rat {CastlePace.Pick(4.3f, 4.9f, 5.6f)} m/s");
 

@@ -480,8 +480,8 @@ namespace PathwayToMiririx.Scenes
             var go = new GameObject("TrapdoorFall");
             go.transform.position = _player.position;
             var src = go.AddComponent<AudioSource>();
-            var boy = Resources.Load<AudioClip>("Audio/SFX/Castle/Trapdoor_Fall");
-            src.clip = boy != null ? boy : MakeFallClip();
+            var fallSample = Resources.Load<AudioClip>("Audio/SFX/Castle/Trapdoor_Fall");
+            src.clip = fallSample != null ? fallSample : MakeFallClip();
             src.playOnAwake = false;
             src.spatialBlend = 0f;   // the player's own ears
             var bound = go.AddComponent<BoundAudioSource>();
@@ -492,7 +492,7 @@ namespace PathwayToMiririx.Scenes
             Destroy(go, src.clip.length + 0.5f);
             // A missing sample uses the synthesised 2.4 s clip, so death comes at 0.7 × 2.4 = 1.68
             // s, followed by the demise cry.
-            StartCoroutine(DieAfter(boy != null ? 3.7f : src.clip.length * 0.7f, cry: boy == null));
+            StartCoroutine(DieAfter(fallSample != null ? 3.7f : src.clip.length * 0.7f, cry: fallSample == null));
         }
 
         /// <summary>
