@@ -28,9 +28,9 @@ namespace PathwayToMiririx.Scenes
 			// Offsets are body-local, with x across and z toward the head. Each is jittered by up
 			// to 0.06, turned to the body's yaw, then scaled by size only, not by LIFE.
 			var at = body.rot * new Vector3(x + Random.Range(-0.06f, 0.06f), 0, z + Random.Range(-0.06f, 0.06f)) * body.size;
-			var n2 = Models.Spawn(model, body.parent, body.at + at, body.yaw + turn + Random.Range(-15f, 15f), body.s, body.tint);
+			var piece = Models.Spawn(model, body.parent, body.at + at, body.yaw + turn + Random.Range(-15f, 15f), body.s, body.tint);
 			// Skipped pieces and failed spawns are not counted.
-			if (n2 != null) body.n++;
+			if (piece != null) body.n++;
 		}
 
 		/// <summary>

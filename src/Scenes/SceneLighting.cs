@@ -597,13 +597,13 @@ public sealed class SickeningPulseLight : MonoBehaviour {
             return;
         }
 
-        float la = _elapsed - _releasedAt;
-        if (la >= FadeOutDuration) {
+        float sinceRelease = _elapsed - _releasedAt;
+        if (sinceRelease >= FadeOutDuration) {
             // Destroys the whole pulse object, child chord included, 3 s after release.
             Destroy(gameObject);
             return;
         }
-        _light.intensity = Mathf.Lerp(PeakIntensity, 0f, la / FadeOutDuration);
+        _light.intensity = Mathf.Lerp(PeakIntensity, 0f, sinceRelease / FadeOutDuration);
     }
 }
 

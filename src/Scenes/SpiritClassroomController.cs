@@ -69,7 +69,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
     /// <summary>
     /// This list holds only the spirits, in seating and menu order; the Jin is kept apart in _jin.
     /// </summary>
-    private readonly List<Teacher> _t = [];
+    private readonly List<Teacher> _spirits = [];
     /// <summary>
     /// This cache is static, so clips outlive the scene and the reverb is worked out once per name.
     /// A missing clip is stored as null, so it is not looked up again but warns on every use.
@@ -183,8 +183,8 @@ public sealed class SpiritClassroomController : MonoBehaviour
             _bagCall.dopplerLevel = 0;
             _bagCall.spatialize = true;
             _bagCall.spatializePostEffects = false;
-            var bab = _bag.AddComponent<Audio.BoundAudioSource>();
-            bab.Bus = "SFX"; bab.SetBaseline(0.8f);
+            var bagBound = _bag.AddComponent<Audio.BoundAudioSource>();
+            bagBound.Bus = "SFX"; bagBound.SetBaseline(0.8f);
             _bagCall.volume = 0.8f;
             Audio.SpatialSource.Ensure(_bagCall);
             _bagCall.Play();
@@ -468,7 +468,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
             Shape(PrimitiveType.Cube, h, new Vector3(x0, 0.036f, -0.085f), new Vector3(0.2f, 0.012f, 0.026f), Quaternion.identity, key); // space bar
         }
         // Game controller (pad): dark wide body, two grips, two sticks, a d-pad and four buttons.
-        var ptColors = new Color(0.75f, 0.12f, 0.1f);
+        var red = new Color(0.75f, 0.12f, 0.1f);
         Keyboard(Holder(Controls.Keyboard), 0f);
         var pad = Holder(Controls.GameController);
         Shape(PrimitiveType.Cube, pad, new Vector3(0, 0.035f, 0), new Vector3(0.26f, 0.05f, 0.12f), Quaternion.identity, dark);
@@ -484,13 +484,13 @@ public sealed class SpiritClassroomController : MonoBehaviour
             Shape(PrimitiveType.Sphere, pad,
                   new Vector3(0.13f + (i == 1 ? 0.025f : i == 0 ? -0.025f : 0f),
                               0.068f, 0.02f + (i == 3 ? 0.025f : i == 2 ? -0.025f : 0f)),
-                  Vector3.one * 0.022f, Quaternion.identity, i == 0 ? ptColors : key);
+                  Vector3.one * 0.022f, Quaternion.identity, i == 0 ? red : key);
         // Joystick: a square base with a lever, a round top and a button.
         var joy = Holder(Controls.Joystick);
         Shape(PrimitiveType.Cube, joy, new Vector3(0, 0.025f, 0), new Vector3(0.24f, 0.05f, 0.24f), Quaternion.identity, dark);
         Shape(PrimitiveType.Cylinder, joy, new Vector3(0, 0.15f, 0), new Vector3(0.03f, 0.1f, 0.03f), Quaternion.Euler(-8f, 0, 6f), key);
-        Shape(PrimitiveType.Sphere, joy, new Vector3(0.012f, 0.26f, -0.015f), Vector3.one * 0.07f, Quaternion.identity, ptColors);
-        Shape(PrimitiveType.Cylinder, joy, new Vector3(-0.08f, 0.055f, -0.08f), new Vector3(0.04f, 0.008f, 0.04f), Quaternion.identity, ptColors);
+        Shape(PrimitiveType.Sphere, joy, new Vector3(0.012f, 0.26f, -0.015f), Vector3.one * 0.07f, Quaternion.identity, red);
+        Shape(PrimitiveType.Cylinder, joy, new Vector3(-0.08f, 0.055f, -0.08f), new Vector3(0.04f, 0.008f, 0.04f), Quaternion.identity, red);
         // Mouse + keyboard: a keyboard with a mouse beside it - the PC setup.
         var pckb = Holder(Controls.Mouse);
         // The keyboard is shifted left so that it spans -0.38 to 0.12 and leaves room for the
@@ -737,9 +737,9 @@ public sealed class SpiritClassroomController : MonoBehaviour
             "W opens your weapons. C opens your supplies: eat, drink, heal. U tells you everything you carry. " +
             "Tab, your score. L, your energy. Learn them. I will not say them twice.",
             "And when we spirits talk too much... a quick tap of Ctrl on its own silences every voice. Even mine.");
-        // The Jin is taken back out of _t, which holds only the spirits that appear, creak and get
+        // The Jin is taken back out of _spirits, which holds only the spirits that appear, creak and get
         // a lesson menu entry.
-        _t.Remove(_jin);
+        _spirits.Remove(_jin);
         // The spirits get default seats here; the loop at the end of this method places them.
         var pon = Add("The Pontianak", "Pontianak", "The Pontianak: how to kill her", KeyCode.P, 1.1f, default,
             "First, press W, and take the hammer and nails in your hand. One hammer, one nail. That is all you get for me.",
@@ -786,7 +786,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
             "Never look up. My legs stand either side of the path. Walk between them... and down you go. " +
             "Walk round me, head low, and I let you pass.");
         // Their seats: two rows, one each side of the room.
-        _t.Remove(_jin);
+        _spirits.Remove(_jin);
         var rows = new List<Teacher> { pon, lang, raya, bot, pen, pol, baj, jem, pon2, gal };
         for (var i = 0; i < rows.Count; i++)
         {
@@ -805,7 +805,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
                         Vector3 seat, params string[] lines)
     {
         var t = new Teacher { Name = name, Model = model, Chapter = chapter, Key = key, Pitch = pitch, Seat = seat, Lines = lines };
-        _t.Add(t);
+        _spirits.Add(t);
         return t;
     }
 
@@ -830,7 +830,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
         yield return Line(_jin, "Sit, child.");
         Sound("Seat_Child_", takes: 4, ChildSeat, 1f, 0.9f);
         yield return new WaitForSeconds(1.4f);
-        foreach (var t in _t)
+        foreach (var t in _spirits)
         {
             Appear(t);
             yield return new WaitForSeconds(0.35f);
@@ -867,9 +867,9 @@ public sealed class SpiritClassroomController : MonoBehaviour
         {
             // The next creak comes in 3.5 to 9.5 s.
             _nextFidget = Time.time + 3.5f + UnityEngine.Random.value * 6f;
-            // Range's upper bound is exclusive, so any spirit can be picked. The Jin is not in _t,
+            // Range's upper bound is exclusive, so any spirit can be picked. The Jin is not in _spirits,
             // so he never creaks.
-            var spirit = _t[UnityEngine.Random.Range(0, _t.Count)];
+            var spirit = _spirits[UnityEngine.Random.Range(0, _spirits.Count)];
             if (spirit != _speaking)                       // restless: creaking on the bone seat
                 Sound("Restless_Creak_", takes: 6, spirit.Seat, spirit.Pitch * (0.9f + UnityEngine.Random.value * 0.2f), 0.55f);
         }
@@ -895,9 +895,9 @@ public sealed class SpiritClassroomController : MonoBehaviour
             AccessibleMenu.Item.Make("ch5", "Chapter 5. The village penunggu: the village chase", KeyCode.Alpha5),
             AccessibleMenu.Item.Make("ch6", "Chapter 6. The Pontianak: the cave", KeyCode.Alpha6),
         };
-        // The spirit entries follow the six chapters in _t order, and their ids are their Model
+        // The spirit entries follow the six chapters in _spirits order, and their ids are their Model
         // names.
-        foreach (var t in _t) items.Add(AccessibleMenu.Item.Make(t.Model, t.Chapter, t.Key));
+        foreach (var t in _spirits) items.Add(AccessibleMenu.Item.Make(t.Model, t.Chapter, t.Key));
         items.Add(AccessibleMenu.Item.Make("jin_last", "The Jin: the last lesson, how to beat him", KeyCode.Z));
         items.Add(AccessibleMenu.Item.Make("dismiss", "Leave the class", KeyCode.X));
         _menu.Configure("The Spirits' Class", "Choose a lesson", items);
@@ -921,7 +921,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
             _lesson = StartCoroutine(Lesson(_jin, new[] { "And now... the lesson you came for. How to beat ME. Take the wand in your hand. When my lamp sings, strike it. Smash it, and I am nothing but smoke... But you will not. No one ever has." }));
             return;
         }
-        var t = id == _jin.Model ? _jin : _t.Find(x => x.Model == id);
+        var t = id == _jin.Model ? _jin : _spirits.Find(x => x.Model == id);
         if (t != null) _lesson = StartCoroutine(Lesson(t, t == _jin ? _jin.Lines[1..] : t.Lines));
     }
 
@@ -942,13 +942,13 @@ public sealed class SpiritClassroomController : MonoBehaviour
     private IEnumerator Chapter(int n)
     {
         var speaker = n <= 3 ? _jin
-            : n == 4 ? _t.Find(x => x.Model == "Toyol")
-            : n == 6 ? _t.Find(x => x.Model == "Pontianak")
+            : n == 4 ? _spirits.Find(x => x.Model == "Toyol")
+            : n == 6 ? _spirits.Find(x => x.Model == "Pontianak")
             : null;
         if (n == 5)
         {
             // The penunggu is raised the first time chapter 5 is chosen and kept for later. It is
-            // not in _t, so it never creaks.
+            // not in _spirits, so it never creaks.
             if (_penunggu == null)
             {
                 _penunggu = new Teacher { Name = "The village penunggu", Model = "Penunggu",
@@ -1095,16 +1095,16 @@ public sealed class SpiritClassroomController : MonoBehaviour
     private static void Sound(string prefix, int takes, Vector3 at, float pitch, float volume)
     {
         // Random.Range with ints excludes the top, so the take is 1 to takes.
-        var n = prefix + UnityEngine.Random.Range(1, takes + 1);
-        if (!_clips.TryGetValue(n, out var clip))
+        var name = prefix + UnityEngine.Random.Range(1, takes + 1);
+        if (!_clips.TryGetValue(name, out var clip))
         {
-            clip = Resources.Load<AudioClip>("Audio/SFX/Classroom/" + n);
+            clip = Resources.Load<AudioClip>("Audio/SFX/Classroom/" + name);
             // Dry takes gain room reverberation for their place.
             if (clip != null) clip = Audio.ClipReverb.With(clip, 0.45f, 2.2f);
-            _clips[n] = clip;
+            _clips[name] = clip;
         }
-        if (clip == null) { Debug.LogWarning($"[CLASSROOM] missing {n}"); return; }
-        var host = new GameObject(n);
+        if (clip == null) { Debug.LogWarning($"[CLASSROOM] missing {name}"); return; }
+        var host = new GameObject(name);
         host.transform.position = at + Vector3.up * 0.5f;
         var src = host.AddComponent<AudioSource>();
         src.clip = clip; src.playOnAwake = false; src.spatialBlend = 1; src.pitch = pitch;
@@ -1123,6 +1123,6 @@ public sealed class SpiritClassroomController : MonoBehaviour
         // A 1.2 s take at pitch 0.6 plays for 2 s and is gone at 2.5 s. The 0.1 floor keeps a zero
         // pitch from dividing by zero.
         Object.Destroy(host, (clip.length / Mathf.Max(0.1f, pitch)) + 0.5f);
-        Debug.Log($"[CLASSROOM] sound {n} at {at}");
+        Debug.Log($"[CLASSROOM] sound {name} at {at}");
     }
 }
