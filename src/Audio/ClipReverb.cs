@@ -39,16 +39,16 @@ namespace PathwayToMiririx.Audio
             // (in samples at 44.1k), scaled to the clip's rate. Cheap, no FFT.
             float s = hz / 44100f;
             int[] combN = { 1116, 1188, 1277, 1356 };
-            int[] aapN = { 556, 441 };
+            int[] allpassN = { 556, 441 };
             var comb = new float[4][];
             var combI = new int[4];
             var combLP = new float[4];
             // At 48 kHz the 1116-sample comb becomes 1215 samples. Max(1, …) keeps every buffer
             // non-empty, so the modulo step never divides by zero.
             for (int i = 0; i < 4; i++) { comb[i] = new float[Mathf.Max(1, Mathf.RoundToInt(combN[i] * s))]; }
-            var aap = new float[2][];
-            var aapI = new int[2];
-            for (int i = 0; i < 2; i++) { aap[i] = new float[Mathf.Max(1, Mathf.RoundToInt(aapN[i] * s))]; }
+            var allpass = new float[2][];
+            var allpassI = new int[2];
+            for (int i = 0; i < 2; i++) { allpass[i] = new float[Mathf.Max(1, Mathf.RoundToInt(allpassN[i] * s))]; }
 
             for (int i = 0; i < total; i++)
             {
@@ -71,9 +71,9 @@ namespace PathwayToMiririx.Audio
                 // Series all-passes: smear without colouring, giving density instead of echoes.
                 for (int k = 0; k < 2; k++)
                 {
-                    float[] buf = aap[k]; int j = aapI[k]; float bufo = buf[j], o = bufo - sum;
+                    float[] buf = allpass[k]; int j = allpassI[k]; float bufo = buf[j], o = bufo - sum;
                     buf[j] = sum + bufo * 0.5f; sum = o; // g = 0.5
-                    aapI[k] = (j + 1) % buf.Length;
+                    allpassI[k] = (j + 1) % buf.Length;
                 }
 
                 for (int c = 0; c < ch; c++)

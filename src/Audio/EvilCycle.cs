@@ -33,10 +33,10 @@ namespace PathwayToMiririx.Audio
                 // The cycle length is only reported in the log.
                 _cycle = Bed.clip.length;
                 Bed.time = 0f;
-                var was = Bed.GetComponent<BoundAudioSource>();
+                var bound = Bed.GetComponent<BoundAudioSource>();
                 // Zeroed here, so Update can't read the bed's target from its baseline and uses
                 // GallowBedVolume instead.
-                if (was != null) was.SetBaseline(0f);   // silence until FADE_IN has faded it up
+                if (bound != null) bound.SetBaseline(0f);   // silence until FADE_IN has faded it up
                 Bed.PlayScheduled(_t0 + BED_LAG);
             }
             if (Tension != null)

@@ -52,9 +52,9 @@ namespace PathwayToMiririx.Audio
             src.minDistance = 2f; src.maxDistance = 30f;
             src.dopplerLevel = 0f;
             src.spatialize = true; src.spatializePostEffects = false;
-            var id = go.AddComponent<BoundAudioSource>();
-            id.Bus = "Environment";
-            id.SetBaseline(VOLUME * _gain);
+            var bound = go.AddComponent<BoundAudioSource>();
+            bound.Bus = "Environment";
+            bound.SetBaseline(VOLUME * _gain);
             var voice = SpatialSource.Ensure(src);
             if (voice != null) voice.ReverbSend = true;
 

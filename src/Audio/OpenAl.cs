@@ -347,17 +347,17 @@ namespace PathwayToMiririx.Audio
             if (_scratch.Length < frames * oc) _scratch = new float[frames * oc];
             AudioWatchdog.Mark("render: waiting for OpenAl.Lock");
             long renderStart = AudioPerf.Now();
-            long albacc = 0;
+            long locked = 0;
             lock (Lock)
             {
                 // Shutdown may run between the first Ready check and taking the lock; checking
                 // again inside keeps alcRenderSamplesSOFT off a closed device.
                 if (!Ready) return;
-                albacc = AudioPerf.Now();
+                locked = AudioPerf.Now();
                 AudioWatchdog.Mark("render: in alcRenderSamplesSOFT");
                 alcRenderSamplesSOFT(_device, _scratch, frames);
             }
-            AudioPerf.Render(renderStart, albacc, AudioPerf.Now(), frames);
+            AudioPerf.Render(renderStart, locked, AudioPerf.Now(), frames);
             if (AudioPerf.On && oc == 2) AudioPerf.Output(_scratch, frames * 2);
             AudioWatchdog.Mark("render: done");
             // Fold ours into Unity's mix. A matching layout or stereo adds

@@ -207,8 +207,8 @@ namespace PathwayToMiririx.Audio
                     double l0 = 0, r0 = 0;
                     for (int i = 0; i < frames; i++)
                     {
-                        float qa = data[i * 2], qb = data[i * 2 + 1];
-                        l0 += qa * qa; r0 += qb * qb;
+                        float l = data[i * 2], r = data[i * 2 + 1];
+                        l0 += l * l; r0 += r * r;
                     }
                     double lRms = Math.Sqrt(l0 / frames), rRms = Math.Sqrt(r0 / frames);
                     // quadrature mean over arithmetic mean: a balanced pair gives ratio 1
@@ -319,25 +319,24 @@ namespace PathwayToMiririx.Audio
                 {
                     AudioWatchdog.Mark("voice OnDestroy: deleting sources");
                     if (!OpenAl.Ready) return;
-                    uint[] canned = { _main, _echo };
+                    uint[] sources = { _main, _echo };
                     for (int i = 0; i < 2; i++)
                     {
-                        OpenAl.alSourceStop(canned[i]);
+                        OpenAl.alSourceStop(sources[i]);
                         // Once stopped, every queued buffer counts as processed, so unqueue them
                         // into the free list and delete them with the others below.
                         Queue<uint> freeList = i == 0 ? _freeMain : _freeEcho;
-                        OpenAl.alGetSourcei(canned[i], OpenAl.AL_BUFFERS_PROCESSED, out int done);
+                        OpenAl.alGetSourcei(sources[i], OpenAl.AL_BUFFERS_PROCESSED, out int done);
                         while (done > 0)
                         {
                             int n = Math.Min(done, _unq.Length);
-                            OpenAl.alSourceUnqueueBuffers(canned[i], n, _unq);
+                            OpenAl.alSourceUnqueueBuffers(sources[i], n, _unq);
                             for (int k = 0; k < n; k++) freeList.Enqueue(_unq[k]);
                             done -= n;
                         }
-                        OpenAl.alSourcei(canned[i], OpenAl.AL_BUFFER, OpenAl.AL_NONE);
+                        OpenAl.alSourcei(sources[i], OpenAl.AL_BUFFER, OpenAl.AL_NONE);
                     }
-                    uint[] src = { _main, _echo };
-                    OpenAl.alDeleteSources(2, src);
+                    OpenAl.alDeleteSources(2, sources);
                     uint[] filt = { _mainFilter, _echoFilter };
                     OpenAl.alDeleteFilters(2, filt);
                     var all = new List<uint>(_freeMain);

@@ -70,7 +70,7 @@ namespace PathwayToMiririx.Game
                 float t  = i / 44100f;
                 // Fast rise, slow fall: the envelope peaks near 0.28 s at about 0.55 and is down
                 // to about 0.25 at 1 s.
-                float bt = Mathf.Exp(-1.4f * t) * (1f - Mathf.Exp(-6f * t));
+                float env = Mathf.Exp(-1.4f * t) * (1f - Mathf.Exp(-6f * t));
                 float thump = Mathf.Sin(2f * Mathf.PI * 55f * t) * 0.35f;
                 float saw   = (2f * ((80f * t) % 1f) - 1f) * 0.25f;
                 // Breath noise starts at 1 s and decays. It is random, so each generated clip
@@ -78,7 +78,7 @@ namespace PathwayToMiririx.Game
                 float air = t > 1f ? (Random.Range(-1f, 1f)) * Mathf.Exp(-5f * (t - 1f)) * 0.4f : 0f;
                 // The layer peaks add up to 1.0 and the envelope stays under 0.55, so with 0.6
                 // every sample stays well inside -1..1.
-                s[i] = (thump + saw + air) * bt * 0.6f;
+                s[i] = (thump + saw + air) * env * 0.6f;
             }
             var clip = AudioClip.Create("ApeGrunt", n, 1, 44100, false);
             clip.SetData(s, 0); return clip;
