@@ -144,22 +144,22 @@ namespace PathwayToMiririx.Game
                 ring.GetComponent<MeshRenderer>().material.color = brown;
             }
             // The stopper in the mouth.
-            var conus = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-            Object.Destroy(conus.GetComponent<Collider>());
-            conus.transform.SetParent(body.transform, false);
+            var stopper = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            Object.Destroy(stopper.GetComponent<Collider>());
+            stopper.transform.SetParent(body.transform, false);
             // At 1.25 in body space, just past the body's top at 1.0, it sits in the mouth.
-            conus.transform.localPosition = new Vector3(0f, 1.25f, 0f);
-            conus.transform.localScale = new Vector3(0.42f, 0.3f, 0.42f);
-            Glassy(conus, glass);
+            stopper.transform.localPosition = new Vector3(0f, 1.25f, 0f);
+            stopper.transform.localScale = new Vector3(0.42f, 0.3f, 0.42f);
+            Glassy(stopper, glass);
             var neck = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             Object.Destroy(neck.GetComponent<Collider>());
-            neck.transform.SetParent(conus.transform, false);
+            neck.transform.SetParent(stopper.transform, false);
             neck.transform.localPosition = new Vector3(0f, -0.3f, 0f);
             neck.transform.localScale = new Vector3(1.12f, 0.35f, 1.12f);
             neck.GetComponent<MeshRenderer>().material.color = new Color(0.55f, 0.45f, 0.3f);
             var capRing = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             Object.Destroy(capRing.GetComponent<Collider>());
-            capRing.transform.SetParent(conus.transform, false);
+            capRing.transform.SetParent(stopper.transform, false);
             capRing.transform.localPosition = new Vector3(0f, 1.2f, 0f);
             capRing.transform.localScale = new Vector3(0.9f, 0.5f, 0.9f);
             capRing.GetComponent<MeshRenderer>().material.color = new Color(0.62f, 0.45f, 0.26f);

@@ -313,11 +313,11 @@ namespace PathwayToMiririx.Game
                 case Substate.Fleeing:
                     // Departing (PAY) or scattered: run off; scattered ones leave the world once far enough
                     if (_scattered && dist > SCATTER_ESCAPE_RANGE) { Destroy(gameObject); return; }
-                    var ff = transform.position - _playerT.position; ff.y = 0;
+                    var away = transform.position - _playerT.position; away.y = 0;
                     // Falls back to world forward when you and the member coincide. The target
                     // sits 4 m ahead and is recomputed every tick, so the run never stops.
-                    if (ff.sqrMagnitude < 0.001f) ff = Vector3.forward;
-                    MoveToward(transform.position + ff.normalized * 4f);
+                    if (away.sqrMagnitude < 0.001f) away = Vector3.forward;
+                    MoveToward(transform.position + away.normalized * 4f);
                     break;
                 case Substate.Hostile:
                     // Nothing moves or attacks during a wind-up or a stumble. Beyond the leash

@@ -639,17 +639,17 @@ namespace PathwayToMiririx.Game
             if (_cracks == null)
             {
                 // any number of numbered slots on disk counts
-                var gc = new List<AudioClip>();
+                var cracks = new List<AudioClip>();
                 // Loads numbered clips until the first missing one. The list is cached, including
                 // the synthesized fallback, so the disk is searched only once.
                 for (int i = 1; ; i++)
                 {
                     var one = Resources.Load<AudioClip>($"Audio/SFX/Canopy/Branch_Crack_{i}");
                     if (one == null) break;
-                    gc.Add(one);
+                    cracks.Add(one);
                 }
-                if (gc.Count == 0) gc.Add(MakeCrack());
-                _cracks = gc.ToArray();
+                if (cracks.Count == 0) cracks.Add(MakeCrack());
+                _cracks = cracks.ToArray();
             }
             return _cracks[UnityEngine.Random.Range(0, _cracks.Length)];
         }

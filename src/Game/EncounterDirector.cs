@@ -388,7 +388,7 @@ public sealed class EncounterDirector : MonoBehaviour
             return true;
         }
         List<System.Type> kinds = new List<System.Type>(readyByKind.Keys);
-        List<ForestEnemyBase> group2 = readyByKind[kinds[pickIndex]];
+        List<ForestEnemyBase> candidates = readyByKind[kinds[pickIndex]];
         _lastKind = kinds[pickIndex];
 
         int firstSide = CurrentAttackerSide();
@@ -396,7 +396,7 @@ public sealed class EncounterDirector : MonoBehaviour
         {
             // While something is out, prefer a creature from the same side, of the chosen
             // kind or else of any ready kind, rather than opening a second front.
-            List<ForestEnemyBase> continuing = group2.FindAll(e => SideOf(e) == firstSide);
+            List<ForestEnemyBase> continuing = candidates.FindAll(e => SideOf(e) == firstSide);
             if (continuing.Count == 0)
             {
                 List<ForestEnemyBase> anywhere = new List<ForestEnemyBase>();
@@ -404,21 +404,21 @@ public sealed class EncounterDirector : MonoBehaviour
                     anywhere.AddRange(g.FindAll(e => SideOf(e) == firstSide));
                 continuing = anywhere;
             }
-            if (continuing.Count > 0) group2 = continuing;
+            if (continuing.Count > 0) candidates = continuing;
         }
         else
         {
             // No one is out: prefer a side other than the last attack's.
-            List<ForestEnemyBase> elsewhere = group2.FindAll(e => SideOf(e) != _lastSide);
-            if (elsewhere.Count > 0) group2 = elsewhere;
+            List<ForestEnemyBase> elsewhere = candidates.FindAll(e => SideOf(e) != _lastSide);
+            if (elsewhere.Count > 0) candidates = elsewhere;
             // Half the time, prefer a creature that is not in front of the player.
-            List<ForestEnemyBase> open = group2.FindAll(e => SideOf(e) != 0);
+            List<ForestEnemyBase> open = candidates.FindAll(e => SideOf(e) != 0);
             // The bias applies only when some candidate is not in front, and then only half the
             // time.
-            if (open.Count > 0 && Random.value < OFFSCREEN_BIAS) group2 = open;
+            if (open.Count > 0 && Random.value < OFFSCREEN_BIAS) candidates = open;
         }
 
-        ForestEnemyBase creature = group2[Random.Range(0, group2.Count)];
+        ForestEnemyBase creature = candidates[Random.Range(0, candidates.Count)];
         _lastSide = SideOf(creature);
         _hunts.Add(new Hunt { Creature = creature, Started = Time.time });
         creature.BeginHunt();

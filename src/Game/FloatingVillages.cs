@@ -1727,36 +1727,36 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
     /// weapons are paid. Returns roughly how long the banishment should wait.</summary>
     public static float AtBanish()
     {
-        var v2 = _instance;
-        if (v2 == null || !v2._started || v2._finished || v2._struck || v2._climbed) return 0f;
+        var inst = _instance;
+        if (inst == null || !inst._started || inst._finished || inst._struck || inst._climbed) return 0f;
         // Every coroutine on this component stops here, the chase included.
-        v2.StopAllCoroutines();
-        v2.MusicOff();
-        Village keep = v2._floating;
-        foreach (var v in v2._villages)
+        inst.StopAllCoroutines();
+        inst.MusicOff();
+        Village keep = inst._floating;
+        foreach (var v in inst._villages)
         {
             // Unity's Vector3 == is a near-equality, so a village moved back by Move(v, v.Home)
             // counts as home.
             if (v.T.position == v.Home) continue;
             // With none floating, the first village off its stake counts as the one under way.
             if (keep == null) keep = v;
-            v2.Mayhem(v, false);
-            v2.Move(v, v.Home);
+            inst.Mayhem(v, false);
+            inst.Move(v, v.Home);
         }
-        v2.SetFloating(null);
+        inst.SetFloating(null);
         if (keep != null && !keep.Rewarded)
-            v2.Reward(keep, FADES + " " + (v2._single ? ESCAPED_SINGLE : ESCAPED));
-        if (v2._escaped >= (v2._single ? 1 : 2))
+            inst.Reward(keep, FADES + " " + (inst._single ? ESCAPED_SINGLE : ESCAPED));
+        if (inst._escaped >= (inst._single ? 1 : 2))
         {
-            v2._finished = true;
-            v2.GiveBonus();
-            v2.GiveWeapons();
-            v2.StopTree();
+            inst._finished = true;
+            inst.GiveBonus();
+            inst.GiveWeapons();
+            inst.StopTree();
             // The wait is 9 s when the set completes here, 4 s when one village was paid, and 0
             // when nothing was under way.
             return 9f;
         }
-        v2.StopTree();
+        inst.StopTree();
         return keep == null ? 0f : 4f;
     }
 

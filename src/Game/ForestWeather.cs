@@ -18,15 +18,15 @@ namespace PathwayToMiririx.Game
         public static bool Bad => Now != Kind.Normal;
 
         /// <summary>How far winter has set in, 0..1; 0 outside winter.</summary>
-        public static float WinterAmount => Now != Kind.Winter ? 0f : _k;
+        public static float WinterAmount => Now != Kind.Winter ? 0f : _strength;
         /// <summary>Creatures move slower in rain and winter.</summary>
-        public static float CreatureTempo => Mathf.Lerp(1f, Now == Kind.Rain ? 0.85f : Now == Kind.Winter ? 0.9f : 1f, _k);
+        public static float CreatureTempo => Mathf.Lerp(1f, Now == Kind.Rain ? 0.85f : Now == Kind.Winter ? 0.9f : 1f, _strength);
         /// <summary>The player's steps take longer in bad weather.</summary>
-        public static float PlayerStepScale => Mathf.Lerp(1f, Bad ? 1.15f : 1f, _k);
+        public static float PlayerStepScale => Mathf.Lerp(1f, Bad ? 1.15f : 1f, _strength);
         /// <summary>Rain makes slipping more likely.</summary>
-        public static float SlipScale => Now != Kind.Rain ? 1f : Mathf.Lerp(1f, 1.8f, _k);
+        public static float SlipScale => Now != Kind.Rain ? 1f : Mathf.Lerp(1f, 1.8f, _strength);
         /// <summary>The canopy creatures have left once winter is half in.</summary>
-        public static bool NoCanopyCreatures => Now == Kind.Winter && _k > 0.5f;
+        public static bool NoCanopyCreatures => Now == Kind.Winter && _strength > 0.5f;
 
         private Transform _player;
         private float _turnAt = -1f;
@@ -36,7 +36,7 @@ namespace PathwayToMiririx.Game
         private BoundAudioSource _rainBound;
         private float _nextThunder;
         private ParticleSystem _fall;
-        private static float _k;                // current 0..1
+        private static float _strength;         // current 0..1
         private const float TURN_CHANCE_NORMAL = 0.25f;  // normal -> bad
         private const float TURN_CHANCE_RAIN = 0.20f;    // rain -> winter
         private const float TURN_SECONDS = 60f;          // visible glide between weathers
@@ -75,8 +75,8 @@ namespace PathwayToMiririx.Game
             }
             Now = kind;
             // Starting in bad weather sets its full strength at once, so every property that lerps
-            // by _k has its bad value from the first frame; normal starts at 0 and stays there.
-            _k = kind == Kind.Normal ? 0f : 1f;
+            // by _strength has its bad value from the first frame; normal starts at 0 and stays there.
+            _strength = kind == Kind.Normal ? 0f : 1f;
             // Statics outlive a game, so the score mark from a previous hunt is cleared here;
             // EnterBad sets a fresh one when the weather is bad.
             _scoreAtBad = -1;
@@ -127,7 +127,7 @@ namespace PathwayToMiririx.Game
         {
             // The statics are read without an instance, so they are put back to normal for
             // whatever runs after this forest.
-            Now = Kind.Normal; _k = 0f;
+            Now = Kind.Normal; _strength = 0f;
             Footsteps.WeatherPool = null;
             Footsteps.RainSoaked = false;
         }
@@ -139,10 +139,10 @@ namespace PathwayToMiririx.Game
             if (_turnAt > 0f && !_turning && Time.time >= _turnAt)
                 StartCoroutine(Turn(_turnTo));
             // Thunder while raining, distant, random rumbles.
-            if (Now == Kind.Rain && _k > 0.4f && Time.time >= _nextThunder) Thunder();
+            if (Now == Kind.Rain && _strength > 0.4f && Time.time >= _nextThunder) Thunder();
             // During a turn, fog and ground are re-tinted once a second rather than every frame.
             if (_turning && Time.time >= _nextTileTint)
-            { _nextTileTint = Time.time + 1f; ApplyLooks(_k); }
+            { _nextTileTint = Time.time + 1f; ApplyLooks(_strength); }
             // The fall emitter stays 12 units above the player; its particles are in world space
             // and do not follow him.
             if (_fall != null && _player != null)
@@ -160,9 +160,9 @@ namespace PathwayToMiririx.Game
             // E.g. 20 minutes left becomes 30.
             HuntClock.Extend(HuntClock.SecondsLeft * 0.5f);   // half as long again
             Now = to;
-            // _k restarts at 0 under the new kind, so the new weather's speeds and slip glide in.
+            // _strength restarts at 0 under the new kind, so the new weather's speeds and slip glide in.
             // Rain's own effects stop at once when turning to winter; only its sound fades.
-            _k = 0f;
+            _strength = 0f;
             // Coming from rain, the mark set when rain began is kept, so doubling runs on through
             // winter.
             if (from == Kind.Normal) _scoreAtBad = Protagonist.Score;  // nothing earned so far counts double
@@ -171,16 +171,16 @@ namespace PathwayToMiririx.Game
             EnterBad(announce: true, delay: 30f, fromRain: from == Kind.Rain);
             for (float t = 0; t < TURN_SECONDS; t += Time.deltaTime)
             {
-                // SmoothStep eases both ends; e.g. 30 s into the 60 s turn, _k is 0.5.
-                _k = Mathf.SmoothStep(0f, 1f, t / TURN_SECONDS);
+                // SmoothStep eases both ends; e.g. 30 s into the 60 s turn, _strength is 0.5.
+                _strength = Mathf.SmoothStep(0f, 1f, t / TURN_SECONDS);
                 if (_rainBound != null)
-                    _rainBound.SetBaseline(RainLevel * (to == Kind.Rain ? _k : 1f - _k));
+                    _rainBound.SetBaseline(RainLevel * (to == Kind.Rain ? _strength : 1f - _strength));
                 if (to == Kind.Winter)
-                    foreach (var wb in _windBounds) wb.SetBaseline(WinterWindLevel * _k);
+                    foreach (var wb in _windBounds) wb.SetBaseline(WinterWindLevel * _strength);
                 yield return null;
             }
             // The loop stops short of t = 60, so the end values are set exactly here.
-            _k = 1f;
+            _strength = 1f;
             ApplyLooks(1f);
             if (to == Kind.Winter && _rain != null) _rain.Stop();
             _turning = false;
@@ -355,7 +355,7 @@ namespace PathwayToMiririx.Game
         /// <summary>When winter has half set in, the small canopy creatures leave the trees.</summary>
         private IEnumerator CanopyEmpties()
         {
-            while (_k < 0.5f) yield return null;
+            while (_strength < 0.5f) yield return null;
             // Only small nuisance dwellers are switched off, and nothing here switches them back
             // on.
             int n = 0;

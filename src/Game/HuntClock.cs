@@ -290,31 +290,31 @@ namespace PathwayToMiririx.Game
         {
             // Every triumph host survives the scene load, so the audio carries into the cave, and
             // is destroyed on a timer shortly after its clip ends.
-            var met = Resources.Load<AudioClip>(MOCKERY);
-            if (met != null)
+            var mockery = Resources.Load<AudioClip>(MOCKERY);
+            if (mockery != null)
             {
                 var host = new GameObject("SatinacusMockery");
                 UnityEngine.Object.DontDestroyOnLoad(host);
                 float vol = 0.9f * AudioBus.GetLinearMultiplier("Voice");
-                var s = Voice2D(host, met, vol);
+                var s = Voice2D(host, mockery, vol);
                 SourceGain.Add(s, MOCKERY_BOOST_DB);
                 // Scheduled 0.05 s ahead on the DSP clock, the same lead added to TriumphEndsAt
                 // and to the returned wait.
                 s.PlayScheduled(AudioSettings.dspTime + 0.05);
-                TriumphEndsAt = Time.realtimeSinceStartup + 0.05f + met.length;
+                TriumphEndsAt = Time.realtimeSinceStartup + 0.05f + mockery.length;
                 Debug.Log(
-                    $"[HUNTCLOCK] Satinacus: the mockery ({met.length:0.0} s), forest fades at the thunderclap");
-                UnityEngine.Object.Destroy(host, met.length + 0.5f);
+                    $"[HUNTCLOCK] Satinacus: the mockery ({mockery.length:0.0} s), forest fades at the thunderclap");
+                UnityEngine.Object.Destroy(host, mockery.length + 0.5f);
                 // Worked numbers: a 9 s mockery fades the forest after 0.05 + 6.83 = 6.88 s. A 5 s
                 // mockery fades it at 5.05 s. TriumphEndsAt always counts the whole clip.
-                return 0.05f + Mathf.Min(MOCKERY_THUNDER_AT, met.length);
+                return 0.05f + Mathf.Min(MOCKERY_THUNDER_AT, mockery.length);
             }
             const float c_leadIn = 0.05f;
             float c_voice = 0.9f * AudioBus.GetLinearMultiplier("Voice");
             var l = Resources.Load<AudioClip>(TRIUMPH_LAUGH);
             var p = Resources.Load<AudioClip>(TRIUMPH_PURPOSE);
-            var host2 = new GameObject("SatinacusTriumph");
-            UnityEngine.Object.DontDestroyOnLoad(host2);
+            var triumphHost = new GameObject("SatinacusTriumph");
+            UnityEngine.Object.DontDestroyOnLoad(triumphHost);
             double t0 = AudioSettings.dspTime + c_leadIn;
             // The laugh crests on the word 'pose' rather than marching
             // under the whole line as a track, keyed to the point so it
@@ -323,15 +323,15 @@ namespace PathwayToMiririx.Game
             float hold = 0f;
             if (p != null)
             {
-                Voice2D(host2, p, c_voice).PlayScheduled(t0);
+                Voice2D(triumphHost, p, c_voice).PlayScheduled(t0);
                 hold = p.length;
             }
             if (l != null)
             {
-                var lauS = Voice2D(host2, l, c_voice);
-                lauS.PlayScheduled(t0 + laughAt);
-                var fade = host2.AddComponent<LaughFade>();
-                fade.Src = lauS; fade.StartDsp = t0 + laughAt;
+                var laughSrc = Voice2D(triumphHost, l, c_voice);
+                laughSrc.PlayScheduled(t0 + laughAt);
+                var fade = triumphHost.AddComponent<LaughFade>();
+                fade.Src = laughSrc; fade.StartDsp = t0 + laughAt;
                 fade.Length = l.length; fade.Hold = LAUGH_HOLD;
                 fade.Volume = c_voice;
                 hold = Mathf.Max(hold, laughAt + l.length);
@@ -343,7 +343,7 @@ namespace PathwayToMiririx.Game
                             p != null ? 2.8f : 0f);
             Debug.Log(
                 $"[HUNTCLOCK] Satinacus: 'God allows everything for a purpose', laugh at '-pose' (+{laughAt:0.00} s), fading");
-            UnityEngine.Object.Destroy(host2, hold + 0.5f);
+            UnityEngine.Object.Destroy(triumphHost, hold + 0.5f);
             // Worked numbers: with a 3 s purpose line and a 4 s laugh, the laugh ends at 2.36 + 4
             // = 6.36 s, which is the hold, and the host goes 0.5 s after that. The forest fades at
             // 0.05 + 2.36 = 2.41 s, on the crest. TriumphEndsAt counts the laugh's end, or 2.8 s
