@@ -148,7 +148,7 @@ namespace UnityEngine
                     // Distance attenuation.
                     float dist = lt != null ? Vector3.Distance(s.transform.position, lp) : 0f;
                     float rg = s.Rolloff(dist);
-                    float ear = rg, bodyEar = rg;
+                    float earL = rg, earR = rg;
                     if (!s.Has3DVoice && lt != null)
                     {
                         // No 3D voice on the object: a constant-power pan
@@ -161,8 +161,8 @@ namespace UnityEngine
                         // 2·rg².
                         float az = ((f.sqrMagnitude > 1e-6f ? Mathf.Clamp(f.x / f.magnitude, -1f, 1f) : 0f) + 1f)
                             * Mathf.PI / 4f;
-                        ear = rg * MathF.Cos(az) * MathF.Sqrt(2f);
-                        bodyEar = rg * MathF.Sin(az) * MathF.Sqrt(2f);
+                        earL = rg * MathF.Cos(az) * MathF.Sqrt(2f);
+                        earR = rg * MathF.Sin(az) * MathF.Sqrt(2f);
                     }
                     // panStereo is in [-1, 1]: +0.5 gives a left span of 0.5 and a right span of
                     // 1.
@@ -170,8 +170,8 @@ namespace UnityEngine
                     float spanR = s.panStereo < 0f ? 1f + s.panStereo : 1f;
                     // The blend fades linearly from the 2D pan gains at 0 to the 3D ear gains at
                     // 1.
-                    gl = spanL + (ear - spanL) * blend;
-                    gr = spanR + (bodyEar - spanR) * blend;
+                    gl = spanL + (earL - spanL) * blend;
+                    gr = spanR + (earR - spanR) * blend;
                 }
                 else
                 {
@@ -596,16 +596,16 @@ namespace UnityEngine
                 s.WasRendering = false;
                 return false;
             }
-            float h = s.TargetL, v = s.TargetR;
+            float targetL = s.TargetL, targetR = s.TargetR;
             float lastL = s.LastL, lastR = s.LastR;
             bool fading = s.Fading, pauseFade = s.PauseFade;
             // A fade or pause ramps to zero across this block instead of stopping hard.
-            if (fading || pauseFade) { h = v = 0f; }
+            if (fading || pauseFade) { targetL = targetR = 0f; }
             if (!s.WasRendering)
             {
                 // First block after silence: a fresh start begins at the
                 // target, anything else ramps up from zero.
-                if (mActive ? m.FreshStart : s.OneShots.Exists(o => o.Active && !o.Paused && o.FreshStart)) { lastL = h; lastR = v; }
+                if (mActive ? m.FreshStart : s.OneShots.Exists(o => o.Active && !o.Paused && o.FreshStart)) { lastL = targetL; lastR = targetR; }
                 else { lastL = 0f; lastR = 0f; }
             }
             m.FreshStart = false;
@@ -613,11 +613,11 @@ namespace UnityEngine
             s.WasRendering = true;
             // The target is stored before solo zeroing, so the solo switches only silence output
             // and leave the ramp state alone.
-            s.LastL = h; s.LastR = v;
+            s.LastL = targetL; s.LastR = targetR;
             if ((Solo3D && s.spatialBlend < 0.99f) || (Solo2D && s.spatialBlend >= 0.99f))
-            { lastL = lastR = h = v = 0f; }
+            { lastL = lastR = targetL = targetR = 0f; }
             // When every gain is zero the voices are only advanced, skipping resampling work.
-            bool silentAll = h == 0f && v == 0f && lastL == 0f && lastR == 0f;
+            bool silentAll = targetL == 0f && targetR == 0f && lastL == 0f && lastR == 0f;
             // A silent source still advances its voices.
             Array.Clear(_src, 0, _src.Length);
             float pitch = s.pitch;
@@ -644,8 +644,8 @@ namespace UnityEngine
                 // t runs from 1/1024 to exactly 1 on the last frame, so the block ends on the new
                 // gains and the next block starts from them.
                 float t = (i + 1) * invF;
-                _src[i * 2 + 0] *= lastL + (h - lastL) * t;
-                _src[i * 2 + 1] *= lastR + (v - lastR) * t;
+                _src[i * 2 + 0] *= lastL + (targetL - lastL) * t;
+                _src[i * 2 + 1] *= lastR + (targetR - lastR) * t;
             }
             // Stereo width for mostly 2D sources, after the gain ramp.
             float w = s.stereoWidth;

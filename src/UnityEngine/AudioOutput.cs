@@ -217,9 +217,9 @@ namespace UnityEngine
                 int vStereo   = alcGetEnumValue(_dev, "ALC_STEREO_BASIC_SOFT");
                 int vQuad     = alcGetEnumValue(_dev, "ALC_QUAD_SOFT");
                 int v51h      = alcGetEnumValue(_dev, "ALC_SURROUND_5_1_SOFT");
-                int v51normal = alcGetEnumValue(_dev, "ALC_SURROUND_6_1_SOFT");
+                int v61       = alcGetEnumValue(_dev, "ALC_SURROUND_6_1_SOFT");
                 int v71       = alcGetEnumValue(_dev, "ALC_SURROUND_7_1_SOFT");
-                DeviceName = Marshal.PtrToStringUTF8(alcGetString(IntPtr.Zero, AL_PLAYING))
+                DeviceName = Marshal.PtrToStringUTF8(alcGetString(IntPtr.Zero, 0x1012))
                           ?? Marshal.PtrToStringUTF8(alcGetString(_dev, ALC_DEVICE_SPECIFIER)) ?? "";
                 int reported = 0;
                 if (hasMode && attrMode != 0)
@@ -235,7 +235,7 @@ namespace UnityEngine
                 // as Stereo.
                 AudioSpeakerMode detected = reported == vHeadph ? AudioSpeakerMode.Stereo
                     : reported == vQuad ? AudioSpeakerMode.Quad
-                    : (reported == v51h || reported == v51normal) ? AudioSpeakerMode.Mode5point1
+                    : (reported == v51h || reported == v61) ? AudioSpeakerMode.Mode5point1
                     : reported == v71 ? AudioSpeakerMode.Mode7point1 : AudioSpeakerMode.Stereo;
                 bool headphone = reported != 0 && reported == vHeadph;
                 Detected = headphone ? "headphones"

@@ -76,10 +76,10 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++)
             {
                 Vector3 s = Geo.ClosestOnSegment(a, b, onShape), p = ClosestPoint(s);
-                // moved is true when the segment point shifted by less than 1e-5 (squared 1e-10)
+                // settled is true when the segment point shifted by less than 1e-5 (squared 1e-10)
                 // this round, which ends the loop.
-                bool moved = (s - onSeg).sqrMagnitude < 1e-10f; onSeg = s; onShape = p;
-                if (moved) break;
+                bool settled = (s - onSeg).sqrMagnitude < 1e-10f; onSeg = s; onShape = p;
+                if (settled) break;
             }
         }
 

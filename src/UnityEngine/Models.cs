@@ -471,15 +471,15 @@ namespace UnityEngine
             Collect(root, Godot.Transform3D.Identity, parts, true);
 
             // The bounds of every visible part together.
-            var bounds = default(Godot.Aabb); bool any = true;
+            var bounds = default(Godot.Aabb); bool none = true;
             foreach (var (mesh, xf) in parts)
             {
                 var b = xf * mesh.GetAabb();
-                bounds = any ? b : bounds.Merge(b);
-                any = false;
+                bounds = none ? b : bounds.Merge(b);
+                none = false;
             }
             // A file with no visible part gives null, and Get caches that as missing.
-            if (any) { root.Free(); return null; }
+            if (none) { root.Free(); return null; }
 
             // Geometry shifted so its base sits on the ground, centred on X and Z.
             var shift = new Godot.Transform3D(Godot.Basis.Identity,

@@ -466,7 +466,7 @@ namespace UnityEngine
         /// </summary>
         internal static void ProcessTriggers()
         {
-            var now = new HashSet<(Collider t, Collider other)>();
+            var now = new HashSet<(Collider controller, Collider trigger)>();
             foreach (var c in Solids().ToArray())
             {
                 if (c is not CharacterController cc || !cc.Live) continue;
