@@ -53,9 +53,7 @@ namespace PathwayToMiririx.Game
             MaxHealth = 999; _health = MaxHealth;      // never sticks: nothing kills the jin
             MoveSpeed = 2.4f;
             SightRange = 80f; LoseSightRange = 999f;
-            // Shares the 3.2 value of LAMP_REACH, so changing the reach changes the time between
-            // casts.
-            AttackCooldown = LAMP_REACH;
+            AttackCooldown = 3.2f;
 
             // his body and lamp
             PathwayToMiririx.Scenes.MalaySpirits.Jin(gameObject,

@@ -14,10 +14,6 @@ namespace PathwayToMiririx.Game
     /// </summary>
     public sealed class MayatHidup : ForestEnemyBase
     {
-        /// <summary>
-        /// Also used as its move speed and the walk animation's reference speed, so a longer
-        /// wind-up means a faster shamble.
-        /// </summary>
         private const float WINDUP = 0.9f;
         private const float DOWN_SECONDS = 3.0f;
 
@@ -39,7 +35,7 @@ namespace PathwayToMiririx.Game
             Wound = PlayerStats.WoundTier.Large;
             KillPointsOverride = 4000;
             MaxHealth = 999; _health = MaxHealth;     // damage never wears it down
-            MoveSpeed = WINDUP;                       // a slow shamble
+            MoveSpeed = 0.9f;                         // a slow shamble
             AttackRange = 1.7f;
             AttackCooldown = 1.8f;
             SightRange = 80f; LoseSightRange = 999f;
@@ -63,7 +59,7 @@ namespace PathwayToMiririx.Game
                 anim.Die = "Death01"; anim.Sleep = "Death01";
                 // The sleep pose follows Down, so it lies still for the whole knockdown.
                 anim.IsAsleep = () => Down;
-                anim.WalkSpeedRef = WINDUP;
+                anim.WalkSpeedRef = 0.9f;
             }
 
             var col = gameObject.AddComponent<CapsuleCollider>();

@@ -111,19 +111,19 @@ public static class MessageBoard
     static AudioClip MakeMessageChime()
     {
         // 0.35 s at 44100 Hz gives 15435 mono samples.
-        int pairs = Mathf.CeilToInt(0.35f * SampleRate);
-        var samples = new float[pairs];
-        for (int i = 0; i < pairs; i++)
+        int sampleCount = Mathf.CeilToInt(0.35f * SampleRate);
+        var samples = new float[sampleCount];
+        for (int i = 0; i < sampleCount; i++)
         {
             // t runs from 0 to just under 1 over the clip. The envelope falls from 1 to about
             // 0.011 (e^-4.5) at the end, so the peak is 0.55.
-            float t = (float)i / pairs;
+            float t = (float)i / sampleCount;
             float env = Mathf.Exp(-4.5f * t);
             float f = Mathf.Lerp(660f, 990f, t);
             samples[i] = 0.55f * Mathf.Sin(2f * Mathf.PI * f * t * 0.35f) * env;
         }
 
-        var clip = AudioClip.Create("MessageChime", pairs, 1, SampleRate, false);
+        var clip = AudioClip.Create("MessageChime", sampleCount, 1, SampleRate, false);
         clip.SetData(samples, 0);
         return clip;
     }

@@ -100,13 +100,11 @@ namespace PathwayToMiririx.Game
             MaxHealth = BLOWS_TO_KILL; _health = MaxHealth;
             DamageOnTouch = 10;
             MoveSpeed = BASE_SPEED;
-            // DeathZone, PounceTelegraph, PounceStopShort and PounceSpeed reuse BOLT_SECONDS,
-            // FIGHT_VOLUME and RETREAT_MAX. Changing any of those constants also changes them.
-            SightRange = 14f; AttackRange = 1.7f; DeathZone = BOLT_SECONDS;
+            SightRange = 14f; AttackRange = 1.7f; DeathZone = .9f;
             StrikeWindup = .7f;                       // the bestiary's thrust
             PounceMin = 2.5f; PounceMax = 3.5f;
-            PounceTelegraph = FIGHT_VOLUME; PounceDistance = 2.5f;
-            PounceSpeed = RETREAT_MAX; PounceStopShort = FIGHT_VOLUME;
+            PounceTelegraph = .8f; PounceDistance = 2.5f;
+            PounceSpeed = 10f; PounceStopShort = .8f;
             PounceCooldown = 3.5f; CentreWidth = 2.25f;
             BuildVisual();
             _growlClip = MakeGrowlClip();

@@ -24,11 +24,6 @@ namespace PathwayToMiririx.Game
         public const string MOTHER_IN_LAW = "What did I reject you for? You might not love your mother-in-law!";
         public const string CAPTION = "Dejected for being rejected.";
 
-        /// <summary>
-        /// Also sets how long the dejected picture holds and the length passed to
-        /// PlayerAvatar.Dejected. Changing it retimes both the pause after the punchline and the
-        /// picture.
-        /// </summary>
         private const float PICTURE_SECONDS = 4.5f;
 
         // the inset of the picture camera, at the top middle of the screen
@@ -81,7 +76,7 @@ namespace PathwayToMiririx.Game
 
             // second beat: her punchline
             Line("MotherInLaw", "\"" + MOTHER_IN_LAW + "\"", "\"" + MOTHER_IN_LAW + "\"");
-            yield return new WaitForSeconds(PICTURE_SECONDS);
+            yield return new WaitForSeconds(4.5f);
 
             // she vanishes into smoke
             Debug.Log("[NAILTWIST] she vanishes in smoke");

@@ -162,7 +162,7 @@ namespace PathwayToMiririx.Game
             BuildVisual();
 
             _voice = Source3D(transform, new Vector3(0f, 0.6f, 0.5f),
-                1f, 2f, TAKE_CONE);
+                1f, 2f, 35f);
 
             _beepSrc = Source3D(_net, Vector3.up * 0.2f, 1f, 6f, 70f);
 
@@ -173,7 +173,7 @@ namespace PathwayToMiririx.Game
                 "Audio/SFX/Footsteps/Footstep_DeadLeaves");
 
             _growls = LoadSet("Hound_Growl",
-                MakeGrowl(LUNGE_STOP_SHORT, 0.5f));
+                MakeGrowl(0.9f, 0.5f));
 
             _snarls = LoadSet("Hound_Snarl", MakeGrowl(0.6f, 0.95f, snap: true));
 

@@ -633,9 +633,9 @@ public static class PlayerStats
             // The mono clip is looked up by the stereo clip's name in the Combat folder, whatever
             // folder the stereo clip came from.
             var cry = Resources.Load<AudioClip>("Audio/SFX/Combat/" + stereoClip.name + "_Mono");
-            var camera = UnityEngine.Object.FindFirstObjectByType<AudioListener>();
-            if (cry == null || camera == null) return false;
-            Vector3 local = camera.transform.InverseTransformPoint(killerPos);
+            var listener = UnityEngine.Object.FindFirstObjectByType<AudioListener>();
+            if (cry == null || listener == null) return false;
+            Vector3 local = listener.transform.InverseTransformPoint(killerPos);
             local.y = 0f;
             // Atan2(x, z) in listener space gives 0 straight ahead, positive to the right,
             // negative to the left and ±180 behind. A killer standing on the listener counts as 0.
@@ -647,25 +647,25 @@ public static class PlayerStats
             Vector3 offset = centre ? Vector3.forward
                            : (bearing < 0f ? Vector3.left : Vector3.right);
             Debug.Log($"[DEATH] you fall {(centre ? "centre" : bearing < 0f ? "left" : "right")} (killer at {bearing:0} degrees)");
-            var source = new GameObject("[DeathDirection]");
+            var holder = new GameObject("[DeathDirection]");
             // Parented to the listener so the offset stays fixed as it moves.
-            source.transform.SetParent(camera.transform, false);
+            holder.transform.SetParent(listener.transform, false);
             // At 0.9 units the cry sits inside minDistance 1, so logarithmic rolloff leaves it
             // unattenuated.
-            source.transform.localPosition = offset * DIRECTION_RADIUS;
-            var a = source.AddComponent<AudioSource>();
+            holder.transform.localPosition = offset * DIRECTION_RADIUS;
+            var a = holder.AddComponent<AudioSource>();
             a.clip = cry;
             a.playOnAwake = false;
             a.spatialBlend = 1f; // fully spatial
             a.rolloffMode = AudioRolloffMode.Logarithmic;
             a.minDistance = 1f;
-            a.maxDistance = MESSAGE_MAX;
+            a.maxDistance = 10f;
             a.dopplerLevel = 0f;
             a.ignoreListenerPause = true;
             a.spatialize = true;
             a.spatializePostEffects = false;
             PathwayToMiririx.Audio.SpatialSource.Ensure(a);
-            var bound = source.AddComponent<PathwayToMiririx.Audio.BoundAudioSource>();
+            var bound = holder.AddComponent<PathwayToMiririx.Audio.BoundAudioSource>();
             bound.Bus = "SFX";
             bound.SetBaseline(1f);
             a.Play();

@@ -504,7 +504,7 @@ public static class Protagonist
     }
 
     /// <summary>
-    /// Records a single Super Wand bypass. Subtracts <see cref="MAX_HEALTH"/> points from
+    /// Records a single Super Wand bypass. Subtracts 100 points from
     /// the Score for each bypass, and after 3 bypasses the wand is permanently
     /// lost (<see cref="SuperWandLost"/>).
     /// </summary>
@@ -515,9 +515,9 @@ public static class Protagonist
             return;
         }
         SuperWandTimesBypassed++;
-        // Each bypass takes 100 points, the value of MAX_HEALTH, and Score can go below zero.
+        // Each bypass takes 100 points, and Score can go below zero.
         // Three bypasses cost 300 and lose the wand.
-        Score -= MAX_HEALTH;
+        Score -= 100;
         ScoreChanged?.Invoke(Score);
         if (SuperWandTimesBypassed >= 3)
         {

@@ -214,15 +214,15 @@ public sealed class QuakeEdge : MonoBehaviour
         double co = Math.Cos(w);
         // RBJ high-shelf with S = 1 (slope param, not Q in the general sense).
         double al = Math.Sin(w) / 2 * Math.Sqrt(2);
-        double two = 2 * Math.Sqrt(A) * al;
-        double a0 = A + 1 - ((A - 1) * co) + two;
+        double beta = 2 * Math.Sqrt(A) * al;
+        double a0 = A + 1 - ((A - 1) * co) + beta;
         return new QuakeEdge.Bq
         {
-            B0 = A * (A + 1 + ((A - 1) * co) + two) / a0,
+            B0 = A * (A + 1 + ((A - 1) * co) + beta) / a0,
             B1 = -2 * A * (A - 1 + ((A + 1) * co)) / a0,
-            B2 = A * (A + 1 + ((A - 1) * co) - two) / a0,
+            B2 = A * (A + 1 + ((A - 1) * co) - beta) / a0,
             A1 = 2 * (A - 1 - ((A + 1) * co)) / a0,
-            A2 = (A + 1 - ((A - 1) * co) - two) / a0
+            A2 = (A + 1 - ((A - 1) * co) - beta) / a0
         };
     }
     public static void Add(GameObject go)

@@ -119,7 +119,7 @@ namespace PathwayToMiririx.Game
                 // Drops any stop still pending from a slither piece, so it cannot cut this hiss
                 // short.
                 CancelInvoke(nameof(StopHiss));
-                Invoke(nameof(StopHiss), HUMAN_CENTRE);
+                Invoke(nameof(StopHiss), 1.25f);
             }
             ForestEnemyBase.NoteBlowLanded();
             UnityEngine.Debug.Log("[SNAKE] hiss - a strike is coming");

@@ -150,7 +150,7 @@ namespace PathwayToMiririx.Game
         Vector3 SpotNear()
         {
             float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
-            float d = UnityEngine.Random.Range(20f, JIN_MIN);
+            float d = UnityEngine.Random.Range(20f, 30f);
             Vector3 p = _player.position + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * d;
             p.y = 0f;
             // keep it near the clearing, not over the far rim

@@ -420,7 +420,7 @@ public sealed class SpiritFoe : ForestEnemyBase
                     if (!_striking && !_choking)
                     { Speech.Say("It slips past the big bottle's mouth."); return false; }
                     _bottled = true;
-                    SpiritTools.PlayRayaTrap(_playerT, transform.position, TOYOL_PITCH, LANGSUIR_PITCH);
+                    SpiritTools.PlayRayaTrap(_playerT, transform.position, TOYOL_PITCH, 0.8f);
                     BigBottle.ShowTrap(_playerT);
                     return Beaten("You trap the hantu raya in the big bottle and drive the cork home. It drowns in the water inside.");
                 }

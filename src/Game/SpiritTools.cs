@@ -28,8 +28,7 @@ namespace PathwayToMiririx.Game
         public const string Nails = "Nails", Hammer = "Hammer", Bottle = "Bottle", Thorns = "Thorns", Glass = "Glass",
                      Needles = "Needles", Toys = "Toys", Bamboo = "Bamboo", Scissors = "Scissors", Offering = "Offering";
         /// <summary>
-        /// Seconds after the trap starts. Also used as the reverb argument and the minimum distance
-        /// in One.
+        /// Seconds after the trap starts.
         /// </summary>
         const float UNCORK_AT = 0.30f, SCREAM_AT = 0.40f, CLOSE_AT = 1.35f, GURGLE_AT = 1.50f;
 
@@ -125,7 +124,7 @@ namespace PathwayToMiririx.Game
             AudioClip clip = Resources.Load<AudioClip>("Audio/SFX/Spirits/" + name);
             // A missing clip plays nothing and creates no object.
             if (clip == null) { Debug.LogWarning("[SPIRITTOOLS] missing " + name); return; }
-            if (reverb) clip = PathwayToMiririx.Audio.ClipReverb.With(clip, UNCORK_AT, 1.4f);
+            if (reverb) clip = PathwayToMiririx.Audio.ClipReverb.With(clip, 0.30f, 1.4f);
             var obj = new GameObject(name) { transform = { position = at } };
             var a = obj.AddComponent<AudioSource>();
             a.clip = clip;
@@ -133,7 +132,7 @@ namespace PathwayToMiririx.Game
             a.spatialBlend = 1f;
             a.pitch = pitch;
             a.rolloffMode = AudioRolloffMode.Logarithmic;
-            a.minDistance = GURGLE_AT;
+            a.minDistance = 1.50f;
             // Full volume inside 1.5 units, falling off logarithmically out to 15.
             a.maxDistance = 15f;
             a.dopplerLevel = 0f;

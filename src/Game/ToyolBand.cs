@@ -23,9 +23,6 @@ namespace PathwayToMiririx.Game
         // First gap two to three and a half minutes; then two and a half to four and a half between.
         private const float FIRST_MIN = 120f, FIRST_MAX = 210f;
         private const float GAP_MIN = 150f, GAP_MAX = 270f;
-        /// <summary>
-        /// Also used as the amplitude, in degrees per second, of the song's circling.
-        /// </summary>
         private const float OUTING = 90f;                    // they give up after this
         public const int MISCHIEF_POINTS = 50;
         public const int ALL_NINE_BONUS = 1400;
@@ -33,7 +30,7 @@ namespace PathwayToMiririx.Game
         /// <summary>
         /// Pranksters appear between this and 18 from the player.
         /// </summary>
-        private const float LET_GO = 12f;                    // ...and come out at least that far from you
+        private const float SPAWN_MIN_DIST = 12f;            // ...and come out at least that far from you
 
         private sealed class Gang
         {
@@ -56,7 +53,7 @@ namespace PathwayToMiririx.Game
             if (p != null) _player = p.transform;
             // "-toyolsoon" puts every home at the centre and the first outing about 8 seconds
             // after start.
-            bool clean = System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-toyolsoon") >= 0;
+            bool soon = System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-toyolsoon") >= 0;
             // Each home lies halfway to a village house; without one, they are spread round a circle.
             var houses = PathwayToMiririx.Audio.ForestPresences.VillageSites();
             for (int i = 0; i < GANGS; i++)
@@ -68,12 +65,12 @@ namespace PathwayToMiririx.Game
                 else
                 {
                     // i * 120 + 60 gives 60, 180 and 300 degrees, on a circle of radius 30.
-                    float a = (i * FIRST_MIN + 60f) * Mathf.Deg2Rad;
+                    float a = (i * 120f + 60f) * Mathf.Deg2Rad;
                     home = new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * 30f;
                 }
                 home.y = 0f;
-                if (clean) home = Vector3.zero;                  // homes at the centre, out soon
-                _gangs.Add(new Gang { Home = home, NextAt = Time.time + (clean ? 8f : Random.Range(FIRST_MIN, FIRST_MAX)) });
+                if (soon) home = Vector3.zero;                   // homes at the centre, out soon
+                _gangs.Add(new Gang { Home = home, NextAt = Time.time + (soon ? 8f : Random.Range(FIRST_MIN, FIRST_MAX)) });
                 Debug.Log($"[TOYOL] home {i + 1} at ({home.x:0}, {home.z:0})");
             }
         }
@@ -107,7 +104,7 @@ namespace PathwayToMiririx.Game
                     float t = Time.time;
                     // The turn rate swings up to 125 degrees per second either way. The radius
                     // runs from 2.7 to 6.3 and the height from 0.8 to 1.8.
-                    _songAngle += Time.deltaTime * (OUTING * Mathf.Sin(t * 0.37f) + 35f * Mathf.Sin(t * 1.1f));
+                    _songAngle += Time.deltaTime * (90f * Mathf.Sin(t * 0.37f) + 35f * Mathf.Sin(t * 1.1f));
                     float dist = 4.5f + 1.8f * Mathf.Sin(t * 0.6f);
                     float a = _songAngle * Mathf.Deg2Rad;
                     _song.transform.position = _player.position
@@ -144,7 +141,7 @@ namespace PathwayToMiririx.Game
             for (int i = 0; i < g.Left; i++)
             {
                 float a = (bearing + i * (360f / GANGS) + Random.Range(-25f, 25f)) * Mathf.Deg2Rad;
-                float d = Random.Range(LET_GO, 18f);
+                float d = Random.Range(SPAWN_MIN_DIST, 18f);
                 var go = new GameObject($"Toyol_{_gangs.IndexOf(g) + 1}_{i}");
                 go.transform.SetParent(transform);
                 Vector3 at = _player.position + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * d;

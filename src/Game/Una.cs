@@ -125,12 +125,12 @@ namespace PathwayToMiririx.Game
             _col.enabled = Mathf.Abs(off.y) < 4.5f
                            && new Vector2(off.x, off.z).magnitude < 9f;
 
-            bool out_there = SummitFinale.Carried;
+            bool carried = SummitFinale.Carried;
             if (Far)
             {
                 // Away, he drifts further out and heals.
-                if (!out_there || SummitFinale.Instance == null
-                               || SummitFinale.Instance.Balance < 0.5f)
+                if (!carried || SummitFinale.Instance == null
+                             || SummitFinale.Instance.Balance < 0.5f)
                 {
                     Vector3 d = Centre - TowerPos;
                     d.y = 0f;
@@ -169,7 +169,7 @@ namespace PathwayToMiririx.Game
                 case Act.Circle:
                     // While carried he neither circles nor lands, and he skips the dive and breath
                     // attacks. The break comes before all of them.
-                    if (out_there)
+                    if (carried)
                     {
                         // While the player is carried he hovers over the centre
                         // and snaps during the tug.

@@ -160,18 +160,18 @@ namespace PathwayToMiririx.Game
             // The clip's paired shout, layered at the same instant.
             if (_shouts.TryGetValue(crack, out var shout) && shout != null)
             {
-                var world = new GameObject("VillageWardShout");
-                var s = world.AddComponent<AudioSource>();
+                var shoutGo = new GameObject("VillageWardShout");
+                var s = shoutGo.AddComponent<AudioSource>();
                 s.clip = shout;
                 s.playOnAwake = false;
                 // The shout is non-positional and unparented, so it sits in the player's head
                 // while the crack moves.
                 s.spatialBlend = 0f; // in the player's own head — caught
-                var b = world.AddComponent<BoundAudioSource>();
+                var b = shoutGo.AddComponent<BoundAudioSource>();
                 b.Bus = "SFX";
                 b.SetBaseline(1f);
                 s.Play();
-                Object.Destroy(world, shout.length + 0.5f);
+                Object.Destroy(shoutGo, shout.length + 0.5f);
             }
             // The raw length is returned. The caller clamps it to 1–4 s.
             return crack.length;
@@ -211,10 +211,10 @@ namespace PathwayToMiririx.Game
                               0.4f * Mathf.Sin(ph3)) * flicker *
                              Mathf.Exp(-t * 3.2f) * 0.25f;
                 // a low thump laid beneath
-                float snap = Mathf.Sin(2f * Mathf.PI * 70f * t) *
-                             Mathf.Exp(-t * 9f) * 0.6f;
+                float thump = Mathf.Sin(2f * Mathf.PI * 70f * t) *
+                              Mathf.Exp(-t * 9f) * 0.6f;
                 // The three layers can sum past ±1, so the clamp keeps samples in range.
-                d[i] = Mathf.Clamp(burst + fire + snap, -1f, 1f);
+                d[i] = Mathf.Clamp(burst + fire + thump, -1f, 1f);
             }
             var clip = AudioClip.Create("VillageWard_Synth", n, 1, rate, false);
             clip.SetData(d, 0);

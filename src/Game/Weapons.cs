@@ -321,7 +321,7 @@ namespace PathwayToMiririx.Game
             _nextAt = Time.time + UnityEngine.Random.Range(FIRST_MIN, FIRST_MAX);
             // -witchsoon brings the first arrival forward to 10 s.
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-witchsoon") >= 0)
-                _nextAt = Time.time + RETRY;
+                _nextAt = Time.time + 10f;
         }
 
         void Update()

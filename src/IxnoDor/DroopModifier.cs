@@ -48,10 +48,10 @@ namespace IxnoDor
                 Basis parentBasis = parent >= 0 ? skel.GetBoneGlobalPose(parent).Basis : Basis.Identity;
                 // A pose rotation is relative to the parent bone, so the skeleton's right axis is
                 // carried into the parent's space.
-                Vector3 boneWorldAxis = (parentBasis.Inverse() * Vector3.Right).Normalized();
+                Vector3 axisInParent = (parentBasis.Inverse() * Vector3.Right).Normalized();
                 // Head at Amount 0.5 bends 22 × 0.5 = 11 degrees, reversed by -droopsign.
                 float rad = Mathf.DegToRad(Bends[i].Item2 * Amount * Sign);
-                var arc = new Quaternion(boneWorldAxis, rad);
+                var arc = new Quaternion(axisInParent, rad);
                 // The bend goes on top of the animated rotation, and normalising keeps rounding
                 // from building up over frames.
                 skel.SetBonePoseRotation(id, (arc * skel.GetBonePoseRotation(id)).Normalized());

@@ -53,7 +53,7 @@ public static class SceneBuilder
         cc.skinWidth = 0.08f; cc.minMoveDistance = 0.001f;
         // With the player at y 1, center y 1 and height 2, the capsule spans world y 1 to 3, so
         // its bottom rests at groundY.
-        cc.center = new Vector3(0, groundY, 0);
+        cc.center = new Vector3(0, 1f, 0);
         var pc = Script("PlayerController");
         if (pc != null) player.AddComponent(pc);
 
