@@ -219,7 +219,7 @@ namespace PathwayToMiririx.Scenes
             // lapping along the quay
             int n = 1;
             // Each position takes the next clip, from Harbour_Lap_1 to Harbour_Lap_5.
-            foreach (float x in new[] { -95f, -45f, 5f, PIER_LEN, 100f })
+            foreach (float x in new[] { -95f, -45f, 5f, 55f, 100f })
                 PlaceSound.Loop(ctr, "Waves", ZoneKit.Clip($"Audio/Ambiance/Battle/Harbour_Lap_{n++}"),
                     new Vector3(x, 0, -6), 0.8f, 12f, 90f, "Environment");
             // creaking beside each pier

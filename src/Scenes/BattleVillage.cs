@@ -173,7 +173,7 @@ public sealed class BattleVillageController : MonoBehaviour
         k.Block("Stream", M(84, 0) + Vector3.up * .015f, new Vector3(8, .02f, 240), ZoneKit.Water, false);
         // A 4-high barrier at x = 80, between the mill at 70 and the stream at 84, spanning the
         // whole clearing.
-        k.Wall(M(CLEARING - 40, -CLEARING), M(CLEARING - 40, CLEARING), 4f);
+        k.Wall(M(80, -CLEARING), M(80, CLEARING), 4f);
         k.Building("The mill.", "mill", PlaceTier.HomesTrade,
             M(70, -20), new Vector3(10, 8, 10), new Vector3(-_s, 0, 0),
             new Color(.40f, .36f, .31f), ZoneKit.Roof);

@@ -1106,7 +1106,7 @@ namespace PathwayToMiririx.Scenes
                         walls.Add(new Models.Placement(new Vector3(cx, CLIMB_H + k * hu, BACK_Z + wu * 0.5f) + into, yaw, Vector3.one));
                     }
             }
-            Models.BatchChunked("ModularStoneWall", m, walls, CLIMB_FROM, StoneTint);
+            Models.BatchChunked("ModularStoneWall", m, walls, 30f, StoneTint);
             // A dark solid slab 5 m behind the wall shows through the open doors. The walk in
             // stops 3.2 m past the wall, short of it.
             Box(m, "BackGateDark", new Vector3(MX, CLIMB_H + hu, BACK_Z + 5f), new Vector3(4f, hu * 2f, 0.4f),
@@ -1276,7 +1276,7 @@ namespace PathwayToMiririx.Scenes
                         ranks.Add(new Models.Placement(new Vector3(cx, k * hu, WALL_Z + wu * 0.5f) + into, yaw, Vector3.one));
                     }
             }
-            Models.BatchChunked("ModularStoneWall", castle, ranks, CLIMB_FROM, StoneTint);
+            Models.BatchChunked("ModularStoneWall", castle, ranks, 30f, StoneTint);
             Box(castle, "GateDark", new Vector3(0f, hu * 1.2f, WALL_Z + 6f), new Vector3(6f, hu * 2.4f, 0.4f),
                 new Color(0.03f, 0.02f, 0.02f), true);
             // The front doors: 3 m either side of the road, 1.6 wall pieces high.
@@ -1430,11 +1430,11 @@ namespace PathwayToMiririx.Scenes
                     bag.transform.position = at;
                     if (!ItemLooks.Dress(bag.transform, "Bag of Gold", -0.15f))
                     {
-                        GameObject crate = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                        crate.transform.SetParent(bag.transform, false);
-                        crate.transform.localScale = new Vector3(0.35f, 0.3f, 0.35f);
-                        crate.GetComponent<MeshRenderer>().material.color = new Color(0.95f, 0.78f, 0.22f);
-                        Object.Destroy(crate.GetComponent<Collider>());
+                        GameObject lump = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                        lump.transform.SetParent(bag.transform, false);
+                        lump.transform.localScale = new Vector3(0.35f, 0.3f, 0.35f);
+                        lump.GetComponent<MeshRenderer>().material.color = new Color(0.95f, 0.78f, 0.22f);
+                        Object.Destroy(lump.GetComponent<Collider>());
                     }
                     SphereCollider sc = bag.AddComponent<SphereCollider>();
                     sc.isTrigger = true;
@@ -1470,10 +1470,10 @@ namespace PathwayToMiririx.Scenes
         private IEnumerator DistantHowls()
         {
             List<AudioClip> clips = new List<AudioClip>(Resources.LoadAll<AudioClip>("Audio/Ambiance/EvilHowls"));
-            AudioClip naggy = Resources.Load<AudioClip>("Audio/Enemies/Monster/Werewolf_Howl");
-            if (naggy != null)
+            AudioClip werewolfHowl = Resources.Load<AudioClip>("Audio/Enemies/Monster/Werewolf_Howl");
+            if (werewolfHowl != null)
             {
-                clips.Add(naggy);
+                clips.Add(werewolfHowl);
             }
             Debug.Log($"[APPROACH] distant howls: {clips.Count} clip(s)");
             if (clips.Count == 0)
@@ -1637,7 +1637,7 @@ namespace PathwayToMiririx.Scenes
                 // Over 14 s it follows him, climbing from 45 m to 70 m. It travels from 10 m on
                 // the far side of him to 260 m towards the sun, slowly at first, since it goes
                 // with the square of the time fraction.
-                go.transform.position = _player.position + Vector3.up * Mathf.Lerp(45f, FORK_SPREAD, f)
+                go.transform.position = _player.position + Vector3.up * Mathf.Lerp(45f, 70f, f)
                     + west * Mathf.Lerp(-10f, 260f, f * f);
                 // Faded in over 2 s and out over the last 40% of the 14 s.
                 b.SetBaseline(0.32f * Mathf.Min(1f, t / 2f) * (1f - Mathf.SmoothStep(0.6f, 1f, f)));
@@ -1783,7 +1783,7 @@ namespace PathwayToMiririx.Scenes
                 g.Bus = "SFX";
                 g.IgnoreWorldThin = true;
                 g.SetBaseline(1f);
-                Destroy(gateGo, CLIMB_FROM);
+                Destroy(gateGo, 30f);
             }
             Debug.Log("[APPROACH] the castle gate " + (wav != null ? "opens" : "sound MISSING"));
             // Without doors or a player, this plays the clang, tells the chant the gate opens in

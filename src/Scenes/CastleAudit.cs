@@ -80,7 +80,7 @@ namespace PathwayToMiririx.Scenes
             var t0 = Time.realtimeSinceStartup;
             var N = Mathf.CeilToInt(104f / CELL) + 1;
             // Every call passes the x index first. Only that consistency matters.
-            int Idx(int fz, int fx) => fz * N + fx;
+            int Idx(int ix, int iz) => ix * N + iz;
             // Index 0 maps to -52, 104 to 0 and 208 to +52. The 0.05 lift keeps the spot just off
             // the floor.
             Vector3 Pos(int ix, int iz) => origin + new Vector3(-52f + ix * CELL, 0.05f, -52f + iz * CELL);

@@ -293,14 +293,14 @@ namespace PathwayToMiririx.Scenes
             var player = GameObject.FindGameObjectWithTag("Player");
             if (player == null) yield break;
             // A wand floating just in front of the player, 3x scale so the forward bend reads.
-            var rigGo = new GameObject("WandPreview").transform;
-            rigGo.position = player.transform.position + player.transform.forward * 1.2f
+            var rig = new GameObject("WandPreview").transform;
+            rig.position = player.transform.position + player.transform.forward * 1.2f
                              + player.transform.right * 1.3f + Vector3.up * 0.4f;
-            rigGo.rotation = player.transform.rotation;
-            rigGo.localScale = Vector3.one * 3f;
-            ItemLooks.MakeWand(rigGo, Vector3.zero, 0.45f);
+            rig.rotation = player.transform.rotation;
+            rig.localScale = Vector3.one * 3f;
+            ItemLooks.MakeWand(rig, Vector3.zero, 0.45f);
             // A warm light so the emissive metals and the core have something to catch.
-            var light = new GameObject("WandPreviewLight") { transform = { position = rigGo.position + new Vector3(0f, 1.2f, 0f)
+            var light = new GameObject("WandPreviewLight") { transform = { position = rig.position + new Vector3(0f, 1.2f, 0f)
                 - player.transform.forward * 0.8f } }.AddComponent<Light>();
             light.type = LightType.Point;
             light.intensity = 2.5f;

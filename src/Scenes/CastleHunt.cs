@@ -546,9 +546,9 @@ namespace PathwayToMiririx.Scenes
             }
             // A new glide replaces one still running and starts from wherever the volumes are now.
             if (_soulGlide != null) StopCoroutine(_soulGlide);
-            // Inside a dungeon each soul goes to ROOM_HALF^-0.5 of its base, 10^-0.5 ≈ 0.32. On
+            // Inside a dungeon each soul drops DUNGEON_SOULS_DB below its base, 10^-0.5 ≈ 0.32. On
             // the way out it returns to its base.
-            _soulGlide = StartCoroutine(GlideSouls(bs, inside ? Mathf.Pow(ROOM_HALF, -0.5f) : 1f));
+            _soulGlide = StartCoroutine(GlideSouls(bs, inside ? Mathf.Pow(10f, DUNGEON_SOULS_DB / 20f) : 1f));
         }
 
         private IEnumerator GlideSouls(BoundAudioSource[] bounds, float target)

@@ -235,7 +235,7 @@ namespace PathwayToMiririx.Scenes
         // The pace the gallop clip matches at its normal rate.
         const float GALLOP_NATURAL = 2.5f;
         // How long a bolt lasts.
-        static float BOLT_SECONDS => CastlePace.Pick(GALLOP_NATURAL, 2.8f, 3f);
+        static float BOLT_SECONDS => CastlePace.Pick(2.5f, 2.8f, 3f);
 
         Circuit _lap;
         float _half;               // lap half-width

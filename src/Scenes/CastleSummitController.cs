@@ -188,7 +188,7 @@ namespace PathwayToMiririx.Scenes
             Block("TowerShaft", new Vector3(0f, TOP / 2f - 0.5f, 0f), new Vector3(38f, TOP - 1f, 38f), DarkStone, false);
             // Centre TOP - 0.5 and height 1 put the walking face at TOP. Width 40 must stay 2 ×
             // HALF, because the edge and wind maths use HALF.
-            GroundLook.Keep(Block("Platform", new Vector3(0f, TOP - 0.5f, 0f), new Vector3(TOP, 1f, TOP), Stone),
+            GroundLook.Keep(Block("Platform", new Vector3(0f, TOP - 0.5f, 0f), new Vector3(2f * HALF, 1f, 2f * HALF), Stone),
                 GroundLook.Kind.Cobble, 1.9f, 0f);
             // The rims are edge edging, not floor: no ground markings on them.
             foreach (var n in new[] { Vector3.forward, Vector3.back, Vector3.right, Vector3.left })
@@ -196,7 +196,7 @@ namespace PathwayToMiririx.Scenes
                 // Each rim covers the outer metre of its side, lifted 0.01 so it shows above the
                 // platform face.
                 var pos = n * (HALF - 0.5f) + Vector3.up * (TOP + 0.01f);
-                var size = Mathf.Abs(n.x) > 0.5f ? new Vector3(1f, 0.02f, TOP) : new Vector3(TOP, 0.02f, 1f);
+                var size = Mathf.Abs(n.x) > 0.5f ? new Vector3(1f, 0.02f, 2f * HALF) : new Vector3(2f * HALF, 0.02f, 1f);
                 Block("EdgeRim", pos, size, DarkStone, false);
             }
         }
@@ -209,13 +209,13 @@ namespace PathwayToMiririx.Scenes
             GroundLook.Keep(Block("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(600f, 1f, 600f),
                 new Color(0.13f, 0.11f, 0.1f), false), GroundLook.Kind.CaveRock, 2.4f, 6f);
             // The keep and its roof.
-            Block("CastleKeep", new Vector3(0f, 9f, TOP), new Vector3(60f, 18f, 30f), DarkStone, false);
-            Block("CastleKeepRoof", new Vector3(0f, 18.6f, TOP), new Vector3(62f, 1.2f, 32f), Roof, false);
+            Block("CastleKeep", new Vector3(0f, 9f, 40f), new Vector3(60f, 18f, 30f), DarkStone, false);
+            Block("CastleKeepRoof", new Vector3(0f, 18.6f, 40f), new Vector3(62f, 1.2f, 32f), Roof, false);
             // The halls run either side.
             Block("CastleHallW", new Vector3(-40f, 7f, 0f), new Vector3(24f, 14f, 60f), DarkStone, false);
-            Block("CastleHallE", new Vector3(TOP, 7f, 0f), new Vector3(24f, 14f, 60f), DarkStone, false);
+            Block("CastleHallE", new Vector3(40f, 7f, 0f), new Vector3(24f, 14f, 60f), DarkStone, false);
             Block("CastleHallRoofW", new Vector3(-40f, 14.6f, 0f), new Vector3(26f, 1.2f, 62f), Roof, false);
-            Block("CastleHallRoofE", new Vector3(TOP, 14.6f, 0f), new Vector3(26f, 1.2f, 62f), Roof, false);
+            Block("CastleHallRoofE", new Vector3(40f, 14.6f, 0f), new Vector3(26f, 1.2f, 62f), Roof, false);
             // The curtain wall and its four corner towers.
             foreach (var d in new[] { Vector3.forward, Vector3.back, Vector3.right, Vector3.left })
             {

@@ -287,7 +287,7 @@ namespace PathwayToMiririx.Scenes
                     // metres out from the cliff. The other four spread across the approach, 8 to
                     // 32 metres out.
                     post = i < 4
-                        ? new Vector3(_mouthX + R(-FORK_HALF, FORK_HALF), 0f, R(-12f, -4f))
+                        ? new Vector3(_mouthX + R(-10f, 10f), 0f, R(-12f, -4f))
                         : new Vector3(R(-APPROACH_HALF + 4f, APPROACH_HALF - 4f), 0f, R(-32f, -8f));
                     // After 60 failed tries the last candidate is kept, even if it touches a
                     // hazard or lies near the start.
@@ -572,8 +572,8 @@ namespace PathwayToMiririx.Scenes
             float gap = 2f;
             float outer = 25f;
             // The entry wall leaves a four-metre gap, ±2, in line with the narrow way.
-            Across(-FORK_HALF - 1f, -FORK_HALF * 0.2f, FORK_START - 0.5f);
-            Across(FORK_HALF * 0.2f, FORK_HALF + 1f, FORK_START - 0.5f);
+            Across(-FORK_HALF - 1f, -gap, FORK_START - 0.5f);
+            Across(gap, FORK_HALF + 1f, FORK_START - 0.5f);
             Across(-FORK_HALF - 1f, -gap, FORK_END + 0.5f);
             Across(gap, FORK_HALF + 1f, FORK_END + 0.5f);
             // Each side wall is split around Z, leaving a four-metre opening into the left or
@@ -1026,12 +1026,12 @@ namespace PathwayToMiririx.Scenes
             // The approach and the mouth.
             PointLight(new Vector3(-20f, 8f, -24f), new Color(0.8f, 0.82f, 0.85f), 1.2f, 30f);
             PointLight(new Vector3(20f, 8f, -24f), new Color(0.8f, 0.82f, 0.85f), 1.2f, 30f);
-            PointLight(new Vector3(_mouthX, 4f, -2f), new Color(0.8f, 0.82f, 0.85f), 0.8f, FORK_HALF);
+            PointLight(new Vector3(_mouthX, 4f, -2f), new Color(0.8f, 0.82f, 0.85f), 0.8f, 10f);
             // The mouth hall.
             foreach (float z in new[] { 12f, 30f, 48f })
             {
-                PointLight(new Vector3(-28f, 3f, z), new Color(0.35f, 0.65f, 0.6f), 0.8f, FORK_HALF);
-                PointLight(new Vector3(28f, 3f, z + 6f), new Color(0.35f, 0.65f, 0.6f), 0.8f, FORK_HALF);
+                PointLight(new Vector3(-28f, 3f, z), new Color(0.35f, 0.65f, 0.6f), 0.8f, 10f);
+                PointLight(new Vector3(28f, 3f, z + 6f), new Color(0.35f, 0.65f, 0.6f), 0.8f, 10f);
             }
             // The dragons' dens.
             PointLight(new Vector3(-9f, 2f, 95f), new Color(0.85f, 0.30f, 0.12f), 0.7f, 12f);

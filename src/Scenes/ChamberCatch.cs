@@ -126,9 +126,7 @@ namespace PathwayToMiririx.Scenes
             var src = go.AddComponent<AudioSource>();
             src.spatialBlend = 1f;                          // full 3D
             src.rolloffMode = AudioRolloffMode.Logarithmic; // ~ -6 dB per doubling
-            // Uses the value of STILL_SECONDS as 1.5 m, so changing that constant also changes
-            // this rolloff.
-            src.minDistance = STILL_SECONDS;                // flat within reach
+            src.minDistance = 1.5f;                         // flat within reach
             src.maxDistance = 25f;
             src.playOnAwake = false;
             // Route through the project's spatializer rather than Unity's

@@ -108,7 +108,7 @@ namespace PathwayToMiririx.Scenes
             ("ZORC_  LOST!  LOST", new Color(1.00f, 0.72f, 0.18f), 0.420f), // the middle warm line
             ("FROST...  HOPES  REM_IN  MIRIRIX'S", new Color(0.72f, 0.90f, 1.00f), 0.640f),
         };
-        const float WORLD_THIN = 0.30f;   // how thin the world's sound gets over the walk (also the title's height)
+        const float WORLD_THIN = 0.30f;   // how thin the world's sound gets over the walk
 
         /// <summary>
         /// Called by the border: he has stopped and decided to go in. The chant starts
@@ -190,7 +190,7 @@ namespace PathwayToMiririx.Scenes
             {
                 // the voice stops a quarter second after the slam, and the whole thing goes once
                 // the scene fader has been busy for a while, or 12 s after the slam at the latest
-                if (_src != null && Time.time - _slamAt > FB_FROM) { _src.Stop(); _src = null; }
+                if (_src != null && Time.time - _slamAt > 0.25f) { _src.Stop(); _src = null; }
                 // Measured in unscaled time, so the wait still runs while game time is slowed or
                 // stopped. The 12 s fallback runs on game time.
                 if (SceneFader.Busy && _busySince < 0) _busySince = Time.unscaledTime;
@@ -414,7 +414,7 @@ namespace PathwayToMiririx.Scenes
             {
                 int fs = Mathf.RoundToInt(Screen.height * 0.11f);   // ~130 px on a 1152 line screen: a title, not a subtitle
                 var style = new GUIStyle(GUI.skin.label) { fontSize = fs, alignment = TextAnchor.MiddleCenter, wordWrap = false, fontStyle = FontStyle.Bold, richText = false };
-                var r = new Rect(0, Screen.height * WORLD_THIN, Screen.width, fs * 1.6f);
+                var r = new Rect(0, Screen.height * 0.30f, Screen.width, fs * 1.6f);
                 GUI.color = new Color(0f, 0f, 0f, 0.85f * a);                  // the outline lifts the crimson anywhere in the scene
                 // The outline is eight offset copies, at least 2 px out. A font size of 127 gives
                 // 5 px.
