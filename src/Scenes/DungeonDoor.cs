@@ -48,7 +48,7 @@ namespace PathwayToMiririx.Scenes
                     {
                         // Restarts at a random point in the first 90% of the clip, so doors don't
                         // come back in phase.
-                        src.time = Random.Range(0f, src.clip.length * GLOW_MAX);
+                        src.time = Random.Range(0f, src.clip.length * 0.9f);
                         src.Play();
                     }
                 }
@@ -143,7 +143,7 @@ namespace PathwayToMiririx.Scenes
             {
                 _finder = Make3D(gameObject, clip, FinderVolume, true, FINDER_BOOST_DB);
                 _finder.pitch = PitchForId();
-                _finder.time = Random.Range(0f, clip.length * GLOW_MAX);
+                _finder.time = Random.Range(0f, clip.length * 0.9f);
                 if (ShouldPlay) _finder.Play();
                 // The far copy starts at the same offset and pitch as the near finder so the two
                 // stay in step.
@@ -237,12 +237,12 @@ namespace PathwayToMiririx.Scenes
             // Jitter at the trigger edge would otherwise replay the sound on every re-entry.
             if (Time.time - _lastOpen < OPEN_COOLDOWN) return;
             _lastOpen = Time.time;
-            bool hall = Id == "Main_Tower" || Id == "Upper_Central";
+            bool towerDoor = Id == "Main_Tower" || Id == "Upper_Central";
             // Main hall doors try the hall clip first. Main_Tower and Upper_Central skip the plain
             // open clip; anything not found ends at the impact clip.
             var clip = (IsMainHallDungeon ? Resources.Load<AudioClip>("Audio/SFX/Castle/Door_Open_Hall")
                         : null)
-                    ?? (hall ? null : Resources.Load<AudioClip>("Audio/SFX/Castle/Door_Open"))
+                    ?? (towerDoor ? null : Resources.Load<AudioClip>("Audio/SFX/Castle/Door_Open"))
                     ?? Resources.Load<AudioClip>("Audio/SFX/Impacts/ElderDoorOpen");  // legacy fallback
             PlayDoor(clip, "opens");
         }

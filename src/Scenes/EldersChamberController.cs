@@ -407,16 +407,16 @@ namespace PathwayToMiririx.Scenes
             {
                 elapsed += Time.deltaTime;
                 float linear = Mathf.Clamp01(elapsed / duration);
-                // A linear ramp from 1 to 0, despite the name.
-                float smooth = 1f - linear;
+                // A linear ramp from 1 to 0.
+                float remaining = 1f - linear;
 
-                float ambMult = startBaseline * smooth;
+                float ambMult = startBaseline * remaining;
                 for (int i = 0; i < ambBounds.Count; i++)
                     if (ambBounds[i] != null) ambBounds[i].SetBaseline(ambMult);
                 foreach (var src in soulBounds)
                     // SetBaseline, not a raw property write, so the distance
                     // scaling rides through the fade.
-                    if (src != null) src.SetBaseline(soulVol * smooth);
+                    if (src != null) src.SetBaseline(soulVol * remaining);
 
                 yield return null;
             }

@@ -27,8 +27,7 @@ public sealed class EvilForestController : MonoBehaviour
     private const float FAR_DRAW = 40f;
     private const float CROWN_DRAW = 26f;
     /// <summary>
-    /// Used both as the area danger multiplier and as a distance margin, in units, at the edge of
-    /// the walkable disc.
+    /// The area danger multiplier.
     /// </summary>
     private const float DANGER = 1.5f;
     private const float GORE_DANGER = 1.9f;
@@ -270,12 +269,12 @@ public sealed class EvilForestController : MonoBehaviour
         for (int cz = 0; cz < cells; cz++)
         {
             // Cell centres run from -121.5 to 123.5 with ±2.4 jitter. Points inside the spawn
-            // clearing, or beyond 120 (Walkable - DANGER), are dropped.
+            // clearing, or beyond 120 (Walkable - 1.5), are dropped.
             float x = -HALF + (cx + 0.5f) * cell + Random.Range(-2.4f, 2.4f);
             float z = -HALF + (cz + 0.5f) * cell + Random.Range(-2.4f, 2.4f);
             var p = new Vector3(x, 0f, z);
             float r = new Vector2(x, z).magnitude;
-            if (r < SPAWN_SAFE_RADIUS || r > Walkable - DANGER) continue;
+            if (r < SPAWN_SAFE_RADIUS || r > Walkable - 1.5f) continue;
             if (ForestKeepOut.Contains(p, 2.5f)) continue;
             DeadTree(group, p, false);
             positions.Add(p);
@@ -287,7 +286,7 @@ public sealed class EvilForestController : MonoBehaviour
         for (int i = 0; i < ring; i++)
         {
             float a = i * 2f * Mathf.PI / ring;
-            float r = Walkable + Random.Range(-0.8f, DANGER);
+            float r = Walkable + Random.Range(-0.8f, 1.5f);
             var p = new Vector3(Mathf.Cos(a) * r, 0f, Mathf.Sin(a) * r);
             DeadTree(group, p, true);
         }
@@ -322,7 +321,7 @@ public sealed class EvilForestController : MonoBehaviour
             var branch = Box(t, "Branch",
                 new Vector3(0f, y, 0f) + dir * len * 0.45f + Vector3.up * len * 0.25f,
                 new Vector3(len, girth * 0.4f, girth * 0.4f),
-                new Vector3(0f, yaw, Random.Range(20f, FAR_DRAW)), barkC, false);
+                new Vector3(0f, yaw, Random.Range(20f, 40f)), barkC, false);
             branch.GetComponent<MeshRenderer>().drawDistance = CROWN_DRAW;
         }
 
@@ -364,7 +363,7 @@ public sealed class EvilForestController : MonoBehaviour
             Box(t, "Branch",
                 new Vector3(0f, y, 0f) + dir * len * 0.45f + Vector3.up * len * 0.25f,
                 new Vector3(len, 0.5f, 0.5f),
-                new Vector3(0f, yaw, Random.Range(20f, FAR_DRAW)), Bark, false);
+                new Vector3(0f, yaw, Random.Range(20f, 40f)), Bark, false);
         }
 
         Box(t, "DeadCanopy", new Vector3(0f, height + 0.5f, 0f), new Vector3(9f, 2f, 9f), Vector3.zero, DeadCanopy, false);
@@ -425,7 +424,7 @@ public sealed class EvilForestController : MonoBehaviour
 
         // Between radius 120.5 and 122 the player is tolerated but not recorded. Only points
         // inside 120.5 and above y -0.5 become return points.
-        if (dist <= limit + DANGER && p.y >= -2f)
+        if (dist <= limit + 1.5f && p.y >= -2f)
         {
             if (dist < limit && p.y > -0.5f) { _lastSafe = p; _haveSafe = true; }
             return;
@@ -451,20 +450,20 @@ public sealed class EvilForestController : MonoBehaviour
         // π × 121.5² / 300 ≈ 155 bone attempts. Failed RandomPoint calls make the actual count
         // lower.
         int count = Mathf.RoundToInt(Mathf.PI * Walkable * Walkable / 300f);
-        var stones = new List<Models.Placement>[2] { new(), new() };
+        var bones = new List<Models.Placement>[2] { new(), new() };
         for (int i = 0; i < count; i++)
         {
             var p = RandomPoint(3f);
             if (p == null) continue;
             float s = Random.Range(0.5f, 0.9f);
-            stones[i % 2].Add(new Models.Placement(p.Value, Random.Range(0f, 360f), new Vector3(s, s, s)));
+            bones[i % 2].Add(new Models.Placement(p.Value, Random.Range(0f, 360f), new Vector3(s, s, s)));
             // The patch only marks the surface as Bones. Its own renderer is hidden so the bone
             // model carries the look.
             GroundSurface.CreatePatch(detail, "BonePatch", p.Value, 0.5f + 0.5f * s, BoneTint, SurfaceType.Bones)
                 .GetComponent<MeshRenderer>().enabled = false;
         }
-        BatchByArea("Bones", detail, stones[0], BoneTint);
-        BatchByArea("Bones2", detail, stones[1], BoneTint);
+        BatchByArea("Bones", detail, bones[0], BoneTint);
+        BatchByArea("Bones2", detail, bones[1], BoneTint);
 
         ScatterRemains(detail);
 
@@ -495,7 +494,7 @@ public sealed class EvilForestController : MonoBehaviour
             GroundSurface.CreatePatch(detail, "RockPatch_BoulderBase", p.Value, s * 0.6f + 1f, RockColor, SurfaceType.Rocks);
         }
 
-        for (int i = 0; i < ForestScale.Count(REMAINS_BODIES, HALF); i++)
+        for (int i = 0; i < ForestScale.Count(30, HALF); i++)
         {
             var p = RandomPoint(2f);
             if (p == null) continue;

@@ -464,10 +464,10 @@ namespace PathwayToMiririx.Scenes
                 for (int s = ruined ? (side < 0 ? 4 : 2) : 6, i = 0; i < s; i++)
                     for (int c = 0; c < 4; c++)
                     {
-                        float cy = c * 90f;
-                        var off = Quaternion.Euler(0f, cy, 0f) * new Vector3(0f, 0f, -seg * 0.5f);
+                        float yaw = c * 90f;
+                        var off = Quaternion.Euler(0f, yaw, 0f) * new Vector3(0f, 0f, -seg * 0.5f);
                         wallStones.Add(new Models.Placement(kc + new Vector3(side * 34f, i * segH, -20f + seg * 0.5f) + off,
-                            cy, Vector3.one));
+                            yaw, Vector3.one));
                     }
 
             // With no stones placed, one plain block stands in for the wall over the same span.
@@ -509,9 +509,9 @@ namespace PathwayToMiririx.Scenes
             // the forest: burning cedars, or dead trees in the ruin
             var fc = new Vector3(110, 0, 70);
             var trees = new List<Models.Placement>();
-            var treeH = Models.Size("Nature/SM_Wafu_Cedar_01");
+            var treeSize = Models.Size("Nature/SM_Wafu_Cedar_01");
             // Scales the cedar to 12 m. Example: a 4 m model gets 3, then ±20%.
-            float scale = treeH.y > 0.1f ? 12f / treeH.y : 1f;
+            float scale = treeSize.y > 0.1f ? 12f / treeSize.y : 1f;
             for (int i = 0; i < 70; i++)
             {
                 var at = fc + new Vector3(Random.Range(-60f, 60f), 0f, Random.Range(-40f, 60f));
@@ -1064,7 +1064,7 @@ namespace PathwayToMiririx.Scenes
         }
 
         private static Texture2D _vignetteTex;
-        private static Texture2D _blackTex;
+        private static Texture2D _veilTex;
 
         // the rebels' chant, word by word in big outlined letters
         private void DrawChant()
@@ -1147,12 +1147,12 @@ namespace PathwayToMiririx.Scenes
         {
             if (_black > 0)
             {
-                if (_blackTex == null)
+                if (_veilTex == null)
                 {
-                    _blackTex = new Texture2D(1, 1);
+                    _veilTex = new Texture2D(1, 1);
                     // White, so GUI.color alone sets the veil's colour.
-                    _blackTex.SetPixel(0, 0, Color.white);
-                    _blackTex.Apply();
+                    _veilTex.SetPixel(0, 0, Color.white);
+                    _veilTex.Apply();
                 }
 
                 // A lower depth draws on top of other GUI.
@@ -1160,7 +1160,7 @@ namespace PathwayToMiririx.Scenes
                 var pre_c = GUI.color;
                 // The veil is the dream colour during the film and black at the end.
                 GUI.color = new Color(_veil.r, _veil.g, _veil.b, _black);
-                GUI.DrawTexture(new Rect(0, 0, Screen.width, Screen.height), _blackTex);
+                GUI.DrawTexture(new Rect(0, 0, Screen.width, Screen.height), _veilTex);
                 GUI.color = pre_c;
             }
 
@@ -2218,7 +2218,7 @@ namespace PathwayToMiririx.Scenes
 
         #endregion
 
-        #region Walls
+        #region Cut to now
 
         // the cut to Miririx as it is now: everyone moves over to the ruin behind a short black
         private IEnumerator CutToNow()

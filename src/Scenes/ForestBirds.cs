@@ -158,8 +158,8 @@ namespace PathwayToMiririx.Scenes
                 PathwayToMiririx.Audio.NaturalRolloff.Apply(echo);
             // The echo takes the pitch of the song that has just started, so it matches that song.
             echo.pitch = tree.pitch;
-            // ECHO_LEVEL sets the delay here: the echo starts 0.25 to 0.45 s after the song.
-            echo.PlayDelayed(UnityEngine.Random.Range(ECHO_LEVEL, ECHO_LEVEL + 0.2f));
+            // The echo starts 0.25 to 0.45 s after the song.
+            echo.PlayDelayed(UnityEngine.Random.Range(0.25f, 0.45f));
         }
 
         /// <summary>
@@ -187,13 +187,13 @@ namespace PathwayToMiririx.Scenes
 
             // Scale the distance range with the perch's distance from the
             // ears, measured against the old fixed heights.
-            var flatOld = new Vector2(radius, isSky ? OLD_SKY_ABOVE_EARS : OLD_TREETOP_ABOVE_EARS).magnitude;
-            var flat   = new Vector2(radius, crownHeight).magnitude;
-            // flatOld is at least 16.7 (radius 10 at the lower old height). So cap is always 15 /
-            // flatOld, and minDistance works out to flat × cap.
-            var cap    = Mathf.Min(1f, 15f / flatOld);
-            var shift  = flat * cap / 15f;
-            // Example: radius 20 m at 57 degrees gives crownHeight 30.8, flat 36.7, flatOld 24.1
+            var distOld = new Vector2(radius, isSky ? OLD_SKY_ABOVE_EARS : OLD_TREETOP_ABOVE_EARS).magnitude;
+            var dist   = new Vector2(radius, crownHeight).magnitude;
+            // distOld is at least 16.7 (radius 10 at the lower old height). So cap is always 15 /
+            // distOld, and minDistance works out to dist × cap.
+            var cap    = Mathf.Min(1f, 15f / distOld);
+            var shift  = dist * cap / 15f;
+            // Example: radius 20 m at 57 degrees gives crownHeight 30.8, dist 36.7, distOld 24.1
             // and cap 0.62. The range becomes about 22.9 to 106.8 m.
             src.minDistance = 15f * shift;
             src.maxDistance = 70f * shift;

@@ -66,8 +66,8 @@ namespace PathwayToMiririx.Scenes
 
         /// <summary>The eaves of the built huts: world position, rim radius and height. Recorded here
         /// rather than re-derived, because the huts are placed with a jitter.</summary>
-        private static readonly List<(Vector3 tip, float inset, float drop)> _eaves
-            = new List<(Vector3 tip, float inset, float drop)>();
+        private static readonly List<(Vector3 at, float rim, float height)> _eaves
+            = new List<(Vector3 at, float rim, float height)>();
 
         /// <summary>
         /// Builds a village at each site: yard, houses, palisade, smoke, fire, firelight and sound.
@@ -431,7 +431,7 @@ namespace PathwayToMiririx.Scenes
             int spikes = 0;
             var rng = new System.Random(20261107);
             float R(float a, float b) => a + (float)rng.NextDouble() * (b - a);
-            foreach (var (tip, inset, drop) in _eaves)
+            foreach (var (at, rim, height) in _eaves)
             {
                 // 14-21 of them round each rim.
                 int perHut = rng.Next(14, 22);
@@ -441,8 +441,8 @@ namespace PathwayToMiririx.Scenes
                     float ang = (p + R(-0.3f, 0.3f)) * 2f * Mathf.PI / perHut;
                     var ice = new GameObject("Icicle");
                     ice.transform.SetParent(root.transform, false);
-                    ice.transform.position = tip + new Vector3(
-                        Mathf.Sin(ang) * inset * 0.97f, drop + 0.02f, Mathf.Cos(ang) * inset * 0.97f);
+                    ice.transform.position = at + new Vector3(
+                        Mathf.Sin(ang) * rim * 0.97f, height + 0.02f, Mathf.Cos(ang) * rim * 0.97f);
                     // Hanging point down, at a random yaw and tilted a few degrees, so the rim reads as
                     // hanging fringe rather than a row of uniform spikes.
                     ice.transform.rotation = Quaternion.Euler(180f, R(0f, 360f), R(-4f, 4f));

@@ -146,10 +146,10 @@ namespace PathwayToMiririx.Scenes
 
             // When the Naggy trot clip loads, it replaces the configured path and the gallop clip
             // is loaded too. Otherwise the gallop clip stays null, and charges keep the trot clip.
-            AudioClip gallop = Resources.Load<AudioClip>(NAGGY_TROT);
-            _gallopClip = gallop != null ? Resources.Load<AudioClip>(NAGGY_GALLOP) : null;
+            AudioClip naggyTrot = Resources.Load<AudioClip>(NAGGY_TROT);
+            _gallopClip = naggyTrot != null ? Resources.Load<AudioClip>(NAGGY_GALLOP) : null;
 
-            AudioClip clip = gallop ?? Resources.Load<AudioClip>(_trotClipPath);
+            AudioClip clip = naggyTrot ?? Resources.Load<AudioClip>(_trotClipPath);
             _trotClip = clip;
             if (clip == null)
             {
@@ -175,7 +175,7 @@ namespace PathwayToMiririx.Scenes
             src.spatializePostEffects    = false;
 
             // 2 plus 6 gives 8 with the Naggy clip loaded, and plain 2 for the fallback clip.
-            SourceGain.Add(src, 2f + (gallop != null ? NAGGY_LIFT_DB : 0f));
+            SourceGain.Add(src, 2f + (naggyTrot != null ? NAGGY_LIFT_DB : 0f));
             SpatialSource.Ensure(src);
 
             var bound = go.AddComponent<BoundAudioSource>();
@@ -286,10 +286,10 @@ namespace PathwayToMiririx.Scenes
             {
                 case Act.None:
                     if (Time.time < _nextTemper) return false;
-                    float closeness = toP.magnitude;
+                    float dist = toP.magnitude;
                     // The player must be within the provoke radius and moving. A still player
                     // never triggers a warning.
-                    if (closeness > ProvokeRadius) return false;
+                    if (dist > ProvokeRadius) return false;
                     if (!ChamberCatch.PlayerMoving(_playerT)) return false;
                     float ahead = Vector3.Dot(face, toP.normalized);
                     // A dot above 0.5 means the player is within 60° ahead, which gives a charge.
@@ -377,16 +377,16 @@ namespace PathwayToMiririx.Scenes
                     _chargePhase += Time.deltaTime * 2f * Mathf.PI / 0.7f;
                     float speedScale = 0.75f - 0.35f * Mathf.Max(0f, Mathf.Sin(_chargePhase));
 
-                    Vector3 step = transform.position
+                    Vector3 next = transform.position
                                  + _chargeDir * ChargeSpeed * speedScale * Time.deltaTime;
-                    step.x = Mathf.Clamp(step.x, _minX, _maxX);
-                    step.z = Mathf.Clamp(step.z, _minZ, _maxZ);
-                    transform.position = step;
+                    next.x = Mathf.Clamp(next.x, _minX, _maxX);
+                    next.z = Mathf.Clamp(next.z, _minZ, _maxZ);
+                    transform.position = next;
 
-                    Vector3 left = _playerT.position - transform.position;
-                    left.y = 0f;
+                    Vector3 toPlayer = _playerT.position - transform.position;
+                    toPlayer.y = 0f;
                     // _hitLanded, set in Wound, keeps the charge to one hit.
-                    if (!_hitLanded && left.magnitude <= CHARGE_HIT)
+                    if (!_hitLanded && toPlayer.magnitude <= CHARGE_HIT)
                         Wound("The old horse's charge knocks you back. Only a flesh wound.", _chargeDir);
 
                     // The charge ends after 1.4 s or on the hit. Either way, the aftermath

@@ -19,10 +19,6 @@ public static class Landscape
 
     private const int ANGULAR = 160;   ///< segments around — 2.25°
     private const int RADIAL = 16;
-    /// <summary>
-    /// Also the width in radians of the broad hill at 45°, so changing it reshapes that hill as
-    /// well as every height.
-    /// </summary>
     private const float SKIRT = 0.55f; ///< overall height scale
     private const float DESIGN_INNER = 150f;
 
@@ -140,8 +136,8 @@ public static class Landscape
             // Faces 2, 7, 12, … use the second model when it loaded.
             int gi = i % 5 == 2 && shapes[1] != null ? 1 : 0; // every 5th face uses the second model
             var shape = shapes[gi];
-            float fscale = 0;
-            foreach (var v in shape.Vertices) fscale = Mathf.Max(fscale, v.y);
+            float faceH = 0;
+            foreach (var v in shape.Vertices) faceH = Mathf.Max(faceH, v.y);
             // Each face jitters forward by up to 0.3 of its slot, so faces keep their order around
             // the ring.
             float th = (i + (float)rng.NextDouble() * 0.3f) / faces * 2 * Mathf.PI;
@@ -150,7 +146,7 @@ public static class Landscape
             // 90 − θ turns the model's +Z to point away from the centre, give or take 15°.
             float yaw = 90 - th * Mathf.Rad2Deg + (float)(rng.NextDouble() * 30 - 15); // facing outward
             // Each face gets 0.85–1.3 times the target height.
-            float s = height / fscale * (float)(0.85 + rng.NextDouble() * 0.45);
+            float s = height / faceH * (float)(0.85 + rng.NextDouble() * 0.45);
             var q = Quaternion.Euler(0, yaw, 0);
             int start = vertices.Count;
             var world = new Vector3[shape.Vertices.Length];
@@ -429,7 +425,7 @@ public static class Landscape
         // The bump falls to 1/e about 0.55 rad (~31°) from 45°. Wrap keeps the difference in −π..π
         // so the bump doesn't break at the 0/2π seam.
         float Profile(float th) => 26 + 11 * Mathf.Sin(2 * th + a1) + 8 * Mathf.Sin(5 * th + a2) + 5 * Mathf.Sin(9 * th + a3) + 3 * Mathf.Sin(17 * th + a4)
-                                      + 58 * Mathf.Exp(-Sq(Wrap(th - MathF.PI / 4) / SKIRT));
+                                      + 58 * Mathf.Exp(-Sq(Wrap(th - MathF.PI / 4) / 0.55f));
         return new Params
         {
             Inner = inner,

@@ -375,9 +375,9 @@ namespace PathwayToMiririx.Scenes
                 new[] { "Characters/Outfits/Male_Ranger.gltf", LongHair, "Characters/Hair/Hair_Beard.gltf" },
                 true, Anims);
             if (p == null) return null;
-            var bone = new Color(0.62f, 0.75f, 0.9f);
+            var ghostBlue = new Color(0.62f, 0.75f, 0.9f);
             p.Hide("Male_Ranger_Head_Hood");   // the hood is for a living ranger
-            p.Ghostly("", bone, 0.7f, new Color(0.3f, 0.42f, 0.6f), 0.5f);
+            p.Ghostly("", ghostBlue, 0.7f, new Color(0.3f, 0.42f, 0.6f), 0.5f);
             p.Glow("Eyes", new Color(0.7f, 0.9f, 1f), 3f);
             p.Hold("hand_r", "Spear", new Vector3(0, 0.05f, 0.02f), new Vector3(90, 0, 0), 0.2f);
             p.Play("Idle_Loop", 0f, 0.8f);
@@ -394,7 +394,7 @@ namespace PathwayToMiririx.Scenes
                 // still build.
                 if (h == null) continue;
                 h.SetScale(0.3f);
-                h.Ghostly("", bone, 0.6f, new Color(0.3f, 0.42f, 0.6f), 0.5f);
+                h.Ghostly("", ghostBlue, 0.6f, new Color(0.3f, 0.42f, 0.6f), 0.5f);
                 // The middle hound uses a different idle, and speeds of 0.8, 0.9 and 1.0 keep the
                 // three out of step.
                 h.Play(i == 1 ? "Idle" : "Idle_2", 0f, 0.8f + 0.1f * i);

@@ -237,7 +237,7 @@ namespace PathwayToMiririx.Scenes
                 // A visible water surface for streams at ground level, inside
                 // the tree line.
                 if (spec.Pos.y >= 0f && spec.Pos.y < 2f
-                    && Mathf.Abs(spec.Pos.x) < TRUNK_DRAW && Mathf.Abs(spec.Pos.z) < TRUNK_DRAW)
+                    && Mathf.Abs(spec.Pos.x) < 60f && Mathf.Abs(spec.Pos.z) < 60f)
                 {
                     // The test uses the authored position before scaling. The mountain spring and
                     // the underground stream get no surface, and the other eleven streams do.
@@ -317,7 +317,7 @@ namespace PathwayToMiririx.Scenes
 
             GameObject go = new GameObject("ParallaxDiagnostic");
             go.transform.SetParent(transform);
-            go.transform.position = new Vector3(4f, STREAM_REACH, 0f);
+            go.transform.position = new Vector3(4f, 1.5f, 0f);
 
             AudioSource src = go.AddComponent<AudioSource>();
             src.clip = clip;
@@ -325,7 +325,7 @@ namespace PathwayToMiririx.Scenes
             src.spatialBlend = 1f;
             src.rolloffMode = AudioRolloffMode.Linear;
             src.minDistance = 1f;
-            src.maxDistance = STREAM_EXTRA_DB;
+            src.maxDistance = 20f;
             src.volume = 1f;
             src.playOnAwake = false;
             src.spatialize = true;
@@ -380,7 +380,7 @@ namespace PathwayToMiririx.Scenes
             src.spatialBlend = 0.7f;
             src.rolloffMode = AudioRolloffMode.Linear;
             src.minDistance = 1f;
-            src.maxDistance = STREAM_EXTRA_DB;
+            src.maxDistance = 20f;
             src.volume = 1f;
             src.playOnAwake = false;
             src.spatialize = true;
@@ -402,8 +402,8 @@ namespace PathwayToMiririx.Scenes
             if (MusicPlayer.Instance == null) return;
 
             AudioClip clip = Resources.Load<AudioClip>(FOREST_HUNT_MUSIC_PATH);
-            // The crossfade runs for WALL_THICKNESS seconds, 1.2.
-            MusicPlayer.Instance.switchCrossfadeSeconds = WALL_THICKNESS;
+            // The crossfade runs for 1.2 seconds.
+            MusicPlayer.Instance.switchCrossfadeSeconds = 1.2f;
             MusicPlayer.Instance.SwitchTo(clip);
         }
 
@@ -630,24 +630,24 @@ namespace PathwayToMiririx.Scenes
 
             // round(220 / 8) = 28 columns and rows, giving 784 candidate spots with centres from
             // -106 to 110. Spots past ±109.4 after jitter are dropped by the last check below.
-            int gridHalf = Mathf.RoundToInt(SCENE_HALF_EXTENT * 2f / TREE_GRID_STEP);
+            int cells = Mathf.RoundToInt(SCENE_HALF_EXTENT * 2f / TREE_GRID_STEP);
             float half = SCENE_HALF_EXTENT;
-            for (int cx = 0; cx < gridHalf; cx++)
+            for (int cx = 0; cx < cells; cx++)
             {
-                for (int cz = 0; cz < gridHalf; cz++)
+                for (int cz = 0; cz < cells; cz++)
                 {
-                    float cellX = -half + (cx + 0.5f) * GROUND_CELL_SIZE;
-                    float cellZ = -half + (cz + 0.5f) * GROUND_CELL_SIZE;
+                    float cellX = -half + (cx + 0.5f) * TREE_GRID_STEP;
+                    float cellZ = -half + (cz + 0.5f) * TREE_GRID_STEP;
                     // Each spot is jittered up to 2.2 units either way on both axes.
-                    float offX = Random.Range(-VILLAGE_LANE_HALF, VILLAGE_LANE_HALF);
-                    float offZ = Random.Range(-VILLAGE_LANE_HALF, VILLAGE_LANE_HALF);
+                    float offX = Random.Range(-2.2f, 2.2f);
+                    float offZ = Random.Range(-2.2f, 2.2f);
                     var pos = new Vector3(cellX + offX, 0f, cellZ + offZ);
                     // Uniform spawn, but nothing grows in a lane: whatever
                     // landed inside one slides out of it.
                     pos = ForestKeepOut.OutOfLanes(pos, VILLAGE_LANE_HALF);
                     // Nothing grows within 4 units of the spawn point.
                     if (new Vector2(pos.x, pos.z).magnitude < SPAWN_SAFE_RADIUS) continue;
-                    if (ForestKeepOut.Contains(pos, CLUMP_RING_OFFSET)) continue;
+                    if (ForestKeepOut.Contains(pos, 3.5f)) continue;
                     if (Mathf.Abs(pos.x) > half - 0.6f || Mathf.Abs(pos.z) > half - 0.6f) continue;
                     SpawnTree(treesGo.transform, pos);
                     positions.Add(pos);
@@ -700,8 +700,8 @@ namespace PathwayToMiririx.Scenes
             trunk.GetComponent<MeshRenderer>().material.color = new Color(0.24f + Random.Range(-0.03f, 0.03f), 0.20f + Random.Range(-0.03f, 0.03f), 0.16f + Random.Range(-0.03f, 0.03f));
             trunk.tag = "Tree";
 
-            float cw = Random.Range(VILLAGE_LANE_HALF, 3.4f);
-            float canopyH = Random.Range(VILLAGE_LANE_HALF, 3.2f);
+            float cw = Random.Range(2.2f, 3.4f);
+            float canopyH = Random.Range(2.2f, 3.2f);
 
             var canopy = GameObject.CreatePrimitive(PrimitiveType.Cube);
             canopy.name = "Canopy";
@@ -749,7 +749,7 @@ namespace PathwayToMiririx.Scenes
             for (int i = 0; i < Scaled(BOULDER_COUNT); i++)
             {
                 var pos = RandomFloorPoint();
-                if (!IsPointInArena(pos, CLUMP_RADIUS)) continue;
+                if (!IsPointInArena(pos, 2.5f)) continue;
                 float size = Random.Range(0.5f, 1.1f);
                 SpawnBoulder(go.transform, pos, size);
             }
@@ -757,7 +757,7 @@ namespace PathwayToMiririx.Scenes
             for (int i = 0; i < Scaled(BOULDER_CLUSTER_COUNT); i++)
             {
                 var center = RandomFloorPoint();
-                if (!IsPointInArena(center, CLUMP_RING_OFFSET)) continue;
+                if (!IsPointInArena(center, 3.5f)) continue;
 
                 // Two or three boulders, since the integer upper bound is exclusive.
                 int count = Random.Range(2, 4);

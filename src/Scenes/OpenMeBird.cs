@@ -75,8 +75,8 @@ namespace PathwayToMiririx.Scenes {
             Vector3 toGate = new Vector3(Gate.x - p.x, 0f, Gate.z - p.z);
             // Guides only within 35 units of the gate, and while the player's z is below the
             // gate's z + 0.5.
-            bool inView = toGate.magnitude < GUIDE_RANGE && p.z < Gate.z + 0.5f;
-            if (!inView) {
+            bool inRange = toGate.magnitude < GUIDE_RANGE && p.z < Gate.z + 0.5f;
+            if (!inRange) {
                 if (_guiding) {
                     _guiding = false;
                     // On leaving guidance it picks a fresh wander target.
@@ -106,8 +106,8 @@ namespace PathwayToMiririx.Scenes {
             goal.z = Mathf.Min(goal.z, Gate.z - 0.8f); // stays short of the gate
 
             Vector3 next = Vector3.MoveTowards(transform.position, goal, GUIDE_SPEED * dt);
-            Vector3 flat = next - transform.position;
-            Vector3 facing3 = new Vector3(flat.x, 0f, flat.z);
+            Vector3 move = next - transform.position;
+            Vector3 facing3 = new Vector3(move.x, 0f, move.z);
             // No turn when the bird moves only vertically or not at all.
             if (facing3.sqrMagnitude > 1e-6f)
                 transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(facing3), 8f * dt);
