@@ -477,9 +477,8 @@ namespace UnityEngine
                 {
                     // A controller never counts as inside itself. Non-trigger and non-live
                     // colliders are skipped.
-                    if (!trig.isTrigger || !trig.Live || trig == (Collider)c) continue;
-                    var tb = trig.CachedBounds;
-                    if (!tb.Intersects(box))
+                    if (!trig.isTrigger || !trig.Live || trig == c) continue;
+                    if (!trig.CachedBounds.Intersects(box))
                     {
                         continue;
                     }

@@ -532,8 +532,8 @@ namespace UnityEngine
         /// Null content is measured as an empty string. CalcSize passes width 0, while CalcHeight
         /// passes the caller's width.
         /// </summary>
-        public Vector2 CalcSize(GUIContent c) { var t0 = c?.text ?? ""; return IxnoDor.GuiCanvas.Measure(t0, this, 0f); }
-        public float CalcHeight(GUIContent c, float width) { var t0 = c?.text ?? ""; return IxnoDor.GuiCanvas.Measure(t0, this, width).y; }
+        public Vector2 CalcSize(GUIContent c) => IxnoDor.GuiCanvas.Measure(c?.text ?? "", this, 0f);
+        public float CalcHeight(GUIContent c, float width) => IxnoDor.GuiCanvas.Measure(c?.text ?? "", this, width).y;
     }
     public sealed class GUISkin : Object
     {
