@@ -344,21 +344,21 @@ public sealed class PlayerController : MonoBehaviour
         }
 
         // Alt+V, Alt+G, Alt+L, Alt+S and Alt+3 are taken elsewhere.
-        bool ctrlAlt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
-        // ctrlAlt is true with either Alt key alone, and Ctrl is not consulted. Returning here
+        bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
+        // Either Alt key counts, and Ctrl is not consulted. Returning here
         // keeps these Alt chords from reaching the pause, movement and combat handlers below.
-        if (ctrlAlt && Input.GetKeyDown(KeyCode.V))
+        if (alt && Input.GetKeyDown(KeyCode.V))
             return;
-        if (ctrlAlt && Input.GetKeyDown(KeyCode.G))
+        if (alt && Input.GetKeyDown(KeyCode.G))
             return;
-        if (ctrlAlt && Input.GetKeyDown(KeyCode.L))
+        if (alt && Input.GetKeyDown(KeyCode.L))
             return;
 
-        if (ctrlAlt && (Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.Alpha3)))
+        if (alt && (Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.Alpha3)))
             return;
 
         // Gathering: Alt+F/W/P/U for the daily supplies.
-        if (ctrlAlt && !GamePause.IsPaused)
+        if (alt && !GamePause.IsPaused)
         {
             // Alt+P gathers a plant here before the P pause check further down can see it.
             string gathered = Input.GetKeyDown(KeyCode.F) ? "fruit"
@@ -524,11 +524,11 @@ public sealed class PlayerController : MonoBehaviour
         if (Input.GetKeyDown(key))
         {
             // Sideways and backward presses dodge when a fight is on; otherwise they step.
-            var moving = key == KeyCode.LeftArrow || key == KeyCode.RightArrow || key == KeyCode.DownArrow;
+            var dodgeKey = key == KeyCode.LeftArrow || key == KeyCode.RightArrow || key == KeyCode.DownArrow;
             // Left, Right and Down first try a dodge. Up always steps. When TryDodge refuses,
             // because of cooldown, no foe, or under 0.5 m of room, the press falls back to an
             // ordinary step.
-            if (!moving || !TryDodge(dir))
+            if (!dodgeKey || !TryDodge(dir))
                 Step(dir);
             holdT = 0f;
             return;
@@ -714,13 +714,13 @@ public sealed class PlayerController : MonoBehaviour
             return;
         }
 
-        bool lAlt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
+        bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
         bool ctrlJustPressed = Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightControl);
         // A combo fires whichever key comes second: the arrow pressed while Ctrl is held, or Ctrl
         // pressed while the arrow is already held.
         bool ComboJustCompleted(KeyCode arrow) => Input.GetKeyDown(arrow) || (ctrlJustPressed && Input.GetKey(arrow));
 
-        if (ctrl && !lAlt)
+        if (ctrl && !alt)
         {
             if (ComboJustCompleted(KeyCode.LeftArrow))
             {
@@ -777,12 +777,12 @@ public sealed class PlayerController : MonoBehaviour
                 if (lctrl) sideAngle = -30f;
                 else if (rctrl) sideAngle = 30f;
                 // Space = 12; Down+Space reaches farther (20); Up+Space shorter (6).
-                float elevation = Input.GetKey(KeyCode.DownArrow) ? 20f
+                float range = Input.GetKey(KeyCode.DownArrow) ? 20f
                                  : Input.GetKey(KeyCode.UpArrow) ? 6f
                                  : 12f;
                 // The second argument becomes ShootArrow's range in metres: 12 m plain, 20 m with
                 // Down held, 6 m with Up held. Either Ctrl turns the aim 30 degrees to that side.
-                ShootArrow(sideAngle, elevation);
+                ShootArrow(sideAngle, range);
             }
             else if (Weapons.Active() != null || Weapons.HasBlade() || Supplies.WandInHand || Supplies.ToolInHand != null)
             {
@@ -810,8 +810,8 @@ public sealed class PlayerController : MonoBehaviour
         var activeW = Weapons.Active();
         if (activeW != null && Weapons.IsBowLabel(activeW.Label))
         {
-            float elev = Input.GetKey(KeyCode.DownArrow) ? 20f : Input.GetKey(KeyCode.UpArrow) ? 6f : 12f;
-            ShootArrow(side * 30f, elev);
+            float range = Input.GetKey(KeyCode.DownArrow) ? 20f : Input.GetKey(KeyCode.UpArrow) ? 6f : 12f;
+            ShootArrow(side * 30f, range);
         }
         else if (activeW != null || Weapons.HasBlade()) SwingAttack(side);
         else if (Net.Has) Net.Swing(transform);
@@ -1376,11 +1376,11 @@ public sealed class PlayerController : MonoBehaviour
         float bestDist = 0f;
         float bestAngle = 0f;
         float bestDot = Mathf.Cos(ATTACK_HALF_CONE_DEG * Mathf.Deg2Rad);
-        var playerPos0 = transform.position + transform.forward * (ATTACK_REACH * 0.5f);
+        var reachCentre = transform.position + transform.forward * (ATTACK_REACH * 0.5f);
         // The sphere is centred 1.25 m ahead with a 2.5 m radius, so it reaches 3.75 m forward and
         // 1.25 m behind. The flat 2.5 m check and the 30-degree cone, cos 30 ≈ 0.866, trim that to
         // the swing's true reach.
-        foreach (var hc in Physics.OverlapSphere(playerPos0, ATTACK_REACH))
+        foreach (var hc in Physics.OverlapSphere(reachCentre, ATTACK_REACH))
         {
             var fe = hc.GetComponentInParent<ForestEnemyBase>();
             if (fe == null) continue;
@@ -1420,7 +1420,7 @@ public sealed class PlayerController : MonoBehaviour
 
         var active = Weapons.Active();
         bool axe = active != null && Weapons.IsAxeLabel(active.Label);
-        var sideRight = sideBias < 0f ? SwordClash.Side.Left : sideBias > 0f ? SwordClash.Side.Right : SwordClash.Side.Center;
+        var swingSide = sideBias < 0f ? SwordClash.Side.Left : sideBias > 0f ? SwordClash.Side.Right : SwordClash.Side.Center;
         if (best != null)
         {
             string msg = axe ? "Chop. Hit." : "Hit.";
@@ -1440,7 +1440,7 @@ public sealed class PlayerController : MonoBehaviour
             bool cutLimb = isMinion || best is Monster;
             // The side value is 0 for left, 1 for centre and 2 for right, taken from the swing
             // side.
-            if (cutLimb) best.FallSide = sideRight == SwordClash.Side.Right ? 2 : sideRight == SwordClash.Side.Left ? 0 : 1;
+            if (cutLimb) best.FallSide = swingSide == SwordClash.Side.Right ? 2 : swingSide == SwordClash.Side.Left ? 0 : 1;
             bool killed = best.ApplyDamage(damage);
             PlayerVoice.Attack(killed);
             if (killed && !isMinion) PlayGore(best);   // the minion answers his own way
@@ -1448,12 +1448,12 @@ public sealed class PlayerController : MonoBehaviour
             // A killing cut on a minion or monster plays no swing sound or line here, since the
             // cut answers for it.
             if (!(killed && cutLimb))    // the cut itself answers for a dying monster
-                StartCoroutine(SwordSwingRoutine(sideRight, true, killed ? null : msg));
+                StartCoroutine(SwordSwingRoutine(swingSide, true, killed ? null : msg));
         }
         else
         {
             PlayerVoice.Attack(false);
-            StartCoroutine(SwordSwingRoutine(sideRight, false, axe ? "You chop at nothing." : "You swing at nothing."));
+            StartCoroutine(SwordSwingRoutine(swingSide, false, axe ? "You chop at nothing." : "You swing at nothing."));
             BattleWar.PlayerSwungAtNothing(transform);
         }
         BladeStruck?.Invoke(best);
@@ -1521,8 +1521,8 @@ public sealed class PlayerController : MonoBehaviour
 
         var active = Weapons.Active();
         bool axe = active != null && Weapons.IsAxeLabel(active.Label);
-        string liveWord = axe ? "Chop" : "Stab";
-        string deadWord = axe ? "chop" : "stab";
+        string verbCap = axe ? "Chop" : "Stab";
+        string verb = axe ? "chop" : "stab";
         var stabSide = up ? SwordClash.Side.Up : SwordClash.Side.Down;
         if (best != null)
         {
@@ -1534,12 +1534,12 @@ public sealed class PlayerController : MonoBehaviour
             if (killed && !isMinion) PlayGore(best);
             Weapons.RegisterHit();
             if (!(killed && (isMinion || best is Monster)))
-                StartCoroutine(SwordSwingRoutine(stabSide, true, killed ? null : (liveWord + " " + (up ? "up" : "down") + ". Hit.")));
+                StartCoroutine(SwordSwingRoutine(stabSide, true, killed ? null : (verbCap + " " + (up ? "up" : "down") + ". Hit.")));
         }
         else
         {
             PlayerVoice.Attack(false);
-            StartCoroutine(SwordSwingRoutine(stabSide, false, $"You {deadWord} {(up ? "upward" : "downward")} at nothing."));
+            StartCoroutine(SwordSwingRoutine(stabSide, false, $"You {verb} {(up ? "upward" : "downward")} at nothing."));
         }
         BladeStruck?.Invoke(best);
     }
@@ -1812,9 +1812,9 @@ public sealed class PlayerController : MonoBehaviour
         if (CastleSummitController.Active)
         {
             // On the summit the distance that matters is the one to the edge.
-            int thirst = CastleSummitController.StepsToEdge(transform.position, transform.forward);
+            int stepsToEdge = CastleSummitController.StepsToEdge(transform.position, transform.forward);
             // The spoken edge count is capped at 40 steps.
-            parts.Add(thirst > 0 ? (thirst == 1 ? "1 step to the edge." : Mathf.Min(thirst, 40) + " steps to the edge.") : "You are at the edge.");
+            parts.Add(stepsToEdge > 0 ? (stepsToEdge == 1 ? "1 step to the edge." : Mathf.Min(stepsToEdge, 40) + " steps to the edge.") : "You are at the edge.");
         }
         else if (stepsAhead > 0)
             parts.Add($"{stepsAhead} step{(stepsAhead != 1 ? "s" : "")} ahead until you meet something.");

@@ -12,7 +12,7 @@ namespace PathwayToMiririx.Scenes
 		/// Base model scale for every piece. A body multiplies it by its size, e.g. 0.34 × 0.9 =
 		/// 0.306.
 		/// </summary>
-		public const float LIFE = 0.34f;
+		public const float PIECE_SCALE = 0.34f;
 		static readonly string[] Skulls = { "Remains/Skull_1", "Remains/Skull_2" };
 		static readonly string[] Singles = { "Remains/Bone_1", "Remains/Bone_2", "Remains/Bone_3", "Remains/Bone_4" };
 		static readonly string[] Piles = { "Remains/Bone_Pile_1", "Remains/Bone_Pile_2", "Remains/Bone_Pile_3",
@@ -26,7 +26,7 @@ namespace PathwayToMiririx.Scenes
 		{
 			if (sometimesGone && Random.value < 0.22f) return; // sometimes a piece is missing
 			// Offsets are body-local, with x across and z toward the head. Each is jittered by up
-			// to 0.06, turned to the body's yaw, then scaled by size only, not by LIFE.
+			// to 0.06, turned to the body's yaw, then scaled by size only, not by PIECE_SCALE.
 			var at = body.rot * new Vector3(x + Random.Range(-0.06f, 0.06f), 0, z + Random.Range(-0.06f, 0.06f)) * body.size;
 			var piece = Models.Spawn(model, body.parent, body.at + at, body.yaw + turn + Random.Range(-15f, 15f), body.s, body.tint);
 			// Skipped pieces and failed spawns are not counted.
@@ -45,7 +45,7 @@ namespace PathwayToMiririx.Scenes
 		{
 			var f = new BodyFrame { size = size, parent = parent, at = at, yaw = yaw, tint = tint };
 			f.rot = Quaternion.Euler(0f, f.yaw, 0f);
-			float s = LIFE * f.size; f.s = s;
+			float s = PIECE_SCALE * f.size; f.s = s;
 			Place(Pick(Skulls), Random.Range(-.1f, .1f), 0.62f, Random.Range(-60f, 60f), true, ref f);
 			// Never skipped, so every body attempts at least one piece.
 			Place("Remains/Bones_Ribcage", 0, 0.28f, 0, false, ref f); // lengthwise under the head
@@ -63,7 +63,7 @@ namespace PathwayToMiririx.Scenes
 			var r = Random.value;
 			// About 35% skull, 35% single bone and 30% pile.
 			var model = r < 0.35f ? Pick(Skulls) : r < 0.7f ? Pick(Singles) : Pick(Piles);
-			float s = LIFE * (model.Contains("Pile") ? Random.Range(0.8f, 1.1f) : Random.Range(0.9f, 1.1f));
+			float s = PIECE_SCALE * (model.Contains("Pile") ? Random.Range(0.8f, 1.1f) : Random.Range(0.9f, 1.1f));
 			return Models.Spawn(model, parent, at, Random.Range(0f, 360f), s, tint) != null ? 1 : 0;
 		}
 
@@ -90,8 +90,8 @@ namespace PathwayToMiririx.Scenes
 				{
 					// Points from the wall back toward the centre, so the body lies 0.35 off the
 					// wall.
-					var outward = centre - at; outward.y = 0; outward.Normalize();
-					n += Body(parent, at + outward * 0.35f, facing + 90f, tint, 0.9f);
+					var inward = centre - at; inward.y = 0; inward.Normalize();
+					n += Body(parent, at + inward * 0.35f, facing + 90f, tint, 0.9f);
 				}
 				else n += Lone(parent, at, tint);
 			}

@@ -347,15 +347,15 @@ public static class SceneLighting {
             // Start stays below n - 2000 and len is at most 1799, so a pop ends inside the buffer.
             // This call needs n > 2000.
             int start = rng.Next(0, n - 2000);
-            float decay = 0.2f + (float)rng.NextDouble() * 0.8f;
-            float pl = 300f + (float)rng.NextDouble() * 900f;
+            float gain = 0.2f + (float)rng.NextDouble() * 0.8f;
+            float decayRate = 300f + (float)rng.NextDouble() * 900f;
             int len = 600 + rng.Next(0, 1200);
             for (int j = 0; j < len && start + j < n; j++) {
                 float t = j / 44100f;
                 float w = (float)(rng.NextDouble() * 2 - 1);
-                // Each pop decays as exp(-pl * t), with pl between 300 and 1200. With pl = 300,
-                // after 1799 samples (about 0.041 s) the factor is about 6e-6.
-                s[start + j] += w * decay * Mathf.Exp(-pl * t);
+                // Each pop decays as exp(-decayRate * t), with decayRate between 300 and 1200. With
+                // decayRate = 300, after 1799 samples (about 0.041 s) the factor is about 6e-6.
+                s[start + j] += w * gain * Mathf.Exp(-decayRate * t);
             }
         }
         // Blend the tail into the head so the loop wraps without a seam.
@@ -366,7 +366,7 @@ public static class SceneLighting {
         }
         var trimmed = new float[n - WRAP];
         System.Array.Copy(s, trimmed, n - WRAP);
-        for (int i = 0; i < trimmed.Length; i++) trimmed[i] = Mathf.Clamp(trimmed[i] * ELDERS_DIM_MULTIPLIER, -1f, 1f);
+        for (int i = 0; i < trimmed.Length; i++) trimmed[i] = Mathf.Clamp(trimmed[i] * 0.6f, -1f, 1f);
         var clip = AudioClip.Create("BrazierCrackle_Synth", trimmed.Length, 1, 44100, false);
         clip.SetData(trimmed, 0);
         return clip;

@@ -90,8 +90,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
     private bool _bagLeft;
     private bool _awaitingGold;
     /// <summary>
-    /// Besides the Jin's sitting lift, this value is the bag's height scale and the blend time back
-    /// to Idle_Loop after every spoken or recorded line. Changing it changes all three.
+    /// The Jin's sitting lift: seated, he is raised this far so the pose rests on the seat.
     /// </summary>
     private const float JIN_SIT_LIFT = 0.3f;
 
@@ -126,13 +125,13 @@ public sealed class SpiritClassroomController : MonoBehaviour
         _choosingControls = true;
         // With -aironly the greeting never runs: no teacher, bag or menu appears, and only Escape
         // does anything.
-        if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-aironly") < 0) StartCoroutine(Gotcha());
+        if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-aironly") < 0) StartCoroutine(Greeting());
     }
 
     /// <summary>Standing in the chamber already, the child is not yet seated: they are greeted
     /// by a toyol and must take the bag of gold it leaves behind. Only then does the Jin
     /// appear.</summary>
-    private IEnumerator Gotcha()
+    private IEnumerator Greeting()
     {
         yield return new WaitForSeconds(0.6f);
         Speech.Say("A mysterious chamber somewhere.");
@@ -166,7 +165,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
         _bag = GameObject.CreatePrimitive(PrimitiveType.Sphere);
         _bag.name = "Tuition_Bag_Of_Gold";
         _bag.transform.position = side + Vector3.up * 0.15f;
-        _bag.transform.localScale = new Vector3(0.35f, JIN_SIT_LIFT, 0.35f);
+        _bag.transform.localScale = new Vector3(0.35f, 0.3f, 0.35f);
         _bag.GetComponent<MeshRenderer>().material.color = new Color(0.95f, 0.78f, 0.22f);
         var goldClip = Resources.Load<AudioClip>("Audio/SFX/Locaters/Gold_Bag_Locater");
         // Without the locater clip the bag stays silent and _bagCall stays null, but the arrow key
@@ -755,7 +754,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
             "My hands go for your throat. Once I hold you, I squeeze... one... two... three. Not pleasant.",
             "No little bottle will hold me. Only the big bottle. Press B when I lunge, or while I hold you. Into the bottle I go... and the cork goes home.",
             "Before that? The bottle's mouth is empty air to me. I slip right past it.");
-        var bot = Add("The Toyols", "Toyol", "The Toyols: the big bottle and their tricks", KeyCode.T, 1.35f, default,
+        var toyols = Add("The Toyols", "Toyol", "The Toyols: the big bottle and their tricks", KeyCode.T, 1.35f, default,
             "Somewhere in the forest there's a big, big bottle. Hear it? Hooo... hooo... " +
             "Find it, and you get four hundred points. We hid it. Not very well.",
             "Got the bottle? Press B! It goes in your hand and grabs the nearest one of us. Nooooo!",
@@ -779,7 +778,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
             "You don't fight me. You feed me. Take the offering tray of yellow rice in your hand, with W, " +
             "and offer it to me with Space. Then I sink back into the earth, content.",
             "Forget the rice... and see what my ground does to you.");
-        var pon2 = Add("The Pocong", "Pocong", "The Pocong: setting him free", KeyCode.C, 0.95f, default,
+        var pocong = Add("The Pocong", "Pocong", "The Pocong: setting him free", KeyCode.C, 0.95f, default,
             "I don't want to fight you. I only want to be free. They forgot to untie me when they buried me. " +
             "Press W, choose Bare hands, and swing at me. Untie me... Thank you.");
         var gal = Add("The Hantu Galah", "HantuGalah", "The Hantu Galah: never look up", KeyCode.G, 0.8f, default,
@@ -787,7 +786,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
             "Walk round me, head low, and I let you pass.");
         // Their seats: two rows, one each side of the room.
         _spirits.Remove(_jin);
-        var rows = new List<Teacher> { pon, lang, raya, bot, pen, pol, baj, jem, pon2, gal };
+        var rows = new List<Teacher> { pon, lang, raya, toyols, pen, pol, baj, jem, pocong, gal };
         for (var i = 0; i < rows.Count; i++)
         {
             var side = i % 2 == 0 ? -1f : 1f;
@@ -1045,15 +1044,15 @@ public sealed class SpiritClassroomController : MonoBehaviour
         // Example: a 20 s clip leaves 17.4 s, and an 87-character sentence in an 870-character
         // text waits 1.74 s. A clip under 2.6 s gives a negative budget, so every sentence falls
         // back to the 0.6 s floor.
-        var spoken = clip.length - 2.6f;
+        var budget = clip.length - 2.6f;
         yield return new WaitForSeconds(1f);
         foreach (var part in parts)
         {
             Speech.SubtitleOnly(part);
-            yield return new WaitForSeconds(Mathf.Max(0.6f, spoken * part.Length / text.Length));
+            yield return new WaitForSeconds(Mathf.Max(0.6f, budget * part.Length / text.Length));
         }
         yield return new WaitForSeconds(1.2f);
-        if (t.M != null) t.M.Play(IdleOf(t), JIN_SIT_LIFT, 0.8f);
+        if (t.M != null) t.M.Play(IdleOf(t), 0.3f, 0.8f);
         _speaking = null;
     }
 
@@ -1067,7 +1066,7 @@ public sealed class SpiritClassroomController : MonoBehaviour
         Debug.Log($"[CLASSROOM] {t.Name}: {spoken}");
         // The wait is 1.2 s plus 0.065 s per spoken character, so 100 characters hold for 7.7 s.
         yield return new WaitForSeconds(1.2f + spoken.Length * 0.065f);
-        if (t.M != null) t.M.Play(IdleOf(t), JIN_SIT_LIFT, 0.8f);
+        if (t.M != null) t.M.Play(IdleOf(t), 0.3f, 0.8f);
         _speaking = null;
     }
 

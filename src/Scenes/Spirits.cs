@@ -126,8 +126,8 @@ namespace PathwayToMiririx.Scenes
         mat.EnableKeyword("_ALPHABLEND_ON");
         mat.color = new UnityEngine.Color(cream.r, cream.g, cream.b, 0.55f);
         b.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        // Drift is random by up to LIFE in each axis, plus 0.8 upward.
-        puff._balls.Add((bxf, UnityEngine.Random.insideUnitSphere * LIFE + Vector3.up * 0.8f, mat));
+        // Drift is random by up to 1.6 in each axis, plus 0.8 upward.
+        puff._balls.Add((bxf, UnityEngine.Random.insideUnitSphere * 1.6f + Vector3.up * 0.8f, mat));
       }
     }
 

@@ -99,7 +99,7 @@ namespace PathwayToMiririx.Scenes
         private static void Pieces(List<(string, Models.Placement, Color?)> items, int w, int d, int storeys, Style style, int ruin, int tint, System.Random rng)
         {
             // Tint 0 leaves pieces without a tint (null) rather than tinting them white.
-            var rgb = new PieceSet { items = items, rng = rng, t = tint == 0 ? (Color?)null : Tints[tint] };
+            var pieceSet = new PieceSet { items = items, rng = rng, t = tint == 0 ? (Color?)null : Tints[tint] };
             string wall = style == Style.Timber ? "Wall_Plaster_WoodGrid"
                         : style == Style.Brick ? "Wall_UnevenBrick_Straight" : "Wall_Plaster_Straight";
             string winB = style == Style.Brick
@@ -123,20 +123,20 @@ namespace PathwayToMiririx.Scenes
                     float x = -W / 2 + CELL * (j + 0.5f);
                     // Front windows fall on even bays and back ones on odd bays, so facing sides
                     // are staggered.
-                    WallPiece(x, -D / 2, 180, s == 0 && j == doorBay ? doorB : j % 2 == 0 ? winB : wall, ref rgb, ref band);
-                    WallPiece(x, D / 2, 0, j % 2 == 1 ? winB : wall, ref rgb, ref band);
+                    WallPiece(x, -D / 2, 180, s == 0 && j == doorBay ? doorB : j % 2 == 0 ? winB : wall, ref pieceSet, ref band);
+                    WallPiece(x, D / 2, 0, j % 2 == 1 ? winB : wall, ref pieceSet, ref band);
                 }
                 for (int j = 0; j < bayz; j++)
                 {
                     float z = -D / 2 + CELL * (j + 0.5f);
-                    WallPiece(-W / 2, z, -90, j % 2 == 0 ? winB : wall, ref rgb, ref band);
-                    WallPiece(W / 2, z, 90, j % 2 == 1 ? winB : wall, ref rgb, ref band);
+                    WallPiece(-W / 2, z, -90, j % 2 == 0 ? winB : wall, ref pieceSet, ref band);
+                    WallPiece(W / 2, z, 90, j % 2 == 1 ? winB : wall, ref pieceSet, ref band);
                 }
                 foreach (int sx in new[] { -1, 1 })
                     foreach (int sz in new[] { -1, 1 })
                         if (rng.NextDouble() <= band.keep)
                             AddPiece(corner, new Vector3(sx * W / 2, band.y, sz * D / 2),
-                                sx < 0 ? (sz < 0 ? 180 : 270) : (sz < 0 ? 90 : 0), 1f, default, ref rgb);
+                                sx < 0 ? (sz < 0 ? 180 : 270) : (sz < 0 ? 90 : 0), 1f, default, ref pieceSet);
             }
             float roofY = storeys * STOREY;
 
@@ -147,11 +147,11 @@ namespace PathwayToMiririx.Scenes
             {
                 // A tiled roof with a front piece on each side, sometimes
                 // with a chimney.
-                AddPiece($"Roof_RoundTiles_{w}x{d}", new Vector3(0, roofY - 0.6f, 0), 0, 1f, default, ref rgb);
-                AddPiece($"Roof_Front_Brick{w}", new Vector3(0, roofY - 0.1f, -D / 2), 180, 1f, default, ref rgb);
-                AddPiece($"Roof_Front_Brick{w}", new Vector3(0, roofY - 0.1f, D / 2), 0, 1f, default, ref rgb);
+                AddPiece($"Roof_RoundTiles_{w}x{d}", new Vector3(0, roofY - 0.6f, 0), 0, 1f, default, ref pieceSet);
+                AddPiece($"Roof_Front_Brick{w}", new Vector3(0, roofY - 0.1f, -D / 2), 180, 1f, default, ref pieceSet);
+                AddPiece($"Roof_Front_Brick{w}", new Vector3(0, roofY - 0.1f, D / 2), 0, 1f, default, ref pieceSet);
                 if (rng.NextDouble() < 0.6)
-                    AddPiece("Prop_Chimney", new Vector3(W / 4, roofY + 0.5f, D / 4), 0, 1f, default, ref rgb);
+                    AddPiece("Prop_Chimney", new Vector3(W / 4, roofY + 0.5f, D / 4), 0, 1f, default, ref pieceSet);
             }
             else
             {
@@ -159,7 +159,7 @@ namespace PathwayToMiririx.Scenes
                 for (int i = 0; i < 3; i++)
                     AddPiece("Prop_Brick" + (1 + rng.Next(4)), new Vector3((float)(rng.NextDouble() - 0.5) * W * 0.6f, 0,
                             (float)(rng.NextDouble() - 0.5) * D * 0.6f),
-                        (float)rng.NextDouble() * 360, 1.5f, Tints[3], ref rgb);
+                        (float)rng.NextDouble() * 360, 1.5f, Tints[3], ref pieceSet);
             }
         }
 

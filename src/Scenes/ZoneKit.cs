@@ -161,8 +161,8 @@ namespace PathwayToMiririx.Scenes
             Vector3 door = foot + doorFacing * (depth + 0.05f);
             // These are full sizes: 2.4 wide and 3 high, and thin along the facing axis. Raised by
             // 1.5, the slab stands from 0 to 3.
-            Vector3 halfPlus = Mathf.Abs(doorFacing.x) > 0.5f ? new Vector3(0.2f, 3f, 2.4f) : new Vector3(2.4f, 3f, 0.2f);
-            Block("Door_" + line, door + Vector3.up * 1.5f, halfPlus, Door, false);
+            Vector3 doorSize = Mathf.Abs(doorFacing.x) > 0.5f ? new Vector3(0.2f, 3f, 2.4f) : new Vector3(2.4f, 3f, 0.2f);
+            Block("Door_" + line, door + Vector3.up * 1.5f, doorSize, Door, false);
             // The place lies 2 further out. The west granary door is at x -49.95 and its spot at x
             // -47.95.
             Vector3 at = door + doorFacing * 2f;

@@ -315,7 +315,7 @@ namespace PathwayToMiririx.UI
             string rowText = RowSpeechText(Items[Index]);
             // This is the highlighted row, which is not necessarily the first.
             Item first = Items[Index];
-            string haystack;
+            string subtitleText;
             if (first.Parts != null)
             {
                 var parts = new List<string>();
@@ -324,21 +324,21 @@ namespace PathwayToMiririx.UI
                 parts.Add(MENU_HINT);
                 // With Parts, the segments speak the Parts, but this joined string still uses the
                 // Label-based row text.
-                haystack = string.IsNullOrEmpty(Title)
+                subtitleText = string.IsNullOrEmpty(Title)
                     ? rowText + "  " + MENU_HINT
                     : Title + ". " + rowText + "  " + MENU_HINT;
-                Speech.SayMenuParts(parts.ToArray(), haystack);
+                Speech.SayMenuParts(parts.ToArray(), subtitleText);
             }
             else
             {
-                haystack = string.IsNullOrEmpty(Title)
+                subtitleText = string.IsNullOrEmpty(Title)
                     ? rowText + "  " + MENU_HINT
                     : Title + ". " + rowText + "  " + MENU_HINT;
                 Speech.SayMenuParts(
                     string.IsNullOrEmpty(Title)
                         ? new[] { rowText, MENU_HINT }
                         : new[] { Title, rowText, MENU_HINT },
-                    haystack);
+                    subtitleText);
             }
         }
 

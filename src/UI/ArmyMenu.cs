@@ -172,9 +172,8 @@ namespace PathwayToMiririx.UI
                     else ShowPlaces();
                     break;
                 case 3: // a place
-                    // g here is a place index within the zone, not a group.
-                    if (!int.TryParse(id.Substring(1), out int g)) break;
-                    string place = BattleWar.Catalog[(BattleZone)_zone][g].Item1;
+                    if (!int.TryParse(id.Substring(1), out int placeIdx)) break;
+                    string place = BattleWar.Catalog[(BattleZone)_zone][placeIdx].Item1;
                     MiririxArmy.Allocate(_group, _zone, place);
                     Done(MiririxArmy.GroupName(_group), "Guarding", place);
                     break;

@@ -264,7 +264,7 @@ public sealed class StatusHud : MonoBehaviour
     }
 
     // The action keys: key, key label, and what the button says.
-    private static readonly (KeyCode key, string name, string beep)[] Actions =
+    private static readonly (KeyCode key, string name, string caption)[] Actions =
     {
         (KeyCode.W, "W", "Weapons"), (KeyCode.C, "C", "Supplies"), (KeyCode.N, "N", "Net"),
         (KeyCode.B, "B", "Bottle"), (KeyCode.G, "G", "Gold"),
@@ -290,7 +290,7 @@ public sealed class StatusHud : MonoBehaviour
         float total = (Actions.Length + 1) * h + Actions.Length * gap;
         float x = Screen.width - w - 14f * s;
         float y = (Screen.height - total) / 2f;
-        foreach (var (key, name, beep) in Actions)
+        foreach (var (key, name, caption) in Actions)
         {
             bool empty = (key == KeyCode.N && !Net.Has) || (key == KeyCode.B && !BigBottle.Has);
             var rect = new Rect(x, y, w, h);
@@ -298,7 +298,7 @@ public sealed class StatusHud : MonoBehaviour
             // A click goes through Input.PressKey, so it acts as the key would. Holding the key
             // lights its button too.
             _hits.Add((rect, () => Input.PressKey(press)));
-            DrawButton(rect, s, name, beep,
+            DrawButton(rect, s, name, caption,
                        "", false, Input.GetKey(key) || Hovered(rect), empty);
             y += h + gap;
         }

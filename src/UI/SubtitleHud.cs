@@ -22,7 +22,7 @@ public sealed class SubtitleHud : MonoBehaviour
     private const float CharsPerSecond = 14f;  // pacing for a line split into pages
     private const float BasePolite = 3.5f;
     private const float BaseUrgent = 4.5f;
-    private const float MsPerChar = 0.05f;
+    private const float SecondsPerChar = 0.05f;
     private const float MaxLifetime = 8f;
     private const float FadeSeconds = 0.6f;
 
@@ -106,7 +106,7 @@ public sealed class SubtitleHud : MonoBehaviour
         {
             // Base plus 50ms a character, capped at 8s: 40 polite characters give 3.5 + 2 = 5.5s.
             // The caller's minimum can still exceed the cap.
-            float len = Mathf.Clamp(duration + text.Length * MsPerChar, duration, MaxLifetime);
+            float len = Mathf.Clamp(duration + text.Length * SecondsPerChar, duration, MaxLifetime);
             _lines.Add(new Line
             {
                 Text = text, Channel = channel ?? "", Urgent = urgent,
