@@ -31,8 +31,8 @@ namespace PathwayToMiririx.Audio
         static float _holdUntil;
         static Transform _player;
         static bool _near;
-        static readonly List<(Transform buildingDoor, AudioSource call)> _callingItems
-            = new List<(Transform buildingDoor, AudioSource call)>();
+        static readonly List<(Transform item, AudioSource call)> _callingItems
+            = new List<(Transform item, AudioSource call)>();
 
         public static event Action Changed;
 
@@ -64,7 +64,7 @@ namespace PathwayToMiririx.Audio
         {
             // Destroyed items compare equal to null and are pruned here, which is how removal on
             // destruction works.
-            _callingItems.RemoveAll(x => x.buildingDoor == null);
+            _callingItems.RemoveAll(x => x.item == null);
             if (_callingItems.Count == 0) return _near = false;
 
             if (_player == null)
@@ -77,11 +77,11 @@ namespace PathwayToMiririx.Audio
             float radius = _near ? NEAR_OUT : NEAR_IN;
 
             bool anyClose = false;
-            foreach (var (buildingDoor, call) in _callingItems)
+            foreach (var (item, call) in _callingItems)
             {
-                if (!buildingDoor.gameObject.activeInHierarchy) continue;
+                if (!item.gameObject.activeInHierarchy) continue;
                 if (call != null && !call.isPlaying) continue;
-                var off = buildingDoor.position - _player.position;
+                var off = item.position - _player.position;
                 off.y = 0f;
                 if (off.magnitude > radius) continue;
                 anyClose = true;

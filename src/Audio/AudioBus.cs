@@ -122,10 +122,10 @@ namespace PathwayToMiririx.Audio
             float linear = 0.5f * Mathf.Pow(10f, (0.24f * baseline - 0f));
             // Apply the per-bus dB trim on top.
             float trim = _trimDb.TryGetValue(bus, out var td) ? td : 0f;
-            float thin = AttentionFocus.Ducks(bus) ? AttentionFocus.Factor : 1f;
+            float focus = AttentionFocus.Ducks(bus) ? AttentionFocus.Factor : 1f;
             // Trim turns dB into gain: Music +5.5 dB gives about ×1.88 and SFX -4 dB about ×0.63.
             // Music at 50 percent comes out near 0.94 before the focus factor.
-            return linear * Mathf.Pow(10f, trim / 20f) * thin;
+            return linear * Mathf.Pow(10f, trim / 20f) * focus;
         }
 
         public static void SetMuted(string bus, bool muted)

@@ -132,9 +132,9 @@ namespace PathwayToMiririx.Audio
             // Points from the player to the beacon, flattened. Example: 15 units away with
             // MaxDistanceForLerp 30 gives distT 0.5, a 1.8 s base interval, up to 0.3 s of jitter
             // and an 11700 Hz cutoff.
-            var toPlayer = transform.position - _player.position;
-            toPlayer.y = 0f; // horizontal-only gate; don't let a step up/down change the cadence
-            float dist = toPlayer.magnitude;
+            var playerToBeacon = transform.position - _player.position;
+            playerToBeacon.y = 0f; // horizontal-only gate; don't let a step up/down change the cadence
+            float dist = playerToBeacon.magnitude;
             float distT = Mathf.Clamp01(dist / MaxDistanceForLerp);
 
             Vector3 toBeacon;
@@ -144,7 +144,7 @@ namespace PathwayToMiririx.Audio
             if (dist < 0.0001f) { toBeacon = Vector3.zero; facingDot = 1f; }
             else
             {
-                toBeacon = toPlayer / dist;
+                toBeacon = playerToBeacon / dist;
                 var playerForward = _player.forward; playerForward.y = 0f; playerForward.Normalize();
                 facingDot = Vector3.Dot(playerForward, toBeacon);
             }

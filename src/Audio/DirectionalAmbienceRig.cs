@@ -50,7 +50,7 @@ namespace PathwayToMiririx.Audio
                 float a = i * 60f * Mathf.Deg2Rad;
                 // Even slots are raised to 10 m and odd slots sit at 2 m. Slot 0 is at (0, 10,
                 // 10), slot 1 at (8.66, 2, 5).
-                float y = (i % 2 == 0) ? FOREST_RADIUS : 2f;
+                float y = (i % 2 == 0) ? 10f : 2f;
                 pts[i] = new Vector3(Mathf.Sin(a) * FOREST_RADIUS, y, Mathf.Cos(a) * FOREST_RADIUS);
             }
 

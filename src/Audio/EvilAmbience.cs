@@ -59,17 +59,10 @@ namespace PathwayToMiririx.Audio
         const float BIRD_REACH = 70f;
 
         const float OWL_VOLUME = 0.9f;
-        /// <summary>
-        /// OWL_MIN also places the classroom's second drip 7.5 m along x from the seat.
-        /// </summary>
         const float OWL_MIN = 7.5f;
 
         // Owls cry at random gaps between these.
         const float OWL_GAP_MIN = 25f;
-        /// <summary>
-        /// OWL_GAP_MIN also sets the 25 m spacing between the forest's crows, so changing the owl
-        /// gap moves them.
-        /// </summary>
         const float OWL_GAP_MAX = 70f;
 
         const int OWL_SPOTS = 13;
@@ -94,14 +87,14 @@ namespace PathwayToMiririx.Audio
             var go = new GameObject("ClassroomAmbience").transform;
             go.SetParent(parent, worldPositionStays: false);
             SculptureDrone(go, 0.0712f);
-            LostSouls(go, SCULPTURE_VOLUME);
+            LostSouls(go, 0.08f);
             var anchors = new List<Vector3>();
             for (int i = 0; i < 5; i++)
             {
                 // Five anchors 72° apart (360 / 5) with ±20° of jitter, 15 to 22 m out and 3 to 8
                 // m up; i = 2 sits near 144° from the seat.
                 float angle = (i * 72f + Random.Range(-20f, 20f)) * Mathf.Deg2Rad;
-                float r = Random.Range(15f, PLANT_REACH);
+                float r = Random.Range(15f, 22f);
                 anchors.Add(seat + new Vector3(Mathf.Cos(angle) * r, Random.Range(3f, 8f),
                     Mathf.Sin(angle) * r));
             }
@@ -117,11 +110,10 @@ namespace PathwayToMiririx.Audio
             // busier than the forest's 50–120 s.
             DistantHowls(go, 6f, 16f, 0.535f, 14f, 32f);
             var drips = Resources.Load<AudioClip>("Audio/Ambiance/CaveBackground/Cave_Magic_Drips");
-            // The second spot's x offset is OWL_MIN (7.5 m), not a drip constant.
             var spots = new[]
             {
                 seat + new Vector3(-7f, 1f, 11f),
-                seat + new Vector3(OWL_MIN, 0.5f, -2.5f)
+                seat + new Vector3(7.5f, 0.5f, -2.5f)
             };
             // With the drips clip missing, no spot is built and the log reports it as missing.
             for (int i = 0; i < spots.Length && drips != null; i++)
@@ -132,9 +124,8 @@ namespace PathwayToMiririx.Audio
                 // 0.52 × 0.6 = 0.312 volume, full level within 3 m, max distance 30 m.
                 var source = MakeSource(drip.gameObject, drips, 0.52f * 0.6f, 3f, 30f, loop: true);
                 // Start offsets of 15 % and 60 % of the clip keep the two drips out of step; for a
-                // 10 s clip, 1.5 s and 6 s. The 0.45 step is PLANT_VOLUME, so changing the plant
-                // volume shifts it.
-                source.time = drips.length * (0.15f + PLANT_VOLUME * i) % drips.length;
+                // 10 s clip, 1.5 s and 6 s.
+                source.time = drips.length * (0.15f + 0.45f * i) % drips.length;
                 source.Play();
             }
             Debug.Log($"[CLASSROOM] air: drone, souls, {owls} owl(s), {crows} crow(s), far howls, drips {(drips != null ? "on" : "missing")}");
@@ -159,7 +150,7 @@ namespace PathwayToMiririx.Audio
                 OWL_VOLUME, OWL_MIN, OWL_REACH, OWL_GAP_MIN, OWL_GAP_MAX, 2f, 15f);
             // Crows keep 25 m apart, give their first cry 2–15 s in, then wait 35–110 s between
             // cries.
-            int crows = BirdSpots(go, CROWS, "Crow", RandomSpots(9, r, 4f, 12f, null, OWL_GAP_MIN),
+            int crows = BirdSpots(go, CROWS, "Crow", RandomSpots(9, r, 4f, 12f, null, 25f),
                 0.50f, BIRD_MIN, 70f, 35f, 110f, 2f, 15f);
             DistantHowls(go, 3f, 15f, 0.6f, 50f, 120f);
             Debug.Log($"[EVIL] birds in the dead trees: {owls} owl(s), {crows} crow(s)");
@@ -180,11 +171,11 @@ namespace PathwayToMiririx.Audio
             {
                 // Shared by both plant kinds, so slow and faster plants also keep 14 m from one
                 // another.
-                var boundaries = new List<Vector3>();
+                var taken = new List<Vector3>();
                 int plants = AnchoredLoops(later, PLANTS,
-                    RandomSpots(PLANT_SPOTS, r, 0.15f, 0.8f, boundaries, 14f));
+                    RandomSpots(PLANT_SPOTS, r, 0.15f, 0.8f, taken, 14f));
                 int faster = AnchoredLoops(later, PLANTS_FASTER,
-                    RandomSpots(FASTER_SPOTS, r, 0.15f, 0.8f, boundaries, 14f));
+                    RandomSpots(FASTER_SPOTS, r, 0.15f, 0.8f, taken, 14f));
                 // Moans get their own list, so they can land next to plants.
                 int moans = MoanSpots(later, RandomSpots(FOREST_MOAN_SPOTS, r, 0.5f, 4f, null, 30f));
                 bool beasts = FloatingBed(later, outdoors: true);
@@ -254,7 +245,7 @@ namespace PathwayToMiririx.Audio
         }
 
         /// <summary>The sculpture's drone: three 2D voices taking turns through the folder's clips, so their swells overlap.</summary>
-        static void SculptureDrone(Transform root, float SCULPTURE_VOLUME = 0.08f)
+        static void SculptureDrone(Transform root, float volume = 0.08f)
         {
             var clips = Resources.LoadAll<AudioClip>(SCULPTURE);
             if (clips.Length == 0) { Debug.Log("[EVIL] nothing in " + SCULPTURE); return; }
@@ -271,10 +262,10 @@ namespace PathwayToMiririx.Audio
                 source.playOnAwake = false;
                 source.loop = false;
                 source.spatialBlend = 0f;   // 2D
-                source.volume = SCULPTURE_VOLUME;
+                source.volume = volume;
                 var bound = voice.gameObject.AddComponent<BoundAudioSource>();
                 bound.Bus = "Environment";
-                bound.SetBaseline(SCULPTURE_VOLUME);
+                bound.SetBaseline(volume);
                 voices[i] = source;
             }
             var swells = go.AddComponent<OverlappingSwells>();

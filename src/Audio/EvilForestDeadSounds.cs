@@ -14,10 +14,6 @@ public sealed class EvilForestDeadSounds : MonoBehaviour
     /// <summary>Resources.LoadAll folder under Resources/.</summary>
     public const string FOLDER = "Audio/Ambiance/EvilForest";
 
-    /// <summary>
-    /// GAP_MIN is also the upper bound of the near ring in Update, so near clips land 6-14 m out;
-    /// changing the gap moves that ring too.
-    /// </summary>
     const float GAP_MIN = 14f, GAP_MAX = 40f;
     const float FIRST_MIN = 8f, FIRST_MAX = 18f;
     const float VOLUME = 0.7f;
@@ -63,10 +59,10 @@ public sealed class EvilForestDeadSounds : MonoBehaviour
         _last = clip;
         // Close clips are named "Near_*"; the others keep the 15-45 m ring.
         var near = clip.name.StartsWith("Near_", System.StringComparison.OrdinalIgnoreCase);
-        float dist = near ? Random.Range(6f, GAP_MIN) : Random.Range(15f, 45f);
+        float dist = near ? Random.Range(6f, 14f) : Random.Range(15f, 45f);
         float ang = Random.Range(0f, 360f) * Mathf.Deg2Rad;
         // About 40% of sounds come from 5-10 m up, the rest from 0.3-2 m above the player.
-        var posPlayer = _player.position + new Vector3(Mathf.Cos(ang) * dist,
+        var at = _player.position + new Vector3(Mathf.Cos(ang) * dist,
             Random.value < 0.4f ? Random.Range(5f, 10f) : Random.Range(0.3f, 2f),
             Mathf.Sin(ang) * dist);
 
@@ -74,7 +70,7 @@ public sealed class EvilForestDeadSounds : MonoBehaviour
         go.transform.SetParent(transform, false);
         // Set after parenting, so this is a world position, and the sound stays at that spot while
         // the player moves on.
-        go.transform.position = posPlayer;
+        go.transform.position = at;
         var src = go.AddComponent<AudioSource>();
         src.clip = clip;
         src.spatialBlend = clip.channels == 1 ? 1f : 0f;   // mono clips are fully 3D

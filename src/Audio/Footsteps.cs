@@ -503,8 +503,8 @@ Debug.Log($"[STEPS] leaves {_surfaceClips[PathwayToMiririx.Game.SurfaceType.Dead
             if (n.Contains("Boulder")) return BumpMaterial.Stone;
             // Whatever else the walker meets in the castle, the chamber or
             // the cave is stone too.
-            var roof = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
-            if (roof == "Castle" || roof == "EldersChamber" || roof == "Cave")
+            var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+            if (scene == "Castle" || scene == "EldersChamber" || scene == "Cave")
                 return BumpMaterial.Stone;
             return BumpMaterial.Other;
         }
@@ -700,25 +700,25 @@ Debug.Log($"[STEPS] leaves {_surfaceClips[PathwayToMiririx.Game.SurfaceType.Dead
             int n = Mathf.CeilToInt(SampleRate * dur);
             var data = new float[n];
             float last = 0f;   // the landing's heavily low-passed rumble
-            float mudLp = 0f;
+            float scuffleLp = 0f;
             for (int i = 0; i < n; i++)
             {
                 // Unlike the other generators, t here is in seconds, so 0.18 marks the landing at
                 // sample 7938 of 26460.
                 float t = (float)i / SampleRate;
                 float noise = UnityEngine.Random.Range(-1f, 1f);
-                mudLp += 0.5f * (noise - mudLp);       // low-passed: the scuffle's body
+                scuffleLp += 0.5f * (noise - scuffleLp);       // low-passed: the scuffle's body
 
                 // The scuffle plays only before 0.18 s and the body only from it on, so the two
                 // never overlap.
-                float mudOnset = t < 0.18f ? mudLp * (1f - Mathf.Exp(-60f * t)) * 0.5f : 0f;
-                float renderStart = Mathf.Max(0f, t - 0.18f);
+                float scuffle = t < 0.18f ? scuffleLp * (1f - Mathf.Exp(-60f * t)) * 0.5f : 0f;
+                float sinceLanding = Mathf.Max(0f, t - 0.18f);
 
                 last += 0.06f * (noise - last);
-                float env = t >= 0.18f ? Mathf.Exp(-9f * renderStart) : 0f;
-                float body = (Mathf.Sin(2f * Mathf.PI * 70f * renderStart) * 0.7f + last * 1.5f) * env;
+                float env = t >= 0.18f ? Mathf.Exp(-9f * sinceLanding) : 0f;
+                float body = (Mathf.Sin(2f * Mathf.PI * 70f * sinceLanding) * 0.7f + last * 1.5f) * env;
                 // The clamp comes before the 0.9 scale, so the output never exceeds 0.9.
-                data[i] = Mathf.Clamp(mudOnset + body, -1f, 1f) * 0.9f;
+                data[i] = Mathf.Clamp(scuffle + body, -1f, 1f) * 0.9f;
             }
             var clip = AudioClip.Create("FallRocks_Synth", n, 1, SampleRate, false);
             clip.SetData(data, 0);

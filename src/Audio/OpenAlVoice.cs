@@ -80,7 +80,7 @@ namespace PathwayToMiririx.Audio
             float dry = 1f - BEHIND_MUFFLE * Mathf.Pow(behind, 0.8f);
             // Worked: due behind and level gives dry = 1 - 0.88 = 0.12; straight below multiplies
             // by 1 - 0.9 = 0.1.
-            dry       *= 1f - ABOVE_LEVEL  * Mathf.Pow(below, 0.6f);
+            dry       *= 1f - BELOW_MUFFLE * Mathf.Pow(below, 0.6f);
             // Ranges from 1 to 3. Straight below triples the gain.
             float boost = 1f + 2f * below;
 
@@ -357,7 +357,7 @@ namespace PathwayToMiririx.Audio
         int _delayPos;
 
         const float BEHIND_MUFFLE = 0.88f;     // how much high end is lost due behind
-        const float ABOVE_LEVEL   = 0.9f;
+        const float BELOW_MUFFLE  = 0.9f;
         const float FRONT_FREQ    = 4500f;
         const float FRONT_Q       = 0.9f;
         const float FRONT_DB      = 6f;

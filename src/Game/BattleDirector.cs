@@ -317,10 +317,10 @@ namespace PathwayToMiririx.Game
             {
                 // Fire needs Storm without NoFire, and then a further 0.4 roll: 0.20 × 0.4 = 8%
                 // per tick.
-                bool storm = MiririxArmy.Order == CompanyOrder.Storm && !MiririxArmy.NoFire
+                bool setFire = MiririxArmy.Order == CompanyOrder.Storm && !MiririxArmy.NoFire
                              && UnityEngine.Random.value < 0.4f;
                 BattleWar.Damage(_zone, near.Name, DamageCause.Soldier,
-                    serious: MiririxArmy.Order == CompanyOrder.Storm, fire: storm);
+                    serious: MiririxArmy.Order == CompanyOrder.Storm, fire: setFire);
             }
             // 5% every 3 s tick while the company has anyone.
             if (UnityEngine.Random.value < 0.05f && MiririxArmy.Casualty(0) != null)

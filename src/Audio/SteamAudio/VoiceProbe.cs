@@ -36,14 +36,14 @@ namespace PathwayToMiririx.Audio.SteamAudio
             }
 
             // Bucket edges are exclusive at the top, so exactly 8 m lands in 8-20 m.
-            int band = distance < 8 ? 0 : distance < 20 ? 1 : distance < 50 ? 2 : 3;
+            int bucket = distance < 8 ? 0 : distance < 20 ? 1 : distance < 50 ? 2 : 3;
             lock (Lock)
                 for (int b = 0; b < 4; b++)
                 {
-                    In[band, b] += _ei[b];
+                    In[bucket, b] += _ei[b];
                     // Both output channels are summed into _eo, so halving makes identical
                     // channels match the mono input. With L = R = x the sum is 2x², halved to x².
-                    Out[band, b] += _eo[b] * 0.5;
+                    Out[bucket, b] += _eo[b] * 0.5;
                 }
         }
 
