@@ -163,13 +163,6 @@ namespace PathwayToMiririx.Game
                 caught.Add(e);
             }
 
-            ToyolPrankster prank = null;
-
-            if (prank != null)
-            {
-                caught.Add(prank);
-            }
-
             // The side is where the catch was, on average; a miss goes
             // round the three sides in turn.
             Side from;
@@ -218,12 +211,6 @@ namespace PathwayToMiririx.Game
             // The catch follows 0.18 s after the swing, on the same side, so the two are not heard
             // together.
             PlaySide("Net_Catch", from, MakeCatch, 1f, delay);
-
-            if (prank != null)
-            {
-                caught.Remove(prank);
-                prank.Netted();
-            }
 
             if (caught.Count == 0)
             {

@@ -294,28 +294,23 @@ public static class PlayerStats
         Debug.Log($"[STATS] Player hit by {enemy.DisplayName}{(pinned ? " (back to the wall)" : heavy && PlayerController.PlayerIsDown ? " while down" : heavy ? " (heavy)" : "")}: -{cost} energy, -{cost} pts. Energy {_placeholderEnergy}, score {Protagonist.Score}.");
         if (fended)
         {
-            string spokenHeavy = "Heavy wound.";
-            Speech.SaySubtitled(spokenHeavy, $"You fend off the killing blow, but the {enemy.DisplayName} wounds you badly. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
+            Speech.SaySubtitled("Heavy wound.", $"You fend off the killing blow, but the {enemy.DisplayName} wounds you badly. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
         }
         else if (pinned)
         {
-            string spokenHeavy = "Heavy wound.";
-            Speech.SaySubtitled(spokenHeavy, $"Your back is to the wall: the blow lands full. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
+            Speech.SaySubtitled("Heavy wound.", $"Your back is to the wall: the blow lands full. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
         }
         else if (heavy && PlayerController.PlayerIsDown)
         {
-            string spokenHeavy = "Heavy wound.";
-            Speech.SaySubtitled(spokenHeavy, $"A heavy wound while you are down. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
+            Speech.SaySubtitled("Heavy wound.", $"A heavy wound while you are down. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
         }
         else if (heavy)
         {
-            string spokenHeavy = "Heavy wound.";
-            Speech.SaySubtitled(spokenHeavy, $"A heavy wound. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
+            Speech.SaySubtitled("Heavy wound.", $"A heavy wound. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
         }
         else
         {
-            string spoken = "Wounded.";
-            Speech.SaySubtitled(spoken, $"You are wounded. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
+            Speech.SaySubtitled("Wounded.", $"You are wounded. Energy {_placeholderEnergy}. Score {Protagonist.Score}.");
         }
         // The hit cry is only for a survivor; at zero energy the death cry plays instead.
         if (_placeholderEnergy > 0) PlayerVoice.Wounded(); // your own voice: the hit cry

@@ -116,7 +116,7 @@ namespace PathwayToMiririx.Game
                 float[] notes = { 440, 494, 523, 587, 523, 494 };
                 // Whole-number frequencies changing on whole seconds keep the phase continuous at
                 // each note change and at the loop point.
-                float note = notes[(int)(t / 1f) % notes.Length];
+                float note = notes[(int)t % notes.Length];
                 float v = Mathf.Sin(2 * Mathf.PI * note * t + 0.4f * Mathf.Sin(2 * Mathf.PI * 5 * t)) * 0.25f;
                 float hiss = Mathf.Sin(2 * Mathf.PI * 220 * t) * 0.15f; // breath underneath
                 // Rises from 0.6 to 1.0 and back within each second.

@@ -230,8 +230,7 @@ namespace PathwayToMiririx.Game
             // This gang is empty while others still have toyols.
             if (_out.Left == 0)
             {
-                string spoken = "The toyol gang is gone.";
-                Speech.SayUrgentSubtitled(spoken,
+                Speech.SayUrgentSubtitled("The toyol gang is gone.",
                     $"This toyol gang is gone. {left} toyols left in the forest.");
                 Debug.Log($"[TOYOL] gang {_gangs.IndexOf(_out) + 1} vanquished; {left} left");
             }

@@ -265,8 +265,7 @@ namespace PathwayToMiririx.Game
 
         void ResolveDive()
         {
-            Vector3 p = _playerT.position;
-            if (Vector3.Distance(new Vector3(p.x, p.y, p.z), _strikeAt) < 2.6f) HitPlayer();
+            if (Vector3.Distance(_playerT.position, _strikeAt) < 2.6f) HitPlayer();
             // and flares up, hovering a moment just behind the strike point
             _act = Act.Hover;
             Vector3 awayAt = -transform.forward;
