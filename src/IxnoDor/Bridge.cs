@@ -474,8 +474,7 @@ public static class Bridge {
 
     static Godot.StandardMaterial3D BuildLit(UnityEngine.Material m) {
         var c = m.color;
-        var g = new Godot.StandardMaterial3D { AlbedoColor = ToGodot(c), Roughness = 0.5f, Metallic = 0f };
-        var mat = g;
+        var mat = new Godot.StandardMaterial3D { AlbedoColor = ToGodot(c), Roughness = 0.5f, Metallic = 0f };
         if ((m.Mode >= 2f || m.IsKeywordEnabled("_ALPHABLEND_ON") || m.IsKeywordEnabled("_ALPHAPREMULTIPLY_ON")) && c.a < 0.999f)
             mat.Transparency = Godot.BaseMaterial3D.TransparencyEnum.Alpha;
         var em = m.Emission;

@@ -99,9 +99,8 @@ namespace PathwayToMiririx.Scenes
 
         void BuildWallsAndEntrances()
         {
-            var edge = WALL_OFFSET;
             // North wall.
-            BuildWall("north", edge);
+            BuildWall("north", WALL_OFFSET);
             BuildWall("south", -WALL_OFFSET);
             BuildWall("west", -WALL_OFFSET);
             BuildWall("east", WALL_OFFSET);

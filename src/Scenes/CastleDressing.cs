@@ -329,19 +329,18 @@ namespace PathwayToMiririx.Scenes
             // Walls: the main hall's sides either side of each opening, each passage's sides,
             // each room's far and side walls, and the walls either side of its entrance.
             var wall = new List<Models.Placement>();
-            const float halfOpen = HALF_OPEN;
             foreach (var (name, dir) in Compass)
             {
                 var alongDir = new Vector3(dir.z, 0f, -dir.x);
                 // The hall side is clad in two stretches, ±21 to ±2.5, which leaves a 5-unit
                 // opening into each passage.
-                Clad(wall, dir * HALL - alongDir * HALL, dir * HALL - alongDir * halfOpen, -dir);
-                Clad(wall, dir * HALL + alongDir * halfOpen, dir * HALL + alongDir * HALL, -dir);
+                Clad(wall, dir * HALL - alongDir * HALL, dir * HALL - alongDir * HALF_OPEN, -dir);
+                Clad(wall, dir * HALL + alongDir * HALF_OPEN, dir * HALL + alongDir * HALL, -dir);
                 // The passage walls run from 22 to 29.5 at ±2.5, each facing across to the other.
                 for (int side = -1; side <= 1; side += 2)
                     Clad(
-                        wall, dir * 22f + alongDir * (side * halfOpen),
-                        dir * 29.5f + alongDir * (side * halfOpen), -alongDir * side);
+                        wall, dir * 22f + alongDir * (side * HALF_OPEN),
+                        dir * 29.5f + alongDir * (side * HALF_OPEN), -alongDir * side);
                 var rc = CastleHunt.RoomCentre(name);
                 Clad(
                     wall, rc + dir * ROOM - alongDir * ROOM, rc + dir * ROOM + alongDir * ROOM,
@@ -352,7 +351,7 @@ namespace PathwayToMiririx.Scenes
                         rc + alongDir * (side * ROOM) + dir * ROOM, -alongDir * side);
                     // The entrance walls run from the opening's edge to the room's corners and
                     // face into the room.
-                    Clad(wall, rc - dir * ROOM + alongDir * (side * halfOpen),
+                    Clad(wall, rc - dir * ROOM + alongDir * (side * HALF_OPEN),
                         rc - dir * ROOM + alongDir * (side * ROOM), dir);
                 }
             }
