@@ -1719,8 +1719,7 @@ namespace PathwayToMiririx.Scenes
             r.T.rotation = Quaternion.LookRotation(Vector3.right);
             // Example: lead 0.6 waits 0.25 s, the swing starts 0.35 s before the beat and the fall
             // lands on it. The 0.05 floor keeps late starts from waiting a negative time.
-            float lead_ = Mathf.Max(0.05f, lead - 0.35f);
-            yield return new WaitForSeconds(lead_);
+            yield return new WaitForSeconds(Mathf.Max(0.05f, lead - 0.35f));
             r.M?.OneShot("Sword_Regular_B", 0.05f, 1.3f, false);
             yield return new WaitForSeconds(0.35f);
             f.M?.OneShot("Death01", 0.05f, 1.1f, true);
