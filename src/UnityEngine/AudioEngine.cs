@@ -261,8 +261,8 @@ namespace UnityEngine
             w.Write(16);
             w.Write((short)3);                 // 32-bit float
             w.Write((short)_ch);
-            w.Write(48000);
-            w.Write(48000 * 4 * _ch);
+            w.Write(Rate);
+            w.Write(Rate * 4 * _ch);
             w.Write((short)(4 * _ch));
             w.Write((short)32);
             w.Write("data".ToCharArray());
