@@ -58,9 +58,9 @@ namespace PathwayToMiririx.Audio
         /// </summary>
         static void Max(ref long slot, long v)
         {
-            long seen, prev;
-            do { prev = v; seen = Interlocked.Read(ref slot); }
-            while (prev > seen && Interlocked.CompareExchange(ref slot, v, seen) != seen);
+            long seen;
+            do { seen = Interlocked.Read(ref slot); }
+            while (v > seen && Interlocked.CompareExchange(ref slot, v, seen) != seen);
         }
 
         /// <summary>

@@ -274,10 +274,6 @@ namespace PathwayToMiririx.Audio
             Debug.Log("[EVIL] sculpture drone on");
         }
 
-        /// <summary>
-        /// Only this overload reads the class ADDITION_VOLUME; the other uses the volume it is
-        /// given.
-        /// </summary>
         static int Addition(Transform root) => Addition(root, ADDITION, ADDITION_VOLUME);
 
         /// <summary>
@@ -285,8 +281,6 @@ namespace PathwayToMiririx.Audio
         /// </summary>
         static int Addition(Transform root, string folder, float volume)
         {
-            // Shadows the class constant, so the baseline below is the caller's volume.
-            var ADDITION_VOLUME = volume;
             var clips = Resources.LoadAll<AudioClip>(folder);
             if (clips.Length == 0) { Debug.Log("[EVIL] nothing in " + folder); return 0; }
             {
@@ -296,10 +290,10 @@ namespace PathwayToMiririx.Audio
                 source.playOnAwake = false;
                 source.loop = false;
                 source.spatialBlend = 0f;
-                source.volume = ADDITION_VOLUME;
+                source.volume = volume;
                 var bound = go.AddComponent<BoundAudioSource>();
                 bound.Bus = "Environment";
-                bound.SetBaseline(ADDITION_VOLUME);
+                bound.SetBaseline(volume);
                 var play = go.AddComponent<StereoNowAndThen>();
                 play.Source = source;
                 play.Clips = clips;
