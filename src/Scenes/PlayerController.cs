@@ -1799,8 +1799,7 @@ public sealed class PlayerController : MonoBehaviour
             $"LCtrl={Input.GetKey(KeyCode.LeftControl)} RCtrl={Input.GetKey(KeyCode.RightControl)}");
         transform.Rotate(0f, degrees, 0f);
         Debug.Log($"[TURN] yaw after={transform.eulerAngles.y:F1}");
-        string facing = CurrentFacingName();
-        Speech.SayMenu("Facing " + facing + ".", true);
+        Speech.SayMenu("Facing " + CurrentFacingName() + ".", true);
     }
 
     private void SpeakSituationalHelp()

@@ -48,7 +48,7 @@ namespace PathwayToMiririx.Scenes
                 if (!(weapon != null && ww == weapon) && !(supply != null && sp == supply)) continue;
                 // Alpha0 to Alpha9 are consecutive key codes, so the difference is the digit. Alt
                 // with Alpha2 gives "Alt+2", and an unmodified Alpha0 gives "0".
-                return (k == Mods.None ? "" : k + "+") + ((int) (code - KeyCode.Alpha0)).ToString();
+                return (k == Mods.None ? "" : k + "+") + (code - KeyCode.Alpha0).ToString();
             }
             // Null when the item has no key.
             return null;

@@ -45,7 +45,7 @@ namespace PathwayToMiririx.Scenes
 		{
 			var f = new BodyFrame { size = size, parent = parent, at = at, yaw = yaw, tint = tint };
 			f.rot = Quaternion.Euler(0f, f.yaw, 0f);
-			float s = PIECE_SCALE * f.size; f.s = s;
+			f.s = PIECE_SCALE * f.size;
 			Place(Pick(Skulls), Random.Range(-.1f, .1f), 0.62f, Random.Range(-60f, 60f), true, ref f);
 			// Never skipped, so every body attempts at least one piece.
 			Place("Remains/Bones_Ribcage", 0, 0.28f, 0, false, ref f); // lengthwise under the head

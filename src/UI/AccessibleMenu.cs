@@ -206,9 +206,8 @@ namespace PathwayToMiririx.UI
             // Hovering a row snaps the highlight to it and speaks it. Mouse
             // y is flipped into the y-down space the rows were drawn in.
             Vector3 mouse = Input.mousePosition;
-            var screenH = Screen.height;
             // Example: with a 1080-pixel-high screen, mouse.y 900 becomes designY 180.
-            float designY = screenH - mouse.y;
+            float designY = Screen.height - mouse.y;
             int hover = -1;
             // Bands come from the last OnGUI. The Items.Count bound covers a list that
             // RefreshItems shrank since that draw.

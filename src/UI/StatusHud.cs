@@ -222,9 +222,8 @@ public sealed class StatusHud : MonoBehaviour
                 : ((Weapons.IsBowLabel(label) ? $"{best.UsesLeft} arrows" : $"{best.UsesLeft} uses") + more);
             // With the wand in hand, no weapon button is marked active.
             bool active = !Supplies.WandInHand && held is not null && held.Label == label;
-            string captured = label;   // a fresh capture per button, so each acts on its own weapon
             buttons.Add((QuickKeys.KeyLabelFor(label, null), name, sub, active, QuickKeys.KeyHeldFor(label, null), false,
-                         () => QuickKeys.Equip(captured)));
+                         () => QuickKeys.Equip(label)));
         }
 
         if (Supplies.HasWand)
@@ -236,9 +235,8 @@ public sealed class StatusHud : MonoBehaviour
         foreach (var (id, name) in SupplyOrder)
         {
             int count = Supplies.Count(id);
-            string supplyId = id;
             buttons.Add((QuickKeys.KeyLabelFor(null, id), name, $"{count}", false, QuickKeys.KeyHeldFor(null, id),
-                         count <= 0, () => QuickKeys.UseSupply(supplyId, SupplyWord(supplyId))));
+                         count <= 0, () => QuickKeys.UseSupply(id, SupplyWord(id))));
         }
 
         float h = BtnH * s, gap = BtnGap * s, sepW = SepW * s;
@@ -294,10 +292,9 @@ public sealed class StatusHud : MonoBehaviour
         {
             bool empty = (key == KeyCode.N && !Net.Has) || (key == KeyCode.B && !BigBottle.Has);
             var rect = new Rect(x, y, w, h);
-            var press = key;
             // A click goes through Input.PressKey, so it acts as the key would. Holding the key
             // lights its button too.
-            _hits.Add((rect, () => Input.PressKey(press)));
+            _hits.Add((rect, () => Input.PressKey(key)));
             DrawButton(rect, s, name, caption,
                        "", false, Input.GetKey(key) || Hovered(rect), empty);
             y += h + gap;

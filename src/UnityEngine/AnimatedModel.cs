@@ -188,7 +188,7 @@ namespace UnityEngine
             // Speeds below 0.05, including 0 and negatives, count as 0.05, so speed 0 gives twenty
             // times the clip length. hold never expires, and Play keeps only recording the loop
             // until another OneShot replaces it.
-            _oneShotUntil = hold ? float.MaxValue : Time.time + (float)a.Length / System.Math.Max(0.05f, speed) - blend;
+            _oneShotUntil = hold ? float.MaxValue : Time.time + a.Length / System.Math.Max(0.05f, speed) - blend;
         }
 
         public bool InOneShot => Time.time < _oneShotUntil;
@@ -239,7 +239,7 @@ namespace UnityEngine
         }
 
         /// <summary>The clip's running length in seconds, 0 when there is no such clip.</summary>
-        public float AnimLength(string anim) => (Player != null && Player.HasAnimation(anim)) ? (float)Player.GetAnimation(anim).Length : 0f;
+        public float AnimLength(string anim) => (Player != null && Player.HasAnimation(anim)) ? Player.GetAnimation(anim).Length : 0f;
 
         /// <summary>Uniform scale applied over the asset's own transform.</summary>
         public void SetScale(float s)
@@ -682,7 +682,7 @@ namespace UnityEngine
                 // indices still line up.
                 arr[(int)Godot.Mesh.ArrayType.Index] = kept.ToArray();
                 outm.AddSurfaceFromArrays(Godot.Mesh.PrimitiveType.Triangles, arr, null, null,
-                    (Godot.Mesh.ArrayFormat)(mesh is ArrayMesh am ? am.SurfaceGetFormat(s) : 0));
+                    mesh is ArrayMesh am ? am.SurfaceGetFormat(s) : 0);
                 outm.SurfaceSetMaterial(s, mesh.SurfaceGetMaterial(s));
             }
             return outm;
