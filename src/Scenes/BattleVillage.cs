@@ -130,7 +130,7 @@ public sealed class BattleVillageController : MonoBehaviour
         // Huts scattered around the fire, kept apart from each other
         // and from the landmarks.
         var huts = new System.Collections.Generic.List<Vector3> {
-            M(0, 31), M(0, -31), M(13, 12), M(-45, 0), M(-25, 0), Vector3.zero };
+            M(0, 31), M(0, -31), M(13, 12), M(-FENCE, 0), M(-25, 0), Vector3.zero };
         var smoke = Resources.Load<Material>("Visual/VillageSmoke");
         int built = 0;
         // The attempt cap ends the loop even if 14 huts never fit.

@@ -1460,7 +1460,7 @@ namespace PathwayToMiririx.Scenes
                     }
                 }
             }
-            Debug.Log($"[APPROACH] {5} bags of gold on each way, {WALK_GOLD_PER_BAG} gold each" + (coin == null ? " (no coin call found)" : ""));
+            Debug.Log($"[APPROACH] {WALK_BAGS} bags of gold on each way, {WALK_GOLD_PER_BAG} gold each" + (coin == null ? " (no coin call found)" : ""));
         }
 
         /// <summary>

@@ -596,7 +596,7 @@ namespace PathwayToMiririx.Scenes
         {
             // For a compass room this is 29.5 m out, exactly where the corridor ends. (0, 0, −7)
             // is the tower's south face at −TOWER_HALF.
-            return id == "central" ? new Vector3(0f, 0f, -7f) : RoomCentre(id) - DirOf(id) * ROOM_HALF;
+            return id == "central" ? new Vector3(0f, 0f, -TOWER_HALF) : RoomCentre(id) - DirOf(id) * ROOM_HALF;
         }
 
         private IEnumerable<string> DungeonIds()
