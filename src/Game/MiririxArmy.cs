@@ -100,10 +100,10 @@ namespace PathwayToMiririx.Game
             mk(SoldierKind.TrueBred, 12);
 
             Posts.Clear();
-            Posts[GROUP_A + 0] = new GroupPost { Group = 1, Zone = (int)BattleZone.Castle, Place = "The castle's west granary." };
-            Posts[GROUP_A + 1] = new GroupPost { Group = 2, Zone = (int)BattleZone.Castle, Place = "The castle's east granary." };
-            Posts[GROUP_A + 2] = new GroupPost { Group = 3, Zone = (int)BattleZone.City, Place = "The market granary." };
-            Posts[GROUP_A + 3] = new GroupPost { Group = 4, Zone = (int)BattleZone.City, Place = "The north granary." };
+            Posts[GROUP_A + 0] = new GroupPost { Group = GROUP_A, Zone = (int)BattleZone.Castle, Place = "The castle's west granary." };
+            Posts[GROUP_A + 1] = new GroupPost { Group = GROUP_A + 1, Zone = (int)BattleZone.Castle, Place = "The castle's east granary." };
+            Posts[GROUP_A + 2] = new GroupPost { Group = GROUP_A + 2, Zone = (int)BattleZone.City, Place = "The market granary." };
+            Posts[GROUP_A + 3] = new GroupPost { Group = GROUP_A + 3, Zone = (int)BattleZone.City, Place = "The north granary." };
             // Groups E and F get no soldiers here.
             Posts[GROUP_A + 4] = new GroupPost { Group = 5, Zone = -1 };      // with the company
             Posts[GROUP_A + 5] = new GroupPost { Group = 6, Zone = -1 };      // with the company

@@ -154,7 +154,7 @@ public static class PlayerStats
                 Speech.SayMenu("You now have the net.", true);
                 break;
             case "Medical Bag":
-                Supplies.Add("plant", 3);
+                Supplies.Add("plant", MEDICINE_PLANTS);
                 Inventory.AnnounceSupply("plant");
                 break;
             case "Elders' Sword":

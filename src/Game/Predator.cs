@@ -57,7 +57,7 @@ namespace PathwayToMiririx.Game
         /// An animal given a guard post never hunts.
         /// </summary>
         public override bool CanHunt => !HasGuardPost;
-        protected virtual float GuardRange => 8f;
+        protected virtual float GuardRange => GUARD_RANGE;
         private const float GUARD_RANGE = 8f;
 
         public override void BeginHunt()
@@ -196,7 +196,7 @@ namespace PathwayToMiririx.Game
             // between ambient calls.
             _nextAmbientCall = Time.time + Random.Range(10f, 25f);
             if (_voice != null && PresenceClip != null)
-                _voice.PlayOneShot(PresenceClip, 0.25f);
+                _voice.PlayOneShot(PresenceClip, AMBIENT_VOLUME);
         }
         protected void Noticed()
         {
@@ -694,7 +694,7 @@ namespace PathwayToMiririx.Game
             {
                 _interrupted = true;
                 // The counter's 1 s stagger replaces whatever the flinch set.
-                _staggerUntil = Time.time + 1f;
+                _staggerUntil = Time.time + STAGGER_SECONDS;
                 Accessibility.Speech.Say("You beat it back.");
             }
             else if (!died && _playerT != null && Random.value < REPOSITION_CHANCE)

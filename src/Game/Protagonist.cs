@@ -127,14 +127,10 @@ public static class Protagonist
     public static bool BossDefeated;
     public static bool UnaDefeated;
 
-    /// <summary>
-    /// This literal equals MAX_LIVES, and Health below equals MAX_HEALTH. Each pair must change
-    /// together.
-    /// </summary>
-    public static int Lives = 5;
+    public static int Lives = MAX_LIVES;
 
     /// <summary>Hero's Health, 0 to <see cref="MAX_HEALTH"/>.</summary>
-    public static int Health = 100;
+    public static int Health = MAX_HEALTH;
 
     public enum SuccumbCost
     {
@@ -828,9 +824,8 @@ public static class Protagonist
         {
             return 0;
         }
-        // The literal 3 matches MEDICA_SUPREME_MAX. For example, holding 2 and asking for 2 grants
-        // 1.
-        int headroom = 3 - MedicaSupremeCount;
+        // For example, holding 2 and asking for 2 grants 1.
+        int headroom = MEDICA_SUPREME_MAX - MedicaSupremeCount;
         if (headroom <= 0)
         {
             return 0;
@@ -847,7 +842,7 @@ public static class Protagonist
     /// <summary>True if the player is at the Medica Supreme carry cap (three ampoules).</summary>
     public static bool MedicaSupremeAtCap()
     {
-        return MedicaSupremeCount >= 3;
+        return MedicaSupremeCount >= MEDICA_SUPREME_MAX;
     }
 
     /// <summary>

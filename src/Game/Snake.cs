@@ -148,7 +148,7 @@ namespace PathwayToMiririx.Game
         {
             _phase = Phase.Idle;
             _state = State.Patrol;
-            _coolUntil = Time.time + 6f;
+            _coolUntil = Time.time + POST_MISS_COOLDOWN;
             UnityEngine.Debug.Log("[SNAKE] struck at empty air; the player had moved");
         }
 
@@ -185,7 +185,7 @@ namespace PathwayToMiririx.Game
         public static readonly System.Collections.Generic.HashSet<string> Beaten = new System.Collections.Generic.HashSet<string>();
 
         /// <summary>Toyols left in the gang.</summary>
-        public static int ToyolsLeft = 3;
+        public static int ToyolsLeft = TOYOL_GANG;
         public const int TOYOL_GANG = 3;
 
         /// <summary>Clear the per-game spirit-war state.</summary>

@@ -258,7 +258,7 @@ public sealed class SpiritFoe : ForestEnemyBase
         bool within = Is == Kind.HantuGalah
             ? Mathf.Abs(transform.InverseTransformPoint(_playerT.position).x) < 1.6f
               && Mathf.Abs(transform.InverseTransformPoint(_playerT.position).z) < 0.8f
-            : d < 1.3f;
+            : d < BUMP_RANGE;
         // The bump is edge-triggered: it fires only on the frame the player first comes within
         // reach. Standing inside does nothing more until they step out and back in, and the 5
         // second gap also applies.
@@ -266,7 +266,7 @@ public sealed class SpiritFoe : ForestEnemyBase
         _touching = within;
         if (!meet) return;
         if (Time.time < _nextBump) return;
-        _nextBump = Time.time + 5f;
+        _nextBump = Time.time + BUMP_COOLDOWN;
         MarkExchange();
         if (_voice != null && _hit != null) _voice.PlayOneShot(_hit);
         Speech.SayUrgent("You bump into the " + DisplayName + ". It strikes you.");
@@ -348,7 +348,7 @@ public sealed class SpiritFoe : ForestEnemyBase
         // stands exactly on the player, the away vector is zero.
         transform.position = _playerT.position + away.normalized * 2f;
         transform.rotation = Quaternion.LookRotation(away.normalized, Vector3.up);
-        _turnedUntil = Time.time + Tell(1.6f);
+        _turnedUntil = Time.time + Tell(TURNED_SECONDS);
         Speech.Say("She turns away.");
     }
 
@@ -377,7 +377,7 @@ public sealed class SpiritFoe : ForestEnemyBase
         // The toyol, pelesit and bajang back off 4 units for the turn time. The others back off 2
         // units for the seconds given. With 0 seconds, _retreatUntil is now, so no retreat
         // happens; the jembalang backs off for 1.5 s and the hantu raya for 2 s.
-        _retreatUntil = Time.time + (backFar ? Tell(1.6f) : seconds);
+        _retreatUntil = Time.time + (backFar ? Tell(TURNED_SECONDS) : seconds);
     }
 
     // ---------------------------------------------------------------- the countercharms
@@ -456,7 +456,7 @@ public sealed class SpiritFoe : ForestEnemyBase
                     // open to the bottle and tube checks.
                     StopAllCoroutines(); // the strike is thrown off; she hangs there, caught, for a few seconds
                     _striking = false;
-                    _snaggedUntil = Time.time + 8f;
+                    _snaggedUntil = Time.time + SNAGGED_SECONDS;
                     Speech.SayUrgent("Her entrails tangle in the thorns. She hangs there, caught.");
                     return false; // not beaten; only held
                 }

@@ -54,7 +54,7 @@ namespace PathwayToMiririx.Game
         {
             // The ray points from the attacker through the target. It counts as a wall if there is
             // one within 1 of the 1.3 probed.
-            return WallDistance(pos, pos - attacker, 1.3f) <= 1f;
+            return WallDistance(pos, pos - attacker, 1.3f) <= PIN_DISTANCE;
         }
 
         /// <summary>
