@@ -216,7 +216,7 @@ namespace PathwayToMiririx.Scenes
                 Debug.Log("[FLASHBACK] the rebels roar");
             }
 
-            const float chantAt = 108.2f;
+            const float chantAt = CHEER_AT + CHANT_AFTER;
             while (_filmT >= 0 && _filmT < chantAt) yield return null;
 
             var chant = Resources.Load<AudioClip>("Audio/Voice/Flashback/Rebels_Chant_Track");

@@ -118,7 +118,7 @@ namespace PathwayToMiririx.Scenes
             src.minDistance = BASE_MIN_DISTANCE;
             src.maxDistance = BASE_MAX_DISTANCE;
             // This is a quarter of the bird's own 0.6 level, scaled by the same ambience gain.
-            var level = 0.15f * NormalForestController.AmbienceGain;
+            var level = VOLUME * ECHO_LEVEL * NormalForestController.AmbienceGain;
             src.volume = level;
             src.spatialize = true;
             src.spatializePostEffects = false;
@@ -195,8 +195,8 @@ namespace PathwayToMiririx.Scenes
             var shift  = dist * cap / 15f;
             // Example: radius 20 m at 57 degrees gives crownHeight 30.8, dist 36.7, distOld 24.1
             // and cap 0.62. The range becomes about 22.9 to 106.8 m.
-            src.minDistance = 15f * shift;
-            src.maxDistance = 70f * shift;
+            src.minDistance = BASE_MIN_DISTANCE * shift;
+            src.maxDistance = BASE_MAX_DISTANCE * shift;
             if (src.rolloffMode == AudioRolloffMode.Custom)
                 PathwayToMiririx.Audio.NaturalRolloff.Apply(src);
         }

@@ -258,7 +258,7 @@ namespace PathwayToMiririx.Scenes
                 // The wrap uses its own 2.5 m reach, wider than the 2 m catch radius.
                 if (!drifted && dist <= 2.5f)
                 {
-                    PlayerController.HoldPlayer(1.5f);
+                    PlayerController.HoldPlayer(WRAP_SECONDS);
                     // The whoosh and the spoken words both tell the player
                     // the net has closed.
                     if (_netWhoosh != null) { _voice.pitch = 0.85f; _voice.PlayOneShot(_netWhoosh, 1f); }

@@ -204,11 +204,11 @@ namespace PathwayToMiririx.Scenes
                 // Audible half as far again as the spec says: 30 becomes 45, 20 becomes 30, and
                 // 160 becomes 240.
                 src.maxDistance = spec.MaxDistance * 1.5f;
-                float refDistance = spec.RefDistance > 0f ? spec.RefDistance : 6f;
+                float refDistance = spec.RefDistance > 0f ? spec.RefDistance : STREAM_REF_DISTANCE;
                 // The baseline falls as minDistance drops below refDistance and is capped at 0.8.
                 // Defaults of 3 and 6 give 0.4. The mountain spring gives 0.8 × 34.7 / 122 ≈ 0.23,
                 // and the underground stream gives 0.8 × 6 / 17 ≈ 0.28.
-                float spawnBaseline = 0.8f * Mathf.Min(1f, src.minDistance / refDistance);
+                float spawnBaseline = STREAM_BASELINE * Mathf.Min(1f, src.minDistance / refDistance);
                 src.volume = spawnBaseline;
                 src.playOnAwake = false;
                 src.spatialize = true;
@@ -493,7 +493,7 @@ namespace PathwayToMiririx.Scenes
         /// </summary>
         private void BuildBoundaryClumps(Transform parent, List<Vector3> positions)
         {
-            float R = SCENE_HALF_EXTENT - 3.5f;
+            float R = SCENE_HALF_EXTENT - CLUMP_RING_OFFSET;
             int n = PerimeterClumps;
 
             for (int c = 0; c < n; c++)
