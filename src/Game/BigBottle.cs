@@ -17,7 +17,7 @@ namespace PathwayToMiririx.Game
         /// Spawn places no bottle.
         /// </summary>
         public static bool Has;
-        public const float RAYA_PITCH = 0.8f;
+        public const float KNOB_Y_SCALE = 0.8f;
         public static void ResetForNewGame()
         {
             Has = false;
@@ -28,7 +28,7 @@ namespace PathwayToMiririx.Game
                 return;
             // Guard posts of live enemies, copied once by ToList. Enemies added afterwards are not
             // avoided.
-            var rayaSpots = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
+            var guardPosts = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Where(ForestEnemyBase.Live, e => e != null && e.HasGuardPost),
                 e => e.GuardPost));
             // At most 60 m out and 10 m inside the forest edge; for example, radius 50 gives 40.
@@ -45,7 +45,7 @@ namespace PathwayToMiririx.Game
                 if (ForestKeepOut.Contains(p, 6f)) continue;
                 // Needs at least 15 m from every guard post, measured flat on x and z. With no
                 // posts, the first candidate that passes the keep-out test is taken.
-                if (!System.Linq.Enumerable.Any(rayaSpots, s => new Vector2(s.x - p.x, s.z - p.z).magnitude < 15f))
+                if (!System.Linq.Enumerable.Any(guardPosts, s => new Vector2(s.x - p.x, s.z - p.z).magnitude < 15f))
                 { pos = p; break; }
             }
 
@@ -119,8 +119,8 @@ namespace PathwayToMiririx.Game
         static void Look(Transform parent, bool upright = false)
         {
             var glass = new Color(0.16f, 0.3f, 0.2f);
-            var brown = new Color(0.22f, 0.22f, 0.24f);
-            Color cap = new Color(0.55f, 0.08f, 0.06f);
+            var ringGrey = new Color(0.22f, 0.22f, 0.24f);
+            Color knobRed = new Color(0.55f, 0.08f, 0.06f);
             var body = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             Object.Destroy(body.GetComponent<Collider>());
             body.transform.SetParent(parent, false);
@@ -141,7 +141,7 @@ namespace PathwayToMiririx.Game
                 // Children inherit the body's scale, so 1.06 makes each band about 6% wider than
                 // the glass and it shows. y ±0.55 sits inside the body's ±1 extent.
                 ring.transform.localScale = new Vector3(1.06f, 0.06f, 1.06f);
-                ring.GetComponent<MeshRenderer>().material.color = brown;
+                ring.GetComponent<MeshRenderer>().material.color = ringGrey;
             }
             // The stopper in the mouth.
             var stopper = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -164,13 +164,13 @@ namespace PathwayToMiririx.Game
             capRing.transform.localScale = new Vector3(0.9f, 0.5f, 0.9f);
             capRing.GetComponent<MeshRenderer>().material.color = new Color(0.62f, 0.45f, 0.26f);
             // A big red knob on the cap.
-            var raya = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            Object.Destroy(raya.GetComponent<Collider>());
-            raya.transform.SetParent(capRing.transform, false);
-            raya.transform.localPosition = new Vector3(0f, 0.7f, 0f);
-            // RAYA_PITCH is this knob's Y scale; 0.8 against 1.25 sideways flattens it.
-            raya.transform.localScale = new Vector3(1.25f, RAYA_PITCH, 1.25f);
-            raya.GetComponent<MeshRenderer>().material.color = cap;
+            var knob = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            Object.Destroy(knob.GetComponent<Collider>());
+            knob.transform.SetParent(capRing.transform, false);
+            knob.transform.localPosition = new Vector3(0f, 0.7f, 0f);
+            // KNOB_Y_SCALE is this knob's Y scale; 0.8 against 1.25 sideways flattens it.
+            knob.transform.localScale = new Vector3(1.25f, KNOB_Y_SCALE, 1.25f);
+            knob.GetComponent<MeshRenderer>().material.color = knobRed;
         }
 
         static void Glassy(GameObject g, Color c)
@@ -207,7 +207,7 @@ namespace PathwayToMiririx.Game
                 // Phase is summed step by step so the changing frequency causes no jumps.
                 ph += 2f * Mathf.PI * f0 / rate;
                 // Harmonics at 2× and 3× f0, about 220 and 330 Hz.
-                float bone = Mathf.Sin(ph) + 0.35f * Mathf.Sin(2f * ph) + 0.08f * Mathf.Sin(3f * ph);
+                float tone = Mathf.Sin(ph) + 0.35f * Mathf.Sin(2f * ph) + 0.08f * Mathf.Sin(3f * ph);
                 // Two-stage noise low-pass, high minus low: a darker, mellower rush.
                 float w = (float)(rng.NextDouble() * 2 - 1);
                 // Two one-pole low-passes; their difference keeps the band between the two
@@ -217,7 +217,7 @@ namespace PathwayToMiririx.Game
                 float rush = (lp - lpSlow) * 0.9f;
                 // The rush starts at 35% and reaches full after 0.15 s. The clamp keeps samples
                 // within [-1, 1].
-                d[i] = Mathf.Clamp((bone * 0.55f + rush * (0.35f + 0.65f * Mathf.Min(1f, t / 0.15f))) * env * 0.5f, -1f, 1f);
+                d[i] = Mathf.Clamp((tone * 0.55f + rush * (0.35f + 0.65f * Mathf.Min(1f, t / 0.15f))) * env * 0.5f, -1f, 1f);
             }
             var clip = AudioClip.Create("BigBottle_Call_Synth", n, 1, rate, false);
             clip.SetData(d, 0);

@@ -98,9 +98,9 @@ namespace PathwayToMiririx.Game
             AttackCooldown = 1.6f;
             BuildVisual();
             // Clips are generated per member. Durations: demand 0.9 s, thank 0.4 s, hostile 0.6 s.
-            _demandClip = MakeVoiceClip(Kind == Race.Dwarf ? 130f : 280f, FOOTSTEP_STRIDE_M);
+            _demandClip = MakeVoiceClip(Kind == Race.Dwarf ? 130f : 280f, 0.9f);
             _thankClip = MakeVoiceClip(Kind == Race.Dwarf ? 150f : 320f, 0.4f);
-            _hostileClip = MakeVoiceClip(Kind == Race.Dwarf ? 90f : 210f, LOITER_SPEED);
+            _hostileClip = MakeVoiceClip(Kind == Race.Dwarf ? 90f : 210f, 0.6f);
             _breathClip = MakeBreathClip(Kind == Race.Dwarf ? 110f : 180f, 0.2f);
             _windupClip = MakeWindupClip(Kind == Race.Dwarf ? 220f : 340f, 0.12f);
             EnsureAuthoredClipsLoaded();
@@ -194,7 +194,7 @@ namespace PathwayToMiririx.Game
             body.transform.SetParent(transform);
             float h = dwarf ? 1.0f : 1.7f;
             body.transform.localPosition = new Vector3(0, h * 0.5f, 0);
-            body.transform.localScale = dwarf ? new Vector3(FOOTSTEP_STRIDE_M, 1f, FOOTSTEP_STRIDE_M) : new Vector3(0.55f, 1.7f, 0.55f);
+            body.transform.localScale = dwarf ? new Vector3(0.9f, 1f, 0.9f) : new Vector3(0.55f, 1.7f, 0.55f);
             body.GetComponent<MeshRenderer>().material.color = dwarf ? new Color(0.55f, 0.38f, 0.22f) : new Color(0.6f, 0.75f, 0.55f);
             // Primitive colliders are removed so the capsule added below is the only body
             // collider.
@@ -419,12 +419,12 @@ namespace PathwayToMiririx.Game
                 // The hold lasts 3 to 6 s, shortened or lengthened by GamePace.WaitTempo.
                 _lureUntil = Time.time + UnityEngine.Random.Range(LURE_SECONDS_MIN, LURE_SECONDS_MAX) / GamePace.WaitTempo;
                 var away = transform.position - you; away.y = 0;
-                _lureDir = TerrainTactics.PreferDir(you, away, AttackRange + DEPART_SPEED, true);
+                _lureDir = TerrainTactics.PreferDir(you, away, AttackRange + 1.2f, true);
                 Debug.Log($"[GROUND] {DisplayName} works round to lure you across bad ground");
             }
             // Holds 1.6 + 1.2 = 2.8 m out from you, just past the 1.6 m attack range, so a luring
             // member does not strike.
-            return Time.time < _lureUntil ? you + _lureDir * (AttackRange + DEPART_SPEED) : you;
+            return Time.time < _lureUntil ? you + _lureDir * (AttackRange + 1.2f) : you;
         }
 
         private void TryAttack()
@@ -613,9 +613,9 @@ namespace PathwayToMiririx.Game
                 // each cycle ramps from −0.5 to 0.5. Example: 0.9 s gives 39690 samples.
                 float env = Mathf.Exp(-3f * t) * (1f - Mathf.Exp(-25f * t));
                 float freq = baseFreq * (1f + 0.15f * Mathf.Sin(3.5f * Mathf.PI * 2f * t));
-                float sq = (2f * (freq * t % 1f) - 1f) * 0.5f;
+                float saw = (2f * (freq * t % 1f) - 1f) * 0.5f;
                 float noise = UnityEngine.Random.Range(-1f, 1f) * 0.15f;
-                data[i] = (sq + noise) * env * 0.55f;
+                data[i] = (saw + noise) * env * 0.55f;
             }
 
             var clip = AudioClip.Create($"MinionVoice_{baseFreq}", n, 1, sr, false);

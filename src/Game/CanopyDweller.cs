@@ -86,11 +86,9 @@ namespace PathwayToMiririx.Game
         private bool _lingerCried;
         private bool _lingerStruck;                        // a hanging body strikes once
         /// <summary>
-        /// One value with four jobs: drop target height (1.2 m), delay before the hanging strike
-        /// (1.2 s), the "directly above" radius in WarnWhere, and the far edge of the standing
-        /// catch window in SwoopCatches. Changing it moves all four.
+        /// The delay before the hanging strike (1.2 s).
         /// </summary>
-        private const float NUISANCE_RESTRIKE = 1.2f;      // drop target height; also the delay before a hanging body strikes
+        private const float NUISANCE_RESTRIKE = 1.2f;      // the delay before a hanging body strikes
         private Vector3 _followTarget;
         private float _nextFollowPick;
         private Vector3 _swoopFrom;
@@ -104,8 +102,8 @@ namespace PathwayToMiririx.Game
 
         public static void BackWithAVengeance()
         {
-            // Outside Gentle the span reuses FOLLOW_STINT_MIN, 60 s.
-            float span = GamePace.Current == GamePace.Level.Gentle ? 40f : FOLLOW_STINT_MIN;
+            // Outside Gentle the span is 60 s.
+            float span = GamePace.Current == GamePace.Level.Gentle ? 40f : 60f;
             _vengeanceUntil = Time.time + span;
             // This overwrites any grace set by BeginNuisanceGrace, so the first nuisance may come
             // 6 to 10 s after the call.
@@ -312,7 +310,7 @@ namespace PathwayToMiririx.Game
             DropDuration = duration;
             _phase = Phase.Dropping;
             _phaseStart = Time.time;
-            _dropTarget = new Vector3(target.x, NUISANCE_RESTRIKE, target.z);
+            _dropTarget = new Vector3(target.x, 1.2f, target.z);
             AnnounceTelegraph(TelegraphKind.Drop, duration);
             if (_voice != null && TellClip != null) _voice.PlayOneShot(TellClip);
             PlayDescentWhoosh();
@@ -488,7 +486,7 @@ namespace PathwayToMiririx.Game
             Vector3 to = _perchPos - _playerT.position;
             to.y = 0f;
             // Within 1.2 m horizontally no direction is spoken.
-            if (to.magnitude < NUISANCE_RESTRIKE) return "Above you.";
+            if (to.magnitude < 1.2f) return "Above you.";
             Vector3 fwd = _playerT.forward; fwd.y = 0f;
             // Around the up axis a positive signed angle is clockwise seen from above, which is to
             // the player's right.
@@ -534,7 +532,7 @@ namespace PathwayToMiririx.Game
                 catches = across < 3.5f && ahead > -2.0f && ahead < 3.0f;
             else
                 catches = across <= SwoopCentreWidth
-                       && ahead > -1.2f && ahead < NUISANCE_RESTRIKE;
+                       && ahead > -1.2f && ahead < 1.2f;
             Debug.Log($"[CENTRE] {DisplayName} swoops {across:0.0} m off its line: "
                 + $"{(catches ? "caught" : "missed")}"
                 + $"{(PathwayToMiririx.Scenes.PlayerController.Diving ? " (you dived)" : PathwayToMiririx.Scenes.PlayerController.Jumping ? " (you jumped into it)" : "")}");
@@ -564,7 +562,7 @@ namespace PathwayToMiririx.Game
             _phaseStart = Time.time;
             // _playerT is used unchecked. Both callers reach this only from Perched after the null
             // check there.
-            _dropTarget = new Vector3(_playerT.position.x, NUISANCE_RESTRIKE, _playerT.position.z);
+            _dropTarget = new Vector3(_playerT.position.x, 1.2f, _playerT.position.z);
             // _swoopFrom is set only here. The centre-width judgement measures the swoop's line
             // from where the body stood when the warning began.
             _swoopFrom = transform.position;
@@ -591,7 +589,7 @@ namespace PathwayToMiririx.Game
             }
             else
             {
-                _dropTarget = new Vector3(_playerT.position.x, NUISANCE_RESTRIKE, _playerT.position.z);
+                _dropTarget = new Vector3(_playerT.position.x, 1.2f, _playerT.position.z);
                 if (_voice != null && TellClip != null) _voice.PlayOneShot(TellClip);
             }
 

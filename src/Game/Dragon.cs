@@ -83,7 +83,7 @@ namespace PathwayToMiririx.Game
         public bool Asleep { get; private set; }
 
         public override string DisplayName => "dragon";
-        protected override float GuardRange => SNORT_GAP_MIN;
+        protected override float GuardRange => 12f;
 
         protected override void Start()
         {
@@ -99,10 +99,10 @@ namespace PathwayToMiririx.Game
             AttackCooldown = 2f;
             DeathZone = 1.3f;
             StrikeWindup = LASH_TELL;
-            PounceMin = LASH_GAP_MIN;
+            PounceMin = 3.5f;
             PounceMax = 6f;
             PounceTelegraph = 1f;
-            PounceDistance = LASH_GAP_MIN;
+            PounceDistance = 3.5f;
             PounceSpeed = 9f;
             PounceStopShort = 1.2f;
             PounceCooldown = 7f;
@@ -266,7 +266,7 @@ namespace PathwayToMiririx.Game
             if (clip != null) _voice.PlayOneShot(clip);
             // Uses the fifth clip's length; with that clip missing, 5 s, so the fall and the sleep
             // coincide.
-            if (_yawnsDone == YAWNS) StartCoroutine(FallAsleep(clip != null ? clip.length : YAWNS));
+            if (_yawnsDone == YAWNS) StartCoroutine(FallAsleep(clip != null ? clip.length : LAST_YAWN_FALLS_AT));
             return _yawnsDone;
         }
 
@@ -282,15 +282,14 @@ namespace PathwayToMiririx.Game
         // Falls over five seconds into the last yawn and sleeps once that yawn has ended.
         private IEnumerator FallAsleep(float length)
         {
-            // YAWNS (5) serves as the delay in seconds here.
-            yield return new WaitForSeconds(YAWNS);
+            yield return new WaitForSeconds(LAST_YAWN_FALLS_AT);
             if (_state == State.Dead) yield break;
             _fallingOver = true;
             GetComponent<CreatureAnimator>()?.FallOver();
             Debug.Log("[DRAGON] falls");
             // The rest of the last yawn: a 7 s clip sleeps 2 s after the fall, and a clip of 5 s
             // or less sleeps right after it.
-            yield return new WaitForSeconds(Mathf.Max(0f, length - YAWNS));
+            yield return new WaitForSeconds(Mathf.Max(0f, length - LAST_YAWN_FALLS_AT));
             _fallingOver = false;
             // Reset so a later lull starts again from the first yawn.
             _yawnsDone = 0;
@@ -375,12 +374,12 @@ namespace PathwayToMiririx.Game
         private IEnumerator DanceBlow(bool body)
         {
             _smiting = true;
-            AnnounceTelegraph(TelegraphKind.Strike, Tell(LASH_TELL));
+            AnnounceTelegraph(TelegraphKind.Strike, Tell(DANCE_TELL));
             if (_voice != null && _roarClip != null) _voice.PlayOneShot(_roarClip);
             // Aim is taken before the tell, so the dash goes to where the player stood when the
             // blow was announced.
             var aim = _playerT.position; aim.y = transform.position.y;
-            yield return new WaitForSeconds(Tell(LASH_TELL));
+            yield return new WaitForSeconds(Tell(DANCE_TELL));
             var from = transform.position;
             for (float t = 0f; t < 0.25f && _state != State.Dead; t += Time.deltaTime)
             {
@@ -469,28 +468,28 @@ namespace PathwayToMiririx.Game
             Fade(flames, new Color(1f, 0.85f, 0.45f), new Color(0.85f, 0.2f, 0.05f), 0.6f);
             flames.Play();
 
-            var mint = Burst(host.transform, "Smoke", Resources.Load<Material>("Visual/BlackSmoke"));
-            fm = mint.main;
+            var smoke = Burst(host.transform, "Smoke", Resources.Load<Material>("Visual/BlackSmoke"));
+            fm = smoke.main;
             fm.startLifetime = new ParticleSystem.MinMaxCurve(2f, 3f);
             // At range 9 the smoke moves at 3-4.1 m/s for 2-3 s.
             fm.startSpeed = new ParticleSystem.MinMaxCurve(range / 3f, range / 2.2f);
             fm.startSize = new ParticleSystem.MinMaxCurve(0.8f, 1.4f);
             fm.maxParticles = 60;
-            fe = mint.emission;
+            fe = smoke.emission;
             fe.rateOverTime = 12f;
-            fs = mint.shape;
+            fs = smoke.shape;
             fs.shapeType = ParticleSystemShapeType.Cone;
             fs.angle = 12f;
             fs.radius = 0.3f;
-            fsz = mint.sizeOverLifetime;
+            fsz = smoke.sizeOverLifetime;
             fsz.enabled = true;
             fsz.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 3f));
-            var force = mint.forceOverLifetime;
+            var force = smoke.forceOverLifetime;
             force.enabled = true;
             force.space = ParticleSystemSimulationSpace.World;
             force.y = new ParticleSystem.MinMaxCurve(0.8f);   // smoke rises as it goes
-            Fade(mint, new Color(0.3f, 0.27f, 0.25f), new Color(0.18f, 0.18f, 0.18f), 0.7f);
-            mint.Play();
+            Fade(smoke, new Color(0.3f, 0.27f, 0.25f), new Color(0.18f, 0.18f, 0.18f), 0.7f);
+            smoke.Play();
 
             host.AddComponent<StopAfter>().At = Time.time + seconds;
             // Destroyed 3.5 s after emission stops, longer than the smoke's 3 s maximum lifetime,

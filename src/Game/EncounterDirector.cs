@@ -262,7 +262,7 @@ public sealed class EncounterDirector : MonoBehaviour
             _secondPending = false;
             Adapt();
             // A higher intensity shortens the next gap, which stays capped.
-            _nextLaunchAt = Time.time + Mathf.Min(GAP_CAP, NextGap() * (1f - SECOND_CHANCE * _intensity) / GamePace.WaitTempo);
+            _nextLaunchAt = Time.time + Mathf.Min(GAP_CAP, NextGap() * (1f - 0.30f * _intensity) / GamePace.WaitTempo);
             // After a fight, a breather in which nothing new may join.
             _breatherUntil = Time.time + Random.Range(BREATHER_MIN, BREATHER_MAX) / GamePace.WaitTempo;
         }

@@ -149,7 +149,7 @@ namespace PathwayToMiririx.Game
             {
                 float t = i / (float)rate;
                 // Zero at 0 s and 6 s and full at 3 s, so the drone is silent at the loop seam.
-                float decay = 0.5f - 0.5f * Mathf.Cos(6.2831855f * t / 6f); // swell in, fade out
+                float swell = 0.5f - 0.5f * Mathf.Cos(6.2831855f * t / 6f); // swell in, fade out
                 // 55 Hz against 58.3 Hz beats about 3.3 times a second.
                 float tone = Mathf.Sin(6.2831855f * 55f * t) * 0.3f + Mathf.Sin(6.2831855f * 58.3f * t) * 0.25f + Mathf.Sin(6.2831855f * 82.4f * t) * 0.12f;
                 // the toll, struck anew every three seconds
@@ -157,7 +157,7 @@ namespace PathwayToMiririx.Game
                 // By the next strike the toll has decayed to e^-4.8, under 1%.
                 float toll = Mathf.Exp(-since * 1.6f) * (Mathf.Sin(6.2831855f * 196f * since) * 0.35f + Mathf.Sin(6.2831855f * 277f * since) * 0.2f);
                 // Worst case is (0.67 + 0.55) × 0.55 ≈ 0.67, below clipping.
-                data[i] = (tone * decay + toll) * 0.55f;
+                data[i] = (tone * swell + toll) * 0.55f;
             }
             var clip = AudioClip.Create("EvilForestAlarm_Synth", n, 1, rate, false);
             clip.SetData(data, 0);

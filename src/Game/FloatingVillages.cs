@@ -289,7 +289,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 if (bed.GetComponent<PathwayToMiririx.Audio.VillageCuriosity>() == null && bed.GetComponent<PathwayToMiririx.Audio.AnimalCall>() == null)
                     v.Beds.Add((bed, bed.Baseline));
             // The music drift nearest its stake, within 30 m, is its own.
-            float best = AFTERMATH;
+            float best = 30f;
             foreach (var drift in drifts)
             {
                 // Distances are horizontal. Home is local to the drift's parent, so it is turned
@@ -494,7 +494,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         var go = new UnityEngine.GameObject("TreeSpirit");
         var fromPlayer = Flat(player.position - tree.position);
         fromPlayer = fromPlayer.sqrMagnitude > 0.01f ? fromPlayer.normalized : UnityEngine.Vector3.forward;
-        var behind = tree.position + fromPlayer * FELL_SECONDS; // just off the trunk, on the player's side
+        var behind = tree.position + fromPlayer * 0.9f; // just off the trunk, on the player's side
         go.transform.position = behind;
         go.transform.rotation = UnityEngine.Quaternion.LookRotation(fromPlayer, UnityEngine.Vector3.up);
         var model = PathwayToMiririx.Scenes.MalaySpirits.TreeSpirit(go, woman);
@@ -510,14 +510,14 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         yield return new UnityEngine.WaitForSeconds(UnityEngine.Mathf.Max(0.5f, stay - SPIRIT_RISE - 0.2f));
         // ...and back into the tree, sinking as it goes.
         var from = go.transform.position;
-        var into = tree.position + UnityEngine.Vector3.up * FLOAT_HEIGHT;
+        var into = tree.position + UnityEngine.Vector3.up * 1.2f;
         for (float t = 0f; t < SPIRIT_GONE && go != null; t += UnityEngine.Time.deltaTime)
         {
             float e = t / SPIRIT_GONE;
             go.transform.position = UnityEngine.Vector3.Lerp(from, into, e);
             // The scale eases with e² from 1 down to 0.05 as the spirit reaches the trunk 1.2 m
             // up.
-            go.transform.localScale = UnityEngine.Vector3.one * UnityEngine.Mathf.Lerp(1f, RETIGHTEN_FROM, e * e);
+            go.transform.localScale = UnityEngine.Vector3.one * UnityEngine.Mathf.Lerp(1f, 0.05f, e * e);
             yield return null;
         }
         if (go != null) UnityEngine.Object.Destroy(go);
@@ -531,13 +531,13 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
     {
         var feed = new System.Collections.Generic.Dictionary<PathwayToMiririx.Audio.BoundAudioSource, (UnityEngine.AudioSource, float)>();
         bool struck = false;
-        float pitchAt = 0f;
+        float liveEnd = 0f;
         while (true)
         {
             float t = UnityEngine.Time.time - t0;
             float end_ = end();
             // Once a live estimate exists (after 0.5 s), it replaces the planned end.
-            if (pitchAt > 0f) end_ = pitchAt;
+            if (liveEnd > 0f) end_ = liveEnd;
             // The fades shrink for short choruses: an 8 s chorus fades in over 3.2 s and out over
             // 4 s; a 20 s chorus keeps 4.5 s and 6 s.
             float fadeIn = end_ > 0f ? UnityEngine.Mathf.Min(CHORUS_FADE_IN, end_ * 0.4f) : CHORUS_FADE_IN;
@@ -552,7 +552,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             float pitchFade = end_ > 0f ? UnityEngine.Mathf.Clamp01(t / end_) : 0f;
             float bend = 1f + 0f * pitchFade * pitchFade;
             bool alive = false;
-            foreach (var (bed, level, at, rises) in voices)
+            foreach (var (bed, level, at, endAt) in voices)
             {
                 if (bed == null) continue;
                 alive = true;
@@ -574,15 +574,15 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 chorus = UnityEngine.Mathf.Max(chorus, t + (AudibleLength(s.Item1.clip) - s.Item1.time) / UnityEngine.Mathf.Max(0.1f, s.Item1.pitch));
             }
             // Voices not yet started count with their planned end.
-            foreach (var (_, _, at, rises) in voices)
-                if (t < at) chorus = UnityEngine.Mathf.Max(chorus, rises);
-            if (t > 0.5f && chorus > 0f) pitchAt = chorus;
+            foreach (var (_, _, at, endAt) in voices)
+                if (t < at) chorus = UnityEngine.Mathf.Max(chorus, endAt);
+            if (t > 0.5f && chorus > 0f) liveEnd = chorus;
             // As the chorus fades out, each playing voice gets fainter, later echoes.
             if (!struck && end_ > 0f && t > 3f && giveway < ECHO_AT_DOWN)
             {
                 struck = true;
                 int heard = 0;
-                foreach (var (bed, level, at, rises) in voices)
+                foreach (var (bed, level, at, endAt) in voices)
                 {
                     if (bed == null || !feed.TryGetValue(bed, out var s) || s.Item1 == null || !s.Item1.isPlaying) continue;
                     for (int e = 0; e < ECHO_LEVEL.Length; e++)
@@ -749,8 +749,8 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                     if (t != null && t.name == "Tree" && t.GetComponentInChildren<PathwayToMiririx.Audio.PerimeterTree>(false) == null) _standing.Add(t);
         }
         var centre = Flat(v.T.position);
-        // The reach is 1.2 × 10 + 5 = 17 m from the village centre, 6 m beyond its 11 m fence.
-        float reach = FLOAT_HEIGHT * 10 + 5;
+        // The reach is 17 m from the village centre, 6 m beyond its 11 m fence.
+        float reach = 11f + CLEAR_REACH;
         for (int i = _standing.Count - 1; i >= 0; i--)
         {
             var t = _standing[i];
@@ -929,7 +929,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             // A resumed save that already escaped the first skips it.
             if (_escaped >= 1) first.Rewarded = true; else { yield return Chase(first, RISE_FIRST); if (Over) yield break; }
             // The second waits for ten minutes left.
-            if (_now) yield return new UnityEngine.WaitForSeconds(WARN_GAP);
+            if (_now) yield return new UnityEngine.WaitForSeconds(10f);
             while (!_now && HuntClock.SecondsLeft > SECOND_LEFT && !Over) yield return new UnityEngine.WaitForSeconds(0.5f);
             if (Over) yield break;
             if (_escaped >= 2) { FinishAll(); yield break; }
@@ -1046,12 +1046,10 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             t_ += UnityEngine.Time.deltaTime;
             float f = UnityEngine.Mathf.Clamp01(t_ / _rise);
             float hover, wobble, sway;
-            // PLAYER_RADIUS serves here as the fraction of the rise given to the heaves, not as a
-            // distance.
-            if (f < PLAYER_RADIUS)
+            if (f < 0.45f)
             {
                 // Three heaves, each higher, rocking side to side.
-                float q = f / PLAYER_RADIUS * 3;
+                float q = f / 0.45f * 3;
                 int h = UnityEngine.Mathf.Min(2, (int)q);
                 float local = q - h;
                 hover = (0.12f + h * 0.12f) * UnityEngine.Mathf.Sin(local * UnityEngine.Mathf.PI);
@@ -1060,14 +1058,13 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             }
             else
             {
-                // PLAYER_RADIUS and CENTRE_FROM sum to 1, so e runs from 0 at the end of the
-                // heaves to exactly 1 when the rise ends. Changing either one alone would leave
-                // the final height short of FLOAT_HEIGHT or past it. With the default 8 s rise,
-                // the heaves take 3.6 s and the lift takes 4.4 s.
-                float e = (f - PLAYER_RADIUS) / CENTRE_FROM;
+                // 0.45 and 0.55 sum to 1, so e runs from 0 at the end of the heaves to exactly 1
+                // when the rise ends. With the default 8 s rise, the heaves take 3.6 s and the lift
+                // takes 4.4 s.
+                float e = (f - 0.45f) / 0.55f;
                 hover = FLOAT_HEIGHT * UnityEngine.Mathf.Pow(e, 2.2f);
                 wobble = UnityEngine.Mathf.Lerp(0.10f, 0.02f, e);
-                sway = FLOAT_HEIGHT * (1f - e) * UnityEngine.Mathf.Sin(t_ * 3.1f);
+                sway = 1.2f * (1f - e) * UnityEngine.Mathf.Sin(t_ * 3.1f);
             }
             Move(v, v.Home + new UnityEngine.Vector3(UnityEngine.Random.Range(-wobble, wobble), hover,
                 UnityEngine.Random.Range(-wobble, wobble)));
@@ -1124,12 +1121,12 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 // the player. Centring starts at _tight 0.55, when the margin is 9 − 10.5 × 0.55 ≈
                 // 3.2 m.
                 float ring = 11f + UnityEngine.Mathf.Lerp(RING_WIDE, RING_TOUCH, _tight);
-                var westward = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, toYou) * _spin; // round you, this way today
+                var around = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, toYou) * _spin; // round you, this way today
                 // This is the pull toward or away from the player, (dist − ring) / 4, clamped to
                 // [-1, 2.5]. Example: 30 m off against a ring of 20 m gives 2.5, a hard inward
                 // pull; 16 m off gives -1, which backs it away while it is inside its ring.
                 float tow = UnityEngine.Mathf.Clamp((dist - ring) / RING_EASE, -1f, 2.5f);
-                var wanted = westward + toYou * tow;
+                var wanted = around + toYou * tow;
                 // It looks 6 m ahead along the wanted line, so the ±97 m bound is met before the
                 // village reaches it.
                 var holding = Flat(at_) + wanted.normalized * 6f; // where it will be
@@ -1139,7 +1136,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                     {
                         _spinFlipAt = UnityEngine.Time.time + 3f;
                         _spin = -_spin;
-                        wanted = -westward + toYou * tow; // skirt it the other way
+                        wanted = -around + toYou * tow; // skirt it the other way
                     }
                 if (_tight >= CENTRE_FROM)
                 {
@@ -1168,7 +1165,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                     _commitCued = true;
                     Play(COMMIT_CLIP, at_ + toYou * 11f + UnityEngine.Vector3.up * 1f, 1f, 120f, false, 8f, 1f, 0f, false, false, false);
                     PathwayToMiririx.Accessibility.Speech.FireSubtitleOnly(
-                        COMMIT_CAPTION, true, "", FLOAT_HEIGHT);
+                        COMMIT_CAPTION, true, "", 1.2f);
                     UnityEngine.Debug.Log($"[FLOATING] the fence lunges: gap {ringGap:0.0} m");
                 }
                 if (!_centring) _commitCued = false;
@@ -1281,18 +1278,18 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         var round = UnityEngine.Quaternion.Euler(0, _circle, 0) * off;
         // Beyond 50 m from the centre the run bends back inward.
         var onAt = Flat(player.position);
-        // The inward bend is 0 at 50 m and full at 75 m; ORBIT_TURN supplies the 75 here.
-        float now = UnityEngine.Mathf.InverseLerp(50f, ORBIT_TURN, onAt.magnitude);
-        if (now > 0f)
+        // The inward bend is 0 at 50 m and full at 75 m.
+        float bend = UnityEngine.Mathf.InverseLerp(50f, 75f, onAt.magnitude);
+        if (bend > 0f)
         {
             var toward = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, onAt.normalized);
             if (UnityEngine.Vector3.Dot(toward, off) < 0f) toward = -toward;
-            round = UnityEngine.Vector3.Slerp(round, (toward - onAt.normalized * 0.3f).normalized, now).normalized;
+            round = UnityEngine.Vector3.Slerp(round, (toward - onAt.normalized * 0.3f).normalized, bend).normalized;
         }
         // When it is close, run straight away from it.
         if ((Flat(player.position - v.T.position)).magnitude - 11f < 8f) round = off;
         // The first clear direction, trying wider turns each side.
-        foreach (float turn in new float[] { 0f, 25f, -25f, 50f, -50f, ORBIT_TURN, -75f, 100f, -100f, 130f, -130f })
+        foreach (float turn in new float[] { 0f, 25f, -25f, 50f, -50f, 75f, -75f, 100f, -100f, 130f, -130f })
         { var alt = UnityEngine.Quaternion.Euler(0, turn * UnityEngine.Mathf.Sign(_circle), 0) * round;
             if (Clear(player, alt)) { round = alt; break; } }
         player.rotation = UnityEngine.Quaternion.Slerp(player.rotation,
@@ -1386,11 +1383,11 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
     private void CamOff()
     {
         if (_cam == null) return;
-        var go = _cam;
+        var cam = _cam;
         // The camera is cleared now so the next chase builds a new one; the old one lingers for 4
         // s.
         _cam = null;
-        StartCoroutine(CamLater(go));
+        StartCoroutine(CamLater(cam));
     }
 
     private static System.Collections.IEnumerator CamLater(UnityEngine.Camera c)
@@ -1409,16 +1406,16 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         for (float t = 0f; t < quake && !Over; t += UnityEngine.Time.deltaTime)
         {
             float s = UnityEngine.Mathf.Clamp01(t / quake);
-            // Example: halfway through the quake, go is 0.354 and the boost is about 1.62.
-            float go = UnityEngine.Mathf.Pow(s, 1.5f); // slow at first, then faster
-            float boost = UnityEngine.Mathf.Lerp(1.15f, 2.5f, go);
+            // Example: halfway through the quake, ramp is 0.354 and the boost is about 1.62.
+            float ramp = UnityEngine.Mathf.Pow(s, 1.5f); // slow at first, then faster
+            float boost = UnityEngine.Mathf.Lerp(1.15f, 2.5f, ramp);
             // The music drift is skipped because Mayhem mutes it.
             foreach (var c in v.Near)
                 if (c != null && c != v.MusicCuriosity) c.Boost = boost;
             foreach (var (b, k) in v.Beds)
                 if (b != null) b.SetBaseline(k * boost);
             foreach (var call in v.Calls)
-                if (call != null) call.Rush = UnityEngine.Mathf.Lerp(1.3f, RUSH, go);
+                if (call != null) call.Rush = UnityEngine.Mathf.Lerp(1.3f, RUSH, ramp);
             yield return null;
         }
         // The full mayhem values are set only if the quake ran to its end.
@@ -1534,9 +1531,9 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             + UnityEngine.Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0) * UnityEngine.Vector3.forward
               * 11f + UnityEngine.Vector3.up * 1.5f;
         // Sparks play at the fence radius, 1.5 m up, at volume 0.9.
-        Play($"{SPARKS}{pick}", at, FELL_SECONDS, 70f);
+        Play($"{SPARKS}{pick}", at, 0.9f, 70f);
         // The thunder follows 1.2 to 2.5 s later.
-        StartCoroutine(ThunderAfter(UnityEngine.Random.Range(FLOAT_HEIGHT, CRASH_GAP)));
+        StartCoroutine(ThunderAfter(UnityEngine.Random.Range(1.2f, 2.5f)));
         UnityEngine.Debug.Log($"[FLOATING] lightning + sparks {pick}, thunder to follow");
     }
 
@@ -1563,7 +1560,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             _lightning.intensity = UnityEngine.Random.Range(6f, 9f);
             yield return new UnityEngine.WaitForSeconds(UnityEngine.Random.Range(0.04f, 0.09f));
             _lightning.intensity = 0.4f;
-            yield return new UnityEngine.WaitForSeconds(UnityEngine.Random.Range(RETIGHTEN_FROM, 0.14f));
+            yield return new UnityEngine.WaitForSeconds(UnityEngine.Random.Range(0.05f, 0.14f));
         }
         _lightning.intensity = 0f;
     }
@@ -1608,7 +1605,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         if (!closing && _closest < DODGE_GAP && ringGap > _closest + 1.5f)
         {
             _closest = 999;
-            if (UnityEngine.Time.time - _lastCall > DODGE_GAP) { _lastCall = UnityEngine.Time.time; Speech.SayUrgent(DODGED); }
+            if (UnityEngine.Time.time - _lastCall > 4f) { _lastCall = UnityEngine.Time.time; Speech.SayUrgent(DODGED); }
             UnityEngine.Debug.Log("[FLOATING] dodged");
             // The ring opens again.
             _tight = UnityEngine.Mathf.Min(_tight, RETIGHTEN_FROM);
@@ -1776,10 +1773,10 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             float d = Flat(t.position).magnitude;
             if (d < TREE_INNER || d > TREE_OUTER) continue;
             // Not near either village's stake.
-            bool nearWander = false;
+            bool nearVillage = false;
             foreach (var v in _villages)
-                if (Flat(t.position - v.Home).magnitude < AFTERMATH) nearWander = true;
-            if (!nearWander) ok.Add(t);
+                if (Flat(t.position - v.Home).magnitude < 30f) nearVillage = true;
+            if (!nearVillage) ok.Add(t);
         }
         // With no candidate, _tree stays null, so the tree never calls and cannot be climbed.
         if (ok.Count == 0) return;
@@ -1795,8 +1792,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         light.transform.localPosition = new UnityEngine.Vector3(0f, 7f, 0f);
         _treeLight = light.AddComponent<UnityEngine.Light>();
         _treeLight.type = UnityEngine.LightType.Point;
-        // FELL_SECONDS supplies the 0.9 green here.
-        _treeLight.color = new UnityEngine.Color(1f, FELL_SECONDS, 0.6f);
+        _treeLight.color = new UnityEngine.Color(1f, 0.9f, 0.6f);
         _treeLight.range = 28f;
         _treeLight.intensity = 0f;
         _treeLight.shadows = UnityEngine.LightShadows.None;
@@ -1843,7 +1839,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         StopAllCoroutines();
         // A quake, chase or aftermath under way gets a fresh aftermath, so the forest recovers.
         if (ForestEnemyBase.VillageClear) StartCoroutine(Aftermath(++_clearGen));
-        Play(CLIMB_CLIP, _tree.position + UnityEngine.Vector3.up * 1.5f, 1f, AFTERMATH);
+        Play(CLIMB_CLIP, _tree.position + UnityEngine.Vector3.up * 1.5f, 1f, 30f);
         SetFloating(null);
         MusicOff();
         int bags = 0;
@@ -1907,7 +1903,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
         // Colliders are removed so the pit can be walked over.
         foreach (var c in pit.GetComponents<UnityEngine.Collider>()) UnityEngine.Object.Destroy(c);
         pit.GetComponent<UnityEngine.MeshRenderer>().material.color = new UnityEngine.Color(0.10f, 0.075f, 0.06f);
-        GroundLook.Keep(pit, GroundLook.Kind.Mud, FELL_SECONDS, 3f);
+        GroundLook.Keep(pit, GroundLook.Kind.Mud, 0.9f, 3f);
         return pit;
     }
 
@@ -2002,19 +1998,19 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                     for (int i = 0; i < 8; i++) if (i != 2) toss.Add(i);
                     for (int i = toss.Count - 1; i > 0; i--) { int j = UnityEngine.Random.Range(0, i + 1); (toss[i], toss[j]) = (toss[j], toss[i]); }
                 }
-                int file = toss[0];
+                int sector = toss[0];
                 toss.RemoveAt(0);
                 // Random.Range(1, 12) takes 1 to 11, matching ROCKFALLS, and never repeats the
                 // last take. The loop needs at least two takes to end.
                 int n; do { n = UnityEngine.Random.Range(1, 12); } while (n == lastFall);
                 lastFall = n;
-                float bearing = file * 45f;
+                float bearing = sector * 45f;
                 float jitter;
                 // Sectors beside 90° jitter only away from it: sector 3 spans 135° to 153°, sector
                 // 1 spans 27° to 45°.
-                if (file == 3)
+                if (sector == 3)
                     jitter = UnityEngine.Random.Range(0f, 18f);
-                else if (file == 1)
+                else if (sector == 1)
                     jitter = UnityEngine.Random.Range(-18f, 0f);
                 else
                     jitter = UnityEngine.Random.Range(-18f, 18f);

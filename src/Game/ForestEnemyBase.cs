@@ -359,8 +359,8 @@ namespace PathwayToMiririx.Game
             // The extra 0.5 s keeps the object alive until the delayed clip has fully finished.
             Destroy(go, delay + clip.length + 0.5f);
             // A second, matching file a little further along, where one exists.
-            var slap = Resources.Load<AudioClip>(prefix + names[side] + "_Leaves");
-            if (slap != null)
+            var leaves = Resources.Load<AudioClip>(prefix + names[side] + "_Leaves");
+            if (leaves != null)
             {
                 var sgo = new GameObject("BodyFallLeaves_" + names[side]);
                 // The leaves sound sits 0.9 m further along the fall direction and 0.6 m to its
@@ -368,7 +368,7 @@ namespace PathwayToMiririx.Game
                 sgo.transform.position = go.transform.position + hitDir * 0.9f
                     + Vector3.Cross(Vector3.up, hitDir) * 0.6f;
                 var sa = sgo.AddComponent<AudioSource>();
-                sa.clip = slap;
+                sa.clip = leaves;
                 sa.playOnAwake = false;
                 sa.spatialBlend = 1f;
                 sa.rolloffMode = AudioRolloffMode.Logarithmic;
@@ -381,7 +381,7 @@ namespace PathwayToMiririx.Game
                 ss.Bus = "SFX"; ss.SetBaseline(1f);
                 PathwayToMiririx.Audio.SpatialSource.Ensure(sa);
                 sa.PlayDelayed(delay);
-                Destroy(sgo, delay + slap.length + 0.5f);
+                Destroy(sgo, delay + leaves.length + 0.5f);
             }
             Debug.Log("[FALL] " + clip.name + " lands " + names[side].ToLowerInvariant());
         }
@@ -466,8 +466,8 @@ namespace PathwayToMiririx.Game
         {
             var go = new GameObject("Voice");
             go.transform.SetParent(transform);
-            // The voice sits 1.5 m above the enemy's origin, reusing the fall offset as a height.
-            go.transform.localPosition = new Vector3(0, FALL_SIDE, 0);
+            // The voice sits 1.5 m above the enemy's origin.
+            go.transform.localPosition = new Vector3(0, 1.5f, 0);
             var s = go.AddComponent<AudioSource>();
             s.spatialBlend = 1f;
             s.rolloffMode = AudioRolloffMode.Logarithmic;

@@ -347,7 +347,7 @@ namespace PathwayToMiririx.Game
 
             for (int i = 0; i < BEARING_TRIES; i++)
             {
-                float yaw = baseYaw + side * GANG_LINGER_MIN + Random.Range(-45f, GANG_MAX_DIST);
+                float yaw = baseYaw + side * 90f + Random.Range(-45f, 45f);
                 float dist = Random.Range(minD, maxD);
 
                 var dir = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;

@@ -92,7 +92,7 @@ namespace PathwayToMiririx.Game
                  + "Five: the provisions. Find fruit, water, a medicinal plant and a medicinal fungus, " +
                  $"{PROVISION_POINTS} points for the first of each. "
                  + $"Six: the monsters. {char.ToUpperInvariant(Words(monsters)[0]) + Words(monsters).Substring(1)} roam the forest, {MONSTER_POINTS} points each. "
-                 + $"Seven: the floating villages, for {FOREST_BONUS} points. "
+                 + $"Seven: the floating villages, for {FloatingVillages.POINTS} points. "
                  + $"Eight: survive the hunt to its end, for {SURVIVAL_POINTS} points. "
                  + $"Complete every quest for a bonus of {FOREST_BONUS} points. "
                  + "Press Escape to skip.";

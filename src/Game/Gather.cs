@@ -10,7 +10,7 @@ namespace PathwayToMiririx.Game
         public const int MagicalWeaponHitsMax = 5;
         public const int WandWavesMax = 10;
 
-        // Super Node take bonuses, the penalty for pressing while taking is disabled,
+        // Super Wand take bonuses, the penalty for pressing while taking is disabled,
         // how many such presses are allowed, and the energy one wand wave costs.
         public const int SuperWandEarlyTakeBonus = 1500;
         public const int SuperWandLateTakeBonus = 1000;

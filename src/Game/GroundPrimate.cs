@@ -242,7 +242,7 @@ namespace PathwayToMiririx.Game
             }
             // 44100 Hz for 0.35 s gives ceil(15435) = 15435 samples.
             int rate = 44100;
-            int n = Mathf.CeilToInt(rate * DESCENT_SECONDS);
+            int n = Mathf.CeilToInt(rate * THUD_SECONDS);
             var data = new float[n];
             float n1 = 0f;
             // A fixed seed, so the built thud is the same every run.
@@ -265,7 +265,7 @@ namespace PathwayToMiririx.Game
         }
         // The clip's length, the sine's sweep time, and the noise onset's
         // filter and level
-        private const float DESCENT_SECONDS = 0.35f;
+        private const float THUD_SECONDS = 0.35f;
         private const float BODY_DECAY =
             0.35f;
         private const float NOISE_SMOOTHING =

@@ -310,7 +310,7 @@ namespace PathwayToMiririx.Game
                 return 0.05f + Mathf.Min(MOCKERY_THUNDER_AT, mockery.length);
             }
             const float c_leadIn = 0.05f;
-            float c_voice = 0.9f * AudioBus.GetLinearMultiplier("Voice");
+            float voiceVolume = 0.9f * AudioBus.GetLinearMultiplier("Voice");
             var l = Resources.Load<AudioClip>(TRIUMPH_LAUGH);
             var p = Resources.Load<AudioClip>(TRIUMPH_PURPOSE);
             var triumphHost = new GameObject("SatinacusTriumph");
@@ -323,17 +323,17 @@ namespace PathwayToMiririx.Game
             float hold = 0f;
             if (p != null)
             {
-                Voice2D(triumphHost, p, c_voice).PlayScheduled(t0);
+                Voice2D(triumphHost, p, voiceVolume).PlayScheduled(t0);
                 hold = p.length;
             }
             if (l != null)
             {
-                var laughSrc = Voice2D(triumphHost, l, c_voice);
+                var laughSrc = Voice2D(triumphHost, l, voiceVolume);
                 laughSrc.PlayScheduled(t0 + laughAt);
                 var fade = triumphHost.AddComponent<LaughFade>();
                 fade.Src = laughSrc; fade.StartDsp = t0 + laughAt;
                 fade.Length = l.length; fade.Hold = LAUGH_HOLD;
-                fade.Volume = c_voice;
+                fade.Volume = voiceVolume;
                 hold = Mathf.Max(hold, laughAt + l.length);
             }
             // The clip's full length sets the wait, because the forest
@@ -422,7 +422,7 @@ namespace PathwayToMiririx.Game
             float ang = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
             // Each alarm is 8 to 16 m out horizontally and 2 to 6 m up, heard with logarithmic
             // rolloff between 6 and 45 m.
-            float dist = UnityEngine.Random.Range(8f, CALL_GAP_MAX);
+            float dist = UnityEngine.Random.Range(8f, 16f);
             var go = new GameObject("ForestAlarm");
             go.transform.position = _playerT.position
                 + new Vector3(Mathf.Cos(ang) * dist,
@@ -432,7 +432,7 @@ namespace PathwayToMiririx.Game
             src.clip = clip;
             src.spatialBlend = 1f;
             src.rolloffMode = AudioRolloffMode.Logarithmic;
-            src.minDistance = 6f; src.maxDistance = FIGHT_WAIT_MAX;
+            src.minDistance = 6f; src.maxDistance = 45f;
             src.playOnAwake = false;
             var b = go.AddComponent<BoundAudioSource>();
             b.Bus = "Environment";

@@ -104,11 +104,11 @@ namespace PathwayToMiririx.Game
             _used = true;
             // The stamp chance is spent whether or not it earns the bonus: a wrong foot or an
             // early stamp ends it.
-            var ground = _player.forward; ground.y = 0f; ground.Normalize();
-            var right = new Vector3(ground.z, 0f, -ground.x);
+            var ahead = _player.forward; ahead.y = 0f; ahead.Normalize();
+            var right = new Vector3(ahead.z, 0f, -ahead.x);
             SwarmSounds.PlayAt("Insect_Swarm_Stamp",
                 new Vector3(_player.position.x, _ground.y, _player.position.z)
-                + right * (foot * SIDE_OFF) + ground * 0.3f);
+                + right * (foot * SIDE_OFF) + ahead * 0.3f);
             // The window runs from the landing up to, but not including, the end of the hum.
             bool inTime = Time.time >= _landAt && Time.time < _hushEnds;
             if (inTime && foot == _side)
@@ -505,7 +505,7 @@ namespace PathwayToMiririx.Game
             {
                 _dragon.EyeSound(which, 0);
                 Debug.Log($"[DANCE] waved, not centred: missed the {eyeName} eye");
-                if (!quietIfOffLine) Speech.FireSubtitleOnly("The dragon is not centred.", false, "", CENTRE_HALF_WIDTH);
+                if (!quietIfOffLine) Speech.FireSubtitleOnly("The dragon is not centred.", false, "", 1.5f);
                 return;
             }
 
@@ -538,7 +538,7 @@ namespace PathwayToMiririx.Game
         IEnumerator FadeOut()
         {
             // On unscaled time, so the fade runs even while the game clock is stopped.
-            for (float v = 1f; v > 0f; v -= Time.unscaledDeltaTime / CENTRE_HALF_WIDTH)
+            for (float v = 1f; v > 0f; v -= Time.unscaledDeltaTime / 1.5f)
             {
                 // The baseline falls from full to zero over about 1.5 s of real time.
                 if (_bound != null) _bound.SetBaseline(MUSIC_VOLUME * v);

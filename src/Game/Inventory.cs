@@ -87,7 +87,7 @@ public static class Inventory
         foreach (var label in WeaponOrder)
         {
             int count = 0;
-            int arrows = 0;
+            int uses = 0;
             var unlimited = false;
             foreach (var w in Weapons.Inventory)
             {
@@ -106,7 +106,7 @@ public static class Inventory
                     // Only finite weapons add uses. If any weapon of this label is unlimited, no
                     // count is given for the label at all: a bow with 12 arrows plus an unlimited
                     // bow reads just "2 bows".
-                    arrows += w.UsesLeft;
+                    uses += w.UsesLeft;
                 }
             }
 
@@ -126,10 +126,10 @@ public static class Inventory
                 // is "between them", e.g. swords with 3 and 4 uses give "7 uses between them".
                 bool bow = Weapons.IsBowLabel(label);
                 parts.Add("With");
-                parts.AddRange(NumberSpeech.Words(arrows));
+                parts.AddRange(NumberSpeech.Words(uses));
                 parts.Add(count == 1 ? (bow ? "arrows left." : "uses left.")
                     : (bow ? "arrows between them." : "uses between them."));
-                summary += $" ({arrows} {(bow ? "arrows" : "uses")}{(count == 1 ? " left" : " between them")})";
+                summary += $" ({uses} {(bow ? "arrows" : "uses")}{(count == 1 ? " left" : " between them")})";
             }
 
             carried.Add(summary);
