@@ -105,7 +105,7 @@ namespace PathwayToMiririx.Audio
                 0.446f, OWL_MIN, OWL_REACH, 12f, 30f, 3f, 14f);
             int crows = BirdSpots(go, CROWS, "Crow",
                 new List<Vector3> { anchors[1], anchors[3] },
-                0.356f, BIRD_MIN, 70f, 14f, 34f, 5f, 18f);
+                0.356f, BIRD_MIN, BIRD_REACH, 14f, 34f, 5f, 18f);
             // Arguments in order: first howl 6–16 s in, volume 0.535, then gaps of 14–32 s, much
             // busier than the forest's 50–120 s.
             DistantHowls(go, 6f, 16f, 0.535f, 14f, 32f);
@@ -150,8 +150,8 @@ namespace PathwayToMiririx.Audio
                 OWL_VOLUME, OWL_MIN, OWL_REACH, OWL_GAP_MIN, OWL_GAP_MAX, 2f, 15f);
             // Crows keep 25 m apart, give their first cry 2–15 s in, then wait 35–110 s between
             // cries.
-            int crows = BirdSpots(go, CROWS, "Crow", RandomSpots(9, r, 4f, 12f, null, 25f),
-                0.50f, BIRD_MIN, 70f, 35f, 110f, 2f, 15f);
+            int crows = BirdSpots(go, CROWS, "Crow", RandomSpots(BIRD_SPOTS, r, 4f, 12f, null, 25f),
+                BIRD_VOLUME, BIRD_MIN, BIRD_REACH, 35f, 110f, 2f, 15f);
             DistantHowls(go, 3f, 15f, 0.6f, 50f, 120f);
             Debug.Log($"[EVIL] birds in the dead trees: {owls} owl(s), {crows} crow(s)");
             // Everything parented under this root, the bed included, is faded in by EvilCycle once

@@ -26,7 +26,7 @@ namespace PathwayToMiririx.Audio
         /// <summary>
         /// These match MinDist and MaxDist, the range given to every presence source.
         /// </summary>
-        public const float VillageMinDist = 15f, VillageMaxDist = 170f;
+        public const float VillageMinDist = MinDist, VillageMaxDist = MaxDist;
 
         /// <summary>
         /// Bearings are indexed over the full sorted list, as in Attach, so each site matches its

@@ -121,7 +121,7 @@ namespace PathwayToMiririx.Audio
 
                     // the ground bounce: the same wavefront, arriving late and from underfoot
                     // by the length of the detour it took off the bare earth
-                    OpenAl.alSource3f(_echo, OpenAl.AL_POSITION, rel.x, -rel.y - 3.2f, -rel.z);
+                    OpenAl.alSource3f(_echo, OpenAl.AL_POSITION, rel.x, -rel.y - 2f * EAR_HEIGHT, -rel.z);
                     // Straight overhead the echo is 0.45 of the main voice; at ear level or lower
                     // it is silent.
                     OpenAl.alSourcef(_echo, OpenAl.AL_GAIN, _gain * ECHO_GAIN * above);

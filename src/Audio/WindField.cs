@@ -124,8 +124,7 @@ namespace PathwayToMiririx.Audio
             s.playOnAwake = false;
             s.spatialBlend = 1f;
             s.rolloffMode = AudioRolloffMode.Logarithmic;
-            // This is 6 m, the same value as MinDist.
-            s.minDistance = 6f;
+            s.minDistance = MinDist;
             s.maxDistance = MaxDist;
             s.volume = volume;
             // The floaters move at 5–14 units/s, so any Doppler level would bend the wind's pitch

@@ -263,7 +263,7 @@ public static class SteamAudioReflections
             if (v == null || !v.IsPlaying) continue;
             // 70 m is REACH. Comparing squared lengths avoids a square root, and a voice at
             // exactly 70 m is left out.
-            if ((v.transform.position - ears).sqrMagnitude >= 70f * 70f) continue;
+            if ((v.transform.position - ears).sqrMagnitude >= REACH * REACH) continue;
             _cands.Add(v);
         }
         _cands.Sort((a, b) => a.ReflectFirst != b.ReflectFirst
