@@ -181,8 +181,8 @@ public sealed class PlayerController : MonoBehaviour
         _downUntil = Mathf.Max(_downUntil, _diveUntil);    //lying flat: nothing can move or force him.
         _holdForwardT = _holdBackT = _holdLeftT = _holdRightT = -1f;
         PlayJumpWhoosh();
-        PlayerAvatar.Dive(1f);
-        Debug.Log($"[DIVE] flat for {1f} s");
+        PlayerAvatar.Dive(DIVE_SECONDS);
+        Debug.Log($"[DIVE] flat for {DIVE_SECONDS} s");
     }
 
     private void Fall(float seconds)
