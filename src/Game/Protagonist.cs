@@ -14,7 +14,7 @@ namespace PathwayToMiririx.Game;
 ///
 /// <para>
 /// Singleton authority like <see cref="Session"/>, so every component (hostility, riddle gate, capes,
-/// HUD) reads one copy instead of recomputing. Costs per PROJECT_BRIEF section 5.2: a wrong answer or
+/// HUD) reads one copy instead of recomputing. Costs: a wrong answer or
 /// failed answer is <see cref="SUCCUMB_POINTS_LOSS"/> Moral Points and
 /// <see cref="SUCCUMB_WOUND_DAMAGE"/> Health points; knocked out twice, a life is lost.
 /// Constant Screaming tallies how often the hero defers to Toughie's warnings and Satinacus's
@@ -82,10 +82,10 @@ public static class Protagonist
     /// <summary>Damage taken multiplier while a Charm is active (0.5 = half).</summary>
     public const float CHARM_DAMAGE_REDUCTION = 0.5f;
 
-    /// <summary>In-world hours before thirst penalty applies (X in PROJECT_BRIEF 8.2).</summary>
+    /// <summary>In-world hours before thirst penalty applies.</summary>
     public const int THIRST_ONSET_GAME_HOURS = 3;
 
-    /// <summary>In-world hours before hunger penalty applies (Y in PROJECT_BRIEF 8.2).</summary>
+    /// <summary>In-world hours before hunger penalty applies.</summary>
     public const int HUNGER_ONSET_GAME_HOURS = 5;
 
     /// <summary>Real-clock seconds into the scene before thirst sets in.</summary>
@@ -188,7 +188,7 @@ public static class Protagonist
         // IdentityChosen.
         if (IsSelected)
         {
-            // Identity is chosen once (PROJECT_BRIEF section 5.1); begins are idempotent.
+            // Identity is chosen once; begins are idempotent.
             return;
         }
 
@@ -199,7 +199,7 @@ public static class Protagonist
         IdentityChosen?.Invoke(ProtagonistName, Gender);
     }
 
-    /// <summary>Awards Moral Points, rule-4 positive reinforcement for a right answer.</summary>
+    /// <summary>Awards Moral Points, positive reinforcement for a right answer.</summary>
     public static void AwardMoralPoints(int points)
     {
         // Neither the sign nor the total is checked, so negative points lower MoralPoints.
@@ -863,7 +863,7 @@ public static class Protagonist
     /// Toughie advises the hero to heal a sick horse the first time the conditions are met
     /// (owns an inferior horse, has at least one Medica Supreme, horse not yet healed). Calls
     /// <see cref="Speech.Toughie"/>; if Satinacus is active, follows with a contrasting
-    /// Satinacus line per PROJECT_BRIEF section 5.4 (one silences the other; under his
+    /// Satinacus line (one silences the other; under his
     /// influence, his option sounds right).
     /// </summary>
     private static void MaybeAdviseHorseHealing()
@@ -930,7 +930,7 @@ public static class Protagonist
     /// <summary>How many times the hero resisted Satinacus.</summary>
     public static int SatinacusTemptationsResisted = 0;
 
-    /// <summary>Waves remaining on the owned Wand. 0 = energy depleted (per PROJECT_BRIEF section 10.1 spec: 1000 joules / 10 waves).</summary>
+    /// <summary>Waves remaining on the owned Wand. 0 = energy depleted (1000 joules / 10 waves).</summary>
     public static int WandWavesRemaining = 0;
 
     /// <summary>Energy units left in the owned Wand's supply.</summary>
