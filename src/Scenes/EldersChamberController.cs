@@ -232,7 +232,7 @@ namespace PathwayToMiririx.Scenes
                 "A faint sparkle of hope. Everything you need is in your hands.");
         }
 
-        // ---------------- teleport (travel_t) polish ----------------
+        // ---------------- teleport ----------------
 
         /// <summary>
         /// Length of the flyby at 0.75 pitch; 6s when the clip is missing.
