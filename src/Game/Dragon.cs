@@ -694,7 +694,7 @@ namespace PathwayToMiririx.Game
             if (_voice != null && _fireClip != null) _voice.PlayOneShot(_fireClip, 0.6f);
 
             // The jaws sit lower than HEAD_AT: 0.8 m up instead of 2 m.
-            var jaws = transform.position + transform.rotation * new Vector3(0f, 0.8f, 2.8f) * 1f;
+            var jaws = transform.position + transform.rotation * new Vector3(0f, 0.8f, 2.8f);
             var toPlayer = _playerT.position - transform.position; toPlayer.y = 0f;
             // The snort fires along the current heading, not toward the player, so only someone in
             // front of the jaws is hit.

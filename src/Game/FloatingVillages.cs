@@ -549,8 +549,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
             // Both fades are squared, so the level climbs slowly then quickly, and drops quickly
             // then trails off.
             float fade = g * g * giveway * giveway;
-            float pitchFade = end_ > 0f ? UnityEngine.Mathf.Clamp01(t / end_) : 0f;
-            float bend = 1f + 0f * pitchFade * pitchFade;
+            float bend = 1f;
             bool alive = false;
             foreach (var (bed, level, at, endAt) in voices)
             {
@@ -1176,7 +1175,6 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 _heading = UnityEngine.Vector3.RotateTowards(_heading, wanted.normalized,
                     turn * Pace * UnityEngine.Mathf.Deg2Rad * dt, 0);
                 // How open the ring is and how fast you really are.
-                float gap = ringGap;
                 var pos = Flat(player.position);
                 // This is the player's measured ground speed. It reads 0 on the first frame of a
                 // chase, while _lastPlayerAt still holds the zero set before the loop.
@@ -1189,7 +1187,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 // from the orbit speed up to the larger of the catch speed and the player's own
                 // speed plus 0.8 m/s, so a distant village outruns a fleeing player. Example at
                 // Pace 1: 3.8 m/s on the ring; 5 m out with the player at 6 m/s, 6.8 m/s.
-                float close = UnityEngine.Mathf.InverseLerp(ring - 11f + 1, ring - 11f + 5, gap);
+                float close = UnityEngine.Mathf.InverseLerp(ring - 11f + 1, ring - 11f + 5, ringGap);
                 float chosen = UnityEngine.Mathf.Lerp(ORBIT_SPEED * Pace, UnityEngine.Mathf.Max(CATCH_SPEED * Pace, _yourSpeed + 0.8f), close);
                 // A twice-a-bar surge in its speed, except while committing.
                 if (!closing)
@@ -1208,7 +1206,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 if (UnityEngine.Time.time >= _nextOrbitLog)
                 {
                     _nextOrbitLog = UnityEngine.Time.time + 2;
-                    UnityEngine.Debug.Log($"[FLOATING] circling: gap {gap:0.0} m, ring {ring - 11f:0.0} m, speed {chosen:0.0} m/s, yours {_yourSpeed:0.0}, music {musicT:0.00} s (bar {UnityEngine.Mathf.FloorToInt(bar) + 1}, beat {UnityEngine.Mathf.FloorToInt(bar * 4f) % 4 + 1}), height {at_.y - v.Home.y:0.00} m");
+                    UnityEngine.Debug.Log($"[FLOATING] circling: gap {ringGap:0.0} m, ring {ring - 11f:0.0} m, speed {chosen:0.0} m/s, yours {_yourSpeed:0.0}, music {musicT:0.00} s (bar {UnityEngine.Mathf.FloorToInt(bar) + 1}, beat {UnityEngine.Mathf.FloorToInt(bar * 4f) % 4 + 1}), height {at_.y - v.Home.y:0.00} m");
                 }
             }
             Move(v, at_);
