@@ -455,7 +455,7 @@ namespace PathwayToMiririx.Game
             // The coroutine keeps running after the member dies, so the blow is dropped here. The
             // wind-up flag is cleared first so it never stays set.
             if (_state == State.Dead) yield break;
-            if (DistToPlayer() < AttackRange && OnCentreLine(aim, 1.25f))
+            if (DistToPlayer() < AttackRange && OnCentreLine(aim, HUMAN_CENTRE))
             {
                 // A stumbled strike does no damage and freezes movement and attacks for 1.1 s
                 // through the Hostile check in RunAI.

@@ -79,7 +79,7 @@ namespace PathwayToMiririx.Game
         private const float NUISANCE_WARN_SECONDS = 2f;
 
         // warning time, scaled by the game's tempo
-        private static float NuisanceWarn => 2f / GamePace.Tempo;
+        private static float NuisanceWarn => NUISANCE_WARN_SECONDS / GamePace.Tempo;
         private const float NUISANCE_MIN_DROP     = 0.8f;
         private const float NUISANCE_MISS_RADIUS  = 0.9f;
         private const float NUISANCE_LINGER       = 1.8f;  // how long a dropper hangs visibly before vanishing
@@ -357,7 +357,7 @@ namespace PathwayToMiririx.Game
                         // Asks for the warning plus the 0.8 s minimum drop, which is 2.8 s at
                         // tempo 1. If the request is refused, nothing advances the gap, so the
                         // check runs again next frame.
-                        if (overhead && IsNuisance && TryReserveStrike(NuisanceWarn + 0.8f))
+                        if (overhead && IsNuisance && TryReserveStrike(NuisanceWarn + NUISANCE_MIN_DROP))
                         {
                             BeginWarning();
                             break;

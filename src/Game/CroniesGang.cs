@@ -347,7 +347,7 @@ namespace PathwayToMiririx.Game
             if (!_mustFight)
                 spoken += ClipLength(UtilityVoice.LookupClip(TEXT_PAY_HINT), 3f);
             // The presence fade runs first, then the lines, then the time left to decide.
-            DemandTimeoutSeconds = PRESENCE_FADE_SECONDS + spoken + (_mustFight ? 3f : 6f);
+            DemandTimeoutSeconds = PRESENCE_FADE_SECONDS + spoken + (_mustFight ? MUST_FIGHT_READY : DECISION_WINDOW_SECONDS);
             StartCoroutine(SpeakChallengeAfterFade());
         }
 

@@ -252,7 +252,7 @@ namespace PathwayToMiririx.Game
             if (ear == null || clip == null || _playerT == null) return;
             // Head position in world space, moved 1.2 m to the player's left (side < 0) or right
             // along the player's own right axis.
-            ear.transform.position = transform.position + transform.rotation * HEAD_AT + _playerT.right * (side * 1.2f);
+            ear.transform.position = transform.position + transform.rotation * HEAD_AT + _playerT.right * (side * EYE_SPREAD);
             ear.PlayOneShot(clip);
         }
 
@@ -348,7 +348,7 @@ namespace PathwayToMiririx.Game
                     * Quaternion.Euler(0f, 14f * lean * Mathf.Sin(u * Mathf.PI * 2f), 9f * lean * Mathf.Sin(u * Mathf.PI));
                 // A frame longer than 0.2 s plays one step; the schedule catches up over later
                 // frames.
-                if (t >= nextStep) { DanceStep(); nextStep += 0.2f; }
+                if (t >= nextStep) { DanceStep(); nextStep += DANCE_STEP_EVERY; }
                 yield return null;
             }
             // Clears the wobble's leftover tilt.
@@ -390,7 +390,7 @@ namespace PathwayToMiririx.Game
             var off = _playerT.position - transform.position; off.y = 0f;
             // Reach is measured after the dash from actual positions: 3 m for the body, 2.2 m for
             // the claws.
-            if (_state != State.Dead && off.magnitude <= (body ? 3f : 2.2f))
+            if (_state != State.Dead && off.magnitude <= (body ? BODY_REACH : CLAW_REACH))
             {
                 DanceGore();
                 PlayerStats.OnPlayerHit(this, forceHeavy: true, fended: false);
@@ -565,7 +565,7 @@ namespace PathwayToMiririx.Game
             if (_state == State.Dead || _playerT == null) yield break;
 
             if (_voice != null && _fireClip != null) _voice.PlayOneShot(_fireClip);
-            FlameJet(transform.position + transform.rotation * HEAD_AT, aim, 9f, 0.8f);
+            FlameJet(transform.position + transform.rotation * HEAD_AT, aim, BREATH_RANGE, 0.8f);
             var off = _playerT.position - origin; off.y = 0f;
             float along = Vector3.Dot(off, aim);
             float across = (off - aim * along).magnitude;

@@ -475,7 +475,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 // Example: a base with 4 s of sound at pitch 0.86 ends 4.65 s after its start.
                 float endAt = SIGH_AT[k] + AudibleLength(baseClip) / pitch;
                 // Each entry holds the source, its full level, its start and its planned end.
-                chorus.Add((base_, 0.5f, SIGH_AT[k], endAt));
+                chorus.Add((base_, SIGH_BASE_VOLUME, SIGH_AT[k], endAt));
                 end = UnityEngine.Mathf.Max(end, endAt);
             }
             if (vocal != null && sighClip != null)
@@ -2000,7 +2000,7 @@ public sealed class FloatingVillages : UnityEngine.MonoBehaviour
                 toss.RemoveAt(0);
                 // Random.Range(1, 12) takes 1 to 11, matching ROCKFALLS, and never repeats the
                 // last take. The loop needs at least two takes to end.
-                int n; do { n = UnityEngine.Random.Range(1, 12); } while (n == lastFall);
+                int n; do { n = UnityEngine.Random.Range(1, ROCKFALLS + 1); } while (n == lastFall);
                 lastFall = n;
                 float bearing = sector * 45f;
                 float jitter;

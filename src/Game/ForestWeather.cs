@@ -225,7 +225,7 @@ namespace PathwayToMiririx.Game
                 Scenes.NormalForestController.FreezeStreams();
                 StartCoroutine(CanopyEmpties());
                 // The birds thin over the 60 s turn, or within 2 s when the game starts in winter.
-                StartCoroutine(FewBirdsInWinter(_turning ? 60f : 2f));
+                StartCoroutine(FewBirdsInWinter(_turning ? TURN_SECONDS : 2f));
             }
             SilenceLife();
             MakeFall();
@@ -382,7 +382,7 @@ namespace PathwayToMiririx.Game
             {
                 float k = Mathf.SmoothStep(0f, 1f, t / seconds);
                 foreach (var (b, full) in beds)
-                    if (b != null) b.SetBaseline(Mathf.Lerp(full, full * 0.25f, k));
+                    if (b != null) b.SetBaseline(Mathf.Lerp(full, full * WINTER_BIRD_BEDS, k));
                 yield return null;
             }
             // The loop stops short of the end, so the final level is set here.
