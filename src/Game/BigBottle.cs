@@ -80,10 +80,10 @@ namespace PathwayToMiririx.Game
             bound.Bus = "SFX";
             bound.SetBaseline(0.5f);
             PathwayToMiririx.Audio.SpatialSource.Ensure(a); // outdoor falloff + LowPass muffling
-            // Sparse, thickly random call (#315).
+            // Sparse, thickly random call.
             go.AddComponent<PathwayToMiririx.Scenes.SparseRepeat>().TakesTurns = true;
             PathwayToMiririx.Audio.ItemSoundTurns.Register(go.transform, a.maxDistance);
-            // Same as a raya (#254): gives peripheral cues a target to walk toward.
+            // Same as a raya: gives peripheral cues a target to walk toward.
             PathwayToMiririx.Audio.AttentionFocus.AddCallingItem(go.transform, null);
             Debug.Log("[BIGBOTTLE] lies at (" + pos.x.ToString("0") + "," + pos.z.ToString("0") + "), "
                 + pos.magnitude.ToString("0") + " m from the landing");
@@ -190,7 +190,7 @@ namespace PathwayToMiririx.Game
             // droning bug-zap — a low tone with two octave overtones and slight FM wobble,
             // built on a quiet noise rush.
             const int rate = 44100;
-            const float callLen = 1.8f; // outlasts the 1.5 s repeat cycle (#315)
+            const float callLen = 1.8f; // outlasts the 1.5 s repeat cycle
             int n = Mathf.CeilToInt(rate * callLen);
             var d = new float[n];
             // Fixed seed, so the fallback noise is the same on every call.

@@ -33,19 +33,19 @@ namespace PathwayToMiririx.Game
         /// <summary>
         /// Realtime clock value at which the triumph audio ends; -1 until a triumph has played.
         /// </summary>
-        public static float TriumphEndsAt { get; private set; } = -1f; // hunt_triumph
+        public static float TriumphEndsAt { get; private set; } = -1f;
         public const float RAIN_WINTER_MINUTES = 60f;
-        const float TIMER_LEAD = 120f; // hunt_timer: the count earns its own audio
+        const float TIMER_LEAD = 120f; // the count earns its own audio
         const string WARNING_VOICE = "Audio/Voice/Forest/Time_Almost_Up";
         const string WARNING_TEXT = "Your time is almost up.";
         const string TIMER_CLIP = "Audio/SFX/Forest/Forest_Natural_SelfTimer";
         const float TIMER_VOLUME = 0.35f;
         bool _warned;
         AudioSource _timerSrc;
-        const float OMEN_LEAD = 60f;         // hunt_omen: begins the last minute
+        const float OMEN_LEAD = 60f;         // begins the last minute
         const float CALL_GAP_MIN = 8f;
         const float CALL_GAP_MAX = 16f;
-        const float FIGHT_WAIT_MAX = 45f;    // hunt_wait: never forced mid-blade
+        const float FIGHT_WAIT_MAX = 45f;    // never forced mid-blade
         const string ALARM_FOLDER = "Audio/SFX/Forest/Alarm";
         const string BANISH_LINE_ID = "satinacus_banish";
         const string BANISH_TEXT =
@@ -102,7 +102,7 @@ namespace PathwayToMiririx.Game
         }
         public static bool Banishing { get { return _instance != null && _instance._taking; } }
 
-        // weather_hunt3: bad weather gives time back by moving the end
+        // Bad weather gives time back by moving the end
         // of the hunt later.
         public static void Extend(float seconds)
         {
@@ -125,7 +125,7 @@ namespace PathwayToMiririx.Game
         void Update()
         {
             if (_taking) return;
-            // hunt_timer: a timer the player never sees has to be heard.
+            // A timer the player never sees has to be heard.
             // Two minutes out a voice says so, and the self-timer clip
             // takes over underneath the alarms.
             if (!_warned && Time.time >= _endsAt - TIMER_LEAD)
@@ -135,7 +135,7 @@ namespace PathwayToMiririx.Game
                 // start in the same frame.
                 StartCoroutine(TwoMinuteWarning());
             }
-            // hunt_omen: the last minute. From here the alarms call around
+            // The last minute. From here the alarms call around
             // the player so they hear the change.
             if (!_omen && Time.time >= _endsAt - OMEN_LEAD)
             {
@@ -159,7 +159,7 @@ namespace PathwayToMiririx.Game
                     * UnityEngine.Random.Range(0.8f, 1.2f);
             }
             if (Time.time < _endsAt) return;
-            // hunt_wait: a fight in progress holds the banishment back,
+            // A fight in progress holds the banishment back,
             // for at most FIGHT_WAIT_MAX seconds.
             if (ForestEnemyBase.AnyFightInProgress && Time.time < _endsAt + FIGHT_WAIT_MAX)
                 return;              // hold it back while a blade is out
@@ -188,7 +188,7 @@ namespace PathwayToMiririx.Game
                 warn = voice.length + 0.4f;
             }
             yield return new WaitForSeconds(warn);
-            // hunt_timer: the count itself, looping until the banishment.
+            // The count itself, looping until the banishment.
             var clock = Resources.Load<AudioClip>(TIMER_CLIP);
             // If the banishment began during the wait, FadeTimer has already found no timer
             // source, so a loop started now would keep ticking.
@@ -236,14 +236,14 @@ namespace PathwayToMiririx.Game
             _timerSrc.Stop();
         }
 
-        // hunt_banish: the line said, the triumph played, and only then
+        // The line said, the triumph played, and only then
         // the pull, sequenced rather than stacked.
         IEnumerator Banish()
         {
             // Run as its own coroutine so the fade overlaps the waits below instead of delaying
             // them.
             StartCoroutine(FadeTimer(1.5f));
-            // weather_hunt3: the weather bonus is settled here, with a
+            // The weather bonus is settled here, with a
             // pause so it is heard before Satinacus speaks.
             if (ForestWeather.Bad)
             {
@@ -274,7 +274,7 @@ namespace PathwayToMiririx.Game
             // plays over it.
             yield return new WaitForSeconds((line != null ? line.length : 10f) + 0.8f);
             float gap = PlayTriumph();
-            // hunt_tinnitus1: the pull swell is scheduled against the
+            // The pull swell is scheduled against the
             // triumph, so it is already building by the time the cave opens.
             PlayPullSwell(gap);
             // A realtime wait, like TriumphEndsAt and the DSP-scheduled clips, so a changed
@@ -283,7 +283,7 @@ namespace PathwayToMiririx.Game
             SceneFader.FadeToScene("Cave", null, 0.8f);
         }
 
-        // satinacus_mock: the mockery take is preferred; the laugh and the
+        // The mockery take is preferred; the laugh and the
         // purpose line are the fallback. Returns how long to wait before
         // the forest fades.
         static float PlayTriumph()
@@ -353,7 +353,7 @@ namespace PathwayToMiririx.Game
 
         const string TRIUMPH_LAUGH = "Audio/Voice/Satinacus/Satinacus_Triumph_Laugh";
         const string TRIUMPH_PURPOSE = "Audio/Voice/Satinacus/Satinacus_Purpose";
-        // satinacus_mockery: the gap between the purpose line starting and
+        // The gap between the purpose line starting and
         // the laugh cresting on its word 'pose'.
         const float LAUGH_AT_POSE = 2.36f;
         /// <summary>
@@ -361,7 +361,7 @@ namespace PathwayToMiririx.Game
         /// </summary>
         const float LAUGH_HOLD = 0.25f;
         const string MOCKERY = "Audio/Voice/Satinacus/Satinacus_Mockery";
-        const float MOCKERY_THUNDER_AT = 6.83f;   // satinacus_mockery2
+        const float MOCKERY_THUNDER_AT = 6.83f;
         const float MOCKERY_BOOST_DB = 3f;
         const string PULL_SWELL = "Audio/Voice/Satinacus/Satinacus_Pull_Swell";
         /// <summary>
@@ -491,7 +491,7 @@ namespace PathwayToMiririx.Game
         }
     }
 
-    // satinacus_mockery: holds the laugh at full volume for Hold seconds,
+    // Holds the laugh at full volume for Hold seconds,
     // then a cosine fade over the rest of its length.
     sealed class LaughFade : MonoBehaviour
     {

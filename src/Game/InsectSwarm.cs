@@ -57,7 +57,7 @@ namespace PathwayToMiririx.Game
             // The tell is a synthesised buzz; the dive itself is the
             // recorded clip.
             TellClip = MakeBuzzClip(BuzzBaseFreq);
-            // swarm_destroy2: a blade struck near the landing spot while
+            // A blade struck near the landing spot while
             // the swarm is diving or landed sends it off.
             PlayerController.BladeStruck += OnBladeStruck;
         }
@@ -95,7 +95,7 @@ namespace PathwayToMiririx.Game
         {
             // The insect clip must not run on past the end of the fight.
             if (_diveSrc != null) _diveSrc.Stop();
-            // swarm_dead: the swarm falls where it died.
+            // The swarm falls where it died.
             SwarmDeathFall.Begin(transform.position, _playerT);
             base.OnDeath();
         }
