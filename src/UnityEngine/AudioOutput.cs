@@ -17,7 +17,7 @@ namespace UnityEngine
         const int ALC_HRTF_SOFT = 0x1992;
 
         const int ALC_DEVICE_SPECIFIER = 0x1005;
-        const int ALC_ALL_DEVICES_SPECIFIER = 0x1013;
+        const int ALC_ALL_DEVICES_SPECIFIER = 0x1013, ALC_DEFAULT_ALL_DEVICES_SPECIFIER = 0x1012;
         const int AL_SOURCE_STATE = 0x1010, AL_PLAYING = 0x1012;
         const int AL_BUFFERS_QUEUED = 0x1015, AL_BUFFERS_PROCESSED = 0x1016;
         const int AL_SOURCE_RELATIVE = 0x202, AL_GAIN = 0x100A;
@@ -219,7 +219,7 @@ namespace UnityEngine
                 int v51h      = alcGetEnumValue(_dev, "ALC_SURROUND_5_1_SOFT");
                 int v61       = alcGetEnumValue(_dev, "ALC_SURROUND_6_1_SOFT");
                 int v71       = alcGetEnumValue(_dev, "ALC_SURROUND_7_1_SOFT");
-                DeviceName = Marshal.PtrToStringUTF8(alcGetString(IntPtr.Zero, 0x1012))
+                DeviceName = Marshal.PtrToStringUTF8(alcGetString(IntPtr.Zero, ALC_DEFAULT_ALL_DEVICES_SPECIFIER))
                           ?? Marshal.PtrToStringUTF8(alcGetString(_dev, ALC_DEVICE_SPECIFIER)) ?? "";
                 int reported = 0;
                 if (hasMode && attrMode != 0)
