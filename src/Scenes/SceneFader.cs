@@ -1,5 +1,4 @@
 using UnityEngine;
-using GodNode = UnityEngine.MonoBehaviour;
 
 namespace PathwayToMiririx.Scenes
 {
@@ -7,7 +6,7 @@ namespace PathwayToMiririx.Scenes
 	/// to silence and black, the new scene loads, then it fades back in and the
 	/// arrival line is spoken. One transition at a time; the fader object
 	/// survives the scene change (its own load is what changes scenes).</summary>
-	public sealed class SceneFader : GodNode
+	public sealed class SceneFader : MonoBehaviour
 	{
 		const float FADE_SECONDS = 1f;
 		const float HOLD_SECONDS = 0.3f;
