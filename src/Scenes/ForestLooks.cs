@@ -133,8 +133,8 @@ namespace PathwayToMiririx.Scenes
 			RebuildCell(d.key, m);
 		}
 
-		// fallen trees leave the world for good: their models go, and
-		// whatever stood in the cell goes back into one batch without them
+		// risen trees rejoin their cell: their own models go, and
+		// the cell goes back into one batch with them
 		public static void Rebatch(IEnumerable<Transform> trees)
 		{
 			var cells = new HashSet<(int, int, int)>();
